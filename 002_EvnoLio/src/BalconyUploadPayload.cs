@@ -1,0 +1,16 @@
+using EvnoLio.Geometry;
+using EvnoLio.Introspection;
+using EvnoLio.Models;
+using Newtonsoft.Json;
+using System.Collections.Generic;
+
+namespace EvnoLio
+{
+    /// <summary>
+    /// Maps each story id to the balconies uploaded for it.
+    /// </summary>
+    public class BalconyUploadPayload
+    {
+        public Dictionary<string, List<PlanBalcony>> BalconiesByStoryId { get; set; }
+    }
+}

@@ -1,0 +1,21 @@
+namespace Zensavo.Properties
+{
+    /// <summary>
+    /// Only empty settings event hooks.
+    /// </summary>
+    internal sealed class Settings
+    {
+
+        public Settings()
+        {
+        }
+
+        private void SettingChangingEventHandler(object sender, System.Configuration.SettingChangingEventArgs e)
+        {
+        }
+
+        private void SettingsSavingEventHandler(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+        }
+    }
+}
