@@ -1,5 +1,3 @@
-using Analytics;
-using EvnoLio.Models;
 using Newtonsoft.Json;
 using Sentry.Protocol;
 using System;

@@ -1,6 +1,4 @@
 using EvnoLio.Geometry;
-using EvnoLio.Introspection;
-using EvnoLio.Models;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using EvnoLio.DataTypes;
 using EvnoLio.Geometry;
 using Newtonsoft.Json;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using EvnoLio.Models;
+using Zensavo;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Analytics.Interfaces;
 
 namespace EvnoLio
 {

@@ -2,6 +2,7 @@ using EvnoLio.Geometry;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using Zensavo;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
@@ -26,6 +27,7 @@ namespace EvnoLio
         private static readonly FurnitureService furnitureService = new FurnitureService();
         private static readonly PlanTemplateService planTemplateService = new PlanTemplateService();
         private static readonly JobService jobService = new JobService();
+        private static readonly SageMakerService sageMakerService = new SageMakerService();
 
         /// <summary>
         /// This overload takes an organisation id first. The two-argument overload further down
@@ -305,5 +307,10 @@ namespace EvnoLio
         }
 
         #endregion
+
+        public static async Task<SageMakerResponse> CallSageMaker(SageMakerRequest sageMaker, string url, IPluginConfiguration plugin)
+        {
+            return await sageMakerService.CallSageMaker(sageMaker, url, plugin);
+        }
     }
 }

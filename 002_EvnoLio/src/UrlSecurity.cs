@@ -9,7 +9,8 @@ namespace EvnoLio
         // Hosts the plugin is allowed to fetch from; subdomains are matched as well.
         private static readonly string[] AllowedDomains = new[]
         {
-            "fendavan.com",
+            "platform.example",
+            "inference.example",
         };
 
         // Returns true only for URLs the plugin should fetch from. Rejects file://, plain

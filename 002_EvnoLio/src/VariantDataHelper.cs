@@ -1,4 +1,3 @@
-using EvnoLio.Models;
 using System.Linq;
 
 namespace EvnoLio

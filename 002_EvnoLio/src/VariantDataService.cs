@@ -1,4 +1,3 @@
-using Zensavo.Analytics;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

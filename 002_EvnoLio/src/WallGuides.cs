@@ -60,4 +60,35 @@ namespace EvnoLio
 		[JsonProperty("geometries")]
 		public List<GeometryBase> Geometries { get; set; }
 	}
+
+    /// <summary>
+    /// Edge i joins Vertices[Edges[i,0]] and Vertices[Edges[i,1]]; its guide is Guides[i.ToString()].
+    /// </summary>
+    public class WallGuides
+    {
+        [JsonProperty("edgeGraph")]
+        public EdgeGraph EdgeGraph { get; set; }
+
+        [JsonProperty("guides")]
+        public Dictionary<string, WallGuide> Guides { get; set; }
+    }
+
+    public class EdgeGraph
+    {
+        [JsonProperty("vertices")]
+        [JsonConverter(typeof(DoubleMetric2dArrayConverter))]
+        public double[][] Vertices { get; set; }
+
+        [JsonProperty("edges")]
+        public int[,] Edges { get; set; }
+    }
+
+    public class WallGuide
+    {
+        [JsonProperty("type")]
+        public GeometryType Type { get; set; }
+
+        [JsonProperty("source")]
+        public string Source { get; set; }
+    }
 }

@@ -1,4 +1,3 @@
-using EvnoLio.Models;
 using Newtonsoft.Json;
 using System;
 using System.Linq;
