@@ -1,4 +1,5 @@
 using EvnoLio;
+using Api = EvnoLio;
 using System;
 using System.Collections.Generic;
 

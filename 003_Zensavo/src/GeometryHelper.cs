@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Api = EvnoLio;
 using Rhino;
 using Rhino.Collections;
 using Rhino.Commands;
@@ -31,7 +32,7 @@ namespace Zensavo
             return zensavoColorString;
         }
 
-        public static Color FromZensavoColor(string color)
+        public static Color FromZensavoColor(this string color)
         {
             // An empty or unparseable colour falls back to red, never to an exception.
             if (string.IsNullOrEmpty(color))
@@ -227,7 +228,7 @@ namespace Zensavo
             return ToZensavoGeometry(rhinoBrep);
         }
 
-        public static Api.Geometry.GeometryBase ToZensavoGeometry(Rhino.Geometry.Polyline rhinoPolyline)
+        public static Api.Geometry.GeometryBase ToZensavoGeometry(this Rhino.Geometry.Polyline rhinoPolyline)
         {
             var zensavoPolyline = new Api.Geometry.Polyline { points = rhinoPolyline.ToArray().Select(rhPoint => new[] { rhPoint.X, rhPoint.Y, rhPoint.Z }).ToArray() };
 

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using EvnoLio;
+using Api = EvnoLio;
 using EvnoLio.Geometry;
 using Rhino;
 using Rhino.Geometry;

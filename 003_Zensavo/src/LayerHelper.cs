@@ -8,6 +8,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using EvnoLio;
+using Api = EvnoLio;
 using EvnoLio.Geometry;
 using GeometryBase = EvnoLio.Geometry.GeometryBase;
 using Layer = Rhino.DocObjects.Layer;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using EvnoLio;
-using EvnoLio.Layer;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;

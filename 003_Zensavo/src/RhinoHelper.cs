@@ -384,7 +384,7 @@ namespace Zensavo
             {
                 foreach (Api.Unit unit in (List<Api.Unit>)(object)variantData.Value)
                 {
-                    Brep unitBrep = PolygonToPlanarBrepWithHoles(unit.Polygon);
+                    Brep unitBrep = PolygonToPlanarBrepWithHoles((Api.Geometry.Polygon)unit.Polygon);
                     if (unitBrep != null)
                         rhinoGeometries.Add(unitBrep);
                 }
@@ -393,7 +393,7 @@ namespace Zensavo
             {
                 foreach (Api.Wall wall in (List<Api.Wall>)(object)variantData.Value)
                 {
-                    Api.Geometry.Mesh wallMesh = wall.Mesh;
+                    Api.Geometry.Mesh wallMesh = (Api.Geometry.Mesh)wall.Mesh;
                     // A wall with no mesh adds a null entry to the list; unit and space Breps that
                     // fail are skipped instead.
                     rhinoGeometries.Add(ConvertZensavoGeometryToRhinoGeometry(wallMesh));
@@ -564,7 +564,7 @@ namespace Zensavo
             return geometries.Select((geometry) => ConvertZensavoGeometryToRhinoGeometry(geometry)).Where(geometry => geometry != null).ToList();
         }
 
-        public static Point3d ConvertZensavoPointToRhinoPoint(double[] zensavoPoint)
+        public static Point3d ConvertZensavoPointToRhinoPoint(this double[] zensavoPoint)
         {
             return new Point3d(zensavoPoint[0], zensavoPoint[1], zensavoPoint[2]);
         }
@@ -774,15 +774,15 @@ namespace Zensavo
                 transform = _inchesToMm;
 
             // convert from mm to unit
-            if (Api.UnitHandler.Units == Api.UnitHandler.UnitType.Feet)
+            if (Api.UnitHandler.Units == Api.UnitHandler.UnitType.feet)
                 transform *= MmToFeet;
-            else if (Api.UnitHandler.Units == Api.UnitHandler.UnitType.Inches)
+            else if (Api.UnitHandler.Units == Api.UnitHandler.UnitType.inches)
                 transform *= MmToInches;
-            else if (Api.UnitHandler.Units == Api.UnitHandler.UnitType.Centimeters)
+            else if (Api.UnitHandler.Units == Api.UnitHandler.UnitType.cm)
                 transform *= MmToCm;
-            else if (Api.UnitHandler.Units == Api.UnitHandler.UnitType.Decimeters)
+            else if (Api.UnitHandler.Units == Api.UnitHandler.UnitType.dm)
                 transform *= MmToDm;
-            else if (Api.UnitHandler.Units == Api.UnitHandler.UnitType.Meters)
+            else if (Api.UnitHandler.Units == Api.UnitHandler.UnitType.m)
                 transform *= MmToM;
 
             return transform;

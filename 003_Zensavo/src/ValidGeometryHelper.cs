@@ -8,7 +8,6 @@ using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.UI;
 using Rhino.UI.Controls;
-using sdk.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -142,7 +141,7 @@ namespace Zensavo
             if(hasTooFarObjects)
             {
                 var tooFarRes = GeometryIssuesDialog.Show("You have geometry that is really far away from origin. This will cause problems with geometric calculations, would you like to upload anyway", "Far from origin");
-                if (tooFarRes != GeometryIssuesDialog.GeometryIssuesDialogButtons.Upload)
+                if (tooFarRes != GeometryIssuesDialog.GeometryIssuesDialogButtons.SyncWithIssues)
                 {
                     return false;
                 }
@@ -151,7 +150,7 @@ namespace Zensavo
             if (tallestBuildingHeight >= HeightWarning) 
             {
                 var warnRes = GeometryIssuesDialog.Show("You have a building that is " + UnitHelper.FormatHeight(tallestBuildingHeight, 1) + " upload anyway?", "Tall building");
-                if (warnRes != GeometryIssuesDialog.GeometryIssuesDialogButtons.Upload)
+                if (warnRes != GeometryIssuesDialog.GeometryIssuesDialogButtons.SyncWithIssues)
                 {
                     return false;
                 }
@@ -163,7 +162,7 @@ namespace Zensavo
             if (zensavoParentLayer.Name == LayerHelper.zensavoLayerName && tallestBuildingHeight < ShortWarning && tallestBuildingHeight > -1)
             {
                 var warnRes2 = GeometryIssuesDialog.Show("You have a building that is really small " + UnitHelper.FormatHeight(tallestBuildingHeight, 2) + ", do you want to upload anyway?", "Small building");
-                if (warnRes2 != GeometryIssuesDialog.GeometryIssuesDialogButtons.Upload)
+                if (warnRes2 != GeometryIssuesDialog.GeometryIssuesDialogButtons.SyncWithIssues)
                 {
                     return false;
                 }
@@ -172,7 +171,7 @@ namespace Zensavo
             if(CheckForGeometryInZensavoParentLayer(rhinoDoc, zensavoParentLayer))
             {
                 var warnRes = GeometryIssuesDialog.Show("You have Geometry in the Zensavo Parent layer that will be deleted when you sync, Sync anyway?", "Geometry in Zensavo Parent Layer");
-                if (warnRes != GeometryIssuesDialog.GeometryIssuesDialogButtons.Upload)
+                if (warnRes != GeometryIssuesDialog.GeometryIssuesDialogButtons.SyncWithIssues)
                 {
                     return false;
                 }

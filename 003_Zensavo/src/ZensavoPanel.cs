@@ -15,7 +15,6 @@ using Timer = System.Timers.Timer;
 using EvnoLio.Geometry;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
-using Zensavo.Helpers;
 using System.Text;
 using System.Threading.Tasks;
 using Yak;
@@ -358,12 +357,12 @@ namespace Zensavo
             if (activeRhinoDoc == null) return;
             // The six supported Rhino units map one to one onto UnitHandler units; any other unit
             // leaves the previous value unchanged.
-            if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Centimeters) UnitHandler.Units = UnitHandler.UnitType.Centimeters;
-            else if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Millimeters) UnitHandler.Units = UnitHandler.UnitType.Millimeters;
-            else if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Meters) UnitHandler.Units = UnitHandler.UnitType.Meters;
-            else if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Inches) UnitHandler.Units = UnitHandler.UnitType.Inches;
-            else if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Feet) UnitHandler.Units = UnitHandler.UnitType.Feet;
-            else if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Decimeters) UnitHandler.Units = UnitHandler.UnitType.Decimeters;
+            if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Centimeters) UnitHandler.Units = UnitHandler.UnitType.cm;
+            else if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Millimeters) UnitHandler.Units = UnitHandler.UnitType.mm;
+            else if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Meters) UnitHandler.Units = UnitHandler.UnitType.m;
+            else if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Inches) UnitHandler.Units = UnitHandler.UnitType.inches;
+            else if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Feet) UnitHandler.Units = UnitHandler.UnitType.feet;
+            else if (activeRhinoDoc.ModelUnitSystem == UnitSystem.Decimeters) UnitHandler.Units = UnitHandler.UnitType.dm;
 
             // Unit system might have changed, clear current
             VariantDataCache.ClearCache();
@@ -497,6 +496,7 @@ namespace Zensavo
                     // Recovering a missing linked variant relinks to the selected one, marks every
                     // Zensavo layer dirty and then syncs into it.
                     _state.Variant = ((ListItem)variantComboBox.SelectedValue).Tag as Variant;
+                    _projectService.LinkFileToVariant(_state.Variant, organizationComboBox.SelectedKey);
                     SetupOfflineSync();
                     linkedVariantMissing = false;
                 }
@@ -1341,7 +1341,7 @@ namespace Zensavo
                 // Cancel : do nothing
                 if (dialogResult == DialogResult.Cancel)
                 {
-                    variantComboBox.SelectedValue = _state.Variant;
+                    variantComboBox.SelectedKey = _state.Variant?.Id;
                     return;
                 }
                 else if (dialogResult == DialogResult.Yes)
@@ -1351,7 +1351,7 @@ namespace Zensavo
                     if (!ValidGeometryHelper.CheckGeometry(activeRhinoDoc, _syncService.GetDirtyLayers(),
                         ValidGeometryHelper.InvalidGeometry, zensavoLayer))
                     {
-                        variantComboBox.SelectedValue = _state.Variant;
+                        variantComboBox.SelectedKey = _state.Variant?.Id;
                         return;
                     }
                 }
@@ -1713,18 +1713,18 @@ namespace Zensavo
             // does not stop the others.
             var statuses = await Task.WhenAll(actionIds.Select(async id =>
             {
-                try { return await SyncHelper.WaitForAction(id, RhinoHelper.PluginConfig); }
+                try { return await SyncHelper.WaitForAction(id, RhinoHelper.PluginConfig) ?? "Timeout"; }
                 catch (TimeoutException) { return "Timeout"; }
                 catch (Exception ex) { return $"Error {ex.Message}"; }
             }));
             // One completed action is enough to download results; all timeouts end quietly,
             // leaving the processing watchdog to report.
-            if (statuses.Contains("Completed")) OnVariantProcessed(variantId, true);
+            if (statuses.Contains("ready")) OnVariantProcessed(variantId, true);
             else if (statuses.All(s => s == "Timeout")) return;
             // Every action that did not complete is listed, so partial failures are reported even
             // after a successful download.
             var problems = Enumerable.Range(0, actionIds.Count)
-                .Where(i => statuses[i] != "Completed").Select(i => $"{actionIds[i]}: {statuses[i]}").ToList();
+                .Where(i => statuses[i] != "ready").Select(i => $"{actionIds[i]}: {statuses[i]}").ToList();
             if (problems.Count > 0)
                 OnError($"Compute failed for {problems.Count} of {actionIds.Count} actions",
                     "variant:" + variantId + "\r\n" + string.Join("\r\n", problems));

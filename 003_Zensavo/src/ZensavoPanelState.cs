@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using EvnoLio;
+using Api = EvnoLio;
 
 namespace Zensavo
 {

@@ -78,7 +78,7 @@ public class Store
         if (refreshToken == null) { refreshToken = RandomToken(); RefreshTokens[refreshToken] = userId; }
         var u = User(userId);
         var claims = new JsonObject { ["sub"] = userId, ["email"] = (string)u["email"], ["cognito:username"] = (string)u["username"] };
-        var idToken = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"none\",\"typ\":\"JWT\"}")) + "." + Base64Url(Encoding.UTF8.GetBytes(claims.ToJsonString())) + ".";
+        var idToken = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"none\",\"typ\":\"JWT\"}")) + "." + Base64Url(Encoding.UTF8.GetBytes(claims.ToJsonString(Json.Opts))) + ".";
         return new JsonObject { ["access_token"] = access, ["refresh_token"] = refreshToken, ["id_token"] = idToken, ["token_type"] = "Bearer", ["expires_in"] = 3600 };
     }
 
@@ -196,6 +196,9 @@ public class Store
 
 public static class Json
 {
+    /// <summary>Plain output: "array<mesh>" stays as written instead of "\u003C" escapes.</summary>
+    public static readonly System.Text.Json.JsonSerializerOptions Opts = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     /// <summary>Case-insensitive member lookup (the client's models are camelCase, but not all of them are known here).</summary>
     public static JsonNode Get(JsonObject o, string name) =>
         o == null ? null : o.TryGetPropertyValue(name, out var v) ? v : o.FirstOrDefault(kv => string.Equals(kv.Key, name, StringComparison.OrdinalIgnoreCase)).Value;

@@ -28,7 +28,7 @@ cat "$tmp" > /etc/hosts   # in place: /etc/hosts may be a bind mount
 rm -f "$tmp"
 
 # 2. CA and server certificate (kept if already made)
-mkdir -p "$OUT"; chmod 700 "$OUT"
+mkdir -p "$OUT"; chmod 755 "$OUT"
 if [ ! -f "$OUT/ca.crt" ] || [ ! -f "$OUT/ca.key" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 \
     -keyout "$OUT/ca.key" -out "$OUT/ca.crt" -subj "/CN=Zensavo Local Test CA" \
@@ -47,6 +47,7 @@ EXT
     -out "$OUT/server.crt" -days 825 -sha256 -extfile "$OUT/server.ext" 2>/dev/null
   openssl pkcs12 -export -out "$OUT/server.pfx" -inkey "$OUT/server.key" -in "$OUT/server.crt" -passout pass: 2>/dev/null
   rm -f "$OUT/server.csr"
+  chmod 644 "$OUT/server.pfx"   # the server may run as another user (ZENSAVO_PORT); the CA key stays private
 fi
 
 # 3. trust the CA (system store, then Mono's store)

@@ -115,9 +115,10 @@ namespace Zensavo.Services
         {
             // Unlinks first so state and document ids are cleared before the layer and building
             // data are deleted.
+            var zensavoLayer = LayerHelper.FindZensavoLayer(_rhinoDoc);
             UnlinkFile();
             LayerHelper.DeleteBuildingPositionDefinitions(_rhinoDoc);
-            LayerHelper.DeleteZensavoLayer(_rhinoDoc);
+            LayerHelper.DeleteLayer(_rhinoDoc, zensavoLayer);
             _rhinoDoc.Views.Redraw();
         }
 

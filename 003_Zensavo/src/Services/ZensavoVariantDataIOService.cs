@@ -1,7 +1,6 @@
 using Eto.Drawing;
 using EvnoLio;
 using EvnoLio.Geometry;
-using Zensavo.Helpers;
 using Newtonsoft.Json;
 using Rhino;
 using Rhino.Display;
