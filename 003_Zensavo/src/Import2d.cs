@@ -17,6 +17,8 @@ using EvnoLio.Geometry;
 
 using Layer = Rhino.DocObjects.Layer;
 using Polyline = Rhino.Geometry.Polyline;
+using GeometryBase = Rhino.Geometry.GeometryBase;
+using Environment = System.Environment;
 
 namespace Zensavo
 {

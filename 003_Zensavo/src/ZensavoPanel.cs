@@ -21,6 +21,7 @@ using Yak;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Zensavo.Services;
+using Environment = System.Environment;
 
 namespace Zensavo
 {

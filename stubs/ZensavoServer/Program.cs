@@ -500,7 +500,7 @@ static string ClientInstance(HttpContext ctx) =>
 
 static Version Ver(string s)
 {
-    if (string.IsNullOrWhiteSpace(s)) return null;
+    if (string.IsNullOrWhiteSpace(s) || !char.IsDigit(s[0])) return null;
     var parts = new string(s.TakeWhile(ch => char.IsDigit(ch) || ch == '.').ToArray()).Split('.', StringSplitOptions.RemoveEmptyEntries).ToList();
     while (parts.Count < 2) parts.Add("0");
     return Version.TryParse(string.Join('.', parts.Take(4)), out var v) ? v : null;

@@ -19,6 +19,8 @@ using Mesh = Rhino.Geometry.Mesh;
 using Plane = Rhino.Geometry.Plane;
 using Polyline = Rhino.Geometry.Polyline;
 using VariantStats = EvnoLio.VariantStats;
+using Environment = System.Environment;
+using Line = Rhino.Geometry.Line;
 
 namespace Zensavo.Services
 {
