@@ -121,13 +121,21 @@ app.MapGet("/v1/auth/code", (string state) =>
         return Results.Json(new { code = state != null && S.StateCodes.TryGetValue(state, out var c) ? c : null });
 });
 
+// Test hook: lets a test's own call raise the minimal plug-in version (the seed's is 0.0.0).
+app.MapPost("/test/min_plugin_version", async (HttpContext ctx) =>
+{
+    S.MinPluginVersion = (await new StreamReader(ctx.Request.Body).ReadToEndAsync()).Trim();
+    return Results.Ok();
+});
+
 app.MapGet("/v1/plugins/check_version_allowed", (HttpContext ctx) =>
 {
     var min = Ver(S.MinPluginVersion);
     var ua = ctx.Request.Headers.UserAgent.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries)
         .Select(p => p.Split('/', 2)).Where(p => p.Length == 2).OrderByDescending(p => p[0].Contains("Zensavo")).FirstOrDefault();
-    var have = ua == null ? null : Ver(ua[1]);
-    if (min != null && have != null && have < min)
+    // A version that can't be read (a development build) counts as 0.
+    var have = (ua == null ? null : Ver(ua[1])) ?? new Version(0, 0);
+    if (min != null && min > new Version(0, 0, 0) && have < min)
         return Results.Json(new { allowed = false, minVersion = S.MinPluginVersion }, statusCode: 426);
     return Results.Json(new { allowed = true, minVersion = S.MinPluginVersion });
 });

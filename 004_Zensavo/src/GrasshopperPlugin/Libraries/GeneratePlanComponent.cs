@@ -510,7 +510,7 @@ namespace GrasshopperPlugin.Libraries
 
                 // The polygon is built after reorientation, so it shares vertex order with the
                 // classified segments.
-                var bounds = new Polygon(GeometryHelper.ToZensavoGeometry(boundsPolyline));
+                var bounds = new Polygon((EvnoLio.Geometry.Polyline)GeometryHelper.ToZensavoGeometry(boundsPolyline));
                 var adjacentSegments = ClassifySegments(boundsPolyline);
 
                 var request = new GeneratePlan

@@ -251,7 +251,7 @@ namespace GrasshopperPlugin.Libraries
                 if (IsCounterClockwise(boundsPolyline))
                     boundsPolyline = ReversePolyline(boundsPolyline);
 
-                var poly = new EvnoLio.Geometry.Polygon(GeometryHelper.ToZensavoGeometry(boundsPolyline));
+                var poly = new EvnoLio.Geometry.Polygon((EvnoLio.Geometry.Polyline)GeometryHelper.ToZensavoGeometry(boundsPolyline));
                 var adjacent = ClassifySegments(boundsPolyline);
 
                 var req = new GeneratePlan

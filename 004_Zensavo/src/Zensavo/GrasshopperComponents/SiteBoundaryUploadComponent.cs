@@ -99,7 +99,7 @@ namespace Zensavo.GrasshopperComponents
                 int skipped = 0;
                 // skipped is raised for each curve that could not be closed; those are left out
                 // and the rest still go up.
-                var site = SiteBoundaryHelper.ToMultiPolygon(curves, tolerance, ref skipped);
+                var site = SiteBoundaryHelper.ToMultiPolygon(curves, tolerance, out skipped);
 
                 if (skipped > 0)
                     parent.Errors.Add(($"Skipped {skipped} curve(s) that could not be closed, site boundaries must be closed curves", GH_RuntimeMessageLevel.Warning));

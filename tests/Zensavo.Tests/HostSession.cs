@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using RhinoHost;
+using Rhino.UI.EtoHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Zensavo.Tests
+{
+    /// <summary>
+    /// One examples/RhinoHost per test process (Rhino, its panel and its Eto platform are
+    /// process-wide), driven by the same typed lines a user gives it.
+    /// </summary>
+    public static class HostSession
+    {
+        static Host host;
+        static readonly StringWriter output = new StringWriter();
+
+        public static Host Host
+        {
+            get
+            {
+                if (host == null)
+                {
+                    host = new Host(null, output);
+                    host.Execute("Zensavo");
+                    host.Execute("wait About");
+                }
+                return host;
+            }
+        }
+
+        /// <summary>Runs the lines and returns what the host printed for them.</summary>
+        public static string Run(params string[] lines)
+        {
+            var h = Host;
+            var start = output.GetStringBuilder().Length;
+            foreach (var line in lines) h.Execute(line);
+            return output.ToString().Substring(start);
+        }
+
+        public static string Screen => HostEto.Dump();
+
+        /// <summary>Signs in as the user does: Sign In, copy the shown address, open it in a browser.</summary>
+        public static void SignIn()
+        {
+            Run("click Account");
+            if (Screen.Contains("Button \"Sign Out\"")) return;
+            Run("click Sign In", "click Copy URL to Clipboard", "answer OK", "click Ok", "browse", "wait Harbour Lane");
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using Rhino.UI;
+using Xunit;
+
+namespace Zensavo.Tests
+{
+    // Jobs R1 (load the plug-in) and R2 (open the panel).
+    public class PluginStartTests
+    {
+        [Fact]
+        public void PluginLoadsRegistersThePanelAndSetsUpAnalytics()
+        {
+            var output = HostSession.Run();
+            Assert.NotNull(HostSession.Host);
+            Assert.NotNull(Panels.GetPanel(ZensavoPanel.PanelId));
+            Assert.NotNull(Segment.Analytics.Client);
+        }
+
+        [Fact]
+        public void CommandOpensThePanelWithTheAccountTabWhenSignedOut()
+        {
+            HostSession.Run("click Account");
+            if (HostSession.Screen.Contains("Sign Out")) HostSession.Run("click Sign Out", "wait Sign In");
+            var screen = HostSession.Screen;
+            Assert.Contains("Tab \"Account\" [selected]", screen);
+            Assert.Contains("Button \"Sign In\"", screen);
+        }
+
+        [Fact]
+        public void OutdatedPluginShowsOnlyTheAboutTab()
+        {
+            var client = new HttpClient();
+            client.PostAsync("https://api.platform.example/test/min_plugin_version", new StringContent("99.0")).Wait();
+            try
+            {
+                var host = Path.Combine(Path.GetDirectoryName(typeof(RhinoHost.Host).Assembly.Location), "RhinoHost.exe");
+                var start = new ProcessStartInfo("mono", "\"" + host + "\"")
+                {
+                    RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false
+                };
+                using (var process = Process.Start(start))
+                {
+                    process.StandardInput.WriteLine("Zensavo");
+                    process.StandardInput.WriteLine("wait outdated");
+                    process.StandardInput.WriteLine("show");
+                    process.StandardInput.Close();
+                    var screen = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    Assert.Contains("Tab \"Zensavo plugin is outdated, please Update\" [selected]", screen);
+                    Assert.DoesNotContain("Tab \"Account\"", screen);
+                    Assert.DoesNotContain("Tab \"Project\"", screen);
+                }
+            }
+            finally
+            {
+                client.PostAsync("https://api.platform.example/test/min_plugin_version", new StringContent("0.0.0")).Wait();
+            }
+        }
+    }
+}
