@@ -51,6 +51,10 @@ namespace RhinoHost
                 case "browse": Browse(rest.Length > 0 ? rest : HostEto.Run(() => Clipboard.Instance.Text)); break;
                 case "import": Out.WriteLine(Doc.Import(rest) ? "Imported " + rest : "Import failed: " + rest); break;
                 case "units": Doc.AdjustModelUnitSystem((UnitSystem)Enum.Parse(typeof(UnitSystem), rest, true), false); break;
+                case "layers":
+                    foreach (var layer in Doc.Layers.Where(l => !l.IsDeleted))
+                        Out.WriteLine($"{layer.FullPath} ({Doc.Objects.FindByLayer(layer).Length} objects)");
+                    return;
                 case "redraw": Doc.Views.Redraw(); foreach (var call in DisplayPipeline.LastFrame) Out.WriteLine(call); return;
                 case "wait":
                     if (!HostEto.WaitUntil(() => HostEto.Dump().Contains(rest), Timeout)) Out.WriteLine("Timed out waiting for: " + rest);

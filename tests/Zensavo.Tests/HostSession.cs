@@ -49,5 +49,14 @@ namespace Zensavo.Tests
             if (Screen.Contains("Button \"Sign Out\"")) return;
             Run("click Sign In", "click Copy URL to Clipboard", "answer OK", "click Ok", "browse", "wait Harbour Lane");
         }
+
+        /// <summary>Signs in and loads the variant of the seed project, unless it is the one loaded.</summary>
+        public static void LoadVariant(string variant = "Option A")
+        {
+            SignIn();
+            Run("click Project");
+            if (ZensavoPanelState.Current.Variant?.Name == variant && Screen.Contains("Button \"Sync\"")) return;
+            Run("choose Harbour Lane", "choose " + variant, "click Load Variant", "wait All synced with Zensavo!");
+        }
     }
 }
