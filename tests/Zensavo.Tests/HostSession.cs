@@ -25,7 +25,7 @@ namespace Zensavo.Tests
                 {
                     host = new Host(null, output);
                     host.Execute("Zensavo");
-                    host.Execute("wait About");
+                    host.Execute("wait Tab \"");
                 }
                 return host;
             }
