@@ -19,6 +19,9 @@ namespace RhinoHost
         public RhinoDoc Doc { get; }
         public TextWriter Out { get; }
         public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(120);
+        GrasshopperCanvas canvas;
+        /// <summary>Grasshopper's canvas: the components placed by the place/set/wire/solve/print lines.</summary>
+        public GrasshopperCanvas Canvas => canvas ?? (canvas = new GrasshopperCanvas(Doc, Out));
 
         public Host(string file3dm, TextWriter output)
         {
@@ -51,11 +54,15 @@ namespace RhinoHost
                 case "browse": Browse(rest.Length > 0 ? rest : HostEto.Run(() => Clipboard.Instance.Text)); break;
                 case "import": Out.WriteLine(Doc.Import(rest) ? "Imported " + rest : "Import failed: " + rest); break;
                 case "units": Doc.AdjustModelUnitSystem((UnitSystem)Enum.Parse(typeof(UnitSystem), rest, true), false); break;
+                case "select": Out.WriteLine($"Selected {Doc.Objects.FindByLayer(Doc.Layers.FindIndex(Doc.Layers.FindByFullPath(rest, -1))).Count(o => o.Select(true) > 0)} objects"); break;
+                case "sources": Rhino.ApplicationSettings.PackageManagerSettings.Sources = rest; break;
+                case "clipboard": Out.WriteLine(HostEto.Run(() => Clipboard.Instance.Text)); return;
                 case "layers":
                     foreach (var layer in Doc.Layers.Where(l => !l.IsDeleted))
                         Out.WriteLine($"{layer.FullPath} ({Doc.Objects.FindByLayer(layer).Length} objects)");
                     return;
                 case "redraw": Doc.Views.Redraw(); foreach (var call in DisplayPipeline.LastFrame) Out.WriteLine(call); return;
+                case "place": case "set": case "wire": case "solve": case "print": Canvas.Execute(verb.ToLowerInvariant(), rest); break;
                 case "wait":
                     if (!HostEto.WaitUntil(() => HostEto.Dump().Contains(rest), Timeout)) Out.WriteLine("Timed out waiting for: " + rest);
                     break;

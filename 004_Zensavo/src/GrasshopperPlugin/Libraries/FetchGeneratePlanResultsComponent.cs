@@ -164,6 +164,7 @@ namespace GrasshopperPlugin.Libraries
                 // and only a message.
                 if (string.IsNullOrEmpty(jobIdInput))
                 {
+                    comp?.Errors.Clear();
                     comp?.UpdateMessage("Waiting for Job ID...");
                     GrasshopperHelper.Debug("FetchGeneratePlan: no Job ID, waiting");
                     Done("FetchGeneratePlan: no jobId");

@@ -111,7 +111,7 @@ namespace Zensavo.GrasshopperComponents
 
                 // Load acts as a trigger: with it false or unwired the worker returns before
                 // clearing, so the previous run's trees are still what SetData publishes.
-                if (!parent.load) return;
+                if (!parent.load) { Done(nameof(ObjectLibraryComponent) + ":Not loading"); return; }
 
                 // Reset every run. GH_AsyncComponent keeps the component alive between solutions, and
                 // DataTree<T>.Add appends rather than overwriting, so without these the outputs keep

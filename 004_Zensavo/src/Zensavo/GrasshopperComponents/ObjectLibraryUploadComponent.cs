@@ -210,7 +210,7 @@ namespace Zensavo.GrasshopperComponents
         {
             // Object 2d is required and read at the Name path with no fallback. A mismatched tree
             // structure gives this object no shapes rather than borrowing another branch.
-            IList shape2da = shape2ds.get_Branch(path);
+            IList shape2da = shape2ds.get_Branch(path) ?? new List<IGH_GeometricGoo>();
             List<GeometryBase> shapes2d = new List<GeometryBase>();
 
             foreach (var shape2d in shape2da)

@@ -1,0 +1,213 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using EvnoLio;
+using Grasshopper.Kernel.Data;
+using Newtonsoft.Json.Linq;
+using Rhino.Geometry;
+using Zensavo.GrasshopperComponents;
+using Zensavo.GrasshopperPlugin;
+using Xunit;
+
+namespace Zensavo.Tests
+{
+    // Jobs G0–G16: the Grasshopper components placed, wired and solved in the host (examples/RhinoHost).
+    public class GrasshopperTests
+    {
+        static readonly Random random = new Random();
+        const string Rectangle = "(0,0,0) (10000,0,0) (10000,8000,0) (0,8000,0) (0,0,0)";
+
+        /// <summary>The loaded variant's data as the server holds it now, fetched the way the components fetch it.</summary>
+        static object ServerValue(string path)
+        {
+            var package = new ZensavoDataPackage { Variant = ZensavoPanelState.Current.Variant };
+            Assert.Empty(package.EnsureVariantData(new[] { path }, RhinoHelper.PluginConfig));
+            return package.VariantData[path].Value;
+        }
+
+        static string[] ActionIds(string printed) =>
+            System.Text.RegularExpressions.Regex.Matches(printed, @"act-[0-9a-f]+").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToArray();
+
+        [Fact]
+        public void ReceiversTurnTheLoadedVariantIntoGeometry()
+        {
+            HostSession.LoadVariant();
+            var lines = new List<string> { "place Zensavo as z" };
+            foreach (var (name, id) in new[] { ("Building", "b"), ("Story", "s"), ("Slabs", "sl"), ("Site Boundary", "sb"), ("Objects Position", "op"), ("Windows Position", "wp") })
+                lines.AddRange(new[] { $"place {name} as {id}", $"wire z.Zensavo Data -> {id}.Zensavo Data", "solve " + id, "print " + id });
+            var output = HostSession.Run(lines.ToArray());
+
+            Assert.Contains("Building Mass:\n    {0} (1): Mesh [0,0,0 to 12000,8000,6000]", output.Replace("\r", ""));
+            Assert.Contains("Story Height:\n    {0;1} (2): 3000 | 3000", output.Replace("\r", ""));
+            Assert.Contains("{0;1;1} (1): var-a_b1-1", output);
+            Assert.Contains("{0;1;0} (5): Polyline 2 points [250,250,0 to 11750,250,0]", output);
+            Assert.Contains("{0;1;1} (1): Brep [250,250,2500 to 11750,7750,3000]", output);
+            Assert.Contains("Site Boundary:\n    {0;0} (1): Polyline closed", output.Replace("\r", ""));
+            Assert.Contains("{0;1;0;1} (1): pot-sofa", output);
+            Assert.Contains("{0} (4): O(3125,0,900)", output);
+            Assert.DoesNotContain("Error:", output);
+        }
+
+        [Fact]
+        public void UploadersSendTheirInputsAndTheServerHoldsThem()
+        {
+            HostSession.LoadVariant("Option B");
+            var size = 20000 + random.Next(1, 999);
+            var width = 300 + random.Next(1, 99);
+            var output = HostSession.Run(
+                "place Zensavo as z",
+                "place Curve as boundary", $"set boundary.Curve = (0,0,0) ({size},0,0) ({size},15000,0) (0,15000,0) (0,0,0)",
+                "place Site Boundary Upload as sbu", "wire z.ZD -> sbu.ZD", "wire boundary.Curve -> sbu.Site Boundary",
+                "place Outer Wall Width Upload as ow", "wire z.ZD -> ow.ZD", $"set ow.Wall Width = {width}",
+                "place Story as s", "wire z.ZD -> s.ZD",
+                "place Story Wall Upload as sw", "wire z.ZD -> sw.ZD", "wire s.Id -> sw.Id", "wire s.Walls -> sw.Walls", "wire s.Wall Width -> sw.Walls Width",
+                "set sw.Remove Walls = true",
+                "place Building Mass Upload as bmu", "wire z.ZD -> bmu.ZD");
+            var box = new Mesh();
+            foreach (var (x, y, zz) in new[] { (0, 0, 0), (size, 0, 0), (size, 9000, 0), (0, 9000, 0), (0, 0, 3000), (size, 0, 3000), (size, 9000, 3000), (0, 9000, 3000) })
+                box.Vertices.Add(x, y, zz);
+            foreach (var f in new[] { (0, 3, 2, 1), (4, 5, 6, 7), (0, 1, 5, 4), (1, 2, 6, 5), (2, 3, 7, 6), (3, 0, 4, 7) })
+                box.Faces.AddFace(f.Item1, f.Item2, f.Item3, f.Item4);
+            HostSession.Host.Canvas.Components["bmu"].Params.Input[0].AddVolatileData(new GH_Path(0), 0, box);
+            foreach (var id in new[] { "sbu", "ow", "sw", "bmu" })
+                output += HostSession.Run($"set {id}.Send = true", "solve " + id, "print " + id, $"set {id}.Send = false");
+
+            Assert.DoesNotContain("Error", output);
+            var site = (EvnoLio.Geometry.MultiPolygon)ServerValue("inputs/site_boundary");
+            Assert.Equal(size, site.Polygons.Single().Polylines[0].points.Max(p => p[0]));
+            Assert.Equal((double)width, (double)ServerValue(ZensavoComponent.outerWallWidthsPath));
+            var mass = (List<EvnoLio.Geometry.GeometryBase>)ServerValue("inputs/building_mass");
+            Assert.Equal(size, ((EvnoLio.Geometry.Mesh)mass.Single()).vertices.Max(v => v[0]));
+            var storyWallActions = ActionIds(output.Substring(output.IndexOf("sw (Story Wall Upload)")).Split(new[] { "bmu (" }, StringSplitOptions.None)[0]);
+            // Per story: its plans removed, then its walls added.
+            Assert.Equal(2 * ((List<Story>)ServerValue("outputs/stories")).Count, storyWallActions.Length);
+            Assert.All(storyWallActions, a => Assert.Equal("ready", SyncHelper.WaitForAction(a, RhinoHelper.PluginConfig).Result));
+        }
+
+        [Fact]
+        public void OuterWallWidthGroupsStoriesByWidth()
+        {
+            HostSession.LoadVariant("Option B");
+            var stories = (List<Story>)ServerValue("outputs/stories");
+            HostSession.Run("place Zensavo as z", "place Story as s", "wire z.ZD -> s.ZD",
+                "place Outer Wall Width Upload as ow", "wire z.ZD -> ow.ZD", "wire s.Id -> ow.Story Id", "set ow.Send = true");
+            var (w1, w2) = (200 + random.Next(1, 49), 250 + random.Next(1, 49));
+
+            // One width on one branch: every story gets it, in one action.
+            var one = HostSession.Run($"set ow.Wall Width = {w1}", "solve ow", "print ow");
+            Assert.Single(ActionIds(one));
+            var containers = (StoryContainers)ServerValue("inputs/story_containers");
+            Assert.All(stories, story => Assert.Equal(w1, StoryContainers.OuterWallWidthFor(containers, story, 0)));
+
+            // A width per story branch: one action per width.
+            var lines = stories.Select((story, i) => $"set ow.Wall Width {story.Id.GetPathFromId(new[] { 0 })} = {(i == 0 ? w1 : w2)}").ToList();
+            lines.Insert(0, "set ow.Wall Width =");
+            var two = HostSession.Run(lines.Concat(new[] { "solve ow", "print ow" }).ToArray());
+            Assert.Equal(2, ActionIds(two).Length);
+            containers = (StoryContainers)ServerValue("inputs/story_containers");
+            Assert.Equal(new double[] { w1, w2 }, stories.Select(story => StoryContainers.OuterWallWidthFor(containers, story, 0)));
+
+            // A non-positive width sends nothing and says why.
+            var bad = HostSession.Run("set ow.Wall Width = -5", "solve ow", "print ow", "set ow.Send = false");
+            Assert.Empty(ActionIds(bad));
+            Assert.Contains("Error: Wall width must be a positive number (got -5mm)", bad);
+        }
+
+        [Fact]
+        public void UploadersMatchInputBranchesAndReportMismatches()
+        {
+            HostSession.LoadVariant("Option B");
+            var output = HostSession.Run(
+                "place Zensavo as z",
+                // Internalised curves without a wire are refused rather than sent.
+                "place Site Boundary Upload as sbu", "wire z.ZD -> sbu.ZD", "set sbu.Site Boundary = " + Rectangle,
+                "set sbu.Send = true", "solve sbu", "print sbu", "set sbu.Send = false",
+                // Several branches, none at the Zensavo Data branch {0}: an error, nothing sent.
+                "place Curve as c", "set c.Curve {1} = " + Rectangle, "set c.Curve {2} = " + Rectangle,
+                "wire c.Curve -> sbu.Site Boundary",
+                "set sbu.Send = true", "solve sbu", "print sbu", "set sbu.Send = false");
+            Assert.Contains("Error: No curves connected, connect closed curves to set the site boundary", output);
+            Assert.Contains("Error: No curves found for path {0}, check the input tree structure", output);
+            Assert.Empty(ActionIds(output));
+        }
+
+        [Fact]
+        public void ObjectLibraryListsAndDrawsObjectsAndUploadCreatesOne()
+        {
+            HostSession.SignIn();
+            var name = "Chair " + random.Next(100000, 999999);
+            var output = HostSession.Run(
+                "place Object Library Upload as olu", "set olu.Object 2d = (0,0,0) (800,0,0) (800,600,0) (0,600,0) (0,0,0)",
+                $"set olu.Name = {name}", "set olu.Tags = chair; seat", "set olu.Send = true", "solve olu", "print olu", "set olu.Send = false",
+                "place Object Library as ol", "set ol.Load Objects = true", $"set ol.Filter = {name}", "solve ol", "print ol",
+                "place Object Library as org", "set org.Organization = Zensavo", "set org.Load Objects = true", "solve org", "print org");
+
+            var created = output.Substring(output.IndexOf("ol (Object Library)")).Split(new[] { "org (" }, StringSplitOptions.None)[0];
+            Assert.Contains("{0} (1): Polyline closed 5 points [0,0,0 to 800,600,0]", created);
+            Assert.Contains("{0} (2): chair | seat", created);
+            Assert.Contains("{0} (1): " + name, created);
+            var organisation = output.Substring(output.IndexOf("org (Object Library)"));
+            Assert.Contains("Double bed", organisation);
+            Assert.Contains("Dining table", organisation);
+            Assert.Contains("Object 2d:\n    {0} (", organisation.Replace("\r", ""));
+            Assert.DoesNotContain("Error", output);
+        }
+
+        [Fact]
+        public void GeneratePlanJobsReturnResultsForAClosedRectangle()
+        {
+            HostSession.LoadVariant();
+            var output = HostSession.Run(
+                "place Start Generate Plan as sg", "set sg.Bounds = " + Rectangle, "set sg.Send = false", "solve sg", "set sg.Send = true", "solve sg", "print sg",
+                "place Fetch Generate Plan Results as fg", "wire sg.Job ID -> fg.Job ID", "solve fg", "print fg",
+                "place Generate Plan as gp", "set gp.Bounds = " + Rectangle, "set gp.Generate = false", "solve gp", "set gp.Generate = true", "solve gp", "print gp");
+
+            Assert.Matches(@"Job ID:\s+\{0\} \(1\): job-", output);
+            Assert.Matches(@"Status:\s+\{0\} \(1\): succeeded", output);
+            Assert.Matches(@"Result IDs:\s+\{0\} \(1\): res-", output);
+            Assert.Matches(@"gp \(Generate Plan\).*\s+Plan Templates:\s+\{0\} \(\d\): \{""id"":""res-", output);
+            Assert.DoesNotContain("Error", output);
+        }
+
+        [Fact]
+        public void GeneratePlanClassifiesBoundEdgesByTheEntranceAndOuterLines()
+        {
+            HostSession.LoadVariant();
+            HostSession.Run("click Advanced", "check Show debug information = on");
+            var console = Console.Out;
+            var captured = new StringWriter();
+            Console.SetOut(captured);
+            try
+            {
+                HostSession.Run("place Generate Plan as gpc", "set gpc.Bounds = " + Rectangle,
+                    // Entrance on part of the bottom edge, an outer wall along the whole right edge.
+                    "set gpc.Entrance = (2000,0,0) (4000,0,0)", "set gpc.Outer Walls = (10000,0,0) (10000,8000,0)",
+                    "set gpc.Generate = false", "solve gpc", "set gpc.Generate = true", "solve gpc");
+            }
+            finally { Console.SetOut(console); HostSession.Run("check Show debug information = off"); }
+
+            var json = captured.ToString().Split('\n').Single(l => l.Contains("GeneratePlan request: ")).Split(new[] { "GeneratePlan request: " }, StringSplitOptions.None)[1];
+            var segments = JObject.Parse(json)["params"]["adjacentSegments"]
+                .Select(s => $"{s["type"]} {Point(s["lineSegment"], 0)}-{Point(s["lineSegment"], 1)}").ToList();
+            // Bounds go clockwise from (0,0): up the left edge, along the top, down the right, back along the bottom.
+            Assert.Equal(new[]
+            {
+                "simple 0,0-0,8000", "simple 0,8000-10000,8000", "outer 10000,8000-10000,0",
+                "simple 10000,0-4000,0", "entrance 4000,0-2000,0", "simple 2000,0-0,0",
+            }, segments);
+        }
+
+        static string Point(JToken lineSegment, int end) => $"{(double)lineSegment["points"][end][0]},{(double)lineSegment["points"][end][1]}";
+
+        [Fact]
+        public void SageMakerReturnsImagesForEachPrompt()
+        {
+            HostSession.SignIn();
+            var output = HostSession.Run("place SageMaker as sm", "set sm.Prompt = a house by the sea", "set sm.Image = base image",
+                "set sm.Mask Image = mask", "set sm.Inference Steps = 10", "set sm.Guidance Scale = 7.5", "set sm.Results per Prompt = 2",
+                "set sm.run = true", "solve sm", "print sm");
+            Assert.Matches(@"Generated Images:\s+\{0\} \(2\): iVBOR\S+ \| iVBOR", output);
+        }
+    }
+}
