@@ -44,8 +44,7 @@ namespace Zensavo
             var undoRecord = rhinoDoc.BeginUndoRecord("Import3d");
             var variantDataInfo = await SyncHelper.FetchManifestData(variant.Id, RhinoHelper.PluginConfig);
             var totalCount = DATA_PATHS.Length;
-            // Integer division: 1 / 3 is 0, so this always reports 0 percent.
-            onProgress(1 / totalCount * 100);
+            onProgress(Convert.ToInt32(1.0 / totalCount * 100));
             var variantData = await DownloadVariantData(variantDataInfo, onProgress);
             // Set only around the document writes, so code that reads the flag sees true while
             // objects are being added; it is reset after the catch even when a Create step throws.

@@ -186,7 +186,9 @@ app.MapGet("/v1/projects/{id}", (HttpContext ctx, string id, string exclude) =>
     {
         var p = S.Project(id);
         if (p == null) return NotFound();
-        if (!S.CanSeeProject(Uid(ctx), p)) return Results.StatusCode(403);
+        // A user with role "superuser" asking with ?assumeRole=superuser opens any project by its id.
+        var super = ctx.Request.Query["assumeRole"] == "superuser" && (string)S.User(Uid(ctx))?["role"] == "superuser";
+        if (!super && !S.CanSeeProject(Uid(ctx), p)) return Results.StatusCode(403);
         return Ok(ProjectJson(p, exclude));
     }
 });

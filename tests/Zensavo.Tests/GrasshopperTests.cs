@@ -40,7 +40,7 @@ namespace Zensavo.Tests
 
             Assert.Contains("Building Mass:\n    {0} (1): Mesh [0,0,0 to 12000,8000,6000]", output.Replace("\r", ""));
             Assert.Contains("Story Height:\n    {0;1} (2): 3000 | 3000", output.Replace("\r", ""));
-            Assert.Contains("{0;1;1} (1): var-a_b1-1", output);
+            Assert.Contains("{0;1;1} (1): var-a_1-1", output);
             Assert.Contains("{0;1;0} (5): Polyline 2 points [250,250,0 to 11750,250,0]", output);
             Assert.Contains("{0;1;1} (1): Brep [250,250,2500 to 11750,7750,3000]", output);
             Assert.Contains("Site Boundary:\n    {0;0} (1): Polyline closed", output.Replace("\r", ""));
