@@ -498,6 +498,7 @@ namespace Zensavo
                     // Zensavo layer dirty and then syncs into it.
                     _state.Variant = ((ListItem)variantComboBox.SelectedValue).Tag as Variant;
                     _projectService.LinkFileToVariant(_state.Variant, organizationComboBox.SelectedKey);
+                    _projectService.LinkFileToProject(_state.Project);
                     SetupOfflineSync();
                     linkedVariantMissing = false;
                 }

@@ -50,7 +50,9 @@ namespace RhinoHost
                 case "choose": HostEto.Post(() => HostEto.Choose(Before(rest, " in "), After(rest, " in "))); break;
                 case "type": HostEto.Post(() => HostEto.Type(Before(rest, " in "), After(rest, " in "))); break;
                 case "key": HostEto.Post(() => HostEto.PressKey((Keys)Enum.Parse(typeof(Keys), rest, true))); break;
-                case "answer": HostEto.AnswerMessageBox((DialogResult)Enum.Parse(typeof(DialogResult), rest, true)); break;
+                case "answer":
+                    HostEto.WaitUntil(() => HostEto.PendingMessageBox != null, Timeout);
+                    HostEto.AnswerMessageBox((DialogResult)Enum.Parse(typeof(DialogResult), rest, true)); break;
                 case "browse": Browse(rest.Length > 0 ? rest : HostEto.Run(() => Clipboard.Instance.Text)); break;
                 case "import": Out.WriteLine(Doc.Import(rest) ? "Imported " + rest : "Import failed: " + rest); break;
                 case "units": Doc.AdjustModelUnitSystem((UnitSystem)Enum.Parse(typeof(UnitSystem), rest, true), false); break;

@@ -110,8 +110,9 @@ namespace Zensavo.Services
 
                 if (localChangedInputDataPaths.Count == 0)
                 {
-                    _setSyncStatus(SyncStatus.Synced);
+                    ClearDirtyLayers();
                     _setProgress(false, 0, "");
+                    _setSyncStatus(SyncStatus.Synced);
                     _rhinoDoc.Views.Redraw();
                     return new List<string>();
                 }

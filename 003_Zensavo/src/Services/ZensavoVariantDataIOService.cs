@@ -281,12 +281,9 @@ namespace Zensavo.Services
                     LayerHelper.storyWallsUploadLayerName, false);
             }
 
-            // The polylines are written only after this check, so when story walls are turned off,
-            // nothing collected above is added to the document.
-            if (storyWallsUploadLayer == null) return;
-
             // An upload sublayer is created for every story, including stories with no story-scope
-            // segments.
+            // segments, when story walls are turned on.
+            if (storyWallsUploadLayer != null)
             foreach (var story in stories)
             {
                 var layerName = story.Id;

@@ -44,6 +44,9 @@ namespace Rhino.DocObjects.Tables
         private readonly File3dm _model = new File3dm();
         // Copies of each layer as last reported, with the same ids and indices: the "old state".
         private readonly File3dm _reported = new File3dm();
+        // Deleted layers stay in the File3dm and are hidden here: removing one from a File3dm makes
+        // Rhino3dm drop the parents from the FullPath of the newest layers.
+        private readonly HashSet<Guid> _deleted = new HashSet<Guid>();
         private int _current;
 
         internal LayerTable(RhinoDoc doc) { _doc = doc; }
@@ -53,7 +56,7 @@ namespace Rhino.DocObjects.Tables
 
         public Layer this[int index] => FindIndex(index);
 
-        public Layer FindIndex(int index) => index < 0 ? null : _model.AllLayers.FindIndex(index);
+        public Layer FindIndex(int index) { var l = index < 0 ? null : _model.AllLayers.FindIndex(index); return l == null || _deleted.Contains(l.Id) ? null : l; }
 
         internal Layer FindId(Guid id) => id == Guid.Empty ? null : this.FirstOrDefault(l => l.Id == id);
 
@@ -91,6 +94,7 @@ namespace Rhino.DocObjects.Tables
             var copy = new Layer();
             copy.CopyAttributesFrom(layer);
             if (copy.Id == Guid.Empty || FindId(copy.Id) != null) copy.Id = Guid.NewGuid();
+            copy.Name = copy.Id.ToString("N"); // Rhino3dm renames a name it still holds for a deleted or renamed layer
             _model.AllLayers.Add(copy);
             var added = FindId(copy.Id);
             if (added == null) return -1;
@@ -98,6 +102,7 @@ namespace Rhino.DocObjects.Tables
             var shadow = new Layer();
             shadow.CopyAttributesFrom(added);
             _reported.AllLayers.Add(shadow);
+            added.Name = Reported(index, added.Id).Name = layer.Name;
             _doc.RaiseLayerEvent(LayerTableEventType.Added, index, null, added);
             return index;
         }
@@ -123,9 +128,7 @@ namespace Rhino.DocObjects.Tables
             var index = layer.Index;
             var oldState = new Layer();
             oldState.CopyAttributesFrom(layer);
-            _model.AllLayers.Delete(layer);
-            var shadow = Reported(index, oldState.Id);
-            if (shadow != null) _reported.AllLayers.Delete(shadow);
+            _deleted.Add(layer.Id);
             _doc.RaiseLayerEvent(LayerTableEventType.Deleted, index, oldState, oldState);
             return true;
         }
@@ -172,7 +175,7 @@ namespace Rhino.DocObjects.Tables
         public IEnumerator<Layer> GetEnumerator()
         {
             foreach (var l in _model.AllLayers)
-                if (l != null) yield return l;
+                if (l != null && !_deleted.Contains(l.Id)) yield return l;
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
