@@ -248,9 +248,9 @@ namespace Zensavo
                         if (oldLayer != null && oldLayer.Id != newLayer.Id) return;
                         // Expanding or collapsing a layer in the layer panel is not a data change.
                         if (oldLayer != null && oldLayer.IsExpanded != newLayer.IsExpanded) return;
-                        // A change that keeps the colour and the full path, such as a lock or
-                        // visibility toggle, is not uploaded.
-                        if (oldLayer != null && oldLayer.Color == newLayer.Color && oldLayer.FullPath != null && oldLayer.FullPath.Equals(newLayer.FullPath)) return;
+                        // A change that keeps the colour, the full path and the visibility, such
+                        // as a lock toggle, is not uploaded.
+                        if (oldLayer != null && oldLayer.Color == newLayer.Color && oldLayer.FullPath != null && oldLayer.FullPath.Equals(newLayer.FullPath) && oldLayer.IsVisible == newLayer.IsVisible) return;
                         if (e.EventType == Rhino.DocObjects.Tables.LayerTableEventType.Modified && newLayer != null && oldLayer != null)
                         {
                             // A visibility change only updates the overlay and is never marked

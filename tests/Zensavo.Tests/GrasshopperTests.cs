@@ -19,7 +19,7 @@ namespace Zensavo.Tests
         const string Rectangle = "(0,0,0) (10000,0,0) (10000,8000,0) (0,8000,0) (0,0,0)";
 
         /// <summary>The loaded variant's data as the server holds it now, fetched the way the components fetch it.</summary>
-        static object ServerValue(string path)
+        internal static object ServerValue(string path)
         {
             var package = new ZensavoDataPackage { Variant = ZensavoPanelState.Current.Variant };
             Assert.Empty(package.EnsureVariantData(new[] { path }, RhinoHelper.PluginConfig));

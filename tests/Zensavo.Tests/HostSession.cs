@@ -50,13 +50,24 @@ namespace Zensavo.Tests
             Run("click Sign In", "click Copy URL to Clipboard", "answer OK", "click Ok", "browse", "wait Harbour Lane");
         }
 
-        /// <summary>Signs in and loads the variant of the seed project, unless it is the one loaded.</summary>
+        /// <summary>Signs in and loads the variant of the seed project (again, when it has unsynced edits, which are dropped).</summary>
         public static void LoadVariant(string variant = "Option A")
         {
             SignIn();
             Run("click Project");
-            if (ZensavoPanelState.Current.Variant?.Name == variant && Screen.Contains("Button \"Sync\"")) return;
-            Run("choose Harbour Lane", "choose " + variant, "click Load Variant", "wait All synced with Zensavo!");
+            if (ZensavoPanelState.Current.Variant?.Name != variant || !Screen.Contains("Button \"Sync\"")) Run("choose Harbour Lane", "choose " + variant);
+            if (Screen.Contains("Button \"Load Variant\"")) Run("click Load Variant");
+            else if (Screen.Contains("Label \"All synced with Zensavo!\"")) return;
+            else Run("click Advanced", "click Force Reload");
+            FinishLoad();
+            Run("click Project");
+        }
+
+        /// <summary>Answers the offer to sync unsynced edits first with No and waits for the load.</summary>
+        public static void FinishLoad()
+        {
+            if (HostEto.PendingMessageBox?.Caption == "Sync Changes") Run("answer No");
+            Run("wait All synced with Zensavo!");
         }
     }
 }

@@ -37,13 +37,7 @@ namespace Zensavo.Tests
         static void Load(string variant)
         {
             HostSession.Run("click Project", "choose Harbour Lane", "choose " + variant, "click Load Variant");
-            FinishLoad();
-        }
-
-        static void FinishLoad()
-        {
-            if (HostEto.PendingMessageBox?.Caption == "Sync Changes") HostSession.Run("answer No");
-            HostSession.Run("wait All synced with Zensavo!");
+            HostSession.FinishLoad();
         }
 
         static int Count(string layerPath)
@@ -207,7 +201,7 @@ namespace Zensavo.Tests
                 HostSession.Run("click Project", "choose Harbour Lane", "choose " + variant, "click Load Variant");
                 Assert.Contains("This document is in microns. Do you want to change the document to millimeters?", HostEto.PendingMessageBox?.Text);
                 HostSession.Run("answer Yes");
-                FinishLoad();
+                HostSession.FinishLoad();
                 Assert.Equal(UnitSystem.Millimeters, Doc.ModelUnitSystem);
                 Assert.Equal(UnitHandler.UnitType.mm, UnitHandler.Units);
                 Assert.Equal(variant, ZensavoPanelState.Current.Variant.Name);

@@ -22,7 +22,7 @@ namespace Zensavo.Tests
         static RhinoDoc Doc => HostSession.Host.Doc;
 
         /// <summary>Writes a .3dm (millimetres) with each layer path holding the geometry its action adds.</summary>
-        static string Make3dm(string name, params (string Layer, Action<File3dmObjectTable, ObjectAttributes> Add)[] content)
+        internal static string Make3dm(string name, params (string Layer, Action<File3dmObjectTable, ObjectAttributes> Add)[] content)
         {
             var file = new File3dm();
             file.Settings.ModelUnitSystem = UnitSystem.Millimeters;
@@ -42,7 +42,7 @@ namespace Zensavo.Tests
             return path;
         }
 
-        static Point3d[] Rectangle(double x, double y) =>
+        internal static Point3d[] Rectangle(double x, double y) =>
             new[] { new Point3d(0, 0, 0), new Point3d(x, 0, 0), new Point3d(x, y, 0), new Point3d(0, y, 0), new Point3d(0, 0, 0) };
 
         static int Count(string layerPath)

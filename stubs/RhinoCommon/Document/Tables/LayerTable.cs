@@ -107,11 +107,15 @@ namespace Rhino.DocObjects.Tables
             return index;
         }
 
-        /// <summary>Deletes a layer, its sub-layers and the objects on them. Fails on the current layer (or one of its parents).</summary>
+        /// <summary>Deletes a layer, its sub-layers and the objects on them. Fails on the current layer (or one of its parents) and while block definitions hold geometry on it.</summary>
         public bool Delete(Layer layer) => Remove(layer);
 
-        /// <summary>Removes a layer for good (with its sub-layers and objects). Fails on the current layer (or one of its parents).</summary>
+        /// <summary>Removes a layer for good (with its sub-layers and objects). Fails as Delete does.</summary>
         public bool Purge(Guid layerId, bool quiet) => Remove(FindId(layerId));
+
+        private bool UsedByBlocks(Layer layer) =>
+            _doc.InstanceDefinitions.Where(d => !d.IsDeleted).SelectMany(d => d.GetObjects())
+                .Any(o => FindIndex(o.Attributes.LayerIndex) is Layer used && (used.Id == layer.Id || IsDescendant(used, layer)));
 
         private bool Remove(Layer layer)
         {
@@ -120,7 +124,7 @@ namespace Rhino.DocObjects.Tables
             layer = FindId(layer.Id);
             if (layer == null) return false;
             var current = CurrentLayer;
-            if (current != null && (current.Id == layer.Id || IsDescendant(current, layer))) return false;
+            if (current != null && (current.Id == layer.Id || IsDescendant(current, layer)) || UsedByBlocks(layer)) return false;
             foreach (var child in this.Where(l => l.ParentLayerId == layer.Id).ToList())
                 Remove(child);
             foreach (var obj in _doc.Objects.FindByLayer(layer))
