@@ -82,14 +82,21 @@ namespace Zensavo.Tests
         };
 
         [Fact]
-        public void SyncUploadsAnImportedMassAndReturnsToSynced()
+        public void SyncUploadsTheEditedPathOnlyAndReturnsToSynced()
         {
             HostSession.LoadVariant("Option B");
             var x = 100000 + random.Next(1, 1000) * 100;
             ImportMass(x, 9000);
             Assert.Contains("Label \"There are changes to sync\"", HostSession.Screen);
+
+            // The site boundary was not edited here: the web app's newer one is kept and drawn.
+            var remote = 70000 + random.Next(1, 100) * 100;
+            SendFromWebApp("updateSiteBoundary", SiteBoundary(remote));
             Sync();
             Assert.True(ServerHasMassTo(x + 12000));
+            Assert.Equal(new double[] { remote }, SiteBoundaryWidths());
+            Assert.Contains(Doc.Objects.FindByLayer(Doc.Layers.First(l => !l.IsDeleted && l.FullPath == "Zensavo::site boundary")),
+                o => o.Geometry.GetBoundingBox(true).Max.X == remote);
             Assert.Contains("Label \"All synced with Zensavo!\"", HostSession.Screen);
         }
 
