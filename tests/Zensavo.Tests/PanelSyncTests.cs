@@ -53,12 +53,6 @@ namespace Zensavo.Tests
 
         static void Sync() => HostSession.Run("click Project", "click Sync", "wait All synced with Zensavo!");
 
-        static int Count(string layerPath)
-        {
-            var layer = Doc.Layers.FirstOrDefault(l => !l.IsDeleted && l.FullPath == layerPath);
-            return layer == null ? -1 : Doc.Objects.FindByLayer(layer).Length;
-        }
-
         /// <summary>An action sent the way the web app sends it: the same user, another client instance.</summary>
         static void SendFromWebApp(string type, object payload)
         {

@@ -45,7 +45,7 @@ namespace Zensavo.Tests
         internal static Point3d[] Rectangle(double x, double y) =>
             new[] { new Point3d(0, 0, 0), new Point3d(x, 0, 0), new Point3d(x, y, 0), new Point3d(0, y, 0), new Point3d(0, 0, 0) };
 
-        static int Count(string layerPath)
+        internal static int Count(string layerPath)
         {
             var index = Doc.Layers.FindByFullPath(layerPath, -1);
             return index < 0 ? -1 : Doc.Objects.FindByLayer(Doc.Layers[index]).Length;

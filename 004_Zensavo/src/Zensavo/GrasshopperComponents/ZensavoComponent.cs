@@ -20,7 +20,8 @@ namespace Zensavo.GrasshopperComponents
         /// <summary>The project's plan object templates, as a List of FurnitureObject.</summary>
         public static readonly string planobjectTemplatePath = "project/plan_object_templates";
 
-        private static readonly string zensavoDataName = "Zensavo Data";
+        /// <summary>The name of the wire that carries a ZensavoDataPackage, on this output and on every input that reads it.</summary>
+        public static readonly string zensavoDataName = "Zensavo Data";
         private static readonly string variantIdName = "Variant Id";
         private static readonly string variantNameName = "Variant Name";
 

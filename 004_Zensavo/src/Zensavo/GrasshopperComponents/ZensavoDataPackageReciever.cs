@@ -12,7 +12,6 @@ namespace Zensavo.GrasshopperComponents
     /// </summary>
     public abstract class ZensavoDataPackageReciever : GH_Component
     {
-        public static readonly string zensavoDataName = "Zensavo Data";
 
         /// <summary>How per-story outputs branch: variant branch, building, story.</summary>
         protected static readonly string storyStructureDescription = "{X;Building;Story}";
@@ -37,12 +36,12 @@ namespace Zensavo.GrasshopperComponents
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
-            pManager.AddGenericParameter(zensavoDataName, "ZD", "Zensavo Data from the Zensavo component, one variant per branch", GH_ParamAccess.tree);
+            pManager.AddGenericParameter(ZensavoComponent.zensavoDataName, "ZD", "Zensavo Data from the Zensavo component, one variant per branch", GH_ParamAccess.tree);
         }
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            DA.GetDataTree(Params.IndexOfInputParam(zensavoDataName), out GH_Structure<IGH_Goo> packages);
+            DA.GetDataTree(Params.IndexOfInputParam(ZensavoComponent.zensavoDataName), out GH_Structure<IGH_Goo> packages);
 
             foreach (var path in packages.Paths)
             {
@@ -53,7 +52,7 @@ namespace Zensavo.GrasshopperComponents
                     if (goo == null) continue;
                     if (!(goo.ScriptVariable() is ZensavoDataPackage package))
                     {
-                        AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{zensavoDataName} at {path} is not Zensavo Data, connect the Zensavo component's output");
+                        AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{ZensavoComponent.zensavoDataName} at {path} is not Zensavo Data, connect the Zensavo component's output");
                         continue;
                     }
 

@@ -17,7 +17,6 @@ namespace Zensavo.GrasshopperComponents
     /// </summary>
     public abstract class ZensavoUploader : ZensavoSendAsyncComponent
     {
-        public static readonly string zensavoDataName = "Zensavo Data";
         public static readonly string actionIdsName = "Action Ids";
 
         protected ZensavoUploader(string name, string nickname, string description, string category, string subCategory)
@@ -27,7 +26,7 @@ namespace Zensavo.GrasshopperComponents
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
-            pManager.AddGenericParameter(zensavoDataName, "ZD", "Zensavo Data from the Zensavo component; one upload pass per branch", GH_ParamAccess.tree);
+            pManager.AddGenericParameter(ZensavoComponent.zensavoDataName, "ZD", "Zensavo Data from the Zensavo component; one upload pass per branch", GH_ParamAccess.tree);
             base.RegisterInputParams(pManager);
         }
 
@@ -60,7 +59,7 @@ namespace Zensavo.GrasshopperComponents
 
         public override void GetData(IGH_DataAccess DA, GH_ComponentParamServer Params)
         {
-            DA.GetDataTree(Params.IndexOfInputParam(ZensavoUploader.zensavoDataName), out zensavoData);
+            DA.GetDataTree(Params.IndexOfInputParam(ZensavoComponent.zensavoDataName), out zensavoData);
             base.GetData(DA, Params);
         }
 
