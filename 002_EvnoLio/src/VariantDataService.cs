@@ -198,13 +198,11 @@ namespace EvnoLio
                 var filteredPath = Pipeline.FilterInputOutputPath(keyValue.Key);
                 if (dataPaths == null || dataPaths.Contains(filteredPath))
                 {
-                    if (ignoreGroupsAndBuildingMass && (keyValue.Key == dpGroup || keyValue.Key == dpBuildingMass))
+                    if (!(ignoreGroupsAndBuildingMass && (keyValue.Key == dpGroup || keyValue.Key == dpBuildingMass)))
                     {
-                        continue;
+                        plugin.Debug($"Uploading {filteredPath}");
+                        actionIds.Add(await UploadVariantData(variantId, keyValue.Key, keyValue.Value, plugin));
                     }
-
-                    plugin.Debug($"Uploading {filteredPath}");
-                    actionIds.Add(await UploadVariantData(variantId, keyValue.Key, keyValue.Value, plugin));
                 }
                 // Counts every entry, including skipped ones, so progress reaches 100 percent. For
                 // example, with 4 entries the second reports 50.

@@ -58,7 +58,7 @@ namespace RhinoHost
                     var (component, input) = Param(target.Groups[1].Value, true);
                     var path = target.Groups[2].Success ? Path(target.Groups[2].Value) : new GH_Path(0);
                     input.RemoveAllSources();
-                    if (!target.Groups[2].Success) input.ClearData();
+                    if (target.Groups[2].Success) input.VolatileData.get_Branch(path)?.Clear(); else input.ClearData();
                     input.AddVolatileDataList(path, Values(After(rest, "=")));
                     component.ExpireSolution(false);
                     break;

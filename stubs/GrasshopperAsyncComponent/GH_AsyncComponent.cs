@@ -13,7 +13,8 @@ namespace GrasshopperAsyncComponent
     /// <summary>
     /// A solution runs in two passes. Pass 1: per iteration BaseWorker.Duplicate() and GetData (solution thread);
     /// then every worker's DoWork runs on the thread pool. Pass 2, once all have finished (Done called or DoWork
-    /// returned): the component solves again and each iteration's worker writes its outputs with SetData.
+    /// returned): the component solves again, each iteration's worker writes its outputs with SetData, and the
+    /// message becomes "Done".
     /// ComputeData() waits for the work and the second pass (WaitForWorkers, the default); with WaitForWorkers off it
     /// returns after starting the work and Wait() blocks until the second pass is over. A new solution cancels the
     /// previous workers' CancellationToken and discards their results.
@@ -151,6 +152,7 @@ namespace GrasshopperAsyncComponent
                 List<string> failed;
                 lock (sync) failed = failures.ToList();
                 foreach (var failure in failed) AddRuntimeMessage(GH_RuntimeMessageLevel.Error, failure);
+                UpdateMessage("Done");
                 idle.Set();
             }
         }

@@ -128,6 +128,13 @@ app.MapPost("/test/min_plugin_version", async (HttpContext ctx) =>
     return Results.Ok();
 });
 
+// Test hook: the types of the actions uploaded to a variant, oldest first (no client reads it).
+app.MapGet("/test/actions", (string variantId) =>
+{
+    lock (S.Gate)
+        return Results.Json(S.Actions.Values.Where(a => a.VariantId == variantId && a.Type != null).Select(a => a.Type).ToList());
+});
+
 app.MapGet("/v1/plugins/check_version_allowed", (HttpContext ctx) =>
 {
     var min = Ver(S.MinPluginVersion);

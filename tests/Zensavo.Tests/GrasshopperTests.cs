@@ -26,8 +26,18 @@ namespace Zensavo.Tests
             return package.VariantData[path].Value;
         }
 
-        static string[] ActionIds(string printed) =>
-            System.Text.RegularExpressions.Regex.Matches(printed, @"act-[0-9a-f]+").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToArray();
+        /// <summary>Runs the lines; returns what they printed and the types of the actions the server took for the loaded variant meanwhile.</summary>
+        static (string Output, List<string> Actions) RunAndListActions(params string[] lines)
+        {
+            Func<List<string>> actions = () =>
+            {
+                var url = $"https://{RhinoHelper.PluginConfig.GetSetting("ApiBaseUrl")}/test/actions?variantId={ZensavoPanelState.Current.Variant.Id}";
+                using (var http = new System.Net.Http.HttpClient()) return JArray.Parse(http.GetStringAsync(url).Result).Select(t => (string)t).ToList();
+            };
+            var before = actions().Count;
+            var output = HostSession.Run(lines);
+            return (output, actions().Skip(before).ToList());
+        }
 
         [Fact]
         public void ReceiversTurnTheLoadedVariantIntoGeometry()
@@ -70,8 +80,13 @@ namespace Zensavo.Tests
             foreach (var f in new[] { (0, 3, 2, 1), (4, 5, 6, 7), (0, 1, 5, 4), (1, 2, 6, 5), (2, 3, 7, 6), (3, 0, 4, 7) })
                 box.Faces.AddFace(f.Item1, f.Item2, f.Item3, f.Item4);
             HostSession.Host.Canvas.Components["bmu"].Params.Input[0].AddVolatileData(new GH_Path(0), 0, box);
+            var storyWallActions = new List<string>();
             foreach (var id in new[] { "sbu", "ow", "sw", "bmu" })
-                output += HostSession.Run($"set {id}.Send = true", "solve " + id, "print " + id, $"set {id}.Send = false");
+            {
+                var run = RunAndListActions($"set {id}.Send = true", "solve " + id, "print " + id, $"set {id}.Send = false");
+                output += run.Output;
+                if (id == "sw") storyWallActions = run.Actions;
+            }
 
             Assert.DoesNotContain("Error", output);
             var site = (EvnoLio.Geometry.MultiPolygon)ServerValue("inputs/site_boundary");
@@ -79,10 +94,9 @@ namespace Zensavo.Tests
             Assert.Equal((double)width, (double)ServerValue(ZensavoComponent.outerWallWidthsPath));
             var mass = (List<EvnoLio.Geometry.GeometryBase>)ServerValue("inputs/building_mass");
             Assert.Equal(size, ((EvnoLio.Geometry.Mesh)mass.Single()).vertices.Max(v => v[0]));
-            var storyWallActions = ActionIds(output.Substring(output.IndexOf("sw (Story Wall Upload)")).Split(new[] { "bmu (" }, StringSplitOptions.None)[0]);
             // Per story: its plans removed, then its walls added.
-            Assert.Equal(2 * ((List<Story>)ServerValue("outputs/stories")).Count, storyWallActions.Length);
-            Assert.All(storyWallActions, a => Assert.Equal("ready", SyncHelper.WaitForAction(a, RhinoHelper.PluginConfig).Result));
+            var storyCount = ((List<Story>)ServerValue("outputs/stories")).Count;
+            Assert.Equal(Enumerable.Repeat(new[] { "removeStoryPlans", "addStoryWalls" }, storyCount).SelectMany(pair => pair), storyWallActions);
         }
 
         [Fact]
@@ -95,30 +109,30 @@ namespace Zensavo.Tests
             var (w1, w2) = (200 + random.Next(1, 49), 250 + random.Next(1, 49));
 
             // One width on one branch: every story gets it, in one action.
-            var one = HostSession.Run($"set ow.Wall Width = {w1}", "solve ow", "print ow");
-            Assert.Single(ActionIds(one));
+            var one = RunAndListActions($"set ow.Wall Width = {w1}", "solve ow", "print ow");
+            Assert.Single(one.Actions);
             var containers = (StoryContainers)ServerValue("inputs/story_containers");
             Assert.All(stories, story => Assert.Equal(w1, StoryContainers.OuterWallWidthFor(containers, story, 0)));
 
             // A width per story branch: one action per width.
             var lines = stories.Select((story, i) => $"set ow.Wall Width {story.Id.GetPathFromId(new[] { 0 })} = {(i == 0 ? w1 : w2)}").ToList();
             lines.Insert(0, "set ow.Wall Width =");
-            var two = HostSession.Run(lines.Concat(new[] { "solve ow", "print ow" }).ToArray());
-            Assert.Equal(2, ActionIds(two).Length);
+            var two = RunAndListActions(lines.Concat(new[] { "solve ow", "print ow" }).ToArray());
+            Assert.Equal(2, two.Actions.Count);
             containers = (StoryContainers)ServerValue("inputs/story_containers");
             Assert.Equal(new double[] { w1, w2 }, stories.Select(story => StoryContainers.OuterWallWidthFor(containers, story, 0)));
 
             // A non-positive width sends nothing and says why.
-            var bad = HostSession.Run("set ow.Wall Width = -5", "solve ow", "print ow", "set ow.Send = false");
-            Assert.Empty(ActionIds(bad));
-            Assert.Contains("Error: Wall width must be a positive number (got -5mm)", bad);
+            var bad = RunAndListActions("set ow.Wall Width = -5", "solve ow", "print ow", "set ow.Send = false");
+            Assert.Empty(bad.Actions);
+            Assert.Contains("Error: Wall width must be a positive number (got -5mm)", bad.Output);
         }
 
         [Fact]
         public void UploadersMatchInputBranchesAndReportMismatches()
         {
             HostSession.LoadVariant("Option B");
-            var output = HostSession.Run(
+            var (output, actions) = RunAndListActions(
                 "place Zensavo as z",
                 // Internalised curves without a wire are refused rather than sent.
                 "place Site Boundary Upload as sbu", "wire z.ZD -> sbu.ZD", "set sbu.Site Boundary = " + Rectangle,
@@ -129,7 +143,7 @@ namespace Zensavo.Tests
                 "set sbu.Send = true", "solve sbu", "print sbu", "set sbu.Send = false");
             Assert.Contains("Error: No curves connected, connect closed curves to set the site boundary", output);
             Assert.Contains("Error: No curves found for path {0}, check the input tree structure", output);
-            Assert.Empty(ActionIds(output));
+            Assert.Empty(actions);
         }
 
         [Fact]
@@ -166,6 +180,7 @@ namespace Zensavo.Tests
             Assert.Matches(@"Job ID:\s+\{0\} \(1\): job-", output);
             Assert.Matches(@"Status:\s+\{0\} \(1\): succeeded", output);
             Assert.Matches(@"Result IDs:\s+\{0\} \(1\): res-", output);
+            Assert.Contains("fg (Fetch Generate Plan Results): Done", output);
             Assert.Matches(@"gp \(Generate Plan\).*\s+Plan Templates:\s+\{0\} \(\d\): \{""id"":""res-", output);
             Assert.DoesNotContain("Error", output);
         }

@@ -42,6 +42,9 @@ namespace Zensavo.Tests
 
         public static string Screen => HostEto.Dump();
 
+        /// <summary>Everything the host printed since it started.</summary>
+        public static string Output => output.ToString();
+
         /// <summary>Signs in as the user does: Sign In, copy the shown address, open it in a browser.</summary>
         public static void SignIn()
         {

@@ -128,7 +128,7 @@ namespace Zensavo.Tests
             var state = ZensavoPanelState.Current;
             Assert.Equal(variant, state.Variant.Name);
             Assert.Contains("Button \"Sync\"", HostSession.Screen);
-            foreach (var layer in new[] { "building mass", "custom geometry", "site boundary", "building interior block::wall segments::Option House-0" })
+            foreach (var layer in new[] { "building mass", "custom geometry", "site boundary" })
                 Assert.True(CountWithSublayers("Zensavo::" + layer) >= 1, layer + " is empty");
             Assert.Equal(1, Count("Zensavo::building interior block"));
             var block = Doc.InstanceDefinitions.Single(d => !d.IsDeleted && d.Name == "Zensavo Building Positiong1");

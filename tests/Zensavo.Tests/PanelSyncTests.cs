@@ -194,6 +194,36 @@ namespace Zensavo.Tests
         }
 
         [Fact]
+        public void ARefreshFromTheWebAppKeepsOneCopyOfEachStorysWallSegments()
+        {
+            HostSession.LoadVariant("Option B");
+            Func<Dictionary<Guid, string>> segments = () => Doc.Layers.Where(l => !l.IsDeleted && l.FullPath.StartsWith("Zensavo::building interior block::wall segments::"))
+                .SelectMany(l => Doc.Objects.FindByLayer(l).Select(o => (o.Id, l.FullPath))).ToDictionary(p => p.Id, p => p.FullPath);
+            try
+            {
+                HostSession.Run("click Advanced", "check Work with story walls = on", "click Force Reload");
+                HostSession.FinishLoad();
+                var loaded = segments().Values.OrderBy(p => p).ToList();
+                Assert.NotEmpty(loaded);
+                HostSession.Run("click Advanced", "check Auto receive changes from web app = on");
+                if (HostEto.PendingMessageBox != null) HostSession.Run("answer No");
+                HostSession.Run("wait All synced with Zensavo!");
+
+                var before = segments();
+                var building = ((List<Building>)GrasshopperTests.ServerValue("outputs/buildings")).Single();
+                SendFromWebApp("updateBuildingName", new { buildingId = building.Id, name = building.Name });
+                Assert.True(HostEto.WaitUntil(() => !segments().Keys.SequenceEqual(before.Keys), RhinoHost.Host.Timeout));
+                HostSession.Run("show");
+                Assert.Equal(loaded, segments().Values.OrderBy(p => p).ToList());
+            }
+            finally
+            {
+                HostSession.Run("click Advanced", "check Work with story walls = off", "check Auto receive changes from web app = off");
+                HostSession.LoadVariant("Option B");
+            }
+        }
+
+        [Fact]
         public void OverlayDrawsTheVariantsStatsWhileTheDataLayerIsVisible()
         {
             HostSession.LoadVariant("Option B");

@@ -279,8 +279,12 @@ namespace Zensavo.Tests
                 Assert.Contains("Label \"Running Version\"\n      Label \"net48\"", screen.Replace("\r", ""));
                 Assert.Contains("Button \"Update to version 2.1.0-pre1\"", screen);
                 Assert.Contains("Supported Rhino versions 7.14, 8.0. You have 8.14", screen);
-                HostSession.Run("click Update to version 2.1.0-pre1");
-                Assert.Equal("-PackageManager _Search Zensavo", RhinoApp.Scripts.Last());
+                var console = Console.Out;
+                var commandLine = new StringWriter();
+                Console.SetOut(commandLine);
+                try { HostSession.Run("click Update to version 2.1.0-pre1"); }
+                finally { Console.SetOut(console); }
+                Assert.Contains("-PackageManager _Search Zensavo", commandLine.ToString());
             }
             finally
             {

@@ -14,9 +14,10 @@ namespace Zensavo.Tests
         [Fact]
         public void PluginLoadsRegistersThePanelAndSetsUpAnalytics()
         {
-            var output = HostSession.Run();
             Assert.NotNull(HostSession.Host);
-            Assert.NotNull(Panels.GetPanel(ZensavoPanel.PanelId));
+            Assert.StartsWith("Zensavo plug-in loaded: Success", HostSession.Output);
+            // The session's Zensavo command opened the panel OnLoad registered.
+            Assert.IsType<ZensavoPanel>(Panels.GetPanel(ZensavoPanel.PanelId));
             Assert.NotNull(Segment.Analytics.Client);
         }
 

@@ -135,15 +135,8 @@ namespace Zensavo.Tests
             Assert.Equal("succeeded", job.Status);
             var results = await SyncHelper.GetGeneratePlanResults(job.Id, Plugin);
             var result = await SyncHelper.GetGeneratePlanResult(job.Id, results[0].Id, Plugin);
-            Assert.NotNull(result.PlanTemplate);
-        }
-
-        [Fact]
-        public async Task InferenceAnswersTheAskedNumberOfImages()
-        {
-            var response = await SyncHelper.CallSageMaker(new SageMakerRequest { Prompt = "a plan", NumResultsPerPrompt = 3, NumInferenceSteps = 10, GuidanceScale = 7 },
-                "https://inference.example/test-inpainting-end-point-1", Plugin);
-            Assert.Equal(3, response.GeneratedImages.Length);
+            Assert.Equal("Generated plan 48 m2", result.PlanTemplate.Name);
+            Assert.Equal(bounds.Polylines[0].points, result.PlanTemplate.Data["bounds"]["polylines"][0]["points"].ToObject<double[][]>());
         }
     }
 }

@@ -1,15 +1,12 @@
 // Stand-in for Rhino's RhinoApp (the CAD host is not rebuilt): command-line output goes to stdout;
-// scripts are recorded and, when they name a loaded command, run it.
+// a script is shown there and, when it names a loaded command, runs it.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace Rhino
 {
     public static class RhinoApp
     {
-        private static readonly List<string> scripts = new List<string>();
-
         /// <summary>The host version reported to the code (Rhino 8.x by default; a host may set it).</summary>
         public static Version Version { get; set; } = new Version(8, 14, 0, 0);
 
@@ -18,15 +15,17 @@ namespace Rhino
 
         public static void WriteLine(string message) => Console.WriteLine(message);
 
-        /// <summary>Every script run so far, in order.</summary>
-        public static IReadOnlyList<string> Scripts { get { lock (scripts) return scripts.ToArray(); } }
-
-        /// <summary>Records the script; when its first word names a loaded command, runs that command on the active document.</summary>
+        /// <summary>
+        /// When the script's first word names a loaded command, runs that command on the active document.
+        /// The script is written on the command line when echo is on, and always when it names one of
+        /// Rhino's own commands (e.g. PackageManager), which the host does not have and which in Rhino
+        /// would show its own prompts there.
+        /// </summary>
         public static bool RunScript(string script, bool echo)
         {
-            lock (scripts) scripts.Add(script);
             var name = (script ?? "").Trim().Split(' ').FirstOrDefault()?.TrimStart('-', '_', '!');
             var command = Commands.Command.Find(name);
+            if (echo || command == null) WriteLine("Command: " + (script ?? "").Trim());
             if (command == null) return false;
             return command.Run(RhinoDoc.ActiveDoc, Commands.RunMode.Interactive) == Commands.Result.Success;
         }

@@ -22,8 +22,6 @@ namespace Zensavo.GrasshopperComponents
 
         /// <summary>The name of the wire that carries a ZensavoDataPackage, on this output and on every input that reads it.</summary>
         public static readonly string zensavoDataName = "Zensavo Data";
-        private static readonly string variantIdName = "Variant Id";
-        private static readonly string variantNameName = "Variant Name";
 
         private static readonly List<WeakReference<ZensavoComponent>> instances = new List<WeakReference<ZensavoComponent>>();
 
@@ -62,8 +60,6 @@ namespace Zensavo.GrasshopperComponents
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
             pManager.AddGenericParameter(zensavoDataName, "ZD", "The loaded variant and its data, for the other Zensavo components", GH_ParamAccess.item);
-            pManager.AddTextParameter(variantIdName, "ID", "Id of the loaded variant", GH_ParamAccess.item);
-            pManager.AddTextParameter(variantNameName, "N", "Name of the loaded variant", GH_ParamAccess.item);
         }
 
         protected override void SolveInstance(IGH_DataAccess DA)
@@ -79,8 +75,6 @@ namespace Zensavo.GrasshopperComponents
             var package = FromPanelState(state);
             Message = package.Variant.Name;
             DA.SetData(zensavoDataName, package);
-            DA.SetData(variantIdName, package.Variant.Id);
-            DA.SetData(variantNameName, package.Variant.Name);
         }
 
         /// <summary>

@@ -78,10 +78,5 @@ namespace Zensavo.GrasshopperComponents
             if (info == null) return null;
             return Task.Run(() => SyncHelper.FetchVariantDataFromUrl(info.Url, plugin)).Result;
         }
-
-        public override string ToString()
-        {
-            return "Zensavo Data (" + (Variant?.Name ?? Variant?.Id ?? "no variant") + ")";
-        }
     }
 }

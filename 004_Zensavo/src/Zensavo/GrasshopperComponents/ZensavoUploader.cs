@@ -17,8 +17,6 @@ namespace Zensavo.GrasshopperComponents
     /// </summary>
     public abstract class ZensavoUploader : ZensavoSendAsyncComponent
     {
-        public static readonly string actionIdsName = "Action Ids";
-
         protected ZensavoUploader(string name, string nickname, string description, string category, string subCategory)
             : base(name, nickname, description, category, subCategory)
         {
@@ -28,11 +26,6 @@ namespace Zensavo.GrasshopperComponents
         {
             pManager.AddGenericParameter(ZensavoComponent.zensavoDataName, "ZD", "Zensavo Data from the Zensavo component; one upload pass per branch", GH_ParamAccess.tree);
             base.RegisterInputParams(pManager);
-        }
-
-        protected override void RegisterOutputParams(GH_OutputParamManager pManager)
-        {
-            pManager.AddTextParameter(actionIdsName, "AI", "Ids of the actions sent, one branch per Zensavo Data branch", GH_ParamAccess.tree);
         }
     }
 
@@ -48,7 +41,6 @@ namespace Zensavo.GrasshopperComponents
         private static readonly string removeStoryPlansDataType = "removeStoryPlans";
 
         private GH_Structure<IGH_Goo> zensavoData = new GH_Structure<IGH_Goo>();
-        private readonly DataTree<string> actionIds = new DataTree<string>();
 
         protected ZensavoUploaderWorker(GH_Component parent) : base(parent)
         {
@@ -130,7 +122,6 @@ namespace Zensavo.GrasshopperComponents
                         continue;
                     }
 
-                    actionIds.EnsurePath(path);
                     for (int w = 0; w < wrappers.Count; w++)
                     {
                         CancellationToken.ThrowIfCancellationRequested();
@@ -141,10 +132,7 @@ namespace Zensavo.GrasshopperComponents
                         var actionId = upload.Result;
                         parent.RegisterActionId(actionId, wrapper.Weight);
                         if (!string.IsNullOrEmpty(actionId))
-                        {
                             sent.Add((actionId, wrapper.VariantDataType, path));
-                            actionIds.Add(actionId, path);
-                        }
                         ReportProgress(Id, 0.5 * (p + (w + 1.0) / wrappers.Count) / paths.Count);
                     }
                 }
@@ -206,7 +194,6 @@ namespace Zensavo.GrasshopperComponents
 
         public override void SetData(IGH_DataAccess DA)
         {
-            DA.SetDataTree(Parent.Params.IndexOfOutputParam(ZensavoUploader.actionIdsName), actionIds);
         }
     }
 }

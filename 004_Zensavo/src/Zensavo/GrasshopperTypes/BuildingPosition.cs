@@ -13,11 +13,6 @@ namespace Zensavo.GrasshopperTypes
         public Vector3d Direction { get; set; }
         public string GroupId { get; set; }
         public Point3d InteriorAnchorPoint { get; set; }
-
-        public override string ToString()
-        {
-            return "Building position " + GroupId + " at " + Location;
-        }
     }
 
     /// <summary>
@@ -62,7 +57,5 @@ namespace Zensavo.GrasshopperTypes
             }
             return base.CastTo(out target);
         }
-
-        public override string ToString() => m_value == null ? "<null>" : m_value.ToString();
     }
 }
