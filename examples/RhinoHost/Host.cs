@@ -1,5 +1,5 @@
 // Does Rhino's part and no more: makes the document (from a .3dm file or empty in millimetres),
-// loads the plug-in as Rhino does, and runs typed lines: commands, Import, and the user's clicks,
+// loads the plug-in as Rhino does, and runs typed lines: commands, Import, Save, and the user's clicks,
 // choices and typing on the panel and its dialogs (through the stand-in Eto platform).
 using System;
 using System.IO;
@@ -55,6 +55,7 @@ namespace RhinoHost
                     HostEto.AnswerMessageBox((DialogResult)Enum.Parse(typeof(DialogResult), rest, true)); break;
                 case "browse": Browse(rest.Length > 0 ? rest : HostEto.Run(() => Clipboard.Instance.Text)); break;
                 case "import": Out.WriteLine(Doc.Import(rest) ? "Imported " + rest : "Import failed: " + rest); break;
+                case "save": Out.WriteLine(Doc.SaveAs(rest) ? "Saved " + rest : "Save failed: " + rest); break;
                 case "units": Doc.AdjustModelUnitSystem((UnitSystem)Enum.Parse(typeof(UnitSystem), rest, true), false); break;
                 case "select": Out.WriteLine($"Selected {Doc.Objects.FindByLayer(Doc.Layers.FindIndex(Doc.Layers.FindByFullPath(rest, -1))).Count(o => o.Select(true) > 0)} objects"); break;
                 case "sources": Rhino.ApplicationSettings.PackageManagerSettings.Sources = rest; break;

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using RhinoHost;
 using Rhino.UI.EtoHost;
@@ -23,6 +24,8 @@ namespace Zensavo.Tests
             {
                 if (host == null)
                 {
+                    // The host keeps the plug-in's settings between starts: a test run keeps them in a folder of its own.
+                    Environment.SetEnvironmentVariable("RHINOHOST_SETTINGS", Path.Combine(Path.GetTempPath(), "zensavo-tests-" + Guid.NewGuid().ToString("N")));
                     host = new Host(null, output);
                     host.Execute("Zensavo");
                     host.Execute("wait Tab \"");
@@ -41,6 +44,24 @@ namespace Zensavo.Tests
         }
 
         public static string Screen => HostEto.Dump();
+
+        /// <summary>A later start: the host in a new process (same stored settings) with the file, given the typed lines; returns what it printed.</summary>
+        public static string StartAgain(string file3dm, params string[] lines)
+        {
+            var exe = Path.Combine(Path.GetDirectoryName(typeof(Host).Assembly.Location), "RhinoHost.exe");
+            var start = new ProcessStartInfo("mono", $"\"{exe}\" {(file3dm == null ? "" : "\"" + file3dm + "\"")}")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false
+            };
+            using (var process = Process.Start(start))
+            {
+                foreach (var line in lines) process.StandardInput.WriteLine(line);
+                process.StandardInput.Close();
+                var printed = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return printed;
+            }
+        }
 
         /// <summary>Everything the host printed since it started.</summary>
         public static string Output => output.ToString();

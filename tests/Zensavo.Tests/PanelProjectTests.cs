@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -17,13 +18,6 @@ namespace Zensavo.Tests
     {
         static ZensavoPanel Panel => (ZensavoPanel)Panels.GetPanel(ZensavoPanel.PanelId);
         static RhinoDoc Doc => HostSession.Host.Doc;
-
-        /// <summary>What a later start of Rhino has: the stored settings, but no session in memory.</summary>
-        static void ForgetSessionInMemory()
-        {
-            foreach (var name in new[] { "accessToken", "user" })
-                typeof(AuthHelper).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        }
 
         static void RunOnUi(Func<Task> panelCall)
         {
@@ -54,12 +48,6 @@ namespace Zensavo.Tests
         {
             HostSession.SignIn();
             Assert.Contains("Label \"Signed in as demo@platform.example\"", HostSession.Run("click Account", "show"));
-
-            // A later start signs in again through the stored refresh token alone.
-            ForgetSessionInMemory();
-            RunOnUi(() => Panel.Refresh());
-            HostSession.Run("click Account");
-            Assert.Contains("Label \"Signed in as demo@platform.example\"", HostSession.Screen);
 
             HostSession.Run("click Sign Out", "wait Sign In");
             RunOnUi(() => Panel.Refresh());
@@ -141,16 +129,13 @@ namespace Zensavo.Tests
             Assert.Equal("proj-harbour", link.GetUserString("projectId"));
             Assert.Equal("org-zensavo", link.GetUserString("organizationId"));
 
-            // Reopening the linked file: a later start selects the linked project and variant.
-            ForgetSessionInMemory();
-            RunOnUi(() => Panel.Startup());
-            var screen = HostSession.Run("click Project", "show");
+            // Reopening the saved file: a later start stays signed in and selects the linked project and variant.
+            var file = Path.Combine(Path.GetTempPath(), "linked-" + Guid.NewGuid().ToString("N") + ".3dm");
+            Assert.Contains("Saved " + file, HostSession.Run("save " + file));
+            var screen = HostSession.StartAgain(file, "Zensavo", "wait Sync", "click Project", "show");
             Assert.Contains("ComboBox #ProjectComboBox = \"Harbour Lane\"", screen);
             Assert.Contains("= \"" + variant + "\" items:", screen);
             Assert.Contains("Button \"Sync\"", screen);
-
-            // The start marks the restored layers as changes; drop them so the next user starts clean.
-            HostSession.Run("click Force Reload", "answer No", "wait All synced with Zensavo!");
         }
 
         [Fact]

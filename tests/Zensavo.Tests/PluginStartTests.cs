@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Net.Http;
 using System.Text;
 using Rhino.UI;
@@ -38,23 +36,10 @@ namespace Zensavo.Tests
             client.PostAsync("https://api.platform.example/test/min_plugin_version", new StringContent("99.0")).Wait();
             try
             {
-                var host = Path.Combine(Path.GetDirectoryName(typeof(RhinoHost.Host).Assembly.Location), "RhinoHost.exe");
-                var start = new ProcessStartInfo("mono", "\"" + host + "\"")
-                {
-                    RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false
-                };
-                using (var process = Process.Start(start))
-                {
-                    process.StandardInput.WriteLine("Zensavo");
-                    process.StandardInput.WriteLine("wait outdated");
-                    process.StandardInput.WriteLine("show");
-                    process.StandardInput.Close();
-                    var screen = process.StandardOutput.ReadToEnd();
-                    process.WaitForExit();
-                    Assert.Contains("Tab \"Zensavo plugin is outdated, please Update\" [selected]", screen);
-                    Assert.DoesNotContain("Tab \"Account\"", screen);
-                    Assert.DoesNotContain("Tab \"Project\"", screen);
-                }
+                var screen = HostSession.StartAgain(null, "Zensavo", "wait outdated", "show");
+                Assert.Contains("Tab \"Zensavo plugin is outdated, please Update\" [selected]", screen);
+                Assert.DoesNotContain("Tab \"Account\"", screen);
+                Assert.DoesNotContain("Tab \"Project\"", screen);
             }
             finally
             {

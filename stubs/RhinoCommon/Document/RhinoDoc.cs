@@ -132,6 +132,48 @@ namespace Rhino
             }
         }
 
+        /// <summary>
+        /// Writes the document to a .3dm file as Rhino's Save does (Rhino3dm writes it): units, tolerance,
+        /// layers with their user text, block definitions, and objects with their attributes and user
+        /// text. Create and Import read such a file back.
+        /// </summary>
+        public bool SaveAs(string file3dmPath)
+        {
+            var file = new File3dm();
+            file.Settings.ModelUnitSystem = _units;
+            file.Settings.ModelAbsoluteTolerance = ModelAbsoluteTolerance;
+            var layerMap = new Dictionary<int, int>();
+            foreach (var layer in Layers)
+            {
+                var copy = new Layer();
+                copy.CopyAttributesFrom(layer);
+                file.AllLayers.Add(copy);
+                layerMap[layer.Index] = file.AllLayers.Count - 1;
+            }
+            ObjectAttributes Attributes(RhinoObject o)
+            {
+                var a = o.Attributes.Duplicate();
+                a.LayerIndex = layerMap.TryGetValue(a.LayerIndex, out var i) ? i : 0;
+                return a;
+            }
+
+            var idefMap = new Dictionary<Guid, int>();
+            foreach (var idef in InstanceDefinitions.Where(d => !d.IsDeleted))
+                idefMap[idef.Id] = file.AllInstanceDefinitions.Add(idef.Name, idef.Description ?? "", "", "", Point3d.Origin,
+                    idef.GetObjects().Select(o => o.Geometry), idef.GetObjects().Select(Attributes));
+            foreach (var obj in Objects)
+            {
+                if (obj.Geometry is InstanceReferenceGeometry iref)
+                {
+                    if (idefMap.TryGetValue(iref.ParentIdefId, out var idefIndex)) file.Objects.AddInstanceObject(idefIndex, iref.Xform, Attributes(obj));
+                }
+                else if (obj.Geometry is TextEntity text) // Rhino3dm's Add takes no text entity
+                    file.Objects.AddText(text.PlainText, text.Plane, text.TextHeight, text.Font?.FaceName ?? "Arial", false, false, text.Justification, Attributes(obj));
+                else file.Objects.Add(obj.Geometry, Attributes(obj));
+            }
+            return file.Write(file3dmPath, 7);
+        }
+
         internal static IEnumerable<RhinoDoc> OpenDocuments { get { lock (openDocs) return openDocs.ToArray(); } }
 
         public LayerTable Layers { get; }

@@ -17,6 +17,7 @@ namespace Rhino.PlugIns
 
         protected PlugIn()
         {
+            Settings = new PersistentSettings(Id);
             lock (plugIns) plugIns.Add(this);
         }
 
@@ -33,8 +34,9 @@ namespace Rhino.PlugIns
             }
         }
 
-        public PersistentSettings Settings { get; } = new PersistentSettings();
+        public PersistentSettings Settings { get; }
 
+        /// <summary>Nothing left to do: the settings file is written whenever a setting changes.</summary>
         public void SaveSettings() { }
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
