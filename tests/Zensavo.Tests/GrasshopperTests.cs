@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using EvnoLio;
 using Grasshopper.Kernel.Data;
@@ -190,19 +189,17 @@ namespace Zensavo.Tests
         {
             HostSession.LoadVariant();
             HostSession.Run("click Advanced", "check Show debug information = on");
-            var console = Console.Out;
-            var captured = new StringWriter();
-            Console.SetOut(captured);
+            string captured;
             try
             {
-                HostSession.Run("place Generate Plan as gpc", "set gpc.Bounds = " + Rectangle,
+                captured = HostSession.RunAndReadCommandLine("place Generate Plan as gpc", "set gpc.Bounds = " + Rectangle,
                     // Entrance on part of the bottom edge, an outer wall along the whole right edge.
                     "set gpc.Entrance = (2000,0,0) (4000,0,0)", "set gpc.Outer Walls = (10000,0,0) (10000,8000,0)",
                     "set gpc.Generate = false", "solve gpc", "set gpc.Generate = true", "solve gpc");
             }
-            finally { Console.SetOut(console); HostSession.Run("check Show debug information = off"); }
+            finally { HostSession.Run("check Show debug information = off"); }
 
-            var json = captured.ToString().Split('\n').Single(l => l.Contains("GeneratePlan request: ")).Split(new[] { "GeneratePlan request: " }, StringSplitOptions.None)[1];
+            var json = captured.Split('\n').Single(l => l.Contains("GeneratePlan request: ")).Split(new[] { "GeneratePlan request: " }, StringSplitOptions.None)[1];
             var segments = JObject.Parse(json)["params"]["adjacentSegments"]
                 .Select(s => $"{s["type"]} {Point(s["lineSegment"], 0)}-{Point(s["lineSegment"], 1)}").ToList();
             // Bounds go clockwise from (0,0): up the left edge, along the top, down the right, back along the bottom.

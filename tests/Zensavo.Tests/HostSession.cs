@@ -63,6 +63,17 @@ namespace Zensavo.Tests
             }
         }
 
+        /// <summary>Runs the lines and returns what the program wrote on Rhino's command line (stdout) meanwhile.</summary>
+        public static string RunAndReadCommandLine(params string[] lines)
+        {
+            var console = Console.Out;
+            var commandLine = new StringWriter();
+            Console.SetOut(commandLine);
+            try { Run(lines); }
+            finally { Console.SetOut(console); }
+            return commandLine.ToString();
+        }
+
         /// <summary>Everything the host printed since it started.</summary>
         public static string Output => output.ToString();
 

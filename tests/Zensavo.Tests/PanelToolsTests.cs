@@ -160,18 +160,8 @@ namespace Zensavo.Tests
                 Assert.Equal(-1, Count("Zensavo::story walls upload"));
                 Assert.Equal(-1, Count("Zensavo::windows upload"));
 
-                var console = Console.Out;
-                var log = new StringWriter();
-                Console.SetOut(log);
-                try
-                {
-                    HostSession.Run("check Show debug information = on", "click Import 3d");
-                    Assert.Contains("[Zensavo] Import3d starting", log.ToString());
-                    log.GetStringBuilder().Clear();
-                    HostSession.Run("check Show debug information = off", "click Import 3d");
-                    Assert.DoesNotContain("[Zensavo] Import3d", log.ToString());
-                }
-                finally { Console.SetOut(console); }
+                Assert.Contains("[Zensavo] Import3d starting", HostSession.RunAndReadCommandLine("check Show debug information = on", "click Import 3d"));
+                Assert.DoesNotContain("[Zensavo] Import3d", HostSession.RunAndReadCommandLine("check Show debug information = off", "click Import 3d"));
 
                 HostSession.Run("check Auto receive changes from web app = on");
                 if (HostEto.PendingMessageBox != null) HostSession.Run("answer No");
@@ -279,12 +269,7 @@ namespace Zensavo.Tests
                 Assert.Contains("Label \"Running Version\"\n      Label \"net48\"", screen.Replace("\r", ""));
                 Assert.Contains("Button \"Update to version 2.1.0-pre1\"", screen);
                 Assert.Contains("Supported Rhino versions 7.14, 8.0. You have 8.14", screen);
-                var console = Console.Out;
-                var commandLine = new StringWriter();
-                Console.SetOut(commandLine);
-                try { HostSession.Run("click Update to version 2.1.0-pre1"); }
-                finally { Console.SetOut(console); }
-                Assert.Contains("-PackageManager _Search Zensavo", commandLine.ToString());
+                Assert.Contains("-PackageManager _Search Zensavo", HostSession.RunAndReadCommandLine("click Update to version 2.1.0-pre1"));
             }
             finally
             {

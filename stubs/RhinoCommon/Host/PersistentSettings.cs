@@ -13,14 +13,16 @@ namespace Rhino
     public class PersistentSettings
     {
         private readonly Guid _plugInId;
+        private string _file;
         private Dictionary<string, object> _values;
         private readonly HashSet<string> _hidden = new HashSet<string>();
         private readonly object _lock = new object();
 
         internal PersistentSettings(Guid plugInId) { _plugInId = plugInId; }
 
-        private string File => Path.Combine(Environment.GetEnvironmentVariable("RHINOHOST_SETTINGS")
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RhinoHost", "settings"), _plugInId + ".xml");
+        /// <summary>The plug-in's file, placed when the settings are first used.</summary>
+        private string File => _file ?? (_file = Path.Combine(Environment.GetEnvironmentVariable("RHINOHOST_SETTINGS")
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RhinoHost", "settings"), _plugInId + ".xml"));
 
         /// <summary>The values, read from the plug-in's file on first use (read inside the lock).</summary>
         private Dictionary<string, object> Values

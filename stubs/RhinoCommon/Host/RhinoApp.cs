@@ -23,9 +23,9 @@ namespace Rhino
         /// </summary>
         public static bool RunScript(string script, bool echo)
         {
-            var name = (script ?? "").Trim().Split(' ').FirstOrDefault()?.TrimStart('-', '_', '!');
-            var command = Commands.Command.Find(name);
-            if (echo || command == null) WriteLine("Command: " + (script ?? "").Trim());
+            var text = (script ?? "").Trim();
+            var command = Commands.Command.Find(text.Split(' ').FirstOrDefault()?.TrimStart('-', '_', '!'));
+            if (echo || command == null) WriteLine("Command: " + text);
             if (command == null) return false;
             return command.Run(RhinoDoc.ActiveDoc, Commands.RunMode.Interactive) == Commands.Result.Success;
         }

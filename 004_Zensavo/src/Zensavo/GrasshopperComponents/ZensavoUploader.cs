@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using EvnoLio;
 using Zensavo.GrasshopperPlugin;
-using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
