@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds everything, starts the server replacement (when set up) and runs all tests under Mono inside xvfb.
+# Builds everything, starts the server replacement (when set up) and runs the tests under Mono inside xvfb (arguments go to dotnet test, e.g. --filter).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
@@ -11,4 +11,4 @@ if [ -f stubs/ZensavoServer/ZensavoServer.csproj ]; then
   trap 'kill $server 2>/dev/null || true' EXIT
   for i in $(seq 1 60); do curl -s -o /dev/null https://api-dev.platform.example/v1/plugins/check_version_allowed && break; sleep 1; done
 fi
-xvfb-run -a dotnet test Zensavo.sln --no-build -nologo
+xvfb-run -a dotnet test Zensavo.sln --no-build -nologo "$@"
