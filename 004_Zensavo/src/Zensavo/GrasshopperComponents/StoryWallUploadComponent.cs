@@ -87,9 +87,9 @@ public class StoryWallUploadComponent : ZensavoUploader
 
             // story id -> wall segments, so removal and upload happen per story
             var uploadData = new Dictionary<string, List<WallGuideSegment>>();
-            // This collects every matching id across all items of each branch, whereas the loop
-            // below reads only item 0 of each branch. Removal requests follow this list.
-            var storyIds = ids.AllData(true)
+            // Like the loop below, this reads only item 0 of each branch, so only stories that get
+            // their walls here are cleared. Removal requests follow this list.
+            var storyIds = ids.Branches.Select(b => b.FirstOrDefault())
                 .Where(d => d is GH_String s && s.Value.StartsWith(variantIdPrefix))
                 .Select(d => StripVariantPrefix(variantIdPrefix, ((GH_Goo<string>)d).Value))
                 .ToList();
@@ -108,6 +108,9 @@ public class StoryWallUploadComponent : ZensavoUploader
                 // A single wall set drives every story; otherwise paths must already line up.
                 if (wallCurves == null && walls.Paths.Count == 1)
                     wallCurves = walls.Branches[0];
+                // Several branches and none at this path: this input gives the story no walls.
+                if (wallCurves == null)
+                    wallCurves = new List<IGH_GeometricGoo>();
 
                 var wallSeparators = separators.get_Branch(idBranch) as List<IGH_GeometricGoo>;
                 if (wallSeparators == null && separators.Paths.Count == 1)
@@ -123,9 +126,13 @@ public class StoryWallUploadComponent : ZensavoUploader
                 {
                     // Width may be scalar (repeated for the whole story) or matched by index
                     var widthGoo = widths.Count > j ? widths[j] : widths.Last();
-                    // When parsing fails, width is left at 0, so the wall uploads with zero width
-                    // and no error is raised.
-                    double.TryParse(widthGoo.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out var width);
+                    // Width text that does not parse, such as a comma decimal (no thousands
+                    // separators are read), aborts the branch like an oversized width.
+                    if (!double.TryParse(widthGoo.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var width))
+                    {
+                        castedParent.Errors.Add((string.Format("Wall width must be a number in mm with a dot decimal separator (got {0})", widthGoo.Value), GH_RuntimeMessageLevel.Error));
+                        return null;
+                    }
                     if (width > MaxWallWidthMm)
                     {
                         // A single oversized width aborts the whole branch. Returning null
