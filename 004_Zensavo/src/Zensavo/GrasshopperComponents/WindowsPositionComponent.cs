@@ -116,17 +116,18 @@ namespace Zensavo.GrasshopperComponents
 
         private GH_Plane CreatePlane(Window window)
         {
-            // The plane origin is raised by the effective sill height, so it sits at the sill
-            // level rather than at the window's base location.
+            // The plane origin is raised by the effective sill height and half the window height,
+            // so it sits at the window centre rather than at the window's base location.
             var sill = WindowHelper.GetEffectiveSillHeight(window);
-            var planePoint = new Point3d(window.Location[0], window.Location[1], window.Location[2] + sill);
+            var planePoint = new Point3d(window.Location[0], window.Location[1], window.Location[2] + sill + WindowHelper.GetEffectiveHeight(window) / 2);
             var dir = new Vector3d(window.Direction[0], window.Direction[1], window.Direction[2]);
-            // Direction crossed with world Z gives a horizontal axis in the facade; a direction
-            // parallel to Z gives a zero vector here and no valid plane.
-            var yAxis = Vector3d.CrossProduct(dir, Vector3d.ZAxis);
-            // The X axis is the window direction as given, and the Y axis is the horizontal facade
-            // axis from the cross product above.
-            var plane = new Plane(planePoint, dir, yAxis);
+            // The direction is the facade's outward normal; world Z crossed with it gives the
+            // horizontal axis in the facade. A direction parallel to Z gives a zero vector here and
+            // no valid plane.
+            var xAxis = Vector3d.CrossProduct(Vector3d.ZAxis, dir);
+            // The X axis runs along the facade and the Y axis up, so the plane lies in the facade
+            // and its normal is the window direction.
+            var plane = new Plane(planePoint, xAxis, Vector3d.ZAxis);
             return new GH_Plane(plane);
         }
 
