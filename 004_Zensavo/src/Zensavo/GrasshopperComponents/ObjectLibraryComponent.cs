@@ -200,11 +200,15 @@ namespace Zensavo.GrasshopperComponents
                     }
 
                     var shape2dData = GrasshopperHelper.ConvertZensavoGeometryToRhinoGeometries(completeObject.Shape2d);
-                    // Unlike the bounds, a null 2d result adds nothing, so this tree can lack a
+                    // Like the bounds, a null 2d result adds a null item, so this tree keeps the
                     // branch that the others have.
                     if (shape2dData != null)
                     {
                         parent.object2d.AddRange(shape2dData, path);
+                    }
+                    else
+                    {
+                        parent.object2d.Add(null, path);
                     }
 
                     var tagsList = new List<string>();
