@@ -124,15 +124,17 @@ namespace Zensavo.GrasshopperComponents
                 }
 
                 Organization org = null;
-                if (organization != null)
+                if (!string.IsNullOrEmpty(organization?.Value))
                 {
-                    // The name must match exactly, case included. If nothing matches, org stays
-                    // null, only a debug line is logged, and a create falls through to the
-                    // personal-library branch below.
-                    org = organizations.Find(o => o.Name == organization.Value);
+                    // The name matches ignoring case, as the Object Library component's lookup
+                    // does. If nothing matches, the error is shown and nothing is uploaded, rather
+                    // than creating in the personal library.
+                    org = organizations.Find(o => string.Equals(o.Name, organization.Value, StringComparison.OrdinalIgnoreCase));
                     if (org == null)
                     {
                         LogHelper.Debug("Organization " + organization.Value + " not found");
+                        parent.AddError("Organization " + organization.Value + " not found, nothing uploaded", GH_RuntimeMessageLevel.Error);
+                        return;
                     }
                 }
 
