@@ -190,6 +190,10 @@ namespace GrasshopperPlugin.Libraries
                 }
                 catch (OperationCanceledException)
                 {
+                    // A cancelled submission gives no job to show, so the next solve with Send still true
+                    // submits again.
+                    if (comp != null)
+                        comp.LastSend = false;
                     GrasshopperHelper.Debug("StartGeneratePlan: cancelled");
                     Done("StartGeneratePlan: cancelled");
                     return;
