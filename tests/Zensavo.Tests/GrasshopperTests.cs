@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using EvnoLio;
 using Grasshopper.Kernel.Data;
 using Newtonsoft.Json.Linq;
@@ -54,7 +55,8 @@ namespace Zensavo.Tests
             Assert.Contains("{0;1;1} (1): Brep [250,250,2500 to 11750,7750,3000]", output);
             Assert.Contains("Site Boundary:\n    {0;0} (1): Polyline closed", output.Replace("\r", ""));
             Assert.Contains("{0;1;0;1} (1): pot-sofa", output);
-            Assert.Contains("{0} (4): O(3125,0,900)", output);
+            // Window planes stand in the facade (normal along the window direction) at the window centre.
+            Assert.Contains("{0} (4): O(3125,0,1650) Z(0,-1,0)", output);
             Assert.DoesNotContain("Error:", output);
         }
 
@@ -143,6 +145,25 @@ namespace Zensavo.Tests
             Assert.Contains("Error: No curves connected, connect closed curves to set the site boundary", output);
             Assert.Contains("Error: No curves found for path {0}, check the input tree structure", output);
             Assert.Empty(actions);
+
+            // Story walls on several branches, none at the second story's path: the first story still gets its walls.
+            const string line = "(1000,1000,0) (4000,1000,0)";
+            var walls = RunAndListActions("place Story as s", "wire z.ZD -> s.ZD",
+                "place Story Wall Upload as sw", "wire z.ZD -> sw.ZD", "wire s.Id -> sw.Id", "set sw.Walls Width = 200",
+                "set sw.Walls {0;1;0} = " + line, "set sw.Walls {0;9;9} = " + line, "set sw.Send = true", "solve sw", "print sw");
+            Assert.DoesNotContain("Error", walls.Output);
+            Assert.Equal(new[] { "addStoryWalls" }, walls.Actions);
+
+            // Several story ids in one Id branch: only the first is read, so only that story is cleared.
+            var variantId = ZensavoPanelState.Current.Variant.Id;
+            var flat = RunAndListActions($"set sw.Id = {variantId}_1-0; {variantId}_1-1", "set sw.Walls = " + line,
+                "set sw.Remove Walls = true", "solve sw", "print sw", "set sw.Remove Walls = false");
+            Assert.Equal(new[] { "removeStoryPlans", "addStoryWalls" }, flat.Actions);
+
+            // A width written with a comma decimal is refused, not read as another width.
+            var comma = RunAndListActions("set sw.Walls Width = 250,5", "solve sw", "print sw", "set sw.Send = false");
+            Assert.Contains("Error: Wall width must be a number in mm with a dot decimal separator (got 250,5)", comma.Output);
+            Assert.Empty(comma.Actions);
         }
 
         [Fact]
@@ -152,12 +173,19 @@ namespace Zensavo.Tests
             var name = "Chair " + random.Next(100000, 999999);
             var output = HostSession.Run(
                 "place Object Library Upload as olu", "set olu.Object 2d = (0,0,0) (800,0,0) (800,600,0) (0,600,0) (0,0,0)",
-                $"set olu.Name = {name}", "set olu.Tags = chair; seat", "set olu.Send = true", "solve olu", "print olu", "set olu.Send = false",
-                "place Object Library as ol", "set ol.Load Objects = true", $"set ol.Filter = {name}", "solve ol", "print ol",
-                "place Object Library as org", "set org.Organization = Zensavo", "set org.Load Objects = true", "solve org", "print org");
+                $"set olu.Name = {name}", "set olu.Tags = chair; seat", "set olu.Send = true", "solve olu", "print olu", "set olu.Send = false");
+            // An object created without a 2d symbol yet (as the panel's "+" leaves it) keeps its branch in Object 2d.
+            SyncHelper.CreateFurnitureObject(name + " bare", RhinoHelper.PluginConfig).Wait();
+            output += HostSession.Run(
+                "place Object Library as ol", "set ol.Load Objects = true", $"set ol.Filter = {name}*", "solve ol", "print ol",
+                "place Object Library as org", "set org.Organization = Zensavo", "set org.Load Objects = true", "solve org", "print org",
+                // A Name branch without an Object 2d branch uploads that object without shapes, and the others still upload.
+                "place Object Library Upload as two", $"set two.Name = {name} a", $"set two.Name {{1}} = {name} b", "set two.Object 2d = " + Rectangle,
+                "set two.Send = true", "solve two", "print two", "set two.Send = false");
 
             var created = output.Substring(output.IndexOf("ol (Object Library)")).Split(new[] { "org (" }, StringSplitOptions.None)[0];
-            Assert.Contains("{0} (1): Polyline closed 5 points [0,0,0 to 800,600,0]", created);
+            Assert.Contains("Object 2d:\n    {0} (1): Polyline closed 5 points [0,0,0 to 800,600,0]\n    {1} (1): <null>\n", created.Replace("\r", ""));
+            Assert.Contains(name + " b", SyncHelper.FetchPlanObjects("", RhinoHelper.PluginConfig).Result.Select(o => o.Name));
             Assert.Contains("{0} (2): chair | seat", created);
             Assert.Contains("{0} (1): " + name, created);
             var organisation = output.Substring(output.IndexOf("org (Object Library)"));
@@ -182,6 +210,19 @@ namespace Zensavo.Tests
             Assert.Contains("fg (Fetch Generate Plan Results): Done", output);
             Assert.Matches(@"gp \(Generate Plan\).*\s+Plan Templates:\s+\{0\} \(\d\): \{""id"":""res-", output);
             Assert.DoesNotContain("Error", output);
+
+            // A submission cancelled while it waits (a new solution starts) leaves Send armed: the next solve submits.
+            var start = (GrasshopperAsyncComponent.GH_AsyncComponent)HostSession.Host.Canvas.Components["sg"];
+            HostSession.Run("set sg.Send = false", "solve sg", "set sg.Send = true");
+            start.WaitForWorkers = false;
+            start.ComputeData();
+            start.RequestCancellation();
+            Assert.True(start.Wait(30000));
+            start.WaitForWorkers = true;
+            var again = HostSession.Run("solve sg", "print sg");
+            var jobId = new Regex(@"Job ID:\s+\{0\} \(1\): (job-\S+)");
+            Assert.NotEqual(jobId.Match(output).Groups[1].Value, jobId.Match(again).Groups[1].Value);
+            Assert.Matches(jobId, again);
         }
 
         [Fact]
