@@ -59,8 +59,7 @@ namespace EvnoLio
             return values;
         }
         /// <summary>
-        /// Writing divides every element, not just positions 3, 7 and 11, so values that were not
-        /// scaled on read do not round-trip unless the factor is 1.
+        /// Writing divides the elements at positions 3, 7 and 11 back, as reading scaled them.
         /// </summary>
         public override void WriteJson(JsonWriter writer, Dictionary<string, double[]> value, JsonSerializer serializer)
         {
@@ -70,7 +69,7 @@ namespace EvnoLio
                 newDictionary.Add(key, new double[value[key].Length]);
                 for (int i = 0; i < value[key].Length; i++)
                 {
-                    newDictionary[key][i] = value[key][i] / DoubleMetricConverter.GetUnitModifier(UnitHandler.Units);
+                    newDictionary[key][i] = i == 3 || i == 7 || i == 11 ? value[key][i] / DoubleMetricConverter.GetUnitModifier(UnitHandler.Units) : value[key][i];
                 }
             }
             serializer.Serialize(writer, newDictionary);

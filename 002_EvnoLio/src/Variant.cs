@@ -62,8 +62,8 @@ namespace EvnoLio
 		public double[][] StairwellAttractors { get; set; }
 
 		/// <summary>
-		/// Equality compares only the three Location and Direction components; Id is ignored, yet
-		/// GetHashCode includes it, so two equal groups with different Ids can hash differently.
+		/// Equality compares only the three Location and Direction components; Id is ignored, and
+		/// so is it by GetHashCode.
 		/// </summary>
 		public override bool Equals(object obj)
 		{
@@ -79,9 +79,9 @@ namespace EvnoLio
 
 		public override int GetHashCode()
 		{
-			// Groups missing Location, Direction or Id all share the hash -1.
-			if ((Location == null || Direction == null) || Id == null) return -1;
-			return HashCode.Combine(Id, Location[0], Location[1], Location[2], Direction[0], Direction[1], Direction[2]);
+			// Groups missing Location or Direction all share the hash -1.
+			if (Location == null || Direction == null) return -1;
+			return HashCode.Combine(Location[0], Location[1], Location[2], Direction[0], Direction[1], Direction[2]);
 		}
 	}
 
@@ -437,14 +437,14 @@ namespace EvnoLio
 
 		/// <summary>
 		/// Lists are compared as sets through Except, so order and duplicates are ignored: [a, a,
-		/// b] equals [b, a]. The other Value is cast without a check, so a list on one side and a
-		/// different type on the other throws.
+		/// b] equals [b, a]. A null Value equals only a null Value. The other Value is cast without
+		/// a check, so a list on one side and a different type on the other throws.
 		/// </summary>
 		public override bool Equals(object obj)
 		{
 			if (!(obj is VariantData)) return false;
 			var left = (VariantData)obj;
-			if (left.Type != Type) return false;
+			if (left.Type != Type || (left.Value == null) != (Value == null)) return false;
 			if (left.Value is IEnumerable<GeometryBase>)
 			{
 				// Although the test is for IEnumerable of GeometryBase, the cast requires both
@@ -477,10 +477,10 @@ namespace EvnoLio
 		}
 
 		/// <summary>
-		/// The hash combines the Value reference, so two lists that Equals treats as equal may hash
-		/// differently; these objects do not behave correctly as dictionary keys.
+		/// Lists, which Equals compares as sets, are left out of the hash, so equal data hashes
+		/// alike.
 		/// </summary>
-		public override int GetHashCode() => HashCode.Combine(Type, Value);
+		public override int GetHashCode() => HashCode.Combine(Type, Value is IEnumerable<object> ? null : Value);
 
 		/// <summary>
 		/// Returns every key present in either dictionary whose stored value differs, including

@@ -146,15 +146,14 @@ namespace EvnoLio
                 // Fallback path: it reads the whole token so that "type" can be inspected before
                 // the object is deserialised.
                 JToken token = JToken.ReadFrom(reader);
-                // Objects without a "type" field, and non-objects such as arrays or primitives,
-                // give null.
-                if (token.Type == JTokenType.Object && token["type"] != null)
+                // A value of a type without its own branch is kept as it was read.
+                if (objectType == typeof(VariantData) && token.Type == JTokenType.Object && token["type"] != null)
                 {
                     _valueType = token["type"].ToString();
                     // Create VariantData
                     return base.ReadJson(token.CreateReader(), objectType, existingValue, serializer);
                 }
-                return null;
+                return objectType == typeof(object) ? token.ToObject<object>() : null;
             }
         }
         public override bool CanConvert(Type objectType)

@@ -29,12 +29,8 @@ namespace EvnoLio
         [JsonProperty("customPropertiesByProgram")]
         public Dictionary<string, Dictionary<string, int>> CustomProperties { get; set; }
 
-        /// <summary>
-        /// Unlike the other area maps, this one goes through the metric converter, not the square
-        /// meter one.
-        /// </summary>
         [JsonProperty("gfaByProgram")]
-        [JsonConverter(typeof(DoubleMetricStringDictionary))]
+        [JsonConverter(typeof(DoubleSquareMeterStringDictionary))]
         public Dictionary<string, double> GfaByProgram { get; set; }
 
         [JsonProperty("totalGfa")]

@@ -5,7 +5,9 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using EvnoLio;
+using EvnoLio.Geometry;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Zensavo.Tests
@@ -33,6 +35,8 @@ namespace Zensavo.Tests
                 var value = Assert.IsType<VariantStats>(stats.Value);
                 Assert.Equal(1076.39, value.TotalGfa, 2);
                 Assert.Equal(107.639, value.GfaByBuilding["b1"], 3);
+                var byProgram = Read("{\"type\":\"variant_stats\",\"value\":{\"gfaByProgram\":{\"p1\":10}}}");
+                Assert.Equal(107.639, ((VariantStats)byProgram.Value).GfaByProgram["p1"], 3);
 
                 var windows = Read("{\"type\":\"array<window>\",\"value\":[{\"definitionId\":\"standard\",\"location\":[304.8,0,0],\"sillHeight\":null}]}");
                 var window = Assert.IsType<List<Window>>(windows.Value)[0];
@@ -40,6 +44,71 @@ namespace Zensavo.Tests
                 Assert.Null(window.SillHeight);
             }
             finally { UnitHandler.Units = old; }
+        }
+
+        [Fact]
+        public void DoorTransformsAreWrittenBackAsTheyWereRead()
+        {
+            var old = UnitHandler.Units;
+            try
+            {
+                UnitHandler.Units = UnitHandler.UnitType.m;
+                var matrix = new[] { 1.0, 0, 0, 1000, 0, 1, 0, 2000, 0, 0, 1, 0, 0, 0, 0, 1 };
+                var door = JsonConvert.DeserializeObject<Transition>("{\"transforms\":{\"a\":" + JsonConvert.SerializeObject(matrix) + "}}");
+                Assert.Equal(2.0, door.Transforms["a"][7], 6);
+                var written = JObject.Parse(JsonConvert.SerializeObject(door))["transforms"]["a"].ToObject<double[]>();
+                for (int i = 0; i < matrix.Length; i++) Assert.Equal(matrix[i], written[i], 6);
+            }
+            finally { UnitHandler.Units = old; }
+        }
+
+        [Fact]
+        public void ValuesOfOtherTypesAreKept()
+        {
+            Assert.Equal(250, ((JObject)Read("{\"type\":\"outer_wall_width\",\"value\":{\"site\":{\"default\":250}}}").Value)["site"]["default"].Value<double>());
+            Assert.Equal(3L, Read("{\"type\":\"number\",\"value\":3}").Value);
+        }
+
+        const string Mass = "{\"type\":\"array<mesh>\",\"value\":[{\"type\":\"mesh\",\"vertices\":[[0,0,0],[1000,0,0],[0,1000,0]],\"faces\":[[0,1,2]]}]}";
+
+        [Fact]
+        public void EqualDataHashesAlike()
+        {
+            var context = "{\"type\":\"context\",\"value\":{\"type\":\"group\",\"items\":[{\"type\":\"point\",\"x\":1,\"y\":2,\"z\":0}]}}";
+            Assert.Contains(Read(context).Value, new HashSet<object> { Read(context).Value });
+            Assert.Contains(Read(Mass), new HashSet<VariantData> { Read(Mass) });
+            var groups = (List<InputGroup>)Read("{\"type\":\"array<input_group>\",\"value\":[{\"id\":\"g1\",\"location\":[0,0,0]},{\"id\":\"g2\",\"location\":[0,0,0]}]}").Value;
+            Assert.Single(new HashSet<InputGroup>(groups));
+        }
+
+        [Fact]
+        public void MeshesWithTheSameVerticesAreEqual()
+        {
+            var a = (Mesh)((List<GeometryBase>)Read(Mass).Value)[0];
+            var b = (Mesh)((List<GeometryBase>)Read(Mass).Value)[0];
+            Assert.True(EqualityComparer<Mesh>.Default.Equals(a, b));
+            Assert.False(a.Equals((Mesh)null));
+        }
+
+        [Fact]
+        public void DataSetWhereThereWasNoneIsAChange()
+        {
+            var before = new Dictionary<string, VariantData> { ["inputs/building_mass"] = Read("{\"type\":\"array<mesh>\",\"value\":null}") };
+            var after = new Dictionary<string, VariantData> { ["inputs/building_mass"] = Read(Mass) };
+            Assert.Equal(new[] { "inputs/building_mass" }, VariantData.CompareVariantData(before, after));
+        }
+
+        [Fact]
+        public void PlanObjectComparisonListsTheChangedParts()
+        {
+            var json = "{\"id\":\"o1\",\"name\":\"Chair\",\"shape2d\":[{\"type\":\"polyline\",\"points\":[[0,0,0],[500,0,0]]}]," +
+                "\"bounds\":{\"type\":\"polygon\",\"polylines\":[{\"type\":\"polyline\",\"points\":[[0,0,0],[500,0,0],[500,500,0],[0,0,0]]}]}," +
+                "\"accessibilityBounds\":{\"type\":\"polygon\",\"polylines\":[{\"type\":\"polyline\",\"points\":[[0,0,0],[900,0,0],[900,900,0],[0,0,0]]}]}}";
+            var stored = JsonConvert.DeserializeObject<Zensavo.FurnitureObject>(json, new GeometryBaseConverter());
+            var edited = JsonConvert.DeserializeObject<Zensavo.FurnitureObject>(json, new GeometryBaseConverter());
+            Assert.Empty(Zensavo.FurnitureObject.ComparePlanObjects(stored, edited));
+            edited.Bounds = edited.AccessibilityBounds;
+            Assert.Equal(new[] { "bounds_inner" }, Zensavo.FurnitureObject.ComparePlanObjects(stored, edited));
         }
 
         [Theory]

@@ -111,10 +111,10 @@ namespace EvnoLio.Geometry
         }
 
         /// <summary>
-        /// The hash uses the array reference, while Equals compares contents, so two equal groups
-        /// can have different hashes.
+        /// The hash uses the number of items, as Equals compares their contents, so two equal
+        /// groups have the same hash.
         /// </summary>
-        public override int GetHashCode() => HashCode.Combine(Type, items);
+        public override int GetHashCode() => HashCode.Combine(Type, items?.Length);
     }
 
     public class Point : GeometryBase
@@ -178,14 +178,12 @@ namespace EvnoLio.Geometry
         }
 
         /// <summary>
-        /// The typed overload is stricter. It compares vertex and face arrays in order, but the
-        /// rows themselves by reference.
+        /// The typed overload compares as Equals(object) does, so the default equality comparer
+        /// agrees with it.
         /// </summary>
         public bool Equals(Mesh other)
         {
-            return vertices.SequenceEqual(other.vertices) &&
-                    faces.SequenceEqual(other.faces) &&
-                    (vertexColors == null && other.vertexColors == null || vertexColors != null && other.vertexColors != null && vertexColors.SequenceEqual(other.vertexColors));
+            return Equals((object)other);
 
         }
 

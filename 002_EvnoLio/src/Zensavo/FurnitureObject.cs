@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System;
+using System.Linq;
 using EvnoLio.Geometry;
 
 namespace Zensavo
@@ -61,14 +62,13 @@ namespace Zensavo
             if (planObject1 == null || planObject2 == null) return null;
 
             var diff = new List<string>();
-            // Each name is added when the two values are equal, so the list holds the parts that
-            // match. Bounds, AccessibilityBounds and Shape2d must be non-null on the first object
-            // or this throws.
-            if (planObject1.Bounds.Equals(planObject2.Bounds)) diff.Add("bounds_inner");
-            if (planObject1.AccessibilityBounds.Equals(planObject2.AccessibilityBounds)) diff.Add("bounds_outer");
-            // List equality here is reference equality, so two separately built shape lists never
-            // match.
-            if (planObject1.Shape2d.Equals(planObject2.Shape2d)) diff.Add("object_2d");
+            // Each name is added when the two values differ, so the list holds the parts that
+            // changed. Bounds and AccessibilityBounds must be non-null on the first object, and
+            // Shape2d on both, or this throws.
+            if (!planObject1.Bounds.Equals(planObject2.Bounds)) diff.Add("bounds_inner");
+            if (!planObject1.AccessibilityBounds.Equals(planObject2.AccessibilityBounds)) diff.Add("bounds_outer");
+            // The shapes are compared item by item, in order.
+            if (!planObject1.Shape2d.SequenceEqual(planObject2.Shape2d)) diff.Add("object_2d");
 
             return diff;
         }
@@ -91,12 +91,11 @@ namespace Zensavo
 
 
         /// <summary>
-        /// The hash mixes fields that Equals ignores, so equal objects can hash differently. Keep
-        /// this in mind before using these as dictionary keys.
+        /// The hash rests on Id alone, as Equals does.
         /// </summary>
         public override int GetHashCode()
         {
-            return HashCode.Combine(Id, Name, Shape2d, ObjectType, AccessibilityBounds, Bounds);
+            return HashCode.Combine(Id);
         }
     }
 }
