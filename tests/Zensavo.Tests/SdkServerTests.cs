@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using EvnoLio;
 using EvnoLio.Geometry;
@@ -89,18 +90,42 @@ namespace Zensavo.Tests
             Assert.NotEmpty(await SyncHelper.FetchPlanTemplatesFromVariant(variantId, Plugin));
         }
 
+        static Polygon Boundary => new Polygon(new Polyline { points = new[] { new[] { 0.0, 0, 0 }, new[] { 30000.0, 0, 0 }, new[] { 30000.0, 20000, 0 }, new[] { 0.0, 0, 0 } } });
+
         [Fact]
         public async Task AnUploadedActionIsProcessedAndChangesTheStoredData()
         {
             var variantId = await VariantId("Option B");
-            var boundary = new Polygon(new Polyline { points = new[] { new[] { 0.0, 0, 0 }, new[] { 30000.0, 0, 0 }, new[] { 30000.0, 20000, 0 }, new[] { 0.0, 0, 0 } } });
             var actionId = await SyncHelper.UploadVariantData(variantId, "inputs/site_boundary",
-                new VariantData { Type = "site_boundary", Value = boundary }, Plugin);
+                new VariantData { Type = "site_boundary", Value = Boundary }, Plugin);
             Assert.Equal("ready", await SyncHelper.WaitForAction(actionId, Plugin));
             VariantDataCache.ClearCache();
             var manifest = await SyncHelper.FetchManifestData(variantId, Plugin);
             var stored = await SyncHelper.FetchVariantDataFromUrl(manifest.First(i => i.Path == "inputs/site_boundary").Url, Plugin);
             Assert.Equal(30000, ((Polygon)stored.Value).Polylines[0].points[1][0]);
+        }
+
+        [Fact]
+        public async Task RealtimeNoticesKeepComingAfterACallbackFails()
+        {
+            var variantId = await VariantId("Option B");
+            var notices = new SemaphoreSlim(0);
+            var socket = new WebSocketHelper();
+            await socket.SetupCallBacks((type, id) => { }, (id, own) => { }, (id, paths) =>
+            {
+                if (id != variantId) return;
+                notices.Release();
+                throw new InvalidOperationException("the receiver failed");
+            }, Plugin);
+            try
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    await SyncHelper.UploadVariantData(variantId, "inputs/site_boundary", new VariantData { Type = "site_boundary", Value = Boundary }, Plugin);
+                    Assert.True(await notices.WaitAsync(15000), "notice " + (i + 1) + " did not arrive");
+                }
+            }
+            finally { await socket.CloseWebSocket(); }
         }
 
         [Fact]
