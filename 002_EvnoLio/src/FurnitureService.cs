@@ -178,7 +178,7 @@ namespace EvnoLio
                 
                 // The URL is built before the null check, so user?.Id keeps it from throwing and
                 // the logged URL has an empty id segment when there is no user.
-                url = "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/users/" + user?.Id + "/plan_object_templates?select=id,name,type&tags="+tagFilter;
+                url = "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/users/" + user?.Id + "/plan_object_templates?select=id,name,type&tags="+Uri.EscapeDataString(tagFilter);
 
                 if (user != null)
                 {
@@ -219,7 +219,7 @@ namespace EvnoLio
                 // formed.
                 if (tagFilter == null) tagFilter = "";
                 
-                url = "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/orgs/" + organizationId + "/plan_object_templates?select=id,name,type&tags="+tagFilter;
+                url = "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/orgs/" + organizationId + "/plan_object_templates?select=id,name,type&tags="+Uri.EscapeDataString(tagFilter);
 
                 if (user != null)
                 {

@@ -73,7 +73,7 @@ namespace EvnoLio
                 {
                     if (tags.Length > 0)
                         tags += ",";
-                    tags += tag;
+                    tags += Uri.EscapeDataString(tag);
                 }
 
                 string url = "";

@@ -170,12 +170,13 @@ namespace EvnoLio
         }
 
         /// <summary>
-        /// Unlike the other fetches, this method catches nothing. A null user throws at
-        /// user.AccessToken, and HTTP or JSON errors go straight to the caller.
+        /// Unlike the other fetches, this method catches nothing. A null user gives null, as in
+        /// the other fetches, and HTTP or JSON errors go straight to the caller.
         /// </summary>
         public async Task<List<Variant>> FetchVariants(string projectId, IPluginConfiguration plugin)
         {
             var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
+            if (user == null) return null;
             var requestMessage = HttpRequestHelper.CreateRequestMessage(HttpMethod.Get, "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/projects/" + projectId, user.AccessToken, plugin);
 
             var response = await httpClient.SendAsync(requestMessage);
@@ -258,8 +259,9 @@ namespace EvnoLio
             sw.Stop();
             plugin.Debug("VariantDatas finished in " + sw.ElapsedMilliseconds + " ms");
             var baseUrl = "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/variants/" + variantId + "/data/";
-            // If the user was null, manifestData is still null here and this line throws outside
-            // the try, so that error is not reported.
+            // If the user was null, there is no manifest: this gives null, as the sibling fetches
+            // do without a user.
+            if (manifestData == null) return null;
             foreach (var path in manifestData.Data.MetaData.Keys)
             {
                 variantDatas.Add(new VariantDataInfo()

@@ -16,10 +16,9 @@ namespace EvnoLio
 
         public static VariantData GetData(string url)
         {
-            // Returns null for a missing URL. This does a separate ContainsKey and then an indexer
-            // read.
-            if (_cache.ContainsKey(url))
-                return _cache[url];
+            // Returns null for a missing URL, also when another thread removes it meanwhile.
+            if (_cache.TryGetValue(url, out var data))
+                return data;
             else
                 return null;
         }
