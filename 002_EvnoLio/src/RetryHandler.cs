@@ -77,8 +77,6 @@ namespace EvnoLio
                     // logging after every attempt.
                     var clonedRequest = await request.CloneAsync();
                     response = await base.SendAsync(clonedRequest, cancellationToken);
-                    // A response after a transport error ends with that response, not the error.
-                    lastException = null;
 
                     if (response.IsSuccessStatusCode)
                     {
@@ -180,7 +178,7 @@ namespace EvnoLio
             else
             {
                 var finalActionType = FindActionType(request);
-                // Reached only after a 5xx on the last attempt, so response is non-null here.
+                // Reached only after 5xx on every attempt, so response is non-null here.
                 var errBody = await response.Content.ReadAsStringAsync();
                 var finalMsg = $"Failed sending data to url {request.RequestUri.AbsolutePath} {finalActionType} after trying {requestTried} times{Environment.NewLine} Status Code {response.StatusCode} {errBody}{Environment.NewLine}{response?.Headers}{Environment.NewLine}{response?.Content}";
                 Logging.CaptureWarning(finalMsg);
@@ -196,7 +194,7 @@ namespace EvnoLio
         {
             var actionType = "";
             try {
-                if (request.RequestUri.PathAndQuery.Contains("/actions?"))
+                if (request.RequestUri.AbsolutePath.Contains("/actions?"))
                 {
                     var action = Newtonsoft.Json.JsonConvert.DeserializeObject<ZensavoAction>(request.Content.ReadAsStringAsync().Result);
                     actionType = action.Type;

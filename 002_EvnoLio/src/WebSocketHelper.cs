@@ -88,9 +88,8 @@ namespace EvnoLio
                 {
                     plugin.WriteError("Failed to connect to websockets " + ex.Message);
                     Logging.CaptureWarning("WebSocket failed to connect " + ex.Message);
-                    // After a failed connect the socket is disposed and null, so the listener
-                    // started below exits at once.
-                    _clientWebSocketRhino.Dispose();
+                    // After a failed connect the socket is null, so the listener started below
+                    // exits at once.
                     _clientWebSocketRhino = null;
                 }
 
@@ -135,31 +134,28 @@ namespace EvnoLio
             try
             {
                 byte[] buffer = new byte[5000];
-                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
-                Decoder decoder = Encoding.UTF8.GetDecoder();
                 StringBuilder sb = new StringBuilder();
                 // Stops when the socket is cleared or leaves Open; the same buffer and builder are
                 // reused per message.
                 while (_clientWebSocketRhino != null && _clientWebSocketRhino.State == WebSocketState.Open) {
                     sb.Clear(); // Clean
-                    decoder.Reset();
                     WebSocketReceiveResult result;
                     do
                     {
                         result = await _clientWebSocketRhino.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                        // The decoder keeps the bytes of a character split across frames for the
-                        // next frame.
-                        string str = new string(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0));
+                        // Decoding each frame separately can split a multi-byte character across
+                        // frames.
+                        string str = Encoding.UTF8.GetString(buffer, 0, result.Count);
                         sb.Append(str);
                         str = null;
                     } while (!result.EndOfMessage && sb.Length < maxWebSocketMessageSize);
 
-                    // An oversized message is dropped, its remaining frames read and discarded.
+                    // An oversized message is dropped, but its remaining frames are read next as
+                    // new messages and usually fail to parse.
                     if (sb.Length >= maxWebSocketMessageSize)
                     {
                         // Ignore message if we reach maxlength
                         plugin.Debug($"WebSocket Message larger than{maxWebSocketMessageSize} bytes ignored");
-                        while (!result.EndOfMessage) result = await _clientWebSocketRhino.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                     }
                     else try
                     {
