@@ -50,6 +50,7 @@ namespace RhinoHost
                 case "choose": HostEto.Post(() => HostEto.Choose(Before(rest, " in "), After(rest, " in "))); break;
                 case "type": HostEto.Post(() => HostEto.Type(Before(rest, " in "), After(rest, " in "))); break;
                 case "key": HostEto.Post(() => HostEto.PressKey((Keys)Enum.Parse(typeof(Keys), rest, true))); break;
+                case "close": HostEto.Post(() => HostEto.CloseDialog()); break;
                 case "answer":
                     HostEto.WaitUntil(() => HostEto.PendingMessageBox != null, Timeout);
                     HostEto.AnswerMessageBox((DialogResult)Enum.Parse(typeof(DialogResult), rest, true)); break;
