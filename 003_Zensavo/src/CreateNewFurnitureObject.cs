@@ -47,17 +47,16 @@ namespace Zensavo
 
         void OnOkClicked(object sender, EventArgs e)
         {
-            DialogResult = DialogResult.Ok;
-
-            // Null or empty text shows an error and leaves the dialog open, so ObjectName is set
-            // only when at least one character was typed. Text made only of spaces passes this
-            // check.
+            // Null or empty text shows an error and leaves the dialog open, so ObjectName and the
+            // Ok result are set only when at least one character was typed. Text made only of
+            // spaces passes this check.
             if (tbName.Text == null || tbName.Text.Length == 0)
             {
                 UIThreadHelper.ShowError("You have to enter a name", "Missing Name");
             }
             else
             {
+                DialogResult = DialogResult.Ok;
                 ObjectName = tbName.Text;
                 Close();
             }

@@ -17,7 +17,7 @@ namespace Zensavo
             StopSync
         }
 
-        public GeometryIssuesDialogButtons Result { get; set; }
+        public GeometryIssuesDialogButtons Result { get; set; } = GeometryIssuesDialogButtons.StopSync;
 
         public GeometryIssuesDialog(string message, string title)
         {
@@ -64,7 +64,7 @@ namespace Zensavo
 
         /// <summary>
         /// Blocks until the dialog closes. It then returns the Result set by whichever button or
-        /// key closed it.
+        /// key closed it, or StopSync when its window was closed.
         /// </summary>
         public static GeometryIssuesDialogButtons Show(string message, string title)
         {

@@ -15,7 +15,7 @@ namespace Zensavo
             Cancel
         }
 
-        public SelectGeometryDialogButtons Result { get; set; }
+        public SelectGeometryDialogButtons Result { get; set; } = SelectGeometryDialogButtons.Cancel;
 
         /// <summary>
         /// Variant for unsupported geometry. There is no Continue button, so the user can only

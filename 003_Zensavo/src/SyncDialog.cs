@@ -19,7 +19,7 @@ namespace Zensavo
             Cancel
         }
 
-        public SyncDialogButtons Result { get; set; }
+        public SyncDialogButtons Result { get; set; } = SyncDialogButtons.Cancel;
 
         public SyncDialog()
         {

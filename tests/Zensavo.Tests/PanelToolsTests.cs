@@ -95,7 +95,11 @@ namespace Zensavo.Tests
             var name = "Lamp " + Guid.NewGuid().ToString("N").Substring(0, 6);
             HostSession.Run("click Object", "choose Personal", "click New object", "click Ok");
             Assert.Contains("\"You have to enter a name\"", HostSession.Screen);
-            HostSession.Run("answer OK", "type " + name, "click Ok");
+            // Closing the window after the refusal creates nothing.
+            var objects = SyncHelper.FetchPlanObjects("", RhinoHelper.PluginConfig).Result.Count;
+            HostSession.Run("answer OK", "close");
+            Assert.Equal(objects, SyncHelper.FetchPlanObjects("", RhinoHelper.PluginConfig).Result.Count);
+            HostSession.Run("click New object", "type " + name, "click Ok");
             Assert.Contains($"= \"{name}\"", HostSession.Screen);
             Assert.Equal(0, Count("Zensavo_object::object_2d"));
 
