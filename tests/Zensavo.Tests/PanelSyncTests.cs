@@ -105,6 +105,10 @@ namespace Zensavo.Tests
             HostSession.Run("click Sync", "wait You have geometry that is really far away from origin", "click Cancel");
             Assert.Contains("Label \"There are changes to sync\"", HostSession.Run("click Project", "show"));
             Assert.False(ServerHasMassTo(x + 12000));
+            // Closing its window sends nothing either.
+            HostSession.Run("click Sync", "wait You have geometry that is really far away from origin", "close");
+            Assert.Contains("Label \"There are changes to sync\"", HostSession.Run("click Project", "show"));
+            Assert.False(ServerHasMassTo(x + 12000));
             HostSession.LoadVariant("Option B");
 
             // Text on the mass layer blocks the sync and offers to select it.
@@ -113,6 +117,15 @@ namespace Zensavo.Tests
             Assert.Single(Doc.Objects.GetSelectedObjects(false, false));
             Assert.Contains("Label \"There are changes to sync\"", HostSession.Run("click Project", "show"));
             Doc.Objects.UnselectAll();
+            HostSession.LoadVariant("Option B");
+
+            // A mass split into stacked stories asks whether to go on: closing the window sends nothing.
+            var split = 100000 + random.Next(1, 1000) * 100;
+            Import("split", Enumerable.Range(0, 3).Select(i => ("Zensavo::building mass", (Action<File3dmObjectTable, ObjectAttributes>)((o, a) =>
+                o.AddBrep(new Box(new BoundingBox(split, 0, i * 3000, split + 12000, 10000, (i + 1) * 3000)).ToBrep(), a)))).ToArray());
+            HostSession.Run("click Sync", "wait It looks like your building mass is split", "close");
+            Assert.Contains("Label \"There are changes to sync\"", HostSession.Run("click Project", "show"));
+            Assert.False(ServerHasMassTo(split + 12000));
             HostSession.LoadVariant("Option B");
         }
 
@@ -139,6 +152,8 @@ namespace Zensavo.Tests
             Import("boundary", boundary);
             HostSession.Run("click Sync", "wait Rhino and Web App", "click Rhino", "answer No", "wait There are changes to sync");
             Assert.Equal(new double[] { remote + 100 }, SiteBoundaryWidths());
+            HostSession.Run("click Sync", "wait Rhino and Web App", "close", "wait There are changes to sync");
+            Assert.Equal(new double[] { remote + 100 }, SiteBoundaryWidths());
             HostSession.Run("click Sync", "wait Rhino and Web App", "click Rhino", "answer Yes", "wait All synced with Zensavo!");
             Assert.Contains(local, SiteBoundaryWidths());
         }
@@ -152,10 +167,15 @@ namespace Zensavo.Tests
                 HostSession.Run("click Advanced", "check Work with story walls = on", "check Work with windows = on");
                 Import("walls",
                     ("Zensavo::story walls upload::Option House-1", (o, a) => o.AddPolyline(new[] { new Point3d(0, 0, 0), new Point3d(6000, 0, 0), new Point3d(6000, 4000, 0) }, a)),
-                    ("Zensavo::windows upload::Option House-1", (o, a) => o.AddLine(new Point3d(1000, 0, 0), new Point3d(3400, 0, 0), a)));
+                    ("Zensavo::windows upload::Option House-1", (o, a) => o.AddLine(new Point3d(1000, 0, 0), new Point3d(3400, 0, 0), a)),
+                    // A story the variant does not have: its drawings are not sent and stay.
+                    ("Zensavo::story walls upload::Option House-9", (o, a) => o.AddPolyline(new[] { new Point3d(0, 0, 0), new Point3d(6000, 0, 0) }, a)),
+                    ("Zensavo::windows upload::Option House-9", (o, a) => o.AddLine(new Point3d(1000, 0, 0), new Point3d(3400, 0, 0), a)));
                 Sync();
                 Assert.Equal(0, Count("Zensavo::story walls upload::Option House-1"));
                 Assert.Equal(0, Count("Zensavo::windows upload::Option House-1"));
+                Assert.Equal(1, Count("Zensavo::story walls upload::Option House-9"));
+                Assert.Equal(1, Count("Zensavo::windows upload::Option House-9"));
                 var templates = (List<PlanTemplate>)GrasshopperTests.ServerValue("inputs/plan_templates");
                 Assert.Contains(templates, t => t.Windows.Count == 1 && t.Windows[0].Scale == 2);
             }

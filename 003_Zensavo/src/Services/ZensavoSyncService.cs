@@ -117,15 +117,14 @@ namespace Zensavo.Services
                     return new List<string>();
                 }
 
-                // The flags are copied before ClearDirtyLayers resets them. Without the copy, the
-                // upload would always see false.
+                // The flags are copied before the upload.
                 bool uploadStoryWalls = _state.DirtyStoryWalls;
                 bool uploadWindows = _state.DirtyWindows;
-                // The dirty state is cleared before the upload, not after it. If the upload
-                // throws, these local changes are no longer marked dirty.
-                ClearDirtyLayers();
 
                 var actionIds = await UploadInputVariantData(localChangedInputDataPaths, uploadStoryWalls, uploadWindows);
+                // The dirty state is cleared after the upload, not before it. If the upload
+                // throws, these local changes stay marked dirty for the next sync.
+                ClearDirtyLayers();
                 await _refreshProjects();
 
                 return actionIds;
@@ -643,6 +642,7 @@ namespace Zensavo.Services
             else Logging.CaptureWarning("outputs/stories not found when uploading storywalls");
 
             List<WallGuideSegmentPayload> payloads = new List<WallGuideSegmentPayload>();
+            List<Layer> uploadedLayers = new List<Layer>();
             int wallGuideSegmentsAmount = 0;
 
             foreach (Layer subLayer in subLayers)
@@ -697,6 +697,7 @@ namespace Zensavo.Services
                     var wallPayload = new WallGuideSegmentPayload {WallGuideSegments = wallGuideSegments.ToArray(), StoryIds = new [] {storyId}};
                     wallGuideSegmentsAmount += wallGuideSegments.Count();
                     payloads.Add(wallPayload);
+                    uploadedLayers.Add(subLayer);
                 }
             }
 
@@ -722,9 +723,10 @@ namespace Zensavo.Services
                         actionIds.Add(await SyncHelper.UploadWallGuideSegments(_state.Variant.Id, wallPayload, RhinoHelper.PluginConfig));
                     }
 
-                    // The drawn walls are cleared only after every payload has uploaded. An
-                    // exception leaves them in place so they can be sent again.
-                    LayerHelper.DeleteAllObjectsOnSubLayers(_rhinoDoc, storyLayer);
+                    // The drawn walls are cleared only after every payload has uploaded, and only on
+                    // the layers that were sent. An exception leaves them in place so they can be
+                    // sent again.
+                    foreach (var uploadedLayer in uploadedLayers) LayerHelper.DeleteAllObjectsOnLayer(_rhinoDoc, uploadedLayer);
                 }
                 else
                 {
@@ -735,6 +737,7 @@ namespace Zensavo.Services
             {
                 LogHelper.Debug("UploadStoryWalls: " + ex.Message, "[Zensavo] ");
                 Logging.CaptureException(ex);
+                throw;
             }
             finally
             {
@@ -800,6 +803,7 @@ namespace Zensavo.Services
 
             var windowsByPlanTemplate = new Dictionary<string, List<EvnoLio.Window>>();
             var storyIdsByPlanTemplate = new Dictionary<string, HashSet<string>>();
+            var layersByPlanTemplate = new Dictionary<string, List<Layer>>();
 
             // Scale is measured against the standard definition's width. The 900 mm fallback
             // applies only when that definition is missing.
@@ -827,6 +831,9 @@ namespace Zensavo.Services
                 if (!storyIdsByPlanTemplate.ContainsKey(planTemplateId))
                     storyIdsByPlanTemplate[planTemplateId] = new HashSet<string>();
                 storyIdsByPlanTemplate[planTemplateId].Add(storyId);
+                if (!layersByPlanTemplate.ContainsKey(planTemplateId))
+                    layersByPlanTemplate[planTemplateId] = new List<Layer>();
+                layersByPlanTemplate[planTemplateId].Add(subLayer);
 
                 var rhinoObjects = _rhinoDoc.Objects.FindByLayer(subLayer);
 
@@ -896,13 +903,16 @@ namespace Zensavo.Services
                 {
                     AnalyticsHelper.Track("upload_windows", null);
                     actionIds.Add(await SyncHelper.UpdatePlanTemplates(_state.Variant.Id, modifiedTemplates, RhinoHelper.PluginConfig));
-                    LayerHelper.DeleteAllObjectsOnSubLayers(_rhinoDoc, windowsLayer);
+                    // Only the layers whose windows were sent are cleared.
+                    foreach (var template in modifiedTemplates)
+                        foreach (var layer in layersByPlanTemplate[template.Id]) LayerHelper.DeleteAllObjectsOnLayer(_rhinoDoc, layer);
                 }
             }
             catch (Exception ex)
             {
                 LogHelper.Debug("UploadWindows: " + ex.Message, "[Zensavo] ");
                 Logging.CaptureException(ex);
+                throw;
             }
             finally
             {
