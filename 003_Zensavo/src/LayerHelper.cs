@@ -290,8 +290,8 @@ namespace Zensavo
             {
                 var layerForSafe = FindZensavoLayer(rhinoDoc);
                 if (layerForSafe == null) layerForSafe = FindZensavoObjectLayer(rhinoDoc);
-                // When the fallback is the layer being deleted, layer index 0 is used instead.
-                if (layerForSafe.Id == layer.Id)
+                // When there is no fallback, or it is the layer being deleted, layer index 0 is used instead.
+                if (layerForSafe == null || layerForSafe.Id == layer.Id)
                 {
                     layerForSafe = rhinoDoc.Layers.FindIndex(0);
                 }

@@ -165,6 +165,8 @@ namespace Zensavo.Tests
             Assert.True(Count(kept.Name + "::building mass") >= 1);
 
             HostSession.LoadVariant();
+            // The user was drawing on a Zensavo layer.
+            HostEto.Run(() => Doc.Layers.SetCurrentLayerIndex(Doc.Layers.FindByFullPath("Zensavo::building mass", -1), true));
             HostSession.Run("click Unlink file and remove Data");
             Assert.Null(ZensavoPanelState.Current.Variant);
             Assert.DoesNotContain(Doc.Layers, l => !l.IsDeleted && (l.FullPath == "Zensavo" || l.FullPath.StartsWith("Zensavo::")));
