@@ -167,7 +167,9 @@ namespace Zensavo.Tests
             HostSession.LoadVariant();
             // The user was drawing on a Zensavo layer.
             HostEto.Run(() => Doc.Layers.SetCurrentLayerIndex(Doc.Layers.FindByFullPath("Zensavo::building mass", -1), true));
+            var unlinked = Doc.Layers.Count(l => !l.IsDeleted && l.Name.StartsWith("Zensavo Unlinked "));
             HostSession.Run("click Unlink file and remove Data");
+            Assert.Equal(unlinked, Doc.Layers.Count(l => !l.IsDeleted && l.Name.StartsWith("Zensavo Unlinked ")));
             Assert.Null(ZensavoPanelState.Current.Variant);
             Assert.DoesNotContain(Doc.Layers, l => !l.IsDeleted && (l.FullPath == "Zensavo" || l.FullPath.StartsWith("Zensavo::")));
             Assert.DoesNotContain(Doc.InstanceDefinitions, d => !d.IsDeleted && d.Name.StartsWith("Zensavo Building Position"));
