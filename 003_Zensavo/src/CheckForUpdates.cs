@@ -52,9 +52,9 @@ namespace Zensavo
             Yak.Version[] allVersions = await Client.Version.GetAll(zensavoPluginName);
             sw.Stop();
             LogHelper.Debug($"Getting list of all versions from Yak server finished in {sw.ElapsedMilliseconds}ms", "[Zensavo] ");
-            // Keeps only pre-releases when includePreRelease is true and only stable releases when
-            // it is false, so the two sets never mix.
-            allVersions = allVersions.Where(v => v.Prerelease == includePreRelease).ToArray();
+            // Pre-releases are kept only when includePreRelease is true; stable releases are always
+            // kept.
+            allVersions = allVersions.Where(v => includePreRelease || !v.Prerelease).ToArray();
             List<string> allVersionsList = new List<string>();
             foreach (var item in allVersions)
             {
@@ -64,8 +64,7 @@ namespace Zensavo
             // A plain string sort would put "1.10.0" before "1.9.0", which is why the
             // natural-order comparer is used.
             allVersionsList.Sort(new AlphaNumericComparator<string>());
-            // Last() throws InvalidOperationException when no version of the requested kind
-            // exists.
+            // Last() throws InvalidOperationException when no version of the kept kinds exists.
             string latestVersion = allVersionsList.Last();
 
             var selectLatestVersion = allVersions.Where(v => v.Number == latestVersion);
