@@ -24,12 +24,14 @@ namespace Zensavo
             Assembly assembly = Assembly.GetExecutingAssembly();
             // Resource names are the default namespace plus the folder path, so renaming the file
             // or folder breaks this lookup.
-            var stream = assembly.GetManifestResourceStream("Zensavo.EmbeddedResources.doorDefinitions.json");
-            var reader = new StreamReader(stream);
-            var doorDefinitionsJson = reader.ReadToEnd();
+            using (var stream = assembly.GetManifestResourceStream("Zensavo.EmbeddedResources.doorDefinitions.json"))
+            using (var reader = new StreamReader(stream))
+            {
+                var doorDefinitionsJson = reader.ReadToEnd();
 
-            // Converting the door definition file to a dictionary 
-            return JsonConvert.DeserializeObject<Dictionary<string, DoorDefinition>>(doorDefinitionsJson, new GeometryBaseConverter());
+                // Converting the door definition file to a dictionary 
+                return JsonConvert.DeserializeObject<Dictionary<string, DoorDefinition>>(doorDefinitionsJson, new GeometryBaseConverter());
+            }
         }
 
         public static Dictionary<string, WindowDefinition> GetWindowDefinitions()
