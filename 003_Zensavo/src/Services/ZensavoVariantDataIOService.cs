@@ -121,9 +121,9 @@ namespace Zensavo.Services
             // signal to the tags that we are updating rhino and they should ignore selection changes
             _state.IsWritingToRhino = true;
 
-            // The writing flag is cleared after the catch, not in a finally block. An exception is
-            // logged and swallowed, so the flag still resets. An early return inside the try (no
-            // Zensavo layer, or null output data) leaves the flag set to true.
+            // The writing flag is cleared in the finally block, so an exception (logged and
+            // swallowed) or an early return inside the try (no Zensavo layer, or null output data)
+            // still resets it.
             try
             {
                 var zensavoLayer = LayerHelper.FindZensavoLayer(_rhinoDoc);
@@ -218,8 +218,10 @@ namespace Zensavo.Services
             {
                 Logging.CaptureException(ex);
             }
-
-            _state.IsWritingToRhino = false;
+            finally
+            {
+                _state.IsWritingToRhino = false;
+            }
         }
 
         /// <summary>
@@ -281,12 +283,10 @@ namespace Zensavo.Services
                     LayerHelper.storyWallsUploadLayerName, false);
             }
 
-            // The polylines are written only after this check, so when story walls are turned off,
-            // nothing collected above is added to the document.
-            if (storyWallsUploadLayer == null) return;
-
             // An upload sublayer is created for every story, including stories with no story-scope
-            // segments.
+            // segments, when story walls are turned on; the polylines collected above are written
+            // below either way.
+            if (storyWallsUploadLayer != null)
             foreach (var story in stories)
             {
                 var layerName = story.Id;
@@ -411,19 +411,22 @@ namespace Zensavo.Services
 
                 label += "Stories: " + (totalStories + 1) + Environment.NewLine;
 
-                // buildingMesh can still be null here if the matched building's mesh did not
-                // convert.
-                var boundingBox = buildingMesh.GetBoundingBox(true);
-                double buildingMaxZ = boundingBox.Max.Z;
-                double buildingMinZ = boundingBox.Min.Z;
-                double buildingHeight = buildingMaxZ - buildingMinZ;
-                label += "Height: " + UnitHelper.FormatHeight(buildingHeight);
-
-                if (label != "")
+                // buildingMesh is null here if the matched building's mesh did not convert; that
+                // building then gets no height and no overlay label, and its block is still built.
+                if (buildingMesh != null)
                 {
-                    ZensavoPanelState.Current?.ViewportOverlay.BuildingTextAdd(label, inputGroup.Id);
-                    ZensavoPanelState.Current?.ViewportOverlay.BuildingPointsAdd(
-                        GetPointAboveBuilding(buildingMesh, centerPoint, ViewportOverlayConduit.HeightAboveBuilding));
+                    var boundingBox = buildingMesh.GetBoundingBox(true);
+                    double buildingMaxZ = boundingBox.Max.Z;
+                    double buildingMinZ = boundingBox.Min.Z;
+                    double buildingHeight = buildingMaxZ - buildingMinZ;
+                    label += "Height: " + UnitHelper.FormatHeight(buildingHeight);
+
+                    if (label != "")
+                    {
+                        ZensavoPanelState.Current?.ViewportOverlay.BuildingTextAdd(label, inputGroup.Id);
+                        ZensavoPanelState.Current?.ViewportOverlay.BuildingPointsAdd(
+                            GetPointAboveBuilding(buildingMesh, centerPoint, ViewportOverlayConduit.HeightAboveBuilding));
+                    }
                 }
 
                 // order units by story
@@ -453,10 +456,10 @@ namespace Zensavo.Services
                             return rhinoPolyline.ToPolylineCurve();
                         });
 
-                        // This default is used only when the story has no recorded height. For
-                        // example, 3000 mm − 500 mm = 2500 mm, and after the slab is taken off
-                        // again below, the extrusion is 2000 mm.
-                        double storyHeight = UnitHelper.GetMmValueInRhinoUnits(3000) - SlabHeight;
+                        // This default of 3000 mm is used only when the story has no recorded
+                        // height; after the slab is taken off below, the extrusion is 2500 mm, as
+                        // for a recorded 3000 mm story.
+                        double storyHeight = UnitHelper.GetMmValueInRhinoUnits(3000);
                         if (storyHeightMap.ContainsKey(unit.StoryId)) { storyHeight = storyHeightMap[unit.StoryId]; }
 
                         double extrusionHeight = storyHeight - SlabHeight;
@@ -794,8 +797,7 @@ namespace Zensavo.Services
         /// <summary>
         /// The first building tied to the group id wins, even if its mesh does not convert.
         /// Otherwise, the first building whose mesh contains the point is chosen. buildingMesh
-        /// keeps the last converted mesh, so after a miss it can hold a mesh from a building that
-        /// was not chosen.
+        /// holds the mesh of the building last tested, or null when that mesh does not convert.
         /// </summary>
         private static void FindBuildingMesh(Point3d centerPoint, InputGroup inputGroup, List<Building> buildingList, 
             ref string buildingId, ref Mesh buildingMesh)
@@ -809,6 +811,7 @@ namespace Zensavo.Services
                     {
                         buildingMesh = mesh; 
                     }
+                    else buildingMesh = null;
                     buildingId = building.Id;
                     break;
                 }
@@ -819,6 +822,7 @@ namespace Zensavo.Services
                     {
                         buildingMesh = mesh;
                     }
+                    else buildingMesh = null;
                
                     if (buildingMesh == null) continue;
 
