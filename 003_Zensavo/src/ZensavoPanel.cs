@@ -314,8 +314,8 @@ namespace Zensavo
             // compute is reported as failed.
             waitingForProcessingStartTimer = new Timer(processingTimeout) { AutoReset = false };
             waitingForProcessingStartTimer.Elapsed += OnNoProcessStartSignalReceived;
-            // The login timers are static, so each new panel adds another handler to the same
-            // timers.
+            // The login timers are static; each panel adds its handlers here and removes them in
+            // Dispose.
             _pollTimer.Elapsed += PollLogin;
             _timeoutTimer.Elapsed += TimeOutPoll;
             StartListeningForRhinoObjectChanges();
@@ -1138,11 +1138,13 @@ namespace Zensavo
 
         /// <summary>
         /// Runs on a timer thread; each empty result starts the one-second one-shot poll again, so
-        /// polls never overlap.
+        /// polls never overlap. A poll that fails to reach the server counts as an empty result.
         /// </summary>
         private async void PollLogin(object sender, ElapsedEventArgs e)
         {
-            var pollResult = await SyncHelper.PollSSO(RhinoHelper.PluginConfig);
+            string pollResult = null;
+            try { pollResult = await SyncHelper.PollSSO(RhinoHelper.PluginConfig); }
+            catch (Exception ex) { EvnoLio.Logging.CaptureException(ex); }
             if (pollResult == null || pollResult == "")
             {
                 if (_timeoutTimer.Enabled)
@@ -1874,9 +1876,11 @@ namespace Zensavo
         {
             _state.ViewportOverlay.Enabled = false;
             activeRhinoDoc.Views.Redraw();
-            // The static document handlers are removed before disposal, so they cannot hold on to
-            // a disposed panel.
+            // The static document and login timer handlers are removed before disposal, so they
+            // cannot hold on to a disposed panel.
             StopListeningForRhinoObjectChanges();
+            _pollTimer.Elapsed -= PollLogin;
+            _timeoutTimer.Elapsed -= TimeOutPoll;
             base.Dispose(disposing);
         }
         static DynamicLayout GetDefaultTabLayout()

@@ -115,8 +115,13 @@ app.MapGet("/v1/auth/callback", (string code, string state) =>
     return Results.Content("<html><body><h1>Signed in</h1><p>You can close this window and return to Rhino.</p></body></html>", "text/html");
 });
 
-app.MapGet("/v1/auth/code", (string state) =>
+// Test hook (POST /test/drop_code_poll "true"/"false"): while on, the sign-in poll's connection is dropped, as a network failure would.
+var dropCodePoll = false;
+app.MapPost("/test/drop_code_poll", async (HttpContext ctx) => { dropCodePoll = (await new StreamReader(ctx.Request.Body).ReadToEndAsync()).Trim() == "true"; return Results.Ok(); });
+
+app.MapGet("/v1/auth/code", (string state, HttpContext ctx) =>
 {
+    if (dropCodePoll) { ctx.Abort(); return Results.Empty; }
     lock (S.Gate)
         return Results.Json(new { code = state != null && S.StateCodes.TryGetValue(state, out var c) ? c : null });
 });
