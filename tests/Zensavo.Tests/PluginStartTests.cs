@@ -54,6 +54,7 @@ namespace Zensavo.Tests
         [Fact]
         public void UpdateCheckOffersTheNewestReleaseWhetherStableOrPreRelease()
         {
+            HostSession.SignIn(); // the About tab shows once signed in
             var sources = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "stable-source-" + Guid.NewGuid().ToString("N"))).FullName;
             File.WriteAllText(Path.Combine(sources, "zensavo-2.2.0-rh8_0-any.yak"), "");
             var panel = (ZensavoPanel)Panels.GetPanel(ZensavoPanel.PanelId);
