@@ -1,15 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using EvnoLio;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Rhino;
 using Rhino.UI;
 using Rhino.UI.EtoHost;
@@ -131,14 +127,12 @@ namespace Zensavo.Tests
         public void LoadVariantWritesTheZensavoLayersLinksTheFileAndALaterStartRestoresIt()
         {
             HostSession.SignIn();
-            HostSession.Run("click Advanced", "check Work with story walls = off");
             var variant = OtherVariant();
             Load(variant);
             var state = ZensavoPanelState.Current;
             Assert.Equal(variant, state.Variant.Name);
             Assert.Contains("Button \"Sync\"", HostSession.Screen);
-            // Wall segments are drawn with "Work with story walls" off too.
-            foreach (var layer in new[] { "building mass", "custom geometry", "site boundary", "building interior block::wall segments" })
+            foreach (var layer in new[] { "building mass", "custom geometry", "site boundary" })
                 Assert.True(CountWithSublayers("Zensavo::" + layer) >= 1, layer + " is empty");
             Assert.Equal(1, Count("Zensavo::building interior block"));
             var block = Doc.InstanceDefinitions.Single(d => !d.IsDeleted && d.Name == "Zensavo Building Positiong1");
@@ -174,51 +168,6 @@ namespace Zensavo.Tests
             HostSession.Run("answer No", "wait All synced with Zensavo!");
             Assert.Equal(masses, Count("Zensavo::building mass"));
             Assert.Contains("Label \"All synced with Zensavo!\"", HostSession.Screen);
-        }
-
-        [Fact]
-        public void EditsAreTrackedAfterARefreshFromTheWebAppWhileTheZensavoLayerWasRenamed()
-        {
-            HostSession.LoadVariant("Option B");
-            var root = LayerHelper.FindZensavoLayer(Doc);
-            var state = ZensavoPanelState.Current;
-            try
-            {
-                HostSession.Run("click Advanced", "check Auto receive changes from web app = on");
-                if (HostEto.PendingMessageBox != null) HostSession.Run("answer No");
-                HostSession.Run("wait All synced with Zensavo!");
-                HostEto.Run(() => root.Name = "Zensavo renamed");
-                var outputs = state.OutputVariantData;
-                var building = ((List<Building>)GrasshopperTests.ServerValue("outputs/buildings")).Single();
-                SendFromWebApp("updateBuildingName", new { buildingId = building.Id, name = building.Name });
-                Assert.True(HostEto.WaitUntil(() => state.OutputVariantData != outputs, RhinoHost.Host.Timeout));
-                HostSession.Run("show");
-                HostEto.Run(() => root.Name = "Zensavo");
-
-                var mass = Doc.Objects.FindByLayer(Doc.Layers.First(l => !l.IsDeleted && l.FullPath == "Zensavo::building mass"))[0];
-                HostEto.Run(() => Doc.Objects.Delete(mass, true, true));
-                Assert.Contains("There are changes to sync", HostSession.Run("click Project", "show"));
-            }
-            finally
-            {
-                HostEto.Run(() => root.Name = "Zensavo");
-                HostSession.Run("click Advanced", "check Auto receive changes from web app = off");
-                HostSession.LoadVariant("Option B");
-            }
-        }
-
-        /// <summary>An action sent as the web app sends it: the same user, another client instance.</summary>
-        static void SendFromWebApp(string type, object payload)
-        {
-            var plugin = RhinoHelper.PluginConfig;
-            using (var http = new HttpClient())
-            {
-                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthHelper.GetAuthenticatedUserAsync(plugin).Result.AccessToken);
-                http.DefaultRequestHeaders.Add("x-amz-meta-client-instance-id", "web-app");
-                var url = $"https://{plugin.GetSetting("ApiBaseUrl")}/v1/variants/{ZensavoPanelState.Current.Variant.Id}/action_upload_url?clientInstanceId=web-app";
-                var upload = (string)JObject.Parse(http.GetStringAsync(url).Result)["actionUploadUrl"];
-                http.PutAsync(upload, new StringContent(JsonConvert.SerializeObject(new { type, payload }), System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-            }
         }
 
         [Fact]

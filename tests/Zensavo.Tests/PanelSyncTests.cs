@@ -214,6 +214,37 @@ namespace Zensavo.Tests
         }
 
         [Fact]
+        public void EditsAreTrackedAfterARefreshFromTheWebAppWhileTheZensavoLayerWasRenamed()
+        {
+            HostSession.LoadVariant("Option B");
+            var root = LayerHelper.FindZensavoLayer(Doc);
+            var state = ZensavoPanelState.Current;
+            try
+            {
+                HostSession.Run("click Advanced", "check Auto receive changes from web app = on");
+                if (HostEto.PendingMessageBox != null) HostSession.Run("answer No");
+                HostSession.Run("wait All synced with Zensavo!");
+                HostEto.Run(() => root.Name = "Zensavo renamed");
+                var outputs = state.OutputVariantData;
+                var building = ((List<Building>)GrasshopperTests.ServerValue("outputs/buildings")).Single();
+                SendFromWebApp("updateBuildingName", new { buildingId = building.Id, name = building.Name });
+                Assert.True(HostEto.WaitUntil(() => state.OutputVariantData != outputs, RhinoHost.Host.Timeout));
+                HostSession.Run("show");
+                HostEto.Run(() => root.Name = "Zensavo");
+
+                var mass = Doc.Objects.FindByLayer(Doc.Layers.First(l => !l.IsDeleted && l.FullPath == "Zensavo::building mass"))[0];
+                HostEto.Run(() => Doc.Objects.Delete(mass, true, true));
+                Assert.Contains("There are changes to sync", HostSession.Run("click Project", "show"));
+            }
+            finally
+            {
+                HostEto.Run(() => root.Name = "Zensavo");
+                HostSession.Run("click Advanced", "check Auto receive changes from web app = off");
+                HostSession.LoadVariant("Option B");
+            }
+        }
+
+        [Fact]
         public void ARefreshFromTheWebAppKeepsOneCopyOfEachStorysWallSegments()
         {
             HostSession.LoadVariant("Option B");
