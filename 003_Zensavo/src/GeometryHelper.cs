@@ -349,14 +349,17 @@ namespace Zensavo
                         break;
                     }
 
-                    var zensavoGeometryBase = ToZensavoGeometry(rhinoObject);
-                    if (zensavoGeometryBase == null)
+                    // Curves go through the list path, so an arc or circle becomes Bezier spans.
+                    foreach (var zensavoGeometryBase in rhinoObject is InstanceObject ? new List<Api.Geometry.GeometryBase> { ToZensavoGeometry(rhinoObject) } : ToZensavoGeometries(rhinoObject))
                     {
-                        continue; // ignore invalid objects
-                    }
-                    zensavoGeometryBase.LayerFullPath = layerFullPath;
+                        if (zensavoGeometryBase == null)
+                        {
+                            continue; // ignore invalid objects
+                        }
+                        zensavoGeometryBase.LayerFullPath = layerFullPath;
 
-                    definition.BlockGeometries.Add(zensavoGeometryBase);
+                        definition.BlockGeometries.Add(zensavoGeometryBase);
+                    }
                 }
                 // Add throws on a duplicate name, so block names must be unique among exported
                 // definitions.
@@ -386,18 +389,21 @@ namespace Zensavo
 
             foreach (var rhinoObject in instanceObject.GetSubObjects())
             {
-                var zensavoGeometryBase = ToZensavoGeometry(rhinoObject);
-                if (zensavoGeometryBase == null)
+                // Curves go through the list path, as in GetDefinitions.
+                foreach (var zensavoGeometryBase in rhinoObject is InstanceObject ? new List<Api.Geometry.GeometryBase> { ToZensavoGeometry(rhinoObject) } : ToZensavoGeometries(rhinoObject))
                 {
-                    continue;
+                    if (zensavoGeometryBase == null)
+                    {
+                        continue;
+                    }
+
+                    zensavoGeometryBase.BlockInstanceId = guid.ToString();
+                    // The layer is looked up in the active document, not the one that owns the
+                    // instance.
+                    zensavoGeometryBase.LayerFullPath = RhinoDoc.ActiveDoc.Layers.FindIndex(rhinoObject.Attributes.LayerIndex).FullPath;
+
+                    blockInstance.BlockInstanceGeometries.Add(zensavoGeometryBase);
                 }
-
-                zensavoGeometryBase.BlockInstanceId = guid.ToString();
-                // The layer is looked up in the active document, not the one that owns the
-                // instance.
-                zensavoGeometryBase.LayerFullPath = RhinoDoc.ActiveDoc.Layers.FindIndex(rhinoObject.Attributes.LayerIndex).FullPath;
-
-                blockInstance.BlockInstanceGeometries.Add(zensavoGeometryBase);
             }
 
             return blockInstance;

@@ -128,8 +128,6 @@ namespace Zensavo
             ImportLayerName = _importLayerName + DateTime.Now.ToString("yyyy-MM-dd HH:mm");
 
             LogHelper.Debug($"Import2d starting", "[Zensavo] ");
-            uint undoRecord = rhinoDoc.BeginUndoRecord("Import2d");
-
             var variantDataInfo = await SyncHelper.FetchManifestData(variant.Id, RhinoHelper.PluginConfig);
             var totalCount = DATA_PATHS.Length;
             // Reports one step out of DATA_PATHS.Length for the manifest fetch before any data
@@ -143,6 +141,9 @@ namespace Zensavo
             var planObjects = planObjectsList.GroupBy(planObject => planObject.Id)
                 .ToDictionary(g => g.Key, g => g.First());
 
+            // Begun once the downloads are done, so a failed download leaves no open record and
+            // edits made meanwhile stay out of it.
+            uint undoRecord = rhinoDoc.BeginUndoRecord("Import2d");
             // Raised while objects are written to the document and lowered on every exit path
             // below, including the early return.
             ZensavoPanelState.Current.IsWritingToRhino = true;
@@ -173,6 +174,7 @@ namespace Zensavo
             catch (Exception ex)
             {
                 Logging.CaptureException(ex);
+                UIThreadHelper.ShowError(ex.Message, "Import 2D failed");
             }
             ZensavoPanelState.Current.IsWritingToRhino = false;
             rhinoDoc.EndUndoRecord(undoRecord);

@@ -41,11 +41,13 @@ namespace Zensavo
             ImportLayerName = _importLayerName + DateTime.Now.ToString("yyyy-MM-dd HH:mm");
 
             LogHelper.Debug($"Import3d starting");
-            var undoRecord = rhinoDoc.BeginUndoRecord("Import3d");
             var variantDataInfo = await SyncHelper.FetchManifestData(variant.Id, RhinoHelper.PluginConfig);
             var totalCount = DATA_PATHS.Length;
             onProgress(Convert.ToInt32(1.0 / totalCount * 100));
             var variantData = await DownloadVariantData(variantDataInfo, onProgress);
+            // Begun once the downloads are done, so a failed download leaves no open record and
+            // edits made meanwhile stay out of it.
+            var undoRecord = rhinoDoc.BeginUndoRecord("Import3d");
             // Set only around the document writes, so code that reads the flag sees true while
             // objects are being added; it is reset after the catch even when a Create step throws.
             ZensavoPanelState.Current.IsWritingToRhino = true;
@@ -60,9 +62,10 @@ namespace Zensavo
             }
             catch (Exception ex)
             {
-                // An exception here stops the remaining Create steps, but the undo record is still
-                // closed and the view redrawn.
+                // An exception here stops the remaining Create steps and is shown, but the undo
+                // record is still closed and the view redrawn.
                 Logging.CaptureException(ex);
+                UIThreadHelper.ShowError(ex.Message, "Import 3D failed");
             }
             ZensavoPanelState.Current.IsWritingToRhino = false;
             rhinoDoc.EndUndoRecord(undoRecord);
@@ -104,6 +107,7 @@ namespace Zensavo
                 }
 
                 var brep = ZensavoMeshToRhinoBrep(wall.Mesh as Api.Geometry.Mesh, rhinoDoc.ModelAbsoluteTolerance);
+                if (brep == null) continue;
                 rhinoDoc.Objects.Add(brep, atts);
             }
         }
@@ -119,6 +123,7 @@ namespace Zensavo
             foreach (var floor in floors)
             {
                 var brep = ZensavoMeshToRhinoBrep(floor.Mesh, rhinoDoc.ModelAbsoluteTolerance);
+                if (brep == null) continue;
                 rhinoDoc.Objects.Add(brep, new Rhino.DocObjects.ObjectAttributes
                 {
                     LayerIndex = parentLayer.Index

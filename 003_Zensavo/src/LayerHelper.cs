@@ -726,13 +726,13 @@ namespace Zensavo
         public static void WriteInputsGroupsToRhinoLayer(RhinoDoc rhinoDoc, VariantData groups, Layer subLayer, Dictionary<string, VariantData> outputVariantData, Project project)
         {
             var inputGroups = (List<InputGroup>)groups.Value;
-            var buildings = (List<Building>)outputVariantData["outputs/buildings"]?.Value;
-            // Groups with buildings come first in building order, then the remaining groups, so
-            // instance creation follows building order.
-            var joinedBuildings = buildings.Join(inputGroups, b => b.InputGroupId, ig => ig.Id, (b, ig) => ig).ToList();
-            joinedBuildings.AddRange(inputGroups.Except(joinedBuildings));
+            var buildings = (List<Building>)outputVariantData["outputs/buildings"]?.Value ?? new List<Building>();
             if (inputGroups != null)
             {
+                // Groups with buildings come first in building order, then the remaining groups, so
+                // instance creation follows building order.
+                var joinedBuildings = buildings.Join(inputGroups, b => b.InputGroupId, ig => ig.Id, (b, ig) => ig).ToList();
+                joinedBuildings.AddRange(inputGroups.Except(joinedBuildings));
                 foreach (var inputGroup in joinedBuildings)
                 {
                     // Groups without a location get no instance.
@@ -912,9 +912,11 @@ namespace Zensavo
             if (subLayers != null)
                 foreach (var subLayerGroup in subLayers)
                 {
-                    // If the child layer does not exist, the index is -1 and the indexer does not
-                    // return a usable layer.
-                    var subLayer = rhinoDoc.Layers[rhinoDoc.Layers.FindByFullPath(layer.FullPath + "::" + subLayerGroup.Name, -1)];
+                    // A group with no child layer, such as a redirected one, holds no instanced
+                    // geometry and is skipped.
+                    var subLayerIndex = rhinoDoc.Layers.FindByFullPath(layer.FullPath + "::" + subLayerGroup.Name, -1);
+                    if (subLayerIndex == -1) continue;
+                    var subLayer = rhinoDoc.Layers[subLayerIndex];
                     AddInstancedGeometry(rhinoDoc, subLayerGroup, subLayer, blockInstanceGeometries);
                 }
         }
@@ -1272,9 +1274,9 @@ namespace Zensavo
                     LogHelper.Debug("CreateStoryWallUploadLayers: StoryId malformed " + story.Id, "[Zensavo] ");
                     continue;
                 }
-                // An id missing from the building map makes this indexer throw. The windows
-                // version falls back to the raw id instead.
-                string buildingName = buildingIdNameMap[storyIdParts[0]];
+                // An id missing from the building map falls back to the raw id, as in the windows
+                // version.
+                string buildingName = buildingIdNameMap.ContainsKey(storyIdParts[0]) ? buildingIdNameMap[storyIdParts[0]] : storyIdParts[0];
                 string storyName = storyIdParts[1];
                 FindOrCreateSubLayer(activeRhinoDoc, layerSettings, storyUploadLayer, buildingName + "-" + storyName, false, true);
             }

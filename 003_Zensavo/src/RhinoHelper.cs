@@ -232,10 +232,19 @@ namespace Zensavo
                     int instanceIndex = FindInstanceDefinition(parentBlockName);
                     rhinoDoc.Objects.AddInstanceObject(instanceIndex, instanceReference.Xform, attributes);
                 }
-                else
+                else if (rhinoGeometry is Line line)
                 {
-                    // Any other type goes to a GeometryBase cast. A plain Line struct or a List
-                    // from a multipolygon would throw here.
+                    rhinoDoc.Objects.AddCurve(new LineCurve(line), attributes);
+                }
+                else if (rhinoGeometry is List<object> polylines)
+                {
+                    // A polygon or multipolygon converts to the list of its polylines.
+                    WriteRhinoGeometriesToLayer(rhinoDoc, polylines, layer);
+                }
+                else if (rhinoGeometry != null)
+                {
+                    // Any other type goes to a GeometryBase cast. A wall without mesh converts to
+                    // null and is skipped.
                     rhinoDoc.Objects.Add((GeometryBase)rhinoGeometry, attributes);
                 }
             }
@@ -485,27 +494,15 @@ namespace Zensavo
             {
                 if (geometry is Block blockDefinition)
                 {
-                    var blockGeometries = ConvertZensavoGeometryToRhinoGeometries(blockDefinition.BlockGeometries);
                     var blockRhinoGeometries = new List<GeometryBase>();
-                    foreach (var curveGeometry in blockGeometries)
-                    {
-                        if (curveGeometry is GeometryBase curveGeometryBase)
-                        {
-                            blockRhinoGeometries.Add(curveGeometryBase);
-                        }
-                        else if (curveGeometry is Rhino.Geometry.Polyline polyline)
-                        {
-                            blockRhinoGeometries.Add(polyline.ToPolylineCurve());
-                        }
-                        else Api.Logging.CaptureWarning("ConvertZensavoGeometryToRhinoGeometries: Unknown geometry type " + curveGeometry?.GetType() + " in block definition " + blockDefinition?.BlockName);
-                    }
                     // Assign properties to layer
                     var blockObjectProperties = new List<ObjectAttributes>();
-                    // Attributes are collected only for geometries with a LayerFullPath, so this
-                    // list can be shorter than blockRhinoGeometries and its entries may not line
-                    // up with the geometries they were meant for.
+                    // Each geometry is converted on its own and its attributes are added once for
+                    // every piece it gives, so both lists stay aligned; a geometry without a
+                    // LayerFullPath goes to the current layer.
                     foreach (var blockGeometry in blockDefinition.BlockGeometries)
                     {
+                        var blockObjectAttributes = new ObjectAttributes { LayerIndex = RhinoDoc.ActiveDoc.Layers.CurrentLayerIndex };
                         if (blockGeometry.LayerFullPath != null)
                         {
                             int layerIndex = RhinoDoc.ActiveDoc.Layers.FindByFullPath(blockGeometry.LayerFullPath, -1);
@@ -513,9 +510,25 @@ namespace Zensavo
                             {
                                 LogHelper.Debug("Layer not found " + blockGeometry.LayerFullPath, "[Zensavo] ");
                             }
-                            // A layer index of -1 is still added here, so the attributes list
-                            // stays one entry per geometry that has a layer path.
-                            blockObjectProperties.Add(new ObjectAttributes { LayerIndex = layerIndex });
+                            // A layer index of -1 is still used here.
+                            blockObjectAttributes.LayerIndex = layerIndex;
+                        }
+                        foreach (var curveGeometry in ConvertZensavoGeometryToRhinoGeometries(new List<Api.Geometry.GeometryBase> { blockGeometry }))
+                        {
+                            if (curveGeometry is GeometryBase curveGeometryBase)
+                            {
+                                blockRhinoGeometries.Add(curveGeometryBase);
+                            }
+                            else if (curveGeometry is Rhino.Geometry.Polyline polyline)
+                            {
+                                blockRhinoGeometries.Add(polyline.ToPolylineCurve());
+                            }
+                            else
+                            {
+                                Api.Logging.CaptureWarning("ConvertZensavoGeometryToRhinoGeometries: Unknown geometry type " + curveGeometry?.GetType() + " in block definition " + blockDefinition?.BlockName);
+                                continue;
+                            }
+                            blockObjectProperties.Add(blockObjectAttributes);
                         }
                     }
 

@@ -8,8 +8,9 @@ namespace Zensavo
     public static class UnitHelper
     {
         /// <summary>
-        /// Divisor from drawing units to the height display unit: feet and metres 1, centimetres
-        /// 100, everything else including no document 1000, so 3500 millimetres displays as 3.5 m.
+        /// Divisor from drawing units to the height display unit: feet and metres 1, decimetres 10,
+        /// centimetres 100, inches 1000 / 25.4, everything else including no document 1000, so 3500
+        /// millimetres displays as 3.5 m.
         /// </summary>
         internal static double GetUnitHeightModifier()
         {
@@ -28,6 +29,14 @@ namespace Zensavo
                 else if (RhinoDoc.ActiveDoc.ModelUnitSystem == UnitSystem.Centimeters)
                 {
                     return 100.0;
+                }
+                else if (RhinoDoc.ActiveDoc.ModelUnitSystem == UnitSystem.Decimeters)
+                {
+                    return 10.0;
+                }
+                else if (RhinoDoc.ActiveDoc.ModelUnitSystem == UnitSystem.Inches)
+                {
+                    return 1000.0 / 25.4;
                 }
                 else
                 {

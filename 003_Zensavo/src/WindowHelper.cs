@@ -79,7 +79,7 @@ namespace Zensavo
             var location = new Point3d(window.Location[0], window.Location[1], heightValue);
             var direction = new Vector3d(window.Direction[0], window.Direction[1], window.Direction[2]);
 
-            var scaleTransform = Transform.Scale(location, window.Scale);
+            var scaleTransform = Transform.Scale(location, window.Scale == 0 ? 1.0 : window.Scale);
             var psi = Transform.Rotation(Vector3d.XAxis, direction, location);
             var posTransform = Transform.Translation(location.X, location.Y, location.Z);
             // Composed as scale, then rotation about the location, then translation by the
@@ -114,9 +114,9 @@ namespace Zensavo
         /// <returns>窗户的3D几何体列表</returns>
         public static List<GeometryBase> GetWindow3DGeometry(Window window)
         {
-            // 如果窗户定义不存在，返回默认几何体
+            // Without a definition there is no geometry to fall back on, so nothing is returned.
             if (!WindowDefinitions.ContainsKey(window.DefinitionId))
-                return GetWindowGeometry(window);
+                return new List<GeometryBase>();
 
             var definition = WindowDefinitions[window.DefinitionId];
 
