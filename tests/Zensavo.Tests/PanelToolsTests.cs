@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -86,6 +87,61 @@ namespace Zensavo.Tests
             var tree = NewestTree("Zensavo 3d Import ");
             foreach (var layer in new[] { "floors", "walls::stories", "walls::units", "balconies::Balcony" })
                 Assert.True(Count(tree + "::" + layer) > 0, layer + " is empty");
+        }
+
+        [Fact]
+        public void BuildingHeightsShowInMetresInDecimetreDocuments()
+        {
+            HostSession.LoadVariant();
+            Func<string> height = () => System.Text.RegularExpressions.Regex.Match(HostSession.Run("redraw"), @"Height: [^\s""]+").Value;
+            var inMillimetres = height();
+            Assert.EndsWith("m", inMillimetres);
+            try
+            {
+                HostSession.Run("units Decimeters", "click Advanced", "click Force Reload");
+                HostSession.FinishLoad();
+                Assert.Equal(inMillimetres, height());
+            }
+            finally
+            {
+                HostSession.Run("units Millimeters", "click Advanced", "click Force Reload");
+                HostSession.FinishLoad();
+            }
+        }
+
+        [Fact]
+        public void HelpersKeepWindowsLayerContentBlockLayersAndGroupsWithoutBuildings()
+        {
+            // A window with scale 0 (unset) keeps its size; one with an unknown definition has no 3D geometry.
+            var window = new EvnoLio.Window { DefinitionId = "standard", Location = new double[] { 0, 0, 0 }, Direction = new double[] { 0, 1, 0 }, Scale = 0 };
+            Assert.Equal(1200, WindowHelper.GetWindowGeometry(window).Single().GetBoundingBox(true).Diagonal.Length, 3);
+            window.DefinitionId = "unknown";
+            Assert.Empty(WindowHelper.GetWindow3DGeometry(window));
+
+            HostEto.Run(() =>
+            {
+                var name = "Rules " + Guid.NewGuid().ToString("N").Substring(0, 6);
+                var layer = Doc.Layers[Doc.Layers.Add(name, System.Drawing.Color.Black)];
+                var polyline = new EvnoLio.Geometry.Polyline { points = Rectangle(300, 200).Select(p => new[] { p.X, p.Y, p.Z }).ToArray() };
+
+                // A line and a polygon are drawn, a wall without mesh is skipped.
+                var lines = new VariantData { Type = "array<polyline>", Value = new List<EvnoLio.Geometry.GeometryBase> {
+                    new EvnoLio.Geometry.Line { points = new[] { new double[] { 0, 0, 0 }, new double[] { 100, 0, 0 } } },
+                    new EvnoLio.Geometry.Polygon(polyline) } };
+                var walls = new VariantData { Type = "array<wall>", Value = new List<Wall> { new Wall() } };
+                RhinoHelper.WriteRhinoGeometriesToLayer(Doc, RhinoHelper.ConvertVariantDataToRhinoGeometries(lines).Concat(RhinoHelper.ConvertVariantDataToRhinoGeometries(walls)).ToList(), layer);
+                Assert.Equal(2, Doc.Objects.FindByLayer(layer).Length);
+
+                // A block member without a layer path does not shift the next member's layer.
+                var inner = Doc.Layers[Doc.Layers.Add(new Layer { Name = "inner", ParentLayerId = layer.Id })];
+                RhinoHelper.ConvertZensavoGeometryToRhinoGeometries(new List<EvnoLio.Geometry.GeometryBase> { new EvnoLio.Geometry.BlockDefinition { BlockName = name,
+                    BlockGeometries = new List<EvnoLio.Geometry.GeometryBase> { new EvnoLio.Geometry.Polyline { points = new[] { new double[] { 0, 0, 0 }, new double[] { 100, 0, 0 } } }, new EvnoLio.Geometry.Polyline { points = polyline.points, LayerFullPath = inner.FullPath } } } });
+                Assert.Equal(inner.Index, Doc.InstanceDefinitions.Find(name).GetObjects().Single(o => o.Geometry is PolylineCurve p && p.PointCount == 5).Attributes.LayerIndex);
+
+                // Groups are written when the buildings output is empty.
+                LayerHelper.WriteInputsGroupsToRhinoLayer(Doc, new VariantData { Value = new List<InputGroup> { new InputGroup { Id = name } } }, layer,
+                    new Dictionary<string, VariantData> { { "outputs/buildings", null } }, null);
+            });
         }
 
         [Fact]
