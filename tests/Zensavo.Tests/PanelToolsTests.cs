@@ -90,6 +90,39 @@ namespace Zensavo.Tests
         }
 
         [Fact]
+        public void ContextBlocksSyncTheirInstancesAndTheirArcs()
+        {
+            HostSession.LoadVariant("Option B");
+            var name = "Kiosk " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Func<GeometryBase[], string> block = geometry =>
+            {
+                var file = new File3dm();
+                file.Settings.ModelUnitSystem = UnitSystem.Millimeters;
+                file.AllLayers.Add(new Layer { Name = "Zensavo" });
+                file.AllLayers.Add(new Layer { Name = "context", ParentLayerId = file.AllLayers.FindName("Zensavo", Guid.Empty).Id });
+                var context = new ObjectAttributes { LayerIndex = file.AllLayers.FindName("context", file.AllLayers.FindName("Zensavo", Guid.Empty).Id).Index };
+                var idef = file.AllInstanceDefinitions.Add(name + geometry.Length, "", "", "", Point3d.Origin, geometry, geometry.Select(g => context));
+                file.Objects.AddInstanceObject(idef, Transform.Translation(5000, 0, 0), context);
+                var path = Path.Combine(Dir, name + geometry.Length + ".3dm");
+                file.Write(path, 7);
+                return path;
+            };
+            Func<string, EvnoLio.Geometry.GeometryGroup> syncAndRead = file =>
+            {
+                HostSession.Run("Import " + file, "click Project", "click Sync", "wait All synced with Zensavo!");
+                return (EvnoLio.Geometry.GeometryGroup)GrasshopperTests.ServerValue("inputs/context");
+            };
+
+            // The context's redirected centerline group has no layer under the context layer.
+            var synced = syncAndRead(block(new GeometryBase[] { new PolylineCurve(Rectangle(800, 600)) }));
+            Assert.Contains(synced.BlockInstances, i => i.BlockName == name + 1);
+            // An arc in a block converts as on a layer, to Bezier spans.
+            synced = syncAndRead(block(new GeometryBase[] { new PolylineCurve(Rectangle(800, 600)), new ArcCurve(new Circle(400)) }));
+            Assert.Contains(synced.BlockDefinitions[name + 2].BlockGeometries, g => g is EvnoLio.Geometry.BezierCurve);
+            HostSession.LoadVariant("Option B");
+        }
+
+        [Fact]
         public void BuildingHeightsShowInMetresInDecimetreDocuments()
         {
             HostSession.LoadVariant();
