@@ -151,6 +151,7 @@ namespace Zensavo.Tests
             window.DefinitionId = "unknown";
             Assert.Empty(WindowHelper.GetWindow3DGeometry(window));
 
+            _ = HostSession.Host; // installs the host's Eto platform
             HostEto.Run(() =>
             {
                 var name = "Rules " + Guid.NewGuid().ToString("N").Substring(0, 6);
