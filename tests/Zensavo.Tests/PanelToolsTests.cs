@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -86,6 +87,95 @@ namespace Zensavo.Tests
             var tree = NewestTree("Zensavo 3d Import ");
             foreach (var layer in new[] { "floors", "walls::stories", "walls::units", "balconies::Balcony" })
                 Assert.True(Count(tree + "::" + layer) > 0, layer + " is empty");
+        }
+
+        [Fact]
+        public void ContextBlocksSyncTheirInstancesAndTheirArcs()
+        {
+            HostSession.LoadVariant("Option B");
+            var name = "Kiosk " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Func<GeometryBase[], string> block = geometry =>
+            {
+                var file = new File3dm();
+                file.Settings.ModelUnitSystem = UnitSystem.Millimeters;
+                file.AllLayers.Add(new Layer { Name = "Zensavo" });
+                file.AllLayers.Add(new Layer { Name = "context", ParentLayerId = file.AllLayers.FindName("Zensavo", Guid.Empty).Id });
+                var context = new ObjectAttributes { LayerIndex = file.AllLayers.FindName("context", file.AllLayers.FindName("Zensavo", Guid.Empty).Id).Index };
+                var idef = file.AllInstanceDefinitions.Add(name + geometry.Length, "", "", "", Point3d.Origin, geometry, geometry.Select(g => context));
+                file.Objects.AddInstanceObject(idef, Transform.Translation(5000, 0, 0), context);
+                var path = Path.Combine(Dir, name + geometry.Length + ".3dm");
+                file.Write(path, 7);
+                return path;
+            };
+            Func<string, EvnoLio.Geometry.GeometryGroup> syncAndRead = file =>
+            {
+                HostSession.Run("Import " + file, "click Project", "click Sync", "wait All synced with Zensavo!");
+                return (EvnoLio.Geometry.GeometryGroup)GrasshopperTests.ServerValue("inputs/context");
+            };
+
+            // The context's redirected centerline group has no layer under the context layer.
+            var synced = syncAndRead(block(new GeometryBase[] { new PolylineCurve(Rectangle(800, 600)) }));
+            Assert.Contains(synced.BlockInstances, i => i.BlockName == name + 1);
+            // An arc in a block converts as on a layer, to Bezier spans.
+            synced = syncAndRead(block(new GeometryBase[] { new PolylineCurve(Rectangle(800, 600)), new ArcCurve(new Circle(400)) }));
+            Assert.Contains(synced.BlockDefinitions[name + 2].BlockGeometries, g => g is EvnoLio.Geometry.BezierCurve);
+            HostSession.LoadVariant("Option B");
+        }
+
+        [Fact]
+        public void BuildingHeightsShowInMetresInDecimetreDocuments()
+        {
+            HostSession.LoadVariant();
+            Func<string> height = () => System.Text.RegularExpressions.Regex.Match(HostSession.Run("redraw"), @"Height: [^\s""]+").Value;
+            var inMillimetres = height();
+            Assert.EndsWith("m", inMillimetres);
+            try
+            {
+                HostSession.Run("units Decimeters", "click Advanced", "click Force Reload");
+                HostSession.FinishLoad();
+                Assert.Equal(inMillimetres, height());
+            }
+            finally
+            {
+                HostSession.Run("units Millimeters", "click Advanced", "click Force Reload");
+                HostSession.FinishLoad();
+            }
+        }
+
+        [Fact]
+        public void HelpersKeepWindowsLayerContentBlockLayersAndGroupsWithoutBuildings()
+        {
+            // A window with scale 0 (unset) keeps its size; one with an unknown definition has no 3D geometry.
+            var window = new EvnoLio.Window { DefinitionId = "standard", Location = new double[] { 0, 0, 0 }, Direction = new double[] { 0, 1, 0 }, Scale = 0 };
+            Assert.Equal(1200, WindowHelper.GetWindowGeometry(window).Single().GetBoundingBox(true).Diagonal.Length, 3);
+            window.DefinitionId = "unknown";
+            Assert.Empty(WindowHelper.GetWindow3DGeometry(window));
+
+            _ = HostSession.Host; // installs the host's Eto platform
+            HostEto.Run(() =>
+            {
+                var name = "Rules " + Guid.NewGuid().ToString("N").Substring(0, 6);
+                var layer = Doc.Layers[Doc.Layers.Add(name, System.Drawing.Color.Black)];
+                var polyline = new EvnoLio.Geometry.Polyline { points = Rectangle(300, 200).Select(p => new[] { p.X, p.Y, p.Z }).ToArray() };
+
+                // A line and a polygon are drawn, a wall without mesh is skipped.
+                var lines = new VariantData { Type = "array<polyline>", Value = new List<EvnoLio.Geometry.GeometryBase> {
+                    new EvnoLio.Geometry.Line { points = new[] { new double[] { 0, 0, 0 }, new double[] { 100, 0, 0 } } },
+                    new EvnoLio.Geometry.Polygon(polyline) } };
+                var walls = new VariantData { Type = "array<wall>", Value = new List<Wall> { new Wall() } };
+                RhinoHelper.WriteRhinoGeometriesToLayer(Doc, RhinoHelper.ConvertVariantDataToRhinoGeometries(lines).Concat(RhinoHelper.ConvertVariantDataToRhinoGeometries(walls)).ToList(), layer);
+                Assert.Equal(2, Doc.Objects.FindByLayer(layer).Length);
+
+                // A block member without a layer path does not shift the next member's layer.
+                var inner = Doc.Layers[Doc.Layers.Add(new Layer { Name = "inner", ParentLayerId = layer.Id })];
+                RhinoHelper.ConvertZensavoGeometryToRhinoGeometries(new List<EvnoLio.Geometry.GeometryBase> { new EvnoLio.Geometry.BlockDefinition { BlockName = name,
+                    BlockGeometries = new List<EvnoLio.Geometry.GeometryBase> { new EvnoLio.Geometry.Polyline { points = new[] { new double[] { 0, 0, 0 }, new double[] { 100, 0, 0 } } }, new EvnoLio.Geometry.Polyline { points = polyline.points, LayerFullPath = inner.FullPath } } } });
+                Assert.Equal(inner.Index, Doc.InstanceDefinitions.Find(name).GetObjects().Single(o => o.Geometry is PolylineCurve p && p.PointCount == 5).Attributes.LayerIndex);
+
+                // Groups are written when the buildings output is empty.
+                LayerHelper.WriteInputsGroupsToRhinoLayer(Doc, new VariantData { Value = new List<InputGroup> { new InputGroup { Id = name } } }, layer,
+                    new Dictionary<string, VariantData> { { "outputs/buildings", null } }, null);
+            });
         }
 
         [Fact]
