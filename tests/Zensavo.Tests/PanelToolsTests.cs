@@ -99,8 +99,8 @@ namespace Zensavo.Tests
                 var file = new File3dm();
                 file.Settings.ModelUnitSystem = UnitSystem.Millimeters;
                 file.AllLayers.Add(new Layer { Name = "Zensavo" });
-                file.AllLayers.Add(new Layer { Name = "context", ParentLayerId = file.AllLayers.FindName("Zensavo", Guid.Empty).Id });
-                var context = new ObjectAttributes { LayerIndex = file.AllLayers.FindName("context", file.AllLayers.FindName("Zensavo", Guid.Empty).Id).Index };
+                file.AllLayers.Add(new Layer { Name = "custom geometry", ParentLayerId = file.AllLayers.FindName("Zensavo", Guid.Empty).Id });
+                var context = new ObjectAttributes { LayerIndex = file.AllLayers.FindName("custom geometry", file.AllLayers.FindName("Zensavo", Guid.Empty).Id).Index };
                 var idef = file.AllInstanceDefinitions.Add(name + geometry.Length, "", "", "", Point3d.Origin, geometry, geometry.Select(g => context));
                 file.Objects.AddInstanceObject(idef, Transform.Translation(5000, 0, 0), context);
                 var path = Path.Combine(Dir, name + geometry.Length + ".3dm");
