@@ -326,7 +326,7 @@ namespace Zensavo.Tests
         }
 
         [Fact]
-        public void LatestVersionTakesItsKindAndOrdersNumbersNaturally()
+        public void LatestVersionKeepsStableReleasesAndOrdersNumbersNaturally()
         {
             var sources = Directory.CreateDirectory(Path.Combine(Dir, "rules-source")).FullName;
             foreach (var version in new[] { "1.2.0", "1.9.0", "1.10.0", "1.9.0-pre5", "1.10.0-pre2", "1.10.0-pre10" })
@@ -338,6 +338,10 @@ namespace Zensavo.Tests
                 Assert.Equal("1.10.0", CheckForUpdates.GetLatestVersion(false).Result.Number);
                 Assert.Equal("1.10.0-pre10", CheckForUpdates.GetLatestVersion(true).Result.Number);
                 Assert.True(CheckForUpdates.IncludePreRelease()); // the build folder net48 is a developer version
+                // With pre-releases taken, a newer stable release is still offered.
+                File.WriteAllText(Path.Combine(sources, "zensavo-1.11.0-rh8_14-any.yak"), "");
+                ResetUpdateClient();
+                Assert.Equal("1.11.0", CheckForUpdates.GetLatestVersion(true).Result.Number);
             }
             finally
             {

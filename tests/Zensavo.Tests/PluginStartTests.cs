@@ -1,16 +1,12 @@
 using System;
-using System.IO;
 using System.Net.Http;
-using System.Reflection;
 using System.Text;
-using Eto.Forms;
 using Rhino.UI;
-using Rhino.UI.EtoHost;
 using Xunit;
 
 namespace Zensavo.Tests
 {
-    // Jobs R1 (load the plug-in), R2 (open the panel) and the update check of R14.
+    // Jobs R1 (load the plug-in) and R2 (open the panel).
     public class PluginStartTests
     {
         [Fact]
@@ -48,38 +44,6 @@ namespace Zensavo.Tests
             finally
             {
                 client.PostAsync("https://api.platform.example/test/min_plugin_version", new StringContent("0.0.0")).Wait();
-            }
-        }
-
-        [Fact]
-        public void UpdateCheckOffersTheNewestReleaseWhetherStableOrPreRelease()
-        {
-            HostSession.SignIn(); // the About tab shows once signed in
-            var sources = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "stable-source-" + Guid.NewGuid().ToString("N"))).FullName;
-            File.WriteAllText(Path.Combine(sources, "zensavo-2.2.0-rh8_0-any.yak"), "");
-            var panel = (ZensavoPanel)Panels.GetPanel(ZensavoPanel.PanelId);
-            Func<string> check = () =>
-            {
-                typeof(CheckForUpdates).GetField("_client", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-                HostEto.Run(() => panel.CheckForNewPluginVersion()).Wait();
-                HostSession.Run("click About*");
-                return HostSession.Screen;
-            };
-            HostSession.Run("sources " + sources);
-            try
-            {
-                // The developer build (net48) takes pre-releases too; with none published the stable release is offered.
-                Assert.Contains("Button \"Update to version 2.2.0\"", check());
-                // An older pre-release does not hide the newer stable release.
-                File.WriteAllText(Path.Combine(sources, "zensavo-2.1.0-pre1-rh8_0-any.yak"), "");
-                Assert.Contains("Button \"Update to version 2.2.0\"", check());
-            }
-            finally
-            {
-                HostSession.Run("sources ");
-                Rhino.ApplicationSettings.PackageManagerSettings.Sources = null;
-                typeof(CheckForUpdates).GetField("_client", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-                if (HostEto.Find("About*") is TabPage tab) HostEto.Run(() => tab.Text = "About");
             }
         }
     }
