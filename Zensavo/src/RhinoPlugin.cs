@@ -4,13 +4,10 @@ using Rhino.UI;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.IO;
-using Zensavo;
 using EvnoLio;
 using System.Drawing;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
-using Rhino.UI.Controls;
 
 namespace Zensavo
 {
@@ -32,7 +29,7 @@ namespace Zensavo
             // Resource lookup is by exact manifest name; a null stream here makes the Icon
             // constructor throw before the panel is registered.
             var stream = assembly.GetManifestResourceStream("RhinoPlugin.EmbeddedResources.logo.ico");
-            var icon = new System.Drawing.Icon(stream);
+            var icon = new Icon(stream);
 
             Panels.RegisterPanel(this, typeof(ZensavoPanel), "Zensavo", icon);
 
@@ -54,7 +51,7 @@ namespace Zensavo
             }
         }
 
-        protected override Rhino.PlugIns.LoadReturnCode OnLoad(ref string errorMessage)
+        protected override LoadReturnCode OnLoad(ref string errorMessage)
         {
             string dirPath = "";
             // Sentry.dll is loaded before any reporting starts; a failure can only go to the local
@@ -78,10 +75,8 @@ namespace Zensavo
 
             TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 
-            var pathFromName = PlugIn.PathFromName(Name);
-            var location2 = Assembly.GetExecutingAssembly().Location;
-            LogHelper.Debug("RhinoPlugin.OnLoad: Plugin.PathFromName(this.Name)= " + pathFromName, "[Zensavo] ");
-            LogHelper.Debug("RhinoPlugin.OnLoad: Assembly.GetExecutingAssembly()= " + location2, "[Zensavo] ");
+            LogHelper.Debug("RhinoPlugin.OnLoad: Plugin.PathFromName(this.Name)= " + PlugIn.PathFromName(Name), "[Zensavo] ");
+            LogHelper.Debug("RhinoPlugin.OnLoad: Assembly.GetExecutingAssembly()= " + Assembly.GetExecutingAssembly().Location, "[Zensavo] ");
 
             LoadPanel();
 
