@@ -307,7 +307,7 @@ public class StoryComponent : ZensavoDataPackageReciever
 
         // The edge row index doubles as the key into Guides, as a string: edge 3 is looked up
         // under "3".
-        for (int i = 0, njoin = edges.GetLength(0); i < njoin; i++)
+        for (int i = 0, edgeCount = edges.GetLength(0); i < edgeCount; i++)
         {
             // v1 and v2 index into Vertices, and each vertex is read as an x, y, z triple.
             int v1 = edges[i, 0], v2 = edges[i, 1];
