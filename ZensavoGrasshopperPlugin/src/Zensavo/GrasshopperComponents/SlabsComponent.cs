@@ -14,7 +14,7 @@ namespace Zensavo.GrasshopperComponents
     public class SlabsComponent : ZensavoDataPackageReciever
     {
         static readonly string slabsMeshName = "Slabs Meshes";
-        static readonly string connectionStories = "outputs/stories";
+        static readonly string storiesPath = "outputs/stories";
         protected override string ComponentHelp => "One branch per story, " + storyStructureDescription + ". Holes are already cut where spaces are marked as cutting through the slab, so a stair or lift void appears in the mesh rather than having to be subtracted here." +
             "<br/><br/>If the output is empty, generate the variant in Zensavo first.";
         public SlabsComponent()
@@ -25,7 +25,7 @@ namespace Zensavo.GrasshopperComponents
         public override Guid ComponentGuid => new Guid("B125F9CD-0E36-4992-AE57-F5A42FDB6359");
         protected override Bitmap Icon => GrasshopperHelper.GetEmbeddedResource("Zensavo.EmbeddedResources.slabs.png");
 
-        public override List<string> VariantData => new List<string> { connectionStories };
+        public override List<string> VariantData => new List<string> { storiesPath };
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
 
@@ -37,7 +37,7 @@ namespace Zensavo.GrasshopperComponents
             // Returns without output when there is no package, no stories entry, or data of
             // another type.
             if (zensavoDataPackage != null && zensavoDataPackage.VariantData != null)
-                if (zensavoDataPackage.VariantData.ContainsKey(connectionStories) && zensavoDataPackage.VariantData[connectionStories] is VariantData variantData && variantData.Value is List<Api.Story> stories)
+                if (zensavoDataPackage.VariantData.ContainsKey(storiesPath) && zensavoDataPackage.VariantData[storiesPath] is VariantData variantData && variantData.Value is List<Api.Story> stories)
                 {
                     var outputs = GetFloorMeshes(stories, path);
                     DA.SetDataTree(Params.IndexOfOutputParam(slabsMeshName), outputs);
