@@ -23,7 +23,7 @@ namespace Zensavo.GrasshopperComponents
         private static readonly string idName = "Id";
         private static readonly string planeName = "Plane";
         static readonly string connectionPath = "outputs/plan_object_instances";
-        static readonly string planobjectTemplatePath = ZensavoComponent.planobjectTemplatePath;
+        static readonly string planObjectTemplatesPath = ZensavoComponent.planObjectTemplatesPath;
 
         public override Guid ComponentGuid { get => new Guid("3FD61569-A99F-4E67-B206-38B43FF4CB50"); }
 
@@ -44,7 +44,7 @@ namespace Zensavo.GrasshopperComponents
 
         protected override Bitmap Icon => GrasshopperHelper.GetEmbeddedResource("Zensavo.EmbeddedResources.object position.png");
 
-        public override List<string> VariantData => new List<string> { connectionPath, planobjectTemplatePath };
+        public override List<string> VariantData => new List<string> { connectionPath, planObjectTemplatesPath };
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
@@ -58,7 +58,7 @@ namespace Zensavo.GrasshopperComponents
                 return;
 
             var variantDataObjects = zensavoDataPackage.VariantData[connectionPath];
-            var planObjects = zensavoDataPackage.VariantData[planobjectTemplatePath].Value as List<FurnitureObject>;
+            var planObjects = zensavoDataPackage.VariantData[planObjectTemplatesPath].Value as List<FurnitureObject>;
             // Several instances can share a template, so grouping by Id keeps one template per
             // key; ToDictionary on the raw list would throw on the first repeated Id.
             Dictionary<string, FurnitureObject> planObjectLookup = planObjects.GroupBy(planObject => planObject.Id).ToDictionary(g => g.Key, g => g.First());

@@ -18,7 +18,7 @@ namespace Zensavo.GrasshopperComponents
         /// <summary>Variant-wide outer wall width; the package holds it as a double in mm.</summary>
         public static readonly string outerWallWidthsPath = "inputs/outer_wall_width";
         /// <summary>The project's plan object templates, as a List of FurnitureObject.</summary>
-        public static readonly string planobjectTemplatePath = "project/plan_object_templates";
+        public static readonly string planObjectTemplatesPath = "project/plan_object_templates";
 
         /// <summary>The name of the wire that carries a ZensavoDataPackage, on this output and on every input that reads it.</summary>
         public static readonly string zensavoDataName = "Zensavo Data";

@@ -57,7 +57,7 @@ namespace Zensavo.GrasshopperComponents
 
         private VariantData Fetch(string path, IPluginConfiguration plugin)
         {
-            if (path == ZensavoComponent.planobjectTemplatePath)
+            if (path == ZensavoComponent.planObjectTemplatesPath)
             {
                 var projectId = Project?.Id ?? Variant.ProjectId;
                 var templates = Task.Run(() => SyncHelper.FetchPlanObjectTemplate(projectId, plugin)).Result;
