@@ -99,9 +99,8 @@ namespace Zensavo.GrasshopperComponents
                     var rotationTransform =  Transform.Rotation(Math.PI/2, position);
                     if (planObjectInstance.IsFlipped) rotationTransform = Transform.Rotation(-Math.PI / 2, position);
 
-                    var translation2 = Transform.Translation(directionVector);
                     var yAxis = position;
-                    yAxis.Transform(translation2);
+                    yAxis.Transform(translation);
                     yAxis.Transform(rotationTransform);
 
                     // The Plane constructor takes the origin and a point on each axis, not axis
