@@ -79,10 +79,10 @@ namespace Zensavo.GrasshopperComponents
             if (!zensavoDataPackage.VariantData.ContainsKey(connectionPath))
                 return;
 
-            var variant = zensavoDataPackage.VariantData[connectionPath];
+            var variantData = zensavoDataPackage.VariantData[connectionPath];
             // A value of another type turns into null here, and the loop in VariantToDataTree
             // would then throw on it.
-            var windowList = variant.Value as List<Window>;
+            var windowList = variantData.Value as List<Window>;
 
             // Every window goes to the one incoming branch path, so with several packages each
             // variant's windows stay in their own branch.
@@ -134,7 +134,6 @@ namespace Zensavo.GrasshopperComponents
         private double CalculateWindowWidth(Window window)
         {
             var windowDefinitionId = window.DefinitionId;
-            var window_scale = window.Scale;
 
             // An unknown definition id throws and stops the whole solve instead of skipping that
             // window.
@@ -143,7 +142,7 @@ namespace Zensavo.GrasshopperComponents
 
             var windowDefinition = WindowHelper.WindowDefinitions[windowDefinitionId];
 
-            var scale = window_scale;
+            var scale = window.Scale;
             // A scale of zero counts as unscaled, so a definition 1200 wide with scale 0 gives
             // 1200, and with scale 1.5 gives 1800.
             if (scale == 0)
