@@ -124,7 +124,7 @@ namespace Zensavo.GrasshopperComponents
                 string variantIdPrefix = GetVariantIdPrefix(branchPath);
                 // Keyed by exact width, so stories sharing a width go in one request; 250 and
                 // 250.0 share a key, but 250 and 250.0000001 make two requests.
-                var widthsByWallWidth = new Dictionary<double, List<string>>();
+                var storyIdsByWidth = new Dictionary<double, List<string>>();
                 foreach (GH_Path storyPath in storyIds.Paths)
                 {
                     var ids = storyIds.get_Branch(storyPath).OfType<GH_String>().ToList();
@@ -149,14 +149,14 @@ namespace Zensavo.GrasshopperComponents
                         // stories is sent.
                         if (!IsPositive(parent, width)) return null;
 
-                        if (!widthsByWallWidth.ContainsKey(width)) widthsByWallWidth.Add(width, new List<string>());
-                        widthsByWallWidth[width].Add(storyId);
+                        if (!storyIdsByWidth.ContainsKey(width)) storyIdsByWidth.Add(width, new List<string>());
+                        storyIdsByWidth[width].Add(storyId);
                     }
                 }
 
                 // Weight is the number of stories in the request, so a width shared by three
                 // stories weighs 3.
-                return widthsByWallWidth.Select(kv => new VariantDataWrapper
+                return storyIdsByWidth.Select(kv => new VariantDataWrapper
                 {
                     VariantData = new StoryOuterWallWidthPayLoad
                     {
