@@ -78,7 +78,7 @@ public class StoryWallUploadComponent : ZensavoUploader
 
         public override List<VariantDataWrapper> ConvertToVariantData(GH_Path branchPath)
         {
-            var castedParent = Parent as StoryWallUploadComponent;
+            var parent = Parent as StoryWallUploadComponent;
             var variantDataWrappers = new List<VariantDataWrapper>();
 
             // Only ids carrying this branch's variant prefix are handled. Ids belonging to other
@@ -94,9 +94,9 @@ public class StoryWallUploadComponent : ZensavoUploader
                 .Select(d => StripVariantPrefix(variantIdPrefix, ((GH_Goo<string>)d).Value))
                 .ToList();
 
-            foreach (var idBranch in ids.Paths)
+            foreach (var idPath in ids.Paths)
             {
-                var idGoo = ids.get_DataItem(idBranch, 0) as GH_String;
+                var idGoo = ids.get_DataItem(idPath, 0) as GH_String;
                 if (idGoo == null || !idGoo.Value.StartsWith(variantIdPrefix))
                     continue;
 
@@ -104,7 +104,7 @@ public class StoryWallUploadComponent : ZensavoUploader
 
                 // The cast gives null when the path is absent from the Walls tree. That is what
                 // triggers the single-branch fallback below.
-                var wallCurves = walls.get_Branch(idBranch) as List<IGH_GeometricGoo>;
+                var wallCurves = walls.get_Branch(idPath) as List<IGH_GeometricGoo>;
                 // A single wall set drives every story; otherwise paths must already line up.
                 if (wallCurves == null && walls.Paths.Count == 1)
                     wallCurves = walls.Branches[0];
@@ -112,11 +112,11 @@ public class StoryWallUploadComponent : ZensavoUploader
                 if (wallCurves == null)
                     wallCurves = new List<IGH_GeometricGoo>();
 
-                var wallSeparators = separators.get_Branch(idBranch) as List<IGH_GeometricGoo>;
+                var wallSeparators = separators.get_Branch(idPath) as List<IGH_GeometricGoo>;
                 if (wallSeparators == null && separators.Paths.Count == 1)
                     wallSeparators = separators.Branches[0];
 
-                var widths = wallWidths.get_Branch(idBranch) as List<GH_String>;
+                var widths = wallWidths.get_Branch(idPath) as List<GH_String>;
                 if (widths == null && wallWidths.Paths.Count == 1)
                     widths = wallWidths.Branches[0];
 
@@ -130,14 +130,14 @@ public class StoryWallUploadComponent : ZensavoUploader
                     // separators are read), aborts the branch like an oversized width.
                     if (!double.TryParse(widthGoo.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var width))
                     {
-                        castedParent.Errors.Add((string.Format("Wall width must be a number in mm with a dot decimal separator (got {0})", widthGoo.Value), GH_RuntimeMessageLevel.Error));
+                        parent.Errors.Add((string.Format("Wall width must be a number in mm with a dot decimal separator (got {0})", widthGoo.Value), GH_RuntimeMessageLevel.Error));
                         return null;
                     }
                     if (width > MaxWallWidthMm)
                     {
                         // A single oversized width aborts the whole branch. Returning null
                         // discards walls already gathered for earlier stories too.
-                        castedParent.Errors.Add((string.Format("Wall width cannot exceed {0}mm (got {1}mm)", MaxWallWidthMm, width), GH_RuntimeMessageLevel.Error));
+                        parent.Errors.Add((string.Format("Wall width cannot exceed {0}mm (got {1}mm)", MaxWallWidthMm, width), GH_RuntimeMessageLevel.Error));
                         return null;
                     }
 
@@ -209,16 +209,15 @@ public class StoryWallUploadComponent : ZensavoUploader
                 // cleared first and the new ones survive.
                 if (removeWalls)
                 {
-                    var storyIds2 = new List<string> { storyId };
                     var removeStoryPlansPayload = new RemoveStoryPlansPayload()
                     {
-                        StoryPlans = storyIds2
+                        StoryPlans = new List<string> { storyId }
                     };
                     var removeStoryPlansWrapper = new VariantDataWrapper()
                     {
                         VariantData = removeStoryPlansPayload,
                         VariantDataPath = "N/A",
-                        VariantDataType = "removeStoryPlans",
+                        VariantDataType = removeStoryPlansDataType,
                         Weight = 0
                     };
                     variantDataWrappers.Add(removeStoryPlansWrapper);

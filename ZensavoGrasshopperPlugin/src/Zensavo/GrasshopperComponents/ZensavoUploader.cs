@@ -37,7 +37,7 @@ namespace Zensavo.GrasshopperComponents
     {
         /// <summary>The action type of wall guide segment uploads (WallService sends them as addStoryWalls).</summary>
         protected static readonly string uploadWallGuideSegmentsDataType = "addStoryWalls";
-        private static readonly string removeStoryPlansDataType = "removeStoryPlans";
+        protected static readonly string removeStoryPlansDataType = "removeStoryPlans";
 
         private GH_Structure<IGH_Goo> zensavoData = new GH_Structure<IGH_Goo>();
 
