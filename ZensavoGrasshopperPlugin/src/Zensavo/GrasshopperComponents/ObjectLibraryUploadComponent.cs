@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using EvnoLio;
 using EvnoLio.Geometry;
-using Zensavo.GrasshopperComponents;
 using Zensavo.GrasshopperPlugin;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
@@ -100,7 +99,7 @@ namespace Zensavo.GrasshopperComponents
         /// </summary>
         protected static List<Organization> organizations;
 
-        public ObjectLibraryUploadWorker(GH_Component _parent) : base(_parent)
+        public ObjectLibraryUploadWorker(GH_Component parent) : base(parent)
         {
         }
 
@@ -212,10 +211,10 @@ namespace Zensavo.GrasshopperComponents
         {
             // Object 2d is required and read at the Name path with no fallback. A mismatched tree
             // structure gives this object no shapes rather than borrowing another branch.
-            IList shape2da = shape2ds.get_Branch(path) ?? new List<IGH_GeometricGoo>();
+            IList shape2dBranch = shape2ds.get_Branch(path) ?? new List<IGH_GeometricGoo>();
             List<GeometryBase> shapes2d = new List<GeometryBase>();
 
-            foreach (var shape2d in shape2da)
+            foreach (var shape2d in shape2dBranch)
             {
                 var shape = shape2d as IGH_GeometricGoo;
                 if (shape != null)
