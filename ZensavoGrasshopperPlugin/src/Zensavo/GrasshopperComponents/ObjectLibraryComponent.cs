@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using EvnoLio;
 using EvnoLio.Geometry;
-using Zensavo.GrasshopperComponents;
 using Zensavo.GrasshopperPlugin;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
@@ -125,8 +124,7 @@ namespace Zensavo.GrasshopperComponents
 
                 // Blocking on the task is acceptable here because DoWork already runs on the async
                 // worker thread, not the Grasshopper UI thread.
-                Task refreshTask = RefreshObjectLibrary();
-                refreshTask.Wait();
+                RefreshObjectLibrary().Wait();
 
                 var objectsToProcess = new List<FurnitureObject>();
                 // these two filters to keep ourselves from having to download a lot of object data
