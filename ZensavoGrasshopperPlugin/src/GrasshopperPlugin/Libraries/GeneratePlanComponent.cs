@@ -771,7 +771,7 @@ namespace GrasshopperPlugin.Libraries
                     else
                     {
                         // Snap span ends lying within one model unit of an edge end onto that end.
-                        double absTolFrac = edgeLen > 2.3283064365386963E-10 ? 1.0 / edgeLen : 0.0;
+                        double absTolFrac = edgeLen > RhinoMath.ZeroTolerance ? 1.0 / edgeLen : 0.0;
                         for (int k = 0; k < spans.Count; k++)
                         {
                             double ct0 = spans[k].T0;
@@ -948,7 +948,7 @@ namespace GrasshopperPlugin.Libraries
                 double edgeLength = edge.Length;
                 // An edge this short has no usable direction to divide by, so it takes no
                 // classifier interval at all.
-                if (edgeLength < 2.3283064365386963E-10) return false;
+                if (edgeLength < RhinoMath.ZeroTolerance) return false;
                 var u = edge.Direction / edgeLength;
 
                 var cs = classify.From;
@@ -962,12 +962,12 @@ namespace GrasshopperPlugin.Libraries
                 if (edge.DistanceTo(cs, false) > coincide) return false;
                 if (edge.DistanceTo(ce, false) > coincide) return false;
 
-                var cdir2 = ce - cs;
-                double cdir2Len = cdir2.Length;
+                var classifierVector = ce - cs;
+                double classifierLength = classifierVector.Length;
                 // A classifier whose two ends coincide has no direction to compare with the edge,
                 // so it matches nothing.
-                if (cdir2Len < 2.3283064365386963E-10) return false;
-                var cdir = cdir2 / cdir2Len;
+                if (classifierLength < RhinoMath.ZeroTolerance) return false;
+                var cdir = classifierVector / classifierLength;
                 double cross = u.X * cdir.Y - u.Y * cdir.X;
                 // Only the X and Y parts enter this cross product, so parallelism is judged in
                 // plan view. The bound is at least 0.02, which is about 1.15 degrees of
@@ -989,12 +989,12 @@ namespace GrasshopperPlugin.Libraries
 
                 // An interval is taken only when the overlap covers at least half of whichever is shorter,
                 // the classifier or the edge.
-                double shorter = Math.Min(cdir2Len, edgeLength);
+                double shorter = Math.Min(classifierLength, edgeLength);
                 // A 400-long classifier on a 3000-long edge needs at least 200 of overlap. A
                 // 3000-long classifier on a 400-long edge needs at least 200 as well, since the
                 // shorter of the two sets the bar. This keeps a classifier that merely grazes a
                 // neighbouring edge at a corner from marking that edge.
-                if (overlap < 0.5 * shorter) return false;
+                if (overlap < MinOverlapFraction * shorter) return false;
 
                 t0 = lo;
                 t1 = hi;
