@@ -317,7 +317,7 @@ namespace GrasshopperPlugin.Libraries
 
             private AdjacentSegment[] ClassifySegments(Polyline boundsPolyline)
             {
-                var builders = new List<AdjacentSegment>();
+                var segments = new List<AdjacentSegment>();
 
                 var classified = new List<(Line line, SegmentClassification kind)>();
                 int entranceCount = 0, outerCount = 0;
@@ -357,18 +357,18 @@ namespace GrasshopperPlugin.Libraries
                     switch (kind)
                     {
                         case SegmentClassification.Entrance:
-                            builders.Add(AdjacentSegment.Entrance(from, to));
+                            segments.Add(AdjacentSegment.Entrance(from, to));
                             break;
                         case SegmentClassification.Outer:
-                            builders.Add(AdjacentSegment.Outer(from, to));
+                            segments.Add(AdjacentSegment.Outer(from, to));
                             break;
                         default:
-                            builders.Add(AdjacentSegment.Simple(from, to));
+                            segments.Add(AdjacentSegment.Simple(from, to));
                             break;
                     }
                 }
 
-                return builders.ToArray();
+                return segments.ToArray();
             }
 
             /// <summary>
