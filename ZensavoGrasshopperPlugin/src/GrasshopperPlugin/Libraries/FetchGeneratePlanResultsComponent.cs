@@ -15,7 +15,7 @@ namespace GrasshopperPlugin.Libraries
     public class FetchGeneratePlanResultsComponent : GH_AsyncComponent
     {
         public override Guid ComponentGuid => new Guid("B2D8F4C3-91A6-4E7B-83C5-6F1D9A2E5B8A");
-        protected override System.Drawing.Bitmap Icon => Zensavo.GrasshopperPlugin.GrasshopperHelper.GetEmbeddedResource(@"Zensavo.EmbeddedResources.plan_library.png");
+        protected override Bitmap Icon => GrasshopperHelper.GetEmbeddedResource(@"Zensavo.EmbeddedResources.plan_library.png");
 
         private const int PollIntervalMs = 1000;
         private const int MaxConsecutiveErrors = 5;
@@ -32,7 +32,7 @@ namespace GrasshopperPlugin.Libraries
         public FetchGeneratePlanResultsComponent()
           : base("Fetch Generate Plan Results", "Fetch Gen Plan",
               "Polls a generate-plan job until completion, then outputs all generated plan templates with scores and counts.",
-              "Zensavo", Zensavo.GrasshopperPlugin.ZensavoCategories.Libraries.ToString())
+              "Zensavo", ZensavoCategories.Libraries.ToString())
         {
             BaseWorker = new FetchGeneratePlanResultsWorker(this);
         }
@@ -255,7 +255,7 @@ namespace GrasshopperPlugin.Libraries
 
                     try
                     {
-                        var task = SyncHelper.GetGeneratePlanJob(jobIdInput, Zensavo.RhinoHelper.PluginConfig);
+                        var task = SyncHelper.GetGeneratePlanJob(jobIdInput, RhinoHelper.PluginConfig);
                         task.Wait(CancellationToken);
                         job = task.Result;
                         // Only consecutive failures count. One successful poll resets the counter,
@@ -340,7 +340,7 @@ namespace GrasshopperPlugin.Libraries
                     // For the user scope, the signed-in user's Id is passed in the organizationId
                     // slot of the results request.
                     case "user":
-                        var userTask = AuthHelper.GetAuthenticatedUserAsync(Zensavo.RhinoHelper.PluginConfig);
+                        var userTask = AuthHelper.GetAuthenticatedUserAsync(RhinoHelper.PluginConfig);
                         userTask.Wait(CancellationToken);
                         organizationId = userTask.Result?.Id;
                         if (string.IsNullOrEmpty(organizationId))
@@ -356,7 +356,7 @@ namespace GrasshopperPlugin.Libraries
                         break;
                 }
 
-                var resultsTask = SyncHelper.GetGeneratePlanResults(jobIdInput, Zensavo.RhinoHelper.PluginConfig,
+                var resultsTask = SyncHelper.GetGeneratePlanResults(jobIdInput, RhinoHelper.PluginConfig,
                     limitInput, organizationId, scopeId);
                 resultsTask.Wait(CancellationToken);
                 // A null listing is treated as no results, giving empty output lists.
@@ -368,7 +368,7 @@ namespace GrasshopperPlugin.Libraries
                 var detailTasks = listedResults
                     .Select(listed => (listed?.PlanTemplate != null || string.IsNullOrEmpty(listed?.Id))
                         ? System.Threading.Tasks.Task.FromResult(listed)
-                        : SyncHelper.GetGeneratePlanResult(jobIdInput, listed.Id, Zensavo.RhinoHelper.PluginConfig))
+                        : SyncHelper.GetGeneratePlanResult(jobIdInput, listed.Id, RhinoHelper.PluginConfig))
                     .ToArray();
                 // The detail requests run concurrently, and this waits for all of them. If any one
                 // faults, the wait throws and DoWork's general catch reports it. The lists filled

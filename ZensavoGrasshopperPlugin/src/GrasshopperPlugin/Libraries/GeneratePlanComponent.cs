@@ -28,9 +28,9 @@ namespace GrasshopperPlugin.Libraries
     {
         public override Guid ComponentGuid => new Guid("E52DA65C-616E-4392-8620-0602EC0E08E8");
 
-        protected override Bitmap Icon => Zensavo.GrasshopperPlugin.GrasshopperHelper.GetEmbeddedResource("Zensavo.EmbeddedResources.plan_library.png");
+        protected override Bitmap Icon => GrasshopperHelper.GetEmbeddedResource("Zensavo.EmbeddedResources.plan_library.png");
 
-        protected override string HelpDescription => Zensavo.GrasshopperPlugin.GrasshopperHelper.BuildHelp(
+        protected override string HelpDescription => GrasshopperHelper.BuildHelp(
             Description,
             "<b>Inputs</b><br/>" +
             "Bounds takes a single closed planar curve, the outline of the unit to fill. " +

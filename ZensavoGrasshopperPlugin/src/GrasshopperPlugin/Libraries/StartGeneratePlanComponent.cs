@@ -202,7 +202,7 @@ namespace GrasshopperPlugin.Libraries
                 {
                     comp?.AddError(ex.ToString(), GH_RuntimeMessageLevel.Error);
                     GrasshopperHelper.WriteError("StartGeneratePlan error: " + ex);
-                    EvnoLio.Logging.CaptureException(ex);
+                    Logging.CaptureException(ex);
                 }
 
                 // This is also reached after a caught exception, so "submitted" only means the

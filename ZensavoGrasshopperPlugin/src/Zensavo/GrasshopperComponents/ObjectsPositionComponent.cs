@@ -52,7 +52,7 @@ namespace Zensavo.GrasshopperComponents
             pManager.AddGeometryParameter(planeName, "P", $"Placement plane of this instance, one per placed object {unitStructureDescription}", GH_ParamAccess.tree);
         }
 
-        internal override void SolveForPackageAndPath(IGH_DataAccess DA, ZensavoDataPackage zensavoDataPackage, Grasshopper.Kernel.Data.GH_Path path)
+        internal override void SolveForPackageAndPath(IGH_DataAccess DA, ZensavoDataPackage zensavoDataPackage, GH_Path path)
         {
             if (!zensavoDataPackage.VariantData.ContainsKey(connectionPath))
                 return;

@@ -138,7 +138,7 @@ namespace Zensavo.GrasshopperComponents
             // An unknown definition id throws and stops the whole solve instead of skipping that
             // window.
             if (!WindowHelper.WindowDefinitions.ContainsKey(windowDefinitionId))
-                throw new System.Exception("Unknown window type " + windowDefinitionId);
+                throw new Exception("Unknown window type " + windowDefinitionId);
 
             var windowDefinition = WindowHelper.WindowDefinitions[windowDefinitionId];
 
