@@ -23,7 +23,7 @@ namespace Zensavo.GrasshopperComponents
         private static readonly string idName = "Id";
         private static readonly string planeName = "Plane";
         static readonly string connectionPath = "outputs/plan_object_instances";
-        static readonly string planobjectTemplatePath = ZensavoComponent.planobjectTemplatePath;
+        static readonly string planObjectTemplatesPath = ZensavoComponent.planObjectTemplatesPath;
 
         public override Guid ComponentGuid { get => new Guid("3FD61569-A99F-4E67-B206-38B43FF4CB50"); }
 
@@ -44,7 +44,7 @@ namespace Zensavo.GrasshopperComponents
 
         protected override Bitmap Icon => GrasshopperHelper.GetEmbeddedResource("Zensavo.EmbeddedResources.object position.png");
 
-        public override List<string> VariantData => new List<string> { connectionPath, planobjectTemplatePath };
+        public override List<string> VariantData => new List<string> { connectionPath, planObjectTemplatesPath };
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
@@ -52,13 +52,13 @@ namespace Zensavo.GrasshopperComponents
             pManager.AddGeometryParameter(planeName, "P", $"Placement plane of this instance, one per placed object {unitStructureDescription}", GH_ParamAccess.tree);
         }
 
-        internal override void SolveForPackageAndPath(IGH_DataAccess DA, ZensavoDataPackage zensavoDataPackage, Grasshopper.Kernel.Data.GH_Path path)
+        internal override void SolveForPackageAndPath(IGH_DataAccess DA, ZensavoDataPackage zensavoDataPackage, GH_Path path)
         {
             if (!zensavoDataPackage.VariantData.ContainsKey(connectionPath))
                 return;
 
             var variantDataObjects = zensavoDataPackage.VariantData[connectionPath];
-            var planObjects = zensavoDataPackage.VariantData[planobjectTemplatePath].Value as List<FurnitureObject>;
+            var planObjects = zensavoDataPackage.VariantData[planObjectTemplatesPath].Value as List<FurnitureObject>;
             // Several instances can share a template, so grouping by Id keeps one template per
             // key; ToDictionary on the raw list would throw on the first repeated Id.
             Dictionary<string, FurnitureObject> planObjectLookup = planObjects.GroupBy(planObject => planObject.Id).ToDictionary(g => g.Key, g => g.First());
@@ -99,9 +99,8 @@ namespace Zensavo.GrasshopperComponents
                     var rotationTransform =  Transform.Rotation(Math.PI/2, position);
                     if (planObjectInstance.IsFlipped) rotationTransform = Transform.Rotation(-Math.PI / 2, position);
 
-                    var translation2 = Transform.Translation(directionVector);
                     var yAxis = position;
-                    yAxis.Transform(translation2);
+                    yAxis.Transform(translation);
                     yAxis.Transform(rotationTransform);
 
                     // The Plane constructor takes the origin and a point on each axis, not axis
