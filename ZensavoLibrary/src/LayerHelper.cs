@@ -278,7 +278,7 @@ namespace Zensavo
 
 
             // if we have layerSettings then check to see if we should delete this layer
-            if (layerSettings != null && !layerSettings.InUseOrPersietent(layer.FullPath))
+            if (layerSettings != null && !layerSettings.NeitherInUseNorPersistent(layer.FullPath))
                 return;
 
             // A purge can fail on the current layer. The fallback below moves the current layer
@@ -521,7 +521,7 @@ namespace Zensavo
                 {
                     continue;
                 }
-                if (layerSettings.InUseOrPersietent(child.FullPath))
+                if (layerSettings.NeitherInUseNorPersistent(child.FullPath))
                 {
                     DeleteLayer(rhinoDoc, child);
                 }

@@ -75,9 +75,9 @@ namespace Zensavo
             if (layerVisibility.ContainsKey(fullLayerPath))
                 return layerVisibility[fullLayerPath];
 
-            foreach (var outVisibilityKey in layerVisibility.Keys)
+            foreach (var visibilityKey in layerVisibility.Keys)
             {
-                if (fullLayerPath.StartsWith(outVisibilityKey + "::"))
+                if (fullLayerPath.StartsWith(visibilityKey + "::"))
                 {
                     return true;
                 }
@@ -100,7 +100,7 @@ namespace Zensavo
             }
         }
 
-        private void RestorLayerVisiblity(Rhino.DocObjects.Layer layer)
+        private void RestoreLayerVisibility(Rhino.DocObjects.Layer layer)
         {
             if (layerVisibility.ContainsKey(layer.FullPath)) layer.IsVisible = layerVisibility[layer.FullPath];
             SetPersistentVisibility(layer);
@@ -117,7 +117,7 @@ namespace Zensavo
         /// </summary>
         public void RestoreSublayerMetaData(Rhino.DocObjects.Layer layer)
         {
-            RestorLayerVisiblity(layer);
+            RestoreLayerVisibility(layer);
             RestoreLayerExpanded(layer);
             var subLayers = layer.GetChildren();
             if (subLayers != null && subLayers.Length > 0)
@@ -151,12 +151,12 @@ namespace Zensavo
             layerExpanded.Clear();
         }
 
-        public void AddExpanded(string layerName, bool visible)
+        public void AddExpanded(string layerName, bool expanded)
         {
             if (!layerExpanded.ContainsKey(layerName))
-                layerExpanded.Add(layerName, visible);
+                layerExpanded.Add(layerName, expanded);
             else
-                layerExpanded[layerName] = visible;
+                layerExpanded[layerName] = expanded;
         }
 
         internal void AddInUse(string fullPath)
@@ -173,7 +173,7 @@ namespace Zensavo
         /// <summary>
         /// Returns true only when the path is neither in use nor persistent.
         /// </summary>
-        internal bool InUseOrPersietent(string fullPath)
+        internal bool NeitherInUseNorPersistent(string fullPath)
         {
             if (layersInUse.Contains(fullPath))
                 return false;
