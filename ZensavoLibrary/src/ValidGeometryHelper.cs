@@ -31,7 +31,7 @@ namespace Zensavo
         /// </summary>
         private static readonly double _heightWarning = 300_000;
         private static readonly double _shortWarning = 2_000;
-        private static readonly double _toFarFromOrigin = 1_000_000;
+        private static readonly double _tooFarFromOrigin = 1_000_000;
         private static readonly double _minimumBoxesDistance = 5_000;
 
         public static double HeightWarning
@@ -42,9 +42,9 @@ namespace Zensavo
         {
             get => UnitHelper.GetMmValueInRhinoUnits(_shortWarning);
         }
-        public static double ToFarFromOrigin
+        public static double TooFarFromOrigin
         {
-            get => UnitHelper.GetMmValueInRhinoUnits(_toFarFromOrigin);
+            get => UnitHelper.GetMmValueInRhinoUnits(_tooFarFromOrigin);
         }
         public static double MinimumBoxesDistance
         {
@@ -217,11 +217,11 @@ namespace Zensavo
                 }
                 return false;
             }
-            var illigalObjectDefinitions = CheckObjectDefinitionsInsideZensavoLayers(rhinoDoc);
-            if (illigalObjectDefinitions.Count > 0)
+            var illegalObjectDefinitions = CheckObjectDefinitionsInsideZensavoLayers(rhinoDoc);
+            if (illegalObjectDefinitions.Count > 0)
             {
                 string ans = "";
-                foreach (var item in illigalObjectDefinitions)
+                foreach (var item in illegalObjectDefinitions)
                 {
                     // The name list is capped at about 200 characters, and one more name may push
                     // it past the cap before "and more" is added.
@@ -238,18 +238,18 @@ namespace Zensavo
                 dialog.ShowModal(RhinoEtoApp.MainWindow);
                 if (dialog.Result == SelectGeometryDialogButtons.SelectGeometry)
                 {
-                    SelectAllInstanceObjects(illigalObjectDefinitions);
+                    SelectAllInstanceObjects(illegalObjectDefinitions);
                 }
                 return false;
             }
-            illigalObjectDefinitions = CheckObjectDefinitionsValidGeometries(rhinoDoc);
-            if (illigalObjectDefinitions.Count > 0)
+            illegalObjectDefinitions = CheckObjectDefinitionsValidGeometries(rhinoDoc);
+            if (illegalObjectDefinitions.Count > 0)
             {
                 var dialog = SelectGeometryDialog.ForGeometryType("Curves, Text or Points");
                 dialog.ShowModal(RhinoEtoApp.MainWindow);
                 if (dialog.Result == SelectGeometryDialogButtons.SelectGeometry)
                 {
-                    SelectAllInstanceObjects(illigalObjectDefinitions);
+                    SelectAllInstanceObjects(illegalObjectDefinitions);
                 }
                 return false;
             }
@@ -260,7 +260,7 @@ namespace Zensavo
                 dialog.ShowModal(RhinoEtoApp.MainWindow);
                 if (dialog.Result == SelectGeometryDialogButtons.SelectGeometry)
                 {
-                    SelecetRhinoObjects(rhinoDoc, invalidMeshes);
+                    SelectRhinoObjects(rhinoDoc, invalidMeshes);
                 }
                 return false;
             }
@@ -269,8 +269,8 @@ namespace Zensavo
             {
                 return false;
             }
-            var splitBuildingmass = CheckForSplitBuildingmass(rhinoDoc, invalidGeometries);
-            if (splitBuildingmass.Count > 0)
+            var splitBuildingMass = CheckForSplitBuildingMass(rhinoDoc, invalidGeometries);
+            if (splitBuildingMass.Count > 0)
             {
                 // For split and duplicated masses, only Select and Cancel stop the sync. Any other
                 // result falls through, so the user may go on anyway.
@@ -278,7 +278,7 @@ namespace Zensavo
                 dialog.ShowModal(RhinoEtoApp.MainWindow);
                 if (dialog.Result == SelectGeometryDialogButtons.SelectGeometry)
                 {
-                    SelecetRhinoObjects(rhinoDoc, splitBuildingmass);
+                    SelectRhinoObjects(rhinoDoc, splitBuildingMass);
                     return false;
                 }
                 else if (dialog.Result == SelectGeometryDialogButtons.Cancel)
@@ -287,14 +287,14 @@ namespace Zensavo
                 }
             }
             
-            var dublicatedBm = CheckForDuplicatedBuildingMass(rhinoDoc, invalidGeometries);
-            if (dublicatedBm.Count > 0)
+            var duplicatedBuildingMasses = CheckForDuplicatedBuildingMass(rhinoDoc, invalidGeometries);
+            if (duplicatedBuildingMasses.Count > 0)
             {
                 var dialog = new SelectGeometryDialog("It looks like you have duplicated or overlapping building masses. This can cause issues when trying to sync with Zensavo", "Select Geometry", true, null, 400, 185);
                 dialog.ShowModal(RhinoEtoApp.MainWindow);
                 if (dialog.Result == SelectGeometryDialogButtons.SelectGeometry)
                 {
-                    SelecetRhinoObjects(rhinoDoc, dublicatedBm);
+                    SelectRhinoObjects(rhinoDoc, duplicatedBuildingMasses);
                     return false;
                 }
                 else if (dialog.Result == SelectGeometryDialogButtons.Cancel)
@@ -359,7 +359,7 @@ namespace Zensavo
             return duplicatedBM;
         }
 
-        public static List<RhinoObject> CheckForSplitBuildingmass(RhinoDoc rhinoDoc, GeometryType[] invalidGeometries)
+        public static List<RhinoObject> CheckForSplitBuildingMass(RhinoDoc rhinoDoc, GeometryType[] invalidGeometries)
         {
             List<RhinoObject> nurbsInWrongLayers = new List<RhinoObject>();
             if (!invalidGeometries.Contains(GeometryType.SplitBuildingMass))
@@ -441,15 +441,15 @@ namespace Zensavo
                     BoundingBox bb = rObj.Geometry.GetBoundingBox(true);
                     if (bb.IsValid)
                     {
-                        // The box must stay within plus or minus ToFarFromOrigin on each axis. In
+                        // The box must stay within plus or minus TooFarFromOrigin on each axis. In
                         // millimetres that means one kilometre.
-                        if (bb.Max.X > ToFarFromOrigin || bb.Max.Y > ToFarFromOrigin || bb.Max.Z > ToFarFromOrigin)
+                        if (bb.Max.X > TooFarFromOrigin || bb.Max.Y > TooFarFromOrigin || bb.Max.Z > TooFarFromOrigin)
                             found = true;
                         if (found)
                         {
                             break;
                         }
-                        if (bb.Min.X < -ToFarFromOrigin || bb.Min.Y < -ToFarFromOrigin || bb.Min.Z < -ToFarFromOrigin)
+                        if (bb.Min.X < -TooFarFromOrigin || bb.Min.Y < -TooFarFromOrigin || bb.Min.Z < -TooFarFromOrigin)
                             found = true;
                         if (found)
                         {
@@ -577,7 +577,7 @@ namespace Zensavo
         static List<InstanceDefinition> CheckObjectDefinitionsValidGeometries(RhinoDoc rhinoDoc)
         {
             var zensavoLayersInRhino = GetZensavoLayerIndexes(rhinoDoc);
-            List<InstanceDefinition> illigalDefinitions = new List<InstanceDefinition>();
+            List<InstanceDefinition> illegalDefinitions = new List<InstanceDefinition>();
             foreach (InstanceDefinition def in rhinoDoc.InstanceDefinitions)
             {
                 if (def.IsDeleted) { continue; }
@@ -589,15 +589,15 @@ namespace Zensavo
                         // such as lines or NURBS, pass.
                         if (item.Geometry is PolyCurve || item is PointObject || item.Geometry is TextEntity)
                         {
-                            illigalDefinitions.Add(def);
+                            illegalDefinitions.Add(def);
                         }
                     }
                 }
             }
-            return illigalDefinitions;
+            return illegalDefinitions;
         }
 
-        private static void SelecetRhinoObjects(RhinoDoc rhinoDoc, List<RhinoObject> invalidObjects)
+        private static void SelectRhinoObjects(RhinoDoc rhinoDoc, List<RhinoObject> invalidObjects)
         {
             rhinoDoc.Objects.UnselectAll();
             foreach (RhinoObject rnO in invalidObjects)
@@ -639,9 +639,9 @@ namespace Zensavo
             return invalidObjects;
         }
 
-        private static void SelectAllInstanceObjects(List<InstanceDefinition> illigalDefinitions)
+        private static void SelectAllInstanceObjects(List<InstanceDefinition> illegalDefinitions)
         {
-            foreach (var illegal in illigalDefinitions)
+            foreach (var illegal in illegalDefinitions)
             {
                 // GetReferences(1) returns top-level instances only, so nested uses are reached
                 // through their outer block.
@@ -787,7 +787,7 @@ namespace Zensavo
         public static List<InstanceDefinition> CheckObjectDefinitionsInsideZensavoLayers(RhinoDoc rhinoDoc)
         {
             var zensavoLayersInRhino = GetZensavoLayerIndexes(rhinoDoc);
-            List<InstanceDefinition> illigalDefinitions = new List<InstanceDefinition>();
+            List<InstanceDefinition> illegalDefinitions = new List<InstanceDefinition>();
             foreach (InstanceDefinition def in rhinoDoc.InstanceDefinitions)
             {
                 if (def.IsDeleted) { continue; }
@@ -812,20 +812,20 @@ namespace Zensavo
                     // repeats the work. A definition can be added more than once.
                     if (item is InstanceObject objNested) // heavy recursive
                     {
-                        illigalDefinitions.AddRange(CheckDefinitionInsideZensavoLayersRecursivly(objNested, zensavoLayersInRhino));
+                        illegalDefinitions.AddRange(CheckDefinitionInsideZensavoLayersRecursively(objNested, zensavoLayersInRhino));
                     }
                 }
                 if (zensavoLayerObject && outsideZensavoLayerObject)
                 {
-                    illigalDefinitions.Add(def);
+                    illegalDefinitions.Add(def);
                 }
             }
-            return illigalDefinitions;
+            return illegalDefinitions;
         }
 
-        private static List<InstanceDefinition> CheckDefinitionInsideZensavoLayersRecursivly(InstanceObject instanceObject, HashSet<int> zensavoLayers)
+        private static List<InstanceDefinition> CheckDefinitionInsideZensavoLayersRecursively(InstanceObject instanceObject, HashSet<int> zensavoLayers)
         {
-            var illigalDefinitions = new List<InstanceDefinition>();
+            var illegalDefinitions = new List<InstanceDefinition>();
             bool zensavoLayerObject = false;
             bool outsideZensavoLayerObject = false;
             foreach (var item in instanceObject.GetSubObjects())
@@ -839,15 +839,15 @@ namespace Zensavo
                 // sub-object, so the list may hold repeats.
                 if (zensavoLayerObject && outsideZensavoLayerObject) // When we have content in 2 layers we know its an illigal defenition
                 {
-                    illigalDefinitions.Add(instanceObject.InstanceDefinition);
+                    illegalDefinitions.Add(instanceObject.InstanceDefinition);
                 }
 
                 if (item is InstanceObject objNested) // heavy recursive
                 {
-                    illigalDefinitions.AddRange(CheckDefinitionInsideZensavoLayersRecursivly(objNested, zensavoLayers));
+                    illegalDefinitions.AddRange(CheckDefinitionInsideZensavoLayersRecursively(objNested, zensavoLayers));
                 }
             }
-            return illigalDefinitions;
+            return illegalDefinitions;
         }
 
         private static HashSet<int> GetZensavoLayerIndexes(RhinoDoc rhinoDoc)
