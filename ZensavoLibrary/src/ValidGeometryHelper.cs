@@ -314,11 +314,11 @@ namespace Zensavo
 
             // A missing layer gives -1. Objects never have layer index -1, so the list stays
             // empty.
-            var blBMIdx = rhinoDoc.Layers.FindByFullPath("Zensavo::building mass", -1);
+            var buildingMassLayerIndex = rhinoDoc.Layers.FindByFullPath("Zensavo::building mass", -1);
             var all = new List<RhinoObject>();
             foreach (RhinoObject rObj in rhinoDoc.Objects)
             {
-                if (rObj.Attributes.LayerIndex == blBMIdx)
+                if (rObj.Attributes.LayerIndex == buildingMassLayerIndex)
                 {
                     all.Add(rObj);
                 }
@@ -361,15 +361,15 @@ namespace Zensavo
 
         public static List<RhinoObject> CheckForSplitBuildingMass(RhinoDoc rhinoDoc, GeometryType[] invalidGeometries)
         {
-            List<RhinoObject> nurbsInWrongLayers = new List<RhinoObject>();
+            List<RhinoObject> splitMasses = new List<RhinoObject>();
             if (!invalidGeometries.Contains(GeometryType.SplitBuildingMass))
-                return nurbsInWrongLayers;
+                return splitMasses;
 
-            var blBMIdx = rhinoDoc.Layers.FindByFullPath("Zensavo::building mass", -1);
+            var buildingMassLayerIndex = rhinoDoc.Layers.FindByFullPath("Zensavo::building mass", -1);
             var all = new List<RhinoObject>();
             foreach (RhinoObject rObj in rhinoDoc.Objects)
             {
-                if (rObj.Attributes.LayerIndex == blBMIdx)
+                if (rObj.Attributes.LayerIndex == buildingMassLayerIndex)
                 {
                     all.Add(rObj);
                 }
@@ -402,7 +402,7 @@ namespace Zensavo
             // reported as split.
             if (sortedPts.Count() <= 2)
             {
-                return nurbsInWrongLayers;
+                return splitMasses;
             }
 
             for (var i = 0; i < sortedPts.Count() - 2; i++)
@@ -412,14 +412,14 @@ namespace Zensavo
                 var end = sortedPts[i + 2];
                 if (st.DistanceTo(mid) <= MinimumBoxesDistance && mid.DistanceTo(end) <= MinimumBoxesDistance)
                 {
-                    nurbsInWrongLayers.Add(ptDictionary[st]);
-                    nurbsInWrongLayers.Add(ptDictionary[mid]);
-                    nurbsInWrongLayers.Add(ptDictionary[end]);
-                    return nurbsInWrongLayers;
+                    splitMasses.Add(ptDictionary[st]);
+                    splitMasses.Add(ptDictionary[mid]);
+                    splitMasses.Add(ptDictionary[end]);
+                    return splitMasses;
                 }
             }
 
-            return nurbsInWrongLayers;
+            return splitMasses;
         }
 
         private static bool CheckDistanceFromOrigin(RhinoDoc rhinoDoc, GeometryType[] invalidGeometries)
@@ -475,9 +475,9 @@ namespace Zensavo
                 return true;
 
             var zensavoLayersInRhino = GetZensavoLayerIndexes(rhinoDoc);
-            foreach (RhinoObject rRhinoObject in rhinoDoc.Objects)
+            foreach (RhinoObject rhinoObject in rhinoDoc.Objects)
             {
-                if (zensavoLayersInRhino.Contains(rRhinoObject.Attributes.LayerIndex) && rRhinoObject.Geometry is Mesh mesh)
+                if (zensavoLayersInRhino.Contains(rhinoObject.Attributes.LayerIndex) && rhinoObject.Geometry is Mesh mesh)
                 {
                     // A face is malformed when two of its corners share a vertex position.
                     // Positions are compared by coordinates, not by index, so separate vertices at
@@ -535,7 +535,7 @@ namespace Zensavo
                             ComponentIndex ci = new ComponentIndex(ComponentIndexType.MeshFace, meshFace);
                             // Whole faces are selected as sub-objects so the user can delete them
                             // directly.
-                            rRhinoObject.SelectSubObject(ci, true, true);
+                            rhinoObject.SelectSubObject(ci, true, true);
                         }
                         
                         LogHelper.Info(malformedMeshFaces.Count + " Meshface(s) selected, press Delete to remove", "[Zensavo] ");
@@ -600,9 +600,9 @@ namespace Zensavo
         private static void SelectRhinoObjects(RhinoDoc rhinoDoc, List<RhinoObject> invalidObjects)
         {
             rhinoDoc.Objects.UnselectAll();
-            foreach (RhinoObject rnO in invalidObjects)
+            foreach (RhinoObject rhinoObject in invalidObjects)
             {
-                rhinoDoc.Objects.Select(rnO.Id);
+                rhinoDoc.Objects.Select(rhinoObject.Id);
             }
             // This redraws the active document, which may not be the rhinoDoc that was passed in.
             RhinoDoc.ActiveDoc.Views.Redraw();
@@ -686,15 +686,15 @@ namespace Zensavo
             if (!invalidGeometries.Contains(GeometryType.Points))
                 return true;
 
-            var layers2 = new List<string>();
+            var layersToCheck = new List<string>();
             foreach (var layer in layers)
             {
                 // These two layers may hold points, so they are taken out of the point check.
                 if (layer == "Zensavo::custom geometry" || layer == "Zensavo::building mass::stairwell attractor")
                     continue;
-                layers2.Add(layer);
+                layersToCheck.Add(layer);
             }
-            var layerIndex = GetLayerIndex(rhinoDoc, layers2.ToArray());
+            var layerIndex = GetLayerIndex(rhinoDoc, layersToCheck.ToArray());
             foreach (RhinoObject rObj in rhinoDoc.Objects)
             {
                 if (rObj is PointObject &&
@@ -936,19 +936,19 @@ namespace Zensavo
         /// <returns>True if only polylines on supported layers, otherwise false</returns>
         internal static bool PolylineCurveChecker(RhinoDoc rhinoDoc, string[] layers)
         {
-            var layers2 = new List<string>();
+            var layersToCheck = new List<string>();
             foreach (var layer in layers)
             {
                 if (PolylineOnlyLayers.Contains(layer))
                 {
-                    layers2.Add(layer);
+                    layersToCheck.Add(layer);
                 }
             }
 
             // When none of the given layers is polyline-only, there is nothing to check.
-            if (layers2.Count == 0) return true;
+            if (layersToCheck.Count == 0) return true;
 
-            var layerIndex = GetLayerIndex(rhinoDoc, layers2.ToArray());
+            var layerIndex = GetLayerIndex(rhinoDoc, layersToCheck.ToArray());
             List<RhinoObject> nurbsInWrongLayers = new List<RhinoObject>();
             foreach (RhinoObject rObj in rhinoDoc.Objects)
             {
