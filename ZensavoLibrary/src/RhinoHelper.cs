@@ -44,8 +44,8 @@ namespace Zensavo
         {
             // With round = 2 the format becomes "{0:N2}", which adds group separators for the
             // current culture. 1234.567 becomes "1,234.57" in en-US.
-            string stringy = $"{{0:N{round}}}";
-            return string.Format(stringy, Math.Round(number, round));
+            string format = $"{{0:N{round}}}";
+            return string.Format(format, Math.Round(number, round));
         }
 
         // Helper to set a boolean setting
@@ -207,9 +207,9 @@ namespace Zensavo
                 {
                     rhinoDoc.Objects.AddPolyline(polyline.ToArray(), attributes);
                 }
-                else if (rhinoGeometry is Point3d sphere)
+                else if (rhinoGeometry is Point3d point)
                 {
-                    rhinoDoc.Objects.AddPoint(sphere, attributes);
+                    rhinoDoc.Objects.AddPoint(point, attributes);
                 }
                 else if (rhinoGeometry is Mesh mesh)
                 {
@@ -349,7 +349,7 @@ namespace Zensavo
             {
                 // These casts require Value to already hold the exact nested list type; any other
                 // runtime type throws InvalidCastException.
-                foreach (List<Api.Geometry.GeometryBase> geometryList in (List<List<Api.Geometry.GeometryBase>>)(object)variantData.Value)
+                foreach (List<Api.Geometry.GeometryBase> geometryList in (List<List<Api.Geometry.GeometryBase>>)variantData.Value)
                 {
                     rhinoGeometries.AddRange(ConvertZensavoGeometryToRhinoGeometries(geometryList));
                 }
@@ -359,7 +359,7 @@ namespace Zensavo
                   || variantData.Type == "array<point>"
                   || variantData.Type == "array<brep>")
             {
-                rhinoGeometries.AddRange(ConvertZensavoGeometryToRhinoGeometries((List<Api.Geometry.GeometryBase>)(object)variantData.Value));
+                rhinoGeometries.AddRange(ConvertZensavoGeometryToRhinoGeometries((List<Api.Geometry.GeometryBase>)variantData.Value));
             }
             else if (variantData.Type == "site_boundary")
             {
@@ -370,14 +370,14 @@ namespace Zensavo
             }
             else if (variantData.Type == "array<foundation>")
             {
-                foreach (Api.Foundation foundation in (List<Api.Foundation>)(object)variantData.Value)
+                foreach (Api.Foundation foundation in (List<Api.Foundation>)variantData.Value)
                 {
                     rhinoGeometries.AddRange(ConvertZensavoGeometryToRhinoGeometries(foundation.Meshes));
                 }
             }
             else if (variantData.Type == "array<story>")
             {
-                foreach (Api.Story story in (List<Api.Story>)(object)variantData.Value)
+                foreach (Api.Story story in (List<Api.Story>)variantData.Value)
                 {
                     // ExteriorPolygon is cast with "as", so a value that is not a Polygon becomes
                     // null, which gives an empty array and adds nothing.
@@ -391,7 +391,7 @@ namespace Zensavo
             }
             else if (variantData.Type == "array<unit>")
             {
-                foreach (Api.Unit unit in (List<Api.Unit>)(object)variantData.Value)
+                foreach (Api.Unit unit in (List<Api.Unit>)variantData.Value)
                 {
                     Brep unitBrep = PolygonToPlanarBrepWithHoles((Api.Geometry.Polygon)unit.Polygon);
                     if (unitBrep != null)
@@ -400,7 +400,7 @@ namespace Zensavo
             }
             else if (variantData.Type == "array<wall>")
             {
-                foreach (Api.Wall wall in (List<Api.Wall>)(object)variantData.Value)
+                foreach (Api.Wall wall in (List<Api.Wall>)variantData.Value)
                 {
                     Api.Geometry.Mesh wallMesh = (Api.Geometry.Mesh)wall.Mesh;
                     // A wall with no mesh adds a null entry to the list; unit and space Breps that
@@ -410,7 +410,7 @@ namespace Zensavo
             }
             else if (variantData.Type == "array<space>")
             {
-                foreach (Api.Space space in (List<Api.Space>)(object)variantData.Value)
+                foreach (Api.Space space in (List<Api.Space>)variantData.Value)
                 {
                     Brep spaceBrep = PolygonToPlanarBrepWithHoles(space.Polygon);
                     if (spaceBrep != null)
@@ -419,7 +419,7 @@ namespace Zensavo
             }
             else if (variantData.Type == "array<floor>")
             {
-                foreach (Api.Floor floor in (List<Api.Floor>)(object)variantData.Value)
+                foreach (Api.Floor floor in (List<Api.Floor>)variantData.Value)
                 {
                     Api.Geometry.Mesh floorMesh = floor.Mesh;
                     rhinoGeometries.Add(ConvertZensavoGeometryToRhinoGeometry(floorMesh));
@@ -543,10 +543,10 @@ namespace Zensavo
                 {
                     // When the named block was not defined, the instance is dropped without any
                     // warning.
-                    int parentBlockId = FindInstanceDefinition(blockInstance.BlockName);
-                    if (parentBlockId != -1)
+                    int parentBlockIndex = FindInstanceDefinition(blockInstance.BlockName);
+                    if (parentBlockIndex != -1)
                     {
-                        var parentBlock = RhinoDoc.ActiveDoc.InstanceDefinitions[parentBlockId];
+                        var parentBlock = RhinoDoc.ActiveDoc.InstanceDefinitions[parentBlockIndex];
                         var transform = new Transform();
                         // The 16 numbers fill the matrix row by row: entry i*4+j goes to row i,
                         // column j. So Transform[3] is row 0, column 3, which holds the X
@@ -685,8 +685,7 @@ namespace Zensavo
             {
                 var zensavoBezier3D = geometry as Api.Geometry.BezierCurve;
                 List<Rhino.Geometry.Point3d> rhinoPoints = new List<Rhino.Geometry.Point3d>();
-                var zensavoBezier3D2 = zensavoBezier3D;
-                foreach (double[] point in zensavoBezier3D2.points)
+                foreach (double[] point in zensavoBezier3D.points)
                 {
                     rhinoPoints.Add(new Rhino.Geometry.Point3d(point[0], point[1], point[2]));
                 }
