@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using Api = EvnoLio;
 using Rhino;
-using Rhino.Collections;
-using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.FileIO;
 using Rhino.Geometry;

@@ -1,5 +1,4 @@
 using Rhino;
-using Rhino.Commands;
 
 using EvnoLio;
 

@@ -5,8 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using EvnoLio;
 using Api = EvnoLio;
 using EvnoLio.Geometry;

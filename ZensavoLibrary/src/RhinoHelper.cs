@@ -1,16 +1,12 @@
-using Eto.Forms;
 using Newtonsoft.Json;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using Api = EvnoLio;
 using Block = EvnoLio.Geometry.BlockDefinition;
-using Point = EvnoLio.Geometry.Point;
 
 namespace Zensavo
 {

@@ -1,7 +1,6 @@
 using EvnoLio;
 using UnitConverter = EvnoLio.UnitHandler;
 using Rhino;
-using Rhino.UI;
 
 namespace Zensavo
 {

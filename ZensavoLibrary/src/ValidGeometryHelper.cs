@@ -1,13 +1,10 @@
-using Eto.Drawing;
 using Eto.Forms;
 using EvnoLio;
-using Newtonsoft.Json;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.UI;
-using Rhino.UI.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using EvnoLio;
-using Rhino.Display;
 using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
