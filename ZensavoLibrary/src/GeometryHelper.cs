@@ -53,32 +53,32 @@ namespace Zensavo
             if (geometryBase == null)
                 return null;
 
-            EvnoLio.Geometry.GeometryBase mesh = null;
-            if (geometryBase is Rhino.Geometry.Mesh mes)
+            EvnoLio.Geometry.GeometryBase zensavoGeometry = null;
+            if (geometryBase is Rhino.Geometry.Mesh rhinoMesh)
             {
-                mesh = ToZensavoGeometry(mes);
+                zensavoGeometry = ToZensavoGeometry(rhinoMesh);
             }
-            else if (geometryBase is Rhino.Geometry.Brep brp)
+            else if (geometryBase is Rhino.Geometry.Brep brep)
             {
-                mesh = ToZensavoGeometry(brp);
+                zensavoGeometry = ToZensavoGeometry(brep);
             }
             else if (geometryBase is Rhino.Geometry.SubD subD)
             {
-                mesh = ToZensavoGeometry(subD);
+                zensavoGeometry = ToZensavoGeometry(subD);
             }
             else if (geometryBase is Rhino.Geometry.Extrusion extrusion)
             {
-                mesh = ToZensavoGeometry(extrusion);
+                zensavoGeometry = ToZensavoGeometry(extrusion);
             }
             else if (geometryBase is Rhino.Geometry.PolylineCurve polylineCurve)
             {
-                mesh = ToZensavoGeometry(polylineCurve);
+                zensavoGeometry = ToZensavoGeometry(polylineCurve);
             }
             else if (geometryBase is Rhino.Geometry.LineCurve lineCurve)
             {
                 // The TryGetPolyline result is ignored here, unlike for NurbsCurve and PolyCurve.
                 lineCurve.TryGetPolyline(out Polyline pl);
-                mesh = ToZensavoGeometry(pl);
+                zensavoGeometry = ToZensavoGeometry(pl);
             }
             else if (geometryBase is Rhino.Geometry.NurbsCurve nurbsCurve)
             {
@@ -86,19 +86,19 @@ namespace Zensavo
 
                 if (success)
                 {
-                    mesh = ToZensavoGeometry(pl);
+                    zensavoGeometry = ToZensavoGeometry(pl);
                 }
             }
             else if (geometryBase is Rhino.Geometry.Point point)
             {
-                mesh = ToZensavoGeometry((Rhino.Geometry.Point)geometryBase);
+                zensavoGeometry = ToZensavoGeometry(point);
             }
             else if (geometryBase is Rhino.Geometry.PolyCurve polyCurve)
             {
                 var success = polyCurve.TryGetPolyline(out Polyline pl);
 
                 if (success)
-                    mesh = ToZensavoGeometry(pl);
+                    zensavoGeometry = ToZensavoGeometry(pl);
             }
 
             else
@@ -109,7 +109,7 @@ namespace Zensavo
                 throw new NotImplementedException();
             }
 
-            return mesh;
+            return zensavoGeometry;
         }
 
         public static Api.Geometry.BezierCurve ToZensavoGeometry(Rhino.Geometry.BezierCurve rhinoBezierCurve)
@@ -267,7 +267,7 @@ namespace Zensavo
                 {
                     // Each segment is converted through the list path, so curved segments can
                     // expand into several Bezier spans.
-                    geo.AddRange(ToZensavoGeometries(explodedCurve as GeometryBase));
+                    geo.AddRange(ToZensavoGeometries(explodedCurve));
                 }
             }
             else if (geometryBase is Rhino.Geometry.Curve || geometryBase.GetType().IsSubclassOf(typeof(Rhino.Geometry.Curve)))
@@ -441,7 +441,7 @@ namespace Zensavo
                     var tmp = crv.Rebuild(i, crv.Degree, true); if (tmp == null) break;
                     nc = tmp;
                     if (Curve.GetDistancesBetweenCurves(crv, tmp, tolerance,
-                                out var maximum_distance, out _, out _, out _, out _, out _) && maximum_distance <= tolerance)
+                                out var maximumDistance, out _, out _, out _, out _, out _) && maximumDistance <= tolerance)
                         break;
                 }
                 // If even the first rebuild fails, no segments are produced and the caller logs a
@@ -682,25 +682,25 @@ namespace Zensavo
             if (transformed.Count < 3)
                 return null;
 
-            var rinePoly = new Polyline(transformed);
+            var ringPolyline = new Polyline(transformed);
             // The ring is closed by repeating its first point, so a valid ring needs at least four
             // points: three distinct points plus the closing one.
-            if (!rinePoly.IsClosed)
-                rinePoly.Add(rinePoly[0]);
-            if (rinePoly.Count < 4)
+            if (!ringPolyline.IsClosed)
+                ringPolyline.Add(ringPolyline[0]);
+            if (ringPolyline.Count < 4)
                 return null;
 
             if (outerRing)
             {
                 // Enforce clockwise outer ring
-                var closedCurve = rinePoly.ToPolylineCurve();
+                var closedCurve = ringPolyline.ToPolylineCurve();
                 // The orientation is measured in the world XY plane after flattening. Rings whose
                 // orientation cannot be determined are left as they are.
                 if (closedCurve.ClosedCurveOrientation(Plane.WorldXY) == CurveOrientation.CounterClockwise)
-                    rinePoly.Reverse();
+                    ringPolyline.Reverse();
             }
 
-            return ToZensavoGeometry(rinePoly) as EvnoLio.Geometry.Polyline;
+            return ToZensavoGeometry(ringPolyline) as EvnoLio.Geometry.Polyline;
         }
     }
 }
