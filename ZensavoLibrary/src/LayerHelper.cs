@@ -286,15 +286,15 @@ namespace Zensavo
             // if we can't delete the layer, move any object on it to last resort, and delete the layer
             if (!deleteResult)
             {
-                var layerForSafe = FindZensavoLayer(rhinoDoc);
-                if (layerForSafe == null) layerForSafe = FindZensavoObjectLayer(rhinoDoc);
+                var fallbackLayer = FindZensavoLayer(rhinoDoc);
+                if (fallbackLayer == null) fallbackLayer = FindZensavoObjectLayer(rhinoDoc);
                 // When there is no fallback, or it is the layer being deleted, layer index 0 is used instead.
-                if (layerForSafe == null || layerForSafe.Id == layer.Id)
+                if (fallbackLayer == null || fallbackLayer.Id == layer.Id)
                 {
-                    layerForSafe = rhinoDoc.Layers.FindIndex(0);
+                    fallbackLayer = rhinoDoc.Layers.FindIndex(0);
                 }
                 int currentLayerIndex = rhinoDoc.Layers.CurrentLayerIndex;
-                rhinoDoc.Layers.SetCurrentLayerIndex(layerForSafe.Index, true);
+                rhinoDoc.Layers.SetCurrentLayerIndex(fallbackLayer.Index, true);
                 rhinoDoc.Layers.Purge(layer.Id, true);
                 rhinoDoc.Layers.SetCurrentLayerIndex(currentLayerIndex, true);
             }
@@ -729,9 +729,9 @@ namespace Zensavo
             {
                 // Groups with buildings come first in building order, then the remaining groups, so
                 // instance creation follows building order.
-                var joinedBuildings = buildings.Join(inputGroups, b => b.InputGroupId, ig => ig.Id, (b, ig) => ig).ToList();
-                joinedBuildings.AddRange(inputGroups.Except(joinedBuildings));
-                foreach (var inputGroup in joinedBuildings)
+                var orderedInputGroups = buildings.Join(inputGroups, b => b.InputGroupId, ig => ig.Id, (b, ig) => ig).ToList();
+                orderedInputGroups.AddRange(inputGroups.Except(orderedInputGroups));
+                foreach (var inputGroup in orderedInputGroups)
                 {
                     // Groups without a location get no instance.
                     if (inputGroup.Location == null) continue;
@@ -1020,17 +1020,17 @@ namespace Zensavo
                 // Decompose the objects instance transofmr into X and Y then add it with the rotation.
                 var instanceReferenceGeometry = (InstanceReferenceGeometry)rhinoObject.Geometry;
                 var transform = instanceReferenceGeometry.Xform;
-                Transform translation;
+                Transform instanceRotation;
                 Vector3d translationVector;
 
                 // Splits the instance transform into a translation and a rotation within a
                 // tolerance of 0.1. The translation becomes the new location.
-                transform.DecomposeRigid(out translationVector, out translation, 0.1);
-                Transform finalTranslation = rotation * translation;
+                transform.DecomposeRigid(out translationVector, out instanceRotation, 0.1);
+                Transform finalRotation = rotation * instanceRotation;
 
                 // The new direction is the X axis sent through the base rotation composed with the
                 // instance rotation.
-                Vector3d finalVector = finalTranslation * new Vector3d(1, 0, 0);
+                Vector3d finalVector = finalRotation * new Vector3d(1, 0, 0);
 
                 // update the data with the transformed points
                 matchingInputGroup.Location = new[] { translationVector.X, translationVector.Y, translationVector.Z };
