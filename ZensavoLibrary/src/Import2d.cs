@@ -57,7 +57,7 @@ namespace Zensavo
         /// Two imports started in the same minute share one parent layer.
         /// </summary>
         public static string ImportLayerName { get; set; }
-        public static readonly string _importLayerName = "Zensavo 2d Import ";
+        public static readonly string ImportLayerNamePrefix = "Zensavo 2d Import ";
 
 
         // Paths to use for data fetching
@@ -101,7 +101,7 @@ namespace Zensavo
 
         /// <summary>
         /// One item waiting to be placed in a story cell. Either Geometry is set, or
-        /// InstanceDefinitionId and InstanceDefinitionTransform are set for a block. Building and
+        /// InstanceDefinitionIndex and InstanceDefinitionTransform are set for a block. Building and
         /// Story pick the cell in the layout grid.
         /// </summary>
         public struct GeometryBaseStory
@@ -109,7 +109,7 @@ namespace Zensavo
             public int Building;
             public int Story;
             public GeometryBase Geometry;
-            public int? InstanceDefinitionId;
+            public int? InstanceDefinitionIndex;
             public Transform InstanceDefinitionTransform;
             public int LayerIndex;
         }
@@ -124,7 +124,7 @@ namespace Zensavo
             var sw = Stopwatch.StartNew();
             // The timestamp goes down to the minute only, so separate runs get separate parent
             // layers unless they start in the same minute.
-            ImportLayerName = _importLayerName + DateTime.Now.ToString("yyyy-MM-dd HH:mm");
+            ImportLayerName = ImportLayerNamePrefix + DateTime.Now.ToString("yyyy-MM-dd HH:mm");
 
             LogHelper.Debug($"Import2d starting", "[Zensavo] ");
             var variantDataInfo = await SyncHelper.FetchManifestData(variant.Id, RhinoHelper.PluginConfig);
@@ -334,7 +334,7 @@ namespace Zensavo
 
                 geometries.Add(new GeometryBaseStory()
                 {
-                    InstanceDefinitionId = instanceDefinitionIndex,
+                    InstanceDefinitionIndex = instanceDefinitionIndex,
                     InstanceDefinitionTransform = transform,
                     Building = BuildingId(planObjectInstance.StoryId),
                     Story = StoryId(planObjectInstance.StoryId),
@@ -375,10 +375,10 @@ namespace Zensavo
                 // to the outline of its front-side polygon.
                 var obj = DoorHelper.DoorDefinitions.ContainsKey(transition.DefinitionId) ? DoorHelper.GetDoorGeometry(transition) : RhinoHelper.ConvertZensavoGeometryToRhinoGeometry(transition.FrontSidePolygon, false);
 
-                if (!(obj is List<object> duplicates))
+                if (!(obj is List<object> convertedGeometries))
                     continue;
 
-                foreach (var x in duplicates)
+                foreach (var x in convertedGeometries)
                 {
                     if (x is Polyline polyline)
                     {
@@ -400,14 +400,14 @@ namespace Zensavo
 
         private static void CreateWindows(RhinoDoc rhinoDoc, Dictionary<string, VariantData> variantData, double xModifier, double yModifier)
         {
-            if (!variantData.TryGetValue("outputs/window_instances", out VariantData window))
+            if (!variantData.TryGetValue("outputs/window_instances", out VariantData windowVariantData))
             {
                 LogHelper.WriteError("CreateWindows: variantData does not contain 'outputs/window_instances' key");
                 return;
             }
 
             // Covers both a null value and a value of some other type.
-            if (!(window.Value is List<EvnoLio.Window> windowInstanceList))
+            if (!(windowVariantData.Value is List<EvnoLio.Window> windowInstanceList))
             {
                 LogHelper.WriteError("CreateWindows: windows list is null");
                 return;
@@ -422,18 +422,18 @@ namespace Zensavo
 
             var geometries = new List<GeometryBaseStory>();
 
-            foreach (var window2 in windowInstanceList)
+            foreach (var window in windowInstanceList)
             {
                 // Windows without a known definition are skipped silently, with no fallback
                 // outline.
-                if (!WindowHelper.WindowDefinitions.ContainsKey(window2.DefinitionId))
+                if (!WindowHelper.WindowDefinitions.ContainsKey(window.DefinitionId))
                     continue;
 
-                var geometryBases = WindowHelper.GetWindowGeometry(window2);
+                var geometryBases = WindowHelper.GetWindowGeometry(window);
 
                 foreach (var geometryBase in geometryBases)
                 {
-                    geometries.Add(new GeometryBaseStory() { Geometry = geometryBase, Story = StoryId(window2.StoryId), Building = BuildingId(window2.StoryId), LayerIndex = layerIndex });
+                    geometries.Add(new GeometryBaseStory() { Geometry = geometryBase, Story = StoryId(window.StoryId), Building = BuildingId(window.StoryId), LayerIndex = layerIndex });
                 }
             }
 
@@ -469,14 +469,14 @@ namespace Zensavo
                     continue;
 
                 var obj = RhinoHelper.ConvertZensavoGeometryToRhinoGeometry(balcony.Polygon, false);
-                if (!(obj is List<object> duplicates))
+                if (!(obj is List<object> convertedGeometries))
                     continue;
 
                 BalconyHelper.Describe(project, balcony.SpaceTypeId, balcony.ProgramId, out var name, out var color);
                 var balconyLayerIndex = FindOrCreateSubLayer(rhinoDoc, balconiesLayer, name, color)?.Index ?? balconiesLayerIndex;
 
                 // Only polylines are kept. Any other converted geometry is dropped.
-                foreach (var x in duplicates.OfType<Polyline>())
+                foreach (var x in convertedGeometries.OfType<Polyline>())
                 {
                     geometries.Add(new GeometryBaseStory()
                     {
@@ -549,17 +549,17 @@ namespace Zensavo
 
             // Maps each building id to its highest story number, to build the "of N" total. Story
             // numbers are zero-based, so a top story of 4 prints "of 5".
-            var buildingStoryMapIdMapping = new Dictionary<string, int>();
+            var highestStoryByBuilding = new Dictionary<string, int>();
             foreach (var story in storyList)
             {
                 var strBuildingId = BuildingId(story.Id).ToString();
                 var storyId = StoryId(story.Id);
-                if (!buildingStoryMapIdMapping.ContainsKey(strBuildingId))
-                    buildingStoryMapIdMapping.Add(strBuildingId, storyId);
+                if (!highestStoryByBuilding.ContainsKey(strBuildingId))
+                    highestStoryByBuilding.Add(strBuildingId, storyId);
                 else
                 {
-                    if (buildingStoryMapIdMapping[strBuildingId] < storyId)
-                        buildingStoryMapIdMapping[strBuildingId] = storyId;
+                    if (highestStoryByBuilding[strBuildingId] < storyId)
+                        highestStoryByBuilding[strBuildingId] = storyId;
                 }
             }
 
@@ -573,7 +573,7 @@ namespace Zensavo
                 }
 
                 // Story numbers get one added for display, so story 0 prints as "Story:1".
-                var dataString = $"Project:{projectName}{Environment.NewLine}Variant:{variantName}{Environment.NewLine}Building:{buildingDictionary[strBuildingId].Name}{Environment.NewLine}Story:{StoryId(story.Id) + 1} of {buildingStoryMapIdMapping[strBuildingId] + 1}";
+                var dataString = $"Project:{projectName}{Environment.NewLine}Variant:{variantName}{Environment.NewLine}Building:{buildingDictionary[strBuildingId].Name}{Environment.NewLine}Story:{StoryId(story.Id) + 1} of {highestStoryByBuilding[strBuildingId] + 1}";
                 var txtEnt = CreateTextEntity(dataString, BuildingDataTextHeight, story.Id, letterPosition, xModifier, yModifier);
                 txtEnt.TextHorizontalAlignment = TextHorizontalAlignment.Left;
                 rhinoDoc.Objects.AddText(txtEnt, attr);
@@ -758,8 +758,8 @@ namespace Zensavo
                 return;
             }
 
-            var spacesLayer = rhinoDoc.Layers.FindIndex(unitLayerIndex);
-            if (spacesLayer == null)
+            var unitLayer = rhinoDoc.Layers.FindIndex(unitLayerIndex);
+            if (unitLayer == null)
             {
                 LogHelper.WriteError("CreatePrograms: Failed to find program unit layer object");
                 return;
@@ -809,7 +809,7 @@ namespace Zensavo
                 var layer = unitLayerIndex;
                 if (program != null)
                 {
-                    var childLayer = FindOrCreateSubLayer(rhinoDoc, spacesLayer, program.DisplayName ?? unit.ProgramID ?? "Unknown", program.Color.FromZensavoColor());
+                    var childLayer = FindOrCreateSubLayer(rhinoDoc, unitLayer, program.DisplayName ?? unit.ProgramID ?? "Unknown", program.Color.FromZensavoColor());
                     if (childLayer != null)
                     {
                         layer = childLayer.Index;
@@ -880,10 +880,10 @@ namespace Zensavo
 
                 var obj = RhinoHelper.ConvertZensavoGeometryToRhinoGeometry(wall.MultiPolygon, false);
 
-                if (!(obj is List<object> duplicates))
+                if (!(obj is List<object> convertedGeometries))
                     continue;
 
-                foreach (var x in duplicates)
+                foreach (var x in convertedGeometries)
                 {
                     if (!(x is Polyline polyline))
                         continue;
@@ -921,10 +921,10 @@ namespace Zensavo
             {
                 var obj = RhinoHelper.ConvertZensavoGeometryToRhinoGeometry(story.OuterwallsPolygon, false);
                     
-                if (!(obj is List<object> duplicates))
+                if (!(obj is List<object> convertedGeometries))
                     continue;
 
-                foreach (var x in duplicates)
+                foreach (var x in convertedGeometries)
                 {
                     if (!(x is Polyline polyline))
                         continue;
@@ -1081,12 +1081,12 @@ namespace Zensavo
                     geoInst.Geometry.Transform(translation);
                     rhinoDoc.Objects.Add(geoInst.Geometry, new ObjectAttributes { LayerIndex = geoInst.LayerIndex });
                 }
-                else if (geoInst.InstanceDefinitionId != null)
+                else if (geoInst.InstanceDefinitionIndex != null)
                 {
                     var translation = TranslateXY(geoInst.Building, geoInst.Story, xModifier, yModifier, 0);
                     // The block's own rotation and flip act first, then the cell translation is
                     // applied.
-                    rhinoDoc.Objects.AddInstanceObject((int)geoInst.InstanceDefinitionId, translation * geoInst.InstanceDefinitionTransform, new ObjectAttributes { LayerIndex = geoInst.LayerIndex });
+                    rhinoDoc.Objects.AddInstanceObject((int)geoInst.InstanceDefinitionIndex, translation * geoInst.InstanceDefinitionTransform, new ObjectAttributes { LayerIndex = geoInst.LayerIndex });
                 }
             }
         }
