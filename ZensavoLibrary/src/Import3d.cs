@@ -27,7 +27,7 @@ namespace Zensavo
 
         private static readonly System.Drawing.Color floorColor = System.Drawing.Color.Black;
         private static readonly System.Drawing.Color wallColor = System.Drawing.Color.Black;
-        public static readonly string _importLayerName = "Zensavo 3d Import ";
+        public static readonly string ImportLayerNamePrefix = "Zensavo 3d Import ";
 
         public static string ImportLayerName { get; set; }
 
@@ -38,7 +38,7 @@ namespace Zensavo
         public static async Task Import(Action<int> onProgress, RhinoDoc rhinoDoc, Api.Project project, Variant variant)
         {
             var sw = Stopwatch.StartNew();
-            ImportLayerName = _importLayerName + DateTime.Now.ToString("yyyy-MM-dd HH:mm");
+            ImportLayerName = ImportLayerNamePrefix + DateTime.Now.ToString("yyyy-MM-dd HH:mm");
 
             LogHelper.Debug($"Import3d starting");
             var variantDataInfo = await SyncHelper.FetchManifestData(variant.Id, RhinoHelper.PluginConfig);
@@ -229,13 +229,13 @@ namespace Zensavo
 
         private static Rhino.DocObjects.Layer FindOrCreateImportLayer(RhinoDoc rhinoDoc)
         {
-            var file3dmLayer = rhinoDoc.Layers.FindName(ImportLayerName);
-            if (file3dmLayer == null)
+            var importLayer = rhinoDoc.Layers.FindName(ImportLayerName);
+            if (importLayer == null)
             {
-                int file3dmIndex = rhinoDoc.Layers.Add(ImportLayerName, System.Drawing.Color.Black);
-                file3dmLayer = rhinoDoc.Layers[file3dmIndex];
+                int importLayerIndex = rhinoDoc.Layers.Add(ImportLayerName, System.Drawing.Color.Black);
+                importLayer = rhinoDoc.Layers[importLayerIndex];
             }
-            return file3dmLayer;
+            return importLayer;
         }
 
         private static Rhino.DocObjects.Layer FindOrCreateSubLayer(RhinoDoc rhinoDoc, Rhino.DocObjects.Layer parentLayer, string layerName, System.Drawing.Color color)
@@ -248,8 +248,7 @@ namespace Zensavo
             var layerIndex = rhinoDoc.Layers.FindByFullPath(fullName, -1);
             if (layerIndex != -1)
             {
-                var layer = rhinoDoc.Layers.FindIndex(layerIndex);
-                return layer;
+                return rhinoDoc.Layers.FindIndex(layerIndex);
             }
 
             //Otherwise create it
