@@ -74,17 +74,16 @@ namespace Zensavo
         public static List<GeometryBase> GetWindowGeometry(Window window)
         {
             var originalGeometries = GetWindowGeometry(window.DefinitionId);
-            var heightValue = window.Location[2];
-            var location = new Point3d(window.Location[0], window.Location[1], heightValue);
+            var location = new Point3d(window.Location[0], window.Location[1], window.Location[2]);
             var direction = new Vector3d(window.Direction[0], window.Direction[1], window.Direction[2]);
 
             var scaleTransform = Transform.Scale(location, window.Scale == 0 ? 1.0 : window.Scale);
-            var psi = Transform.Rotation(Vector3d.XAxis, direction, location);
+            var rotationTransform = Transform.Rotation(Vector3d.XAxis, direction, location);
             var posTransform = Transform.Translation(location.X, location.Y, location.Z);
             // Composed as scale, then rotation about the location, then translation by the
             // location's coordinates. RhinoCommon applies the right-most factor first, so the
             // translation acts before the rotation and scale.
-            var transform = scaleTransform * psi * posTransform;
+            var transform = scaleTransform * rotationTransform * posTransform;
 
             var transformedGeometries = new List<GeometryBase>();
             foreach (var geometry in originalGeometries)
