@@ -156,7 +156,7 @@ namespace Zensavo
                     var point = new Point3d(offsetPoint.X, offsetPoint.Y, offsetPoint.Z);
                     // The leader line runs down the same fixed 30 m distance used for
                     // HeightAboveBuilding.
-                    var endPoint = new Point3d(offsetPoint.X, offsetPoint.Y, offsetPoint.Z - UnitHelper.GetMmValueInRhinoUnits(30000));
+                    var endPoint = new Point3d(offsetPoint.X, offsetPoint.Y, offsetPoint.Z - HeightAboveBuilding);
 
                     var point2D = displayPipeline.Viewport.WorldToClient(point);
                     var endpoint2D = displayPipeline.Viewport.WorldToClient(endPoint);
