@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using EvnoLio;
 using EvnoLio.Geometry;
-using LogHelper = Zensavo.LogHelper;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
