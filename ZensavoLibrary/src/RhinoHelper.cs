@@ -361,8 +361,8 @@ namespace Zensavo
             {
                 // A MultiPolygon converts to a flat List of polylines, so the site boundary is
                 // added as curves, not surfaces.
-                if (ConvertZensavoGeometryToRhinoGeometry(variantData.Value as Api.Geometry.MultiPolygon) is List<object> surfaces)
-                    rhinoGeometries.AddRange(surfaces);
+                if (ConvertZensavoGeometryToRhinoGeometry(variantData.Value as Api.Geometry.MultiPolygon) is List<object> polylines)
+                    rhinoGeometries.AddRange(polylines);
             }
             else if (variantData.Type == "array<foundation>")
             {
@@ -696,12 +696,12 @@ namespace Zensavo
             else if (geometry is Api.Geometry.MultiPolygon)
             {
                 var zensavoMultiPolygon3D = geometry as Api.Geometry.MultiPolygon;
-                var surfaces = new List<object>();
-                foreach (var zensavoSurface3D in zensavoMultiPolygon3D.Polygons ?? new Api.Geometry.Polygon[0])
+                var polylines = new List<object>();
+                foreach (var zensavoPolygon in zensavoMultiPolygon3D.Polygons ?? new Api.Geometry.Polygon[0])
                 {
-                    surfaces.AddRange(ConvertZensavoGeometryToRhinoGeometries(zensavoSurface3D?.Polylines?.ToList()));
+                    polylines.AddRange(ConvertZensavoGeometryToRhinoGeometries(zensavoPolygon?.Polylines?.ToList()));
                 }
-                rhinoGeometry = surfaces;
+                rhinoGeometry = polylines;
             }
 
             return rhinoGeometry;
