@@ -324,17 +324,17 @@ namespace Zensavo
             {
                 if (bldgMass is BrepObject brep)
                 {
-                    var bmbrep = brep.Geometry as Brep;
+                    var massBrep = brep.Geometry as Brep;
                     foreach (var bm in all)
                     {
                         if (bm is BrepObject brepB)
                         {
-                            var rbrepB = brepB.Geometry as Brep;
+                            var otherBrep = brepB.Geometry as Brep;
                             // This is reference equality, so an object is never compared with
                             // itself. Each duplicate pair is met twice, once from each side, which
                             // is why the logged count uses Distinct.
-                            if(bmbrep != rbrepB)
-                            if (bmbrep.IsDuplicate(rbrepB, 0.001))
+                            if(massBrep != otherBrep)
+                            if (massBrep.IsDuplicate(otherBrep, 0.001))
                             {
                                 // Both objects of a pair are added, so the list holds repeats.
                                 // Selection takes them more than once with the same result.
