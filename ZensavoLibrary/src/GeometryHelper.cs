@@ -613,7 +613,7 @@ namespace Zensavo
             var guidBytes = new byte[16];
             // Only the first 16 of the 32 SHA-256 bytes are kept, since a Guid holds exactly 16
             // bytes.
-            System.Array.Copy(bytes, guidBytes, 16);
+            Array.Copy(bytes, guidBytes, 16);
             var guid = new Guid(guidBytes);
             return guid.ToString();
         }
