@@ -1,13 +1,10 @@
-using Eto.Drawing;
 using Eto.Forms;
 using EvnoLio;
-using Newtonsoft.Json;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.UI;
-using Rhino.UI.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,7 +28,7 @@ namespace Zensavo
         /// </summary>
         private static readonly double _heightWarning = 300_000;
         private static readonly double _shortWarning = 2_000;
-        private static readonly double _toFarFromOrigin = 1_000_000;
+        private static readonly double _tooFarFromOrigin = 1_000_000;
         private static readonly double _minimumBoxesDistance = 5_000;
 
         public static double HeightWarning
@@ -42,9 +39,9 @@ namespace Zensavo
         {
             get => UnitHelper.GetMmValueInRhinoUnits(_shortWarning);
         }
-        public static double ToFarFromOrigin
+        public static double TooFarFromOrigin
         {
-            get => UnitHelper.GetMmValueInRhinoUnits(_toFarFromOrigin);
+            get => UnitHelper.GetMmValueInRhinoUnits(_tooFarFromOrigin);
         }
         public static double MinimumBoxesDistance
         {
@@ -217,11 +214,11 @@ namespace Zensavo
                 }
                 return false;
             }
-            var illigalObjectDefinitions = CheckObjectDefinitionsInsideZensavoLayers(rhinoDoc);
-            if (illigalObjectDefinitions.Count > 0)
+            var illegalObjectDefinitions = CheckObjectDefinitionsInsideZensavoLayers(rhinoDoc);
+            if (illegalObjectDefinitions.Count > 0)
             {
                 string ans = "";
-                foreach (var item in illigalObjectDefinitions)
+                foreach (var item in illegalObjectDefinitions)
                 {
                     // The name list is capped at about 200 characters, and one more name may push
                     // it past the cap before "and more" is added.
@@ -238,18 +235,18 @@ namespace Zensavo
                 dialog.ShowModal(RhinoEtoApp.MainWindow);
                 if (dialog.Result == SelectGeometryDialogButtons.SelectGeometry)
                 {
-                    SelectAllInstanceObjects(illigalObjectDefinitions);
+                    SelectAllInstanceObjects(illegalObjectDefinitions);
                 }
                 return false;
             }
-            illigalObjectDefinitions = CheckObjectDefinitionsValidGeometries(rhinoDoc);
-            if (illigalObjectDefinitions.Count > 0)
+            illegalObjectDefinitions = CheckObjectDefinitionsValidGeometries(rhinoDoc);
+            if (illegalObjectDefinitions.Count > 0)
             {
                 var dialog = SelectGeometryDialog.ForGeometryType("Curves, Text or Points");
                 dialog.ShowModal(RhinoEtoApp.MainWindow);
                 if (dialog.Result == SelectGeometryDialogButtons.SelectGeometry)
                 {
-                    SelectAllInstanceObjects(illigalObjectDefinitions);
+                    SelectAllInstanceObjects(illegalObjectDefinitions);
                 }
                 return false;
             }
@@ -260,7 +257,7 @@ namespace Zensavo
                 dialog.ShowModal(RhinoEtoApp.MainWindow);
                 if (dialog.Result == SelectGeometryDialogButtons.SelectGeometry)
                 {
-                    SelecetRhinoObjects(rhinoDoc, invalidMeshes);
+                    SelectRhinoObjects(rhinoDoc, invalidMeshes);
                 }
                 return false;
             }
@@ -269,8 +266,8 @@ namespace Zensavo
             {
                 return false;
             }
-            var splitBuildingmass = CheckForSplitBuildingmass(rhinoDoc, invalidGeometries);
-            if (splitBuildingmass.Count > 0)
+            var splitBuildingMass = CheckForSplitBuildingMass(rhinoDoc, invalidGeometries);
+            if (splitBuildingMass.Count > 0)
             {
                 // For split and duplicated masses, only Select and Cancel stop the sync. Any other
                 // result falls through, so the user may go on anyway.
@@ -278,7 +275,7 @@ namespace Zensavo
                 dialog.ShowModal(RhinoEtoApp.MainWindow);
                 if (dialog.Result == SelectGeometryDialogButtons.SelectGeometry)
                 {
-                    SelecetRhinoObjects(rhinoDoc, splitBuildingmass);
+                    SelectRhinoObjects(rhinoDoc, splitBuildingMass);
                     return false;
                 }
                 else if (dialog.Result == SelectGeometryDialogButtons.Cancel)
@@ -287,14 +284,14 @@ namespace Zensavo
                 }
             }
             
-            var dublicatedBm = CheckForDuplicatedBuildingMass(rhinoDoc, invalidGeometries);
-            if (dublicatedBm.Count > 0)
+            var duplicatedBuildingMasses = CheckForDuplicatedBuildingMass(rhinoDoc, invalidGeometries);
+            if (duplicatedBuildingMasses.Count > 0)
             {
                 var dialog = new SelectGeometryDialog("It looks like you have duplicated or overlapping building masses. This can cause issues when trying to sync with Zensavo", "Select Geometry", true, null, 400, 185);
                 dialog.ShowModal(RhinoEtoApp.MainWindow);
                 if (dialog.Result == SelectGeometryDialogButtons.SelectGeometry)
                 {
-                    SelecetRhinoObjects(rhinoDoc, dublicatedBm);
+                    SelectRhinoObjects(rhinoDoc, duplicatedBuildingMasses);
                     return false;
                 }
                 else if (dialog.Result == SelectGeometryDialogButtons.Cancel)
@@ -314,11 +311,11 @@ namespace Zensavo
 
             // A missing layer gives -1. Objects never have layer index -1, so the list stays
             // empty.
-            var blBMIdx = rhinoDoc.Layers.FindByFullPath("Zensavo::building mass", -1);
+            var buildingMassLayerIndex = rhinoDoc.Layers.FindByFullPath("Zensavo::building mass", -1);
             var all = new List<RhinoObject>();
             foreach (RhinoObject rObj in rhinoDoc.Objects)
             {
-                if (rObj.Attributes.LayerIndex == blBMIdx)
+                if (rObj.Attributes.LayerIndex == buildingMassLayerIndex)
                 {
                     all.Add(rObj);
                 }
@@ -327,17 +324,17 @@ namespace Zensavo
             {
                 if (bldgMass is BrepObject brep)
                 {
-                    var bmbrep = brep.Geometry as Brep;
+                    var massBrep = brep.Geometry as Brep;
                     foreach (var bm in all)
                     {
                         if (bm is BrepObject brepB)
                         {
-                            var rbrepB = brepB.Geometry as Brep;
+                            var otherBrep = brepB.Geometry as Brep;
                             // This is reference equality, so an object is never compared with
                             // itself. Each duplicate pair is met twice, once from each side, which
                             // is why the logged count uses Distinct.
-                            if(bmbrep != rbrepB)
-                            if (bmbrep.IsDuplicate(rbrepB, 0.001))
+                            if(massBrep != otherBrep)
+                            if (massBrep.IsDuplicate(otherBrep, 0.001))
                             {
                                 // Both objects of a pair are added, so the list holds repeats.
                                 // Selection takes them more than once with the same result.
@@ -359,17 +356,17 @@ namespace Zensavo
             return duplicatedBM;
         }
 
-        public static List<RhinoObject> CheckForSplitBuildingmass(RhinoDoc rhinoDoc, GeometryType[] invalidGeometries)
+        public static List<RhinoObject> CheckForSplitBuildingMass(RhinoDoc rhinoDoc, GeometryType[] invalidGeometries)
         {
-            List<RhinoObject> nurbsInWrongLayers = new List<RhinoObject>();
+            List<RhinoObject> splitMasses = new List<RhinoObject>();
             if (!invalidGeometries.Contains(GeometryType.SplitBuildingMass))
-                return nurbsInWrongLayers;
+                return splitMasses;
 
-            var blBMIdx = rhinoDoc.Layers.FindByFullPath("Zensavo::building mass", -1);
+            var buildingMassLayerIndex = rhinoDoc.Layers.FindByFullPath("Zensavo::building mass", -1);
             var all = new List<RhinoObject>();
             foreach (RhinoObject rObj in rhinoDoc.Objects)
             {
-                if (rObj.Attributes.LayerIndex == blBMIdx)
+                if (rObj.Attributes.LayerIndex == buildingMassLayerIndex)
                 {
                     all.Add(rObj);
                 }
@@ -402,7 +399,7 @@ namespace Zensavo
             // reported as split.
             if (sortedPts.Count() <= 2)
             {
-                return nurbsInWrongLayers;
+                return splitMasses;
             }
 
             for (var i = 0; i < sortedPts.Count() - 2; i++)
@@ -412,14 +409,14 @@ namespace Zensavo
                 var end = sortedPts[i + 2];
                 if (st.DistanceTo(mid) <= MinimumBoxesDistance && mid.DistanceTo(end) <= MinimumBoxesDistance)
                 {
-                    nurbsInWrongLayers.Add(ptDictionary[st]);
-                    nurbsInWrongLayers.Add(ptDictionary[mid]);
-                    nurbsInWrongLayers.Add(ptDictionary[end]);
-                    return nurbsInWrongLayers;
+                    splitMasses.Add(ptDictionary[st]);
+                    splitMasses.Add(ptDictionary[mid]);
+                    splitMasses.Add(ptDictionary[end]);
+                    return splitMasses;
                 }
             }
 
-            return nurbsInWrongLayers;
+            return splitMasses;
         }
 
         private static bool CheckDistanceFromOrigin(RhinoDoc rhinoDoc, GeometryType[] invalidGeometries)
@@ -441,15 +438,15 @@ namespace Zensavo
                     BoundingBox bb = rObj.Geometry.GetBoundingBox(true);
                     if (bb.IsValid)
                     {
-                        // The box must stay within plus or minus ToFarFromOrigin on each axis. In
+                        // The box must stay within plus or minus TooFarFromOrigin on each axis. In
                         // millimetres that means one kilometre.
-                        if (bb.Max.X > ToFarFromOrigin || bb.Max.Y > ToFarFromOrigin || bb.Max.Z > ToFarFromOrigin)
+                        if (bb.Max.X > TooFarFromOrigin || bb.Max.Y > TooFarFromOrigin || bb.Max.Z > TooFarFromOrigin)
                             found = true;
                         if (found)
                         {
                             break;
                         }
-                        if (bb.Min.X < -ToFarFromOrigin || bb.Min.Y < -ToFarFromOrigin || bb.Min.Z < -ToFarFromOrigin)
+                        if (bb.Min.X < -TooFarFromOrigin || bb.Min.Y < -TooFarFromOrigin || bb.Min.Z < -TooFarFromOrigin)
                             found = true;
                         if (found)
                         {
@@ -475,9 +472,9 @@ namespace Zensavo
                 return true;
 
             var zensavoLayersInRhino = GetZensavoLayerIndexes(rhinoDoc);
-            foreach (RhinoObject rRhinoObject in rhinoDoc.Objects)
+            foreach (RhinoObject rhinoObject in rhinoDoc.Objects)
             {
-                if (zensavoLayersInRhino.Contains(rRhinoObject.Attributes.LayerIndex) && rRhinoObject.Geometry is Mesh mesh)
+                if (zensavoLayersInRhino.Contains(rhinoObject.Attributes.LayerIndex) && rhinoObject.Geometry is Mesh mesh)
                 {
                     // A face is malformed when two of its corners share a vertex position.
                     // Positions are compared by coordinates, not by index, so separate vertices at
@@ -535,7 +532,7 @@ namespace Zensavo
                             ComponentIndex ci = new ComponentIndex(ComponentIndexType.MeshFace, meshFace);
                             // Whole faces are selected as sub-objects so the user can delete them
                             // directly.
-                            rRhinoObject.SelectSubObject(ci, true, true);
+                            rhinoObject.SelectSubObject(ci, true, true);
                         }
                         
                         LogHelper.Info(malformedMeshFaces.Count + " Meshface(s) selected, press Delete to remove", "[Zensavo] ");
@@ -577,7 +574,7 @@ namespace Zensavo
         static List<InstanceDefinition> CheckObjectDefinitionsValidGeometries(RhinoDoc rhinoDoc)
         {
             var zensavoLayersInRhino = GetZensavoLayerIndexes(rhinoDoc);
-            List<InstanceDefinition> illigalDefinitions = new List<InstanceDefinition>();
+            List<InstanceDefinition> illegalDefinitions = new List<InstanceDefinition>();
             foreach (InstanceDefinition def in rhinoDoc.InstanceDefinitions)
             {
                 if (def.IsDeleted) { continue; }
@@ -589,20 +586,20 @@ namespace Zensavo
                         // such as lines or NURBS, pass.
                         if (item.Geometry is PolyCurve || item is PointObject || item.Geometry is TextEntity)
                         {
-                            illigalDefinitions.Add(def);
+                            illegalDefinitions.Add(def);
                         }
                     }
                 }
             }
-            return illigalDefinitions;
+            return illegalDefinitions;
         }
 
-        private static void SelecetRhinoObjects(RhinoDoc rhinoDoc, List<RhinoObject> invalidObjects)
+        private static void SelectRhinoObjects(RhinoDoc rhinoDoc, List<RhinoObject> invalidObjects)
         {
             rhinoDoc.Objects.UnselectAll();
-            foreach (RhinoObject rnO in invalidObjects)
+            foreach (RhinoObject rhinoObject in invalidObjects)
             {
-                rhinoDoc.Objects.Select(rnO.Id);
+                rhinoDoc.Objects.Select(rhinoObject.Id);
             }
             // This redraws the active document, which may not be the rhinoDoc that was passed in.
             RhinoDoc.ActiveDoc.Views.Redraw();
@@ -639,9 +636,9 @@ namespace Zensavo
             return invalidObjects;
         }
 
-        private static void SelectAllInstanceObjects(List<InstanceDefinition> illigalDefinitions)
+        private static void SelectAllInstanceObjects(List<InstanceDefinition> illegalDefinitions)
         {
-            foreach (var illegal in illigalDefinitions)
+            foreach (var illegal in illegalDefinitions)
             {
                 // GetReferences(1) returns top-level instances only, so nested uses are reached
                 // through their outer block.
@@ -686,15 +683,15 @@ namespace Zensavo
             if (!invalidGeometries.Contains(GeometryType.Points))
                 return true;
 
-            var layers2 = new List<string>();
+            var layersToCheck = new List<string>();
             foreach (var layer in layers)
             {
                 // These two layers may hold points, so they are taken out of the point check.
                 if (layer == "Zensavo::custom geometry" || layer == "Zensavo::building mass::stairwell attractor")
                     continue;
-                layers2.Add(layer);
+                layersToCheck.Add(layer);
             }
-            var layerIndex = GetLayerIndex(rhinoDoc, layers2.ToArray());
+            var layerIndex = GetLayerIndex(rhinoDoc, layersToCheck.ToArray());
             foreach (RhinoObject rObj in rhinoDoc.Objects)
             {
                 if (rObj is PointObject &&
@@ -787,7 +784,7 @@ namespace Zensavo
         public static List<InstanceDefinition> CheckObjectDefinitionsInsideZensavoLayers(RhinoDoc rhinoDoc)
         {
             var zensavoLayersInRhino = GetZensavoLayerIndexes(rhinoDoc);
-            List<InstanceDefinition> illigalDefinitions = new List<InstanceDefinition>();
+            List<InstanceDefinition> illegalDefinitions = new List<InstanceDefinition>();
             foreach (InstanceDefinition def in rhinoDoc.InstanceDefinitions)
             {
                 if (def.IsDeleted) { continue; }
@@ -812,20 +809,20 @@ namespace Zensavo
                     // repeats the work. A definition can be added more than once.
                     if (item is InstanceObject objNested) // heavy recursive
                     {
-                        illigalDefinitions.AddRange(CheckDefinitionInsideZensavoLayersRecursivly(objNested, zensavoLayersInRhino));
+                        illegalDefinitions.AddRange(CheckDefinitionInsideZensavoLayersRecursively(objNested, zensavoLayersInRhino));
                     }
                 }
                 if (zensavoLayerObject && outsideZensavoLayerObject)
                 {
-                    illigalDefinitions.Add(def);
+                    illegalDefinitions.Add(def);
                 }
             }
-            return illigalDefinitions;
+            return illegalDefinitions;
         }
 
-        private static List<InstanceDefinition> CheckDefinitionInsideZensavoLayersRecursivly(InstanceObject instanceObject, HashSet<int> zensavoLayers)
+        private static List<InstanceDefinition> CheckDefinitionInsideZensavoLayersRecursively(InstanceObject instanceObject, HashSet<int> zensavoLayers)
         {
-            var illigalDefinitions = new List<InstanceDefinition>();
+            var illegalDefinitions = new List<InstanceDefinition>();
             bool zensavoLayerObject = false;
             bool outsideZensavoLayerObject = false;
             foreach (var item in instanceObject.GetSubObjects())
@@ -839,15 +836,15 @@ namespace Zensavo
                 // sub-object, so the list may hold repeats.
                 if (zensavoLayerObject && outsideZensavoLayerObject) // When we have content in 2 layers we know its an illigal defenition
                 {
-                    illigalDefinitions.Add(instanceObject.InstanceDefinition);
+                    illegalDefinitions.Add(instanceObject.InstanceDefinition);
                 }
 
                 if (item is InstanceObject objNested) // heavy recursive
                 {
-                    illigalDefinitions.AddRange(CheckDefinitionInsideZensavoLayersRecursivly(objNested, zensavoLayers));
+                    illegalDefinitions.AddRange(CheckDefinitionInsideZensavoLayersRecursively(objNested, zensavoLayers));
                 }
             }
-            return illigalDefinitions;
+            return illegalDefinitions;
         }
 
         private static HashSet<int> GetZensavoLayerIndexes(RhinoDoc rhinoDoc)
@@ -936,19 +933,19 @@ namespace Zensavo
         /// <returns>True if only polylines on supported layers, otherwise false</returns>
         internal static bool PolylineCurveChecker(RhinoDoc rhinoDoc, string[] layers)
         {
-            var layers2 = new List<string>();
+            var layersToCheck = new List<string>();
             foreach (var layer in layers)
             {
                 if (PolylineOnlyLayers.Contains(layer))
                 {
-                    layers2.Add(layer);
+                    layersToCheck.Add(layer);
                 }
             }
 
             // When none of the given layers is polyline-only, there is nothing to check.
-            if (layers2.Count == 0) return true;
+            if (layersToCheck.Count == 0) return true;
 
-            var layerIndex = GetLayerIndex(rhinoDoc, layers2.ToArray());
+            var layerIndex = GetLayerIndex(rhinoDoc, layersToCheck.ToArray());
             List<RhinoObject> nurbsInWrongLayers = new List<RhinoObject>();
             foreach (RhinoObject rObj in rhinoDoc.Objects)
             {
