@@ -169,7 +169,7 @@ namespace Zensavo
                 // variant sync.
                 if (LayerHelper.IsFurnitureObjectLayer(layer))
                 {
-                    OnRhinoObjectObjectChange(sender, e);
+                    OnFurnitureObjectChanged(sender, e);
                     return;
                 }
                 if (_state.Project == null || _state.Variant == null) return;
@@ -2753,7 +2753,7 @@ namespace Zensavo
                 _state.IsWritingToRhino = false;
             }
         }
-        private void EnableObjecteSyncbutton(bool enable)
+        private void EnableObjectSyncButton(bool enable)
         {
             objectSyncButton.Enabled = enable;
         }
@@ -2763,10 +2763,10 @@ namespace Zensavo
             if (objectComboBox.SelectedValue == null ||
                objectComboBox.SelectedValue == currentPlanObject)
                 return;
-            EnableObjecteSyncbutton(true);
+            EnableObjectSyncButton(true);
             UpdateObjectStatusControl();
         }
-        private void OnRhinoObjectObjectChange(object v, RhinoObjectEventArgs e)
+        private void OnFurnitureObjectChanged(object sender, RhinoObjectEventArgs e)
         {
             // Called when rhino objects change     
             Layer layer = activeRhinoDoc.Layers.FindIndex(e.TheObject.Attributes.LayerIndex);
