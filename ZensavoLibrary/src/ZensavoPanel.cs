@@ -336,9 +336,9 @@ namespace Zensavo
                     processingStatusTimer.Elapsed += (source, e) =>
                     {
                         SetProcessingStatus(ProcessingStatus.Failed);
-                        var e2 = "Computing took too long.\n\nTry undoing your last changes. Try reducing geometry size.";
-                        EvnoLio.Logging.CaptureError("ProcessingCompleteTimeOut " + e2 + " variant " + _state.Variant?.Name + "," + _state.Variant?.Id + "");
-                        ShowError("Compute timeout", e2);
+                        var message = "Computing took too long.\n\nTry undoing your last changes. Try reducing geometry size.";
+                        EvnoLio.Logging.CaptureError("ProcessingCompleteTimeOut " + message + " variant " + _state.Variant?.Name + "," + _state.Variant?.Id + "");
+                        ShowError("Compute timeout", message);
                     };
                     // AutoReset is true, so the timeout error repeats every ten minutes until a
                     // status other than Processing stops the timer.
@@ -374,9 +374,9 @@ namespace Zensavo
         private void OnNoProcessStartSignalReceived(object sender, ElapsedEventArgs e)
         {
             SetProcessingStatus(ProcessingStatus.Failed);
-            var e2 = "Computing not started.\n\nNo process start event was received from the Zensavo backend, try syncing again or reload the variant";
-            EvnoLio.Logging.CaptureError("NoProcessStartSignalReceived " + e2 + " " + _state.Variant?.Name + "," + _state.Variant?.Id + "");
-            ShowError("Compute not started timeout", e2);
+            var message = "Computing not started.\n\nNo process start event was received from the Zensavo backend, try syncing again or reload the variant";
+            EvnoLio.Logging.CaptureError("NoProcessStartSignalReceived " + message + " " + _state.Variant?.Name + "," + _state.Variant?.Id + "");
+            ShowError("Compute not started timeout", message);
         }
         protected void OnSignupButtonClick()
         {
@@ -838,16 +838,16 @@ namespace Zensavo
                     if (_state.Project != null)
                     {
                         var projectVariants = _projectService.FetchVariantsForProject(_state.Project);
-                        var findVariant = projectVariants.Find(v => v.Id == linkedVariantId);
+                        var linkedVariant = projectVariants.Find(v => v.Id == linkedVariantId);
                         // The project list is filled before the project key is selected, because
                         // an item can only be selected once it is in the list.
                         UpdateProjectsComboBox(projects);
                         projectComboBox.SelectedKey = _state.Project.Id;
                         UpdateVariantsComboBox(projectVariants.OrderBy(v => v.Name).ToList());
-                        if (findVariant != null)
+                        if (linkedVariant != null)
                         {
-                            variantComboBox.SelectedKey = findVariant.Id;
-                            _state.Variant = findVariant;
+                            variantComboBox.SelectedKey = linkedVariant.Id;
+                            _state.Variant = linkedVariant;
                             // Restoring a linked variant marks every Zensavo layer dirty, so the
                             // next sync uploads the local drawing.
                             SetupOfflineSync();
@@ -1902,7 +1902,6 @@ namespace Zensavo
             }
             aboutPage.Visible = true;
             tabControl.SelectedPage = aboutPage;
-            var content = aboutPage.Content as DynamicLayout;
             aboutPage.Text = "Zensavo plugin is outdated, please Update";
             // Marked initialised so handlers work, though the other tabs stay hidden.
             _isUIInitialized = true;
@@ -2161,13 +2160,13 @@ namespace Zensavo
             var unlinkButton = new ZensavoEtoButton { Text = "Unlink file but keep data", Width = 100, ToolTip = "Unlink Zensavo project from your Rhino file" };
             unlinkButton.Click += (sender, e) => OnUnlinkFileClick();
             layout.AddRow(unlinkButton);
-            var revertButton2 = new ZensavoEtoButton { Text = "Unlink file and remove Data", Width = 100, ToolTip = "Unlink Zensavo project from your Rhino file and remove Zensavo layers and blocks" };
-            revertButton2.Click += UnlinkAndRemoveData_Click;
-            layout.AddRow(revertButton2);
+            var unlinkAndRemoveDataButton = new ZensavoEtoButton { Text = "Unlink file and remove Data", Width = 100, ToolTip = "Unlink Zensavo project from your Rhino file and remove Zensavo layers and blocks" };
+            unlinkAndRemoveDataButton.Click += UnlinkAndRemoveData_Click;
+            layout.AddRow(unlinkAndRemoveDataButton);
             layout.AddRow(new Label { Style = zensavoLabel, Text = "Reload" });
-            var resetButton = new ZensavoEtoButton { Text = "Force Reload", Width = 100, ToolTip = "Reload all Zensavo data (projects, variants, and objects)" };
-            resetButton.Click += (sender, e) => OnReloadZensavoButtonClick();
-            layout.AddRow(resetButton);
+            var forceReloadButton = new ZensavoEtoButton { Text = "Force Reload", Width = 100, ToolTip = "Reload all Zensavo data (projects, variants, and objects)" };
+            forceReloadButton.Click += (sender, e) => OnReloadZensavoButtonClick();
+            layout.AddRow(forceReloadButton);
             reloadObjects = new ZensavoEtoButton { Text = "Reset Objects", Width = 100, ToolTip = "Resets and reloads the objects", Visible = false };
             reloadObjects.Click += OnReloadObjectsClick;
             layout.AddRow(reloadObjects);
@@ -2351,8 +2350,8 @@ namespace Zensavo
         {
             // The whole object layer tree is deleted and the object state reset, so leftover
             // geometry is not shown as another object.
-            var _objectLayer = LayerHelper.FindLayerByFullPath(activeRhinoDoc, "Zensavo_object");
-            LayerHelper.DeleteLayer(activeRhinoDoc, _objectLayer);
+            var objectLayer = LayerHelper.FindLayerByFullPath(activeRhinoDoc, "Zensavo_object");
+            LayerHelper.DeleteLayer(activeRhinoDoc, objectLayer);
             objectDirtyLayers.Clear();
             objectSyncStatus = SyncStatus.Synced;
             currentPlanObject = null;
