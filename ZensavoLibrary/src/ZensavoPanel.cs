@@ -123,7 +123,7 @@ namespace Zensavo
                 // Centerline and grid line edits are also recorded under the custom geometry
                 // layer, so the upload includes the redirected data path as well as the sublayer's
                 // own path.
-                _state.DirtyLayers.Add("Zensavo::custom geometry");
+                _state.DirtyLayers.Add(LayerHelper.customGeometryFullPath);
             }
 
             // Track story wall changes
@@ -240,7 +240,7 @@ namespace Zensavo
                     if (zensavoLayer == null) return;
                     // The unlocked "building interior block" layer is never marked dirty; once it
                     // is locked it is handled like any other layer.
-                    if (newLayer.IsLocked || newLayer.FullPath != "Zensavo::building interior block")
+                    if (newLayer.IsLocked || newLayer.FullPath != LayerHelper.interiorBlockFullPath)
                     {
                         // Deleted layers still pass even though they may no longer be children of
                         // the Zensavo root.
@@ -2350,7 +2350,7 @@ namespace Zensavo
         {
             // The whole object layer tree is deleted and the object state reset, so leftover
             // geometry is not shown as another object.
-            var objectLayer = LayerHelper.FindLayerByFullPath(activeRhinoDoc, "Zensavo_object");
+            var objectLayer = LayerHelper.FindLayerByFullPath(activeRhinoDoc, LayerHelper.zensavoObjectsLayer);
             LayerHelper.DeleteLayer(activeRhinoDoc, objectLayer);
             objectDirtyLayers.Clear();
             objectSyncStatus = SyncStatus.Synced;
@@ -2517,7 +2517,7 @@ namespace Zensavo
             Layer currentLayer = activeRhinoDoc.Layers.CurrentLayer;
             // Unless the user is already on an object layer, the 2D layer becomes current so new
             // geometry lands there.
-            if (!currentLayer.FullPath.StartsWith("Zensavo_object"))
+            if (!currentLayer.FullPath.StartsWith(LayerHelper.zensavoObjectsLayer))
             {
                 var object2dLayer = activeRhinoDoc.Layers.FindByFullPath("Zensavo_object::object_2d", RhinoMath.UnsetIntIndex);
                 if (object2dLayer > RhinoMath.UnsetIntIndex)
@@ -2859,7 +2859,7 @@ namespace Zensavo
             currentPlanObject = null;
             // The object layers are removed by name before refetching, so the object reset starts
             // clean.
-            LayerHelper.DeleteLayer(activeRhinoDoc, activeRhinoDoc.Layers.FindName("Zensavo_object"));
+            LayerHelper.DeleteLayer(activeRhinoDoc, activeRhinoDoc.Layers.FindName(LayerHelper.zensavoObjectsLayer));
             activeRhinoDoc.Views.Redraw();
             await taskQueue.Enqueue(async () =>
             {

@@ -481,7 +481,7 @@ namespace Zensavo.Services
                 var attributes = new ObjectAttributes { LayerIndex = webMassLayer.Index };
                 // The sourceId user string is what lets ReattachWebMasses find these masses again
                 // when the layer is read back.
-                attributes.SetUserString("sourceId", ((Mesh)geometry).SourceId);
+                attributes.SetUserString(LayerHelper.webMassSourceIdKey, ((Mesh)geometry).SourceId);
                 _rhinoDoc.Objects.Add(rhinoGeometry, attributes);
             }
         }
@@ -589,10 +589,10 @@ namespace Zensavo.Services
         /// </summary>
         private async Task UploadStoryWalls(List<string> actionIds)
         {
-            Layer storyLayer = LayerHelper.FindLayerByFullPath(_rhinoDoc, LayerHelper.zensavoLayerName + "::" + LayerHelper.storyWallsUploadLayerName);
+            Layer storyLayer = LayerHelper.FindLayerByFullPath(_rhinoDoc, LayerHelper.storyWallsUploadFullPath);
             if (storyLayer == null)
             {
-                LogHelper.Debug("UploadStoryWalls: Story walls upload layer not found at '" + LayerHelper.zensavoLayerName + "::" + LayerHelper.storyWallsUploadLayerName + "'", "[Zensavo] ");
+                LogHelper.Debug("UploadStoryWalls: Story walls upload layer not found at '" + LayerHelper.storyWallsUploadFullPath + "'", "[Zensavo] ");
                 return;
             }
 

@@ -520,7 +520,7 @@ namespace Zensavo.Services
 
                 var attributes = new List<ObjectAttributes>();
 
-                var programsLayer = LayerHelper.FindLayerByFullPath(rhinoDoc, LayerHelper.zensavoLayerName + "::building interior block::programs");
+                var programsLayer = LayerHelper.FindLayerByFullPath(rhinoDoc, LayerHelper.programsFullPath);
                 ZensavoPanelState.Current?.LayerSettings.AddInUse(programsLayer.FullPath);
 
                 for (int i = 0; i < countGeometriesSoFar; i++)
@@ -571,7 +571,7 @@ namespace Zensavo.Services
                 }
 
                 var structureLayer = LayerHelper.FindLayerByFullPath(rhinoDoc,
-                    LayerHelper.zensavoLayerName + "::building interior block::structure");
+                    LayerHelper.structureFullPath);
 
                 for (int i = 0; i < storyWallGeometries.Count; i++)
                 {
