@@ -621,8 +621,8 @@ namespace Zensavo.Services
                 }
 
                 // window geometries
-                var wallGeometries = new List<GeometryBase>();
-                var wallLayerNames = new List<string>();
+                var windowGeometries = new List<GeometryBase>();
+                var windowLayerNames = new List<string>();
 
                 if (outputVariantData.TryGetValue("outputs/window_instances", out var variantData)
                     && variantData?.Value is List<Window> windows)
@@ -639,8 +639,8 @@ namespace Zensavo.Services
                         var listOfGeometries = WindowHelper.GetWindow3DGeometry(window);
                         foreach (var windowGeometry in listOfGeometries) 
                         { 
-                            wallGeometries.Add(windowGeometry);
-                            wallLayerNames.Add(storyLayerName);
+                            windowGeometries.Add(windowGeometry);
+                            windowLayerNames.Add(storyLayerName);
                         }
                     }
                 }
@@ -656,16 +656,15 @@ namespace Zensavo.Services
                         LayerHelper.FindLayerByFullPath(rhinoDoc, LayerHelper.interiorBlockFullPath),
                         LayerHelper.windowsDisplayLayerName, false);
                 }
-                var windowsLayer = windowsDisplayLayer;
                 var storyWindowLayers = new Dictionary<string, Layer>();
-                for (int i = 0; i < wallGeometries.Count; i++)
+                for (int i = 0; i < windowGeometries.Count; i++)
                 {
                     // Each story window layer is resolved once and cached, so repeated story names
                     // reuse the same layer.
-                    if (!storyWindowLayers.TryGetValue(wallLayerNames[i], out var storyLayer))
+                    if (!storyWindowLayers.TryGetValue(windowLayerNames[i], out var storyLayer))
                     {
-                        storyLayer = FindOrCreateBuildingSubLayer(rhinoDoc, windowsLayer, wallLayerNames[i], buildingName, buildingId, true);
-                        storyWindowLayers[wallLayerNames[i]] = storyLayer;
+                        storyLayer = FindOrCreateBuildingSubLayer(rhinoDoc, windowsDisplayLayer, windowLayerNames[i], buildingName, buildingId, true);
+                        storyWindowLayers[windowLayerNames[i]] = storyLayer;
                         ZensavoPanelState.Current?.LayerSettings.AddInUse(storyLayer.FullPath);
                     }
                     attributes.Add(new ObjectAttributes()
@@ -720,13 +719,12 @@ namespace Zensavo.Services
                             LayerHelper.FindLayerByFullPath(rhinoDoc, LayerHelper.interiorBlockFullPath),
                             LayerHelper.balconiesDisplayLayerName, false);
                     }
-                    var balconiesLayer = balconiesDisplayLayer;
                     var storyBalconyLayers = new Dictionary<string, Layer>();
                     for (int i = 0; i < balconyGeometries.Count; i++)
                     {
                         if (!storyBalconyLayers.TryGetValue(balconyLayerNames[i], out var storyLayer))
                         {
-                            storyLayer = FindOrCreateBuildingSubLayer(rhinoDoc, balconiesLayer,
+                            storyLayer = FindOrCreateBuildingSubLayer(rhinoDoc, balconiesDisplayLayer,
                                 balconyLayerNames[i], buildingName, buildingId, true);
                             storyBalconyLayers[balconyLayerNames[i]] = storyLayer;
                             ZensavoPanelState.Current?.LayerSettings.AddInUse(storyLayer.FullPath);
@@ -747,7 +745,7 @@ namespace Zensavo.Services
                 combinedGeometryOnZensavoLayer.AddRange(storyWallGeometries); // building
                 combinedGeometryOnZensavoLayer.AddRange(unitWallGeometries);  // building
                 combinedGeometryOnZensavoLayer.AddRange(slabGeometries);      // building
-                combinedGeometryOnZensavoLayer.AddRange(wallGeometries);      // windows
+                combinedGeometryOnZensavoLayer.AddRange(windowGeometries);    // windows
                 combinedGeometryOnZensavoLayer.AddRange(balconyGeometries);   // balconies
 
                 return rhinoDoc.InstanceDefinitions.Add(BuildingPositionBlockName + inputGroup.Id,
