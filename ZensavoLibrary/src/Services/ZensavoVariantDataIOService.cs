@@ -298,7 +298,7 @@ namespace Zensavo.Services
                     layerName = buildingMap[buildingIdFromStoryId] + "-" + story.Id.Split('-')[1];
                 }
 
-                var storyLayer = LayerHelper.FindOrCreateSubLayer(_rhinoDoc, _state.LayerSettings,
+                LayerHelper.FindOrCreateSubLayer(_rhinoDoc, _state.LayerSettings,
                 storyWallsUploadLayer, layerName, false);
             }
 
@@ -322,22 +322,18 @@ namespace Zensavo.Services
         public static int FindOrCreateGroupInstanceDefinition(RhinoDoc rhinoDoc, int layerIndex, 
             Dictionary<string, VariantData> outputVariantData, Point3d centerPoint, InputGroup inputGroup, Project project)
         {
-            var idt = rhinoDoc.InstanceDefinitions;
-
             // This lookup formats the InputGroup object itself, while the block is created under
             // inputGroup.Id. The two names only match if the group's string form is its id.
-            var foundGroupMassModelInstanceDefinition = idt.Find($"{BuildingPositionBlockName}{inputGroup}");
+            var foundGroupMassModelInstanceDefinition = rhinoDoc.InstanceDefinitions.Find($"{BuildingPositionBlockName}{inputGroup}");
 
             if (foundGroupMassModelInstanceDefinition != null)
             {
                 rhinoDoc.InstanceDefinitions.Delete(foundGroupMassModelInstanceDefinition.Index, true, true);
             }
 
-            int idInstanceDefinition = CreateGroupInstanceDefinition(rhinoDoc, layerIndex, 
+            return CreateGroupInstanceDefinition(rhinoDoc, layerIndex, 
                 ZensavoPanelState.Current?.OutputVariantData, centerPoint, inputGroup,
                 ZensavoPanelState.Current?.Project);
-
-            return idInstanceDefinition;
         }
 
         /// <summary>
@@ -353,8 +349,7 @@ namespace Zensavo.Services
             {
                 var buildingData = outputVariantData["outputs/buildings"];
                 var unitData = outputVariantData["outputs/units"];
-                var variantStatsKey = "outputs/variant_stats";
-                var variantStats = outputVariantData[variantStatsKey]?.Value as VariantStats;
+                var variantStats = outputVariantData["outputs/variant_stats"]?.Value as VariantStats;
                 var stories = (outputVariantData["outputs/stories"].Value) as List<Story>;
                 var storyHeightMap = stories.ToDictionary(s => s.Id, s => s.Height);
 
@@ -766,7 +761,6 @@ namespace Zensavo.Services
         private static int CreateFallBackSphere(RhinoDoc rhinoDoc, int layerIndex, Point3d centerPoint,
                                                 InputGroup inputGroup, double heightAboveBuilding)
         {
-            int idInstanceDefinition;
             Sphere sphere = new Sphere(centerPoint, UnitHelper.GetMmValueInRhinoUnits(1500));
             var sphereBrep = Brep.CreateFromSphere(sphere);
 
@@ -788,10 +782,8 @@ namespace Zensavo.Services
                 attributes.Add(new ObjectAttributes() { LayerIndex = layerIndex });
             }
 
-            idInstanceDefinition = rhinoDoc.InstanceDefinitions.Add(BuildingPositionBlockName + inputGroup.Id,
+            return rhinoDoc.InstanceDefinitions.Add(BuildingPositionBlockName + inputGroup.Id,
                 "", centerPoint, groupGeometries, attributes);
-
-            return idInstanceDefinition;
         }
 
         /// <summary>
