@@ -536,26 +536,26 @@ namespace Zensavo.Services
             List<string> collidingChangedInputDataPaths = localChangedInputDataPaths.Intersect(remoteChangedInputDataPaths).ToList();
             if (collidingChangedInputDataPaths.Count > 0)
             {
-                var sd = new SyncDialog();
+                var syncDialog = new SyncDialog();
                 var collidingPaths = "";
                 foreach (var path in collidingChangedInputDataPaths)
                 {
                     collidingPaths = collidingPaths + path + " ";
                 }
                 LogHelper.Debug("Colliding changes in " + collidingPaths, "[Zensavo] ");
-                sd.ShowModal(RhinoEtoApp.MainWindow);
+                syncDialog.ShowModal(RhinoEtoApp.MainWindow);
 
-                if (sd.Result == SyncDialog.SyncDialogButtons.WebApp)
+                if (syncDialog.Result == SyncDialog.SyncDialogButtons.WebApp)
                 {
                     localChangedInputDataPaths = localChangedInputDataPaths.Except(collidingChangedInputDataPaths).ToList();
                 }
-                else if (sd.Result == SyncDialog.SyncDialogButtons.Rhino)
+                else if (syncDialog.Result == SyncDialog.SyncDialogButtons.Rhino)
                 {
                     remoteChangedInputDataPaths = remoteChangedInputDataPaths.Except(collidingChangedInputDataPaths).ToList();
                 }
                 else
                 {
-                    if (sd.Result == SyncDialog.SyncDialogButtons.Cancel)
+                    if (syncDialog.Result == SyncDialog.SyncDialogButtons.Cancel)
                     {
                         _setSyncStatus(SyncStatus.NotSynced);
                         _setProgress(false, 0, "");
@@ -687,8 +687,8 @@ namespace Zensavo.Services
                                 // profile. Any geometry that is not a polyline is ignored.
                                 for (var i = 0; i < polyline.points.Length - 1; i++)
                                 {
-                                    var wgs = new WallGuideSegment{ Geometry = new GeometryType("simple", UnitHelper.GetMmValueInRhinoUnits(200)), LineSegment = new LineSegment(polyline.points[i], polyline.points[i + 1]) };
-                                    wallGuideSegments.Add(wgs);
+                                    var wallGuideSegment = new WallGuideSegment{ Geometry = new GeometryType("simple", UnitHelper.GetMmValueInRhinoUnits(200)), LineSegment = new LineSegment(polyline.points[i], polyline.points[i + 1]) };
+                                    wallGuideSegments.Add(wallGuideSegment);
                                 }
                             }
                         }
@@ -885,7 +885,7 @@ namespace Zensavo.Services
                 var modifiedTemplates = new List<PlanTemplate>();
                 foreach (var kvp in windowsByPlanTemplate)
                 {
-                    if (!planTemplateById.TryGetValue(kvp.Key, out var pt))
+                    if (!planTemplateById.TryGetValue(kvp.Key, out var planTemplate))
                     {
                         LogHelper.Debug("UploadWindows: PlanTemplate '" + kvp.Key + "' not found in variant data", "[Zensavo] ");
                         continue;
@@ -894,9 +894,9 @@ namespace Zensavo.Services
                     var transformedWindows = TransformWindowsToLocalCoords(kvp.Value, stories, storyIdsByPlanTemplate.ContainsKey(kvp.Key) ? storyIdsByPlanTemplate[kvp.Key] : new HashSet<string>());
                     // Every window already on the template is replaced, including windows of
                     // stories that have no drawn objects.
-                    pt.Windows.Clear();
-                    pt.Windows.AddRange(transformedWindows);
-                    modifiedTemplates.Add(pt);
+                    planTemplate.Windows.Clear();
+                    planTemplate.Windows.AddRange(transformedWindows);
+                    modifiedTemplates.Add(planTemplate);
                 }
 
                 if (modifiedTemplates.Count > 0)
