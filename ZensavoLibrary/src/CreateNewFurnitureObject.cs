@@ -10,7 +10,7 @@ namespace Zensavo
     /// </summary>
     public class CreateNewFurnitureObject : Dialog
     {
-        private readonly TextBox tbName;
+        private readonly TextBox nameTextBox;
         public DialogResult DialogResult { get; set; }
 
         public string ObjectName { get; set; }
@@ -21,11 +21,11 @@ namespace Zensavo
 
             var layout = new DynamicLayout { Size = new Size(240, -1), DefaultSpacing = new Size(40, 20), DefaultPadding = new Padding(10) };
             layout.Add(new Label { Text = "Please enter a name for the new object", TextAlignment = TextAlignment.Center });
-            tbName = new TextBox();
-            tbName.KeyUp += ChecktbNameEnterPress;
-            layout.Add(tbName);
+            nameTextBox = new TextBox();
+            nameTextBox.KeyUp += OnNameTextBoxKeyUp;
+            layout.Add(nameTextBox);
 
-            tbName.Focus();
+            nameTextBox.Focus();
             Button okButton = new ZensavoEtoButton { Text = "Ok", Width = 60 };
             Button cancelButton = new ZensavoEtoButton { Text = "Cancel", Width = 60 };
 
@@ -50,14 +50,14 @@ namespace Zensavo
             // Null or empty text shows an error and leaves the dialog open, so ObjectName and the
             // Ok result are set only when at least one character was typed. Text made only of
             // spaces passes this check.
-            if (tbName.Text == null || tbName.Text.Length == 0)
+            if (nameTextBox.Text == null || nameTextBox.Text.Length == 0)
             {
                 UIThreadHelper.ShowError("You have to enter a name", "Missing Name");
             }
             else
             {
                 DialogResult = DialogResult.Ok;
-                ObjectName = tbName.Text;
+                ObjectName = nameTextBox.Text;
                 Close();
             }
         }
@@ -66,7 +66,7 @@ namespace Zensavo
         /// Enter and Escape in the name box act like Ok and Cancel, so the user can finish from the
         /// keyboard.
         /// </summary>
-        void ChecktbNameEnterPress(object sender, KeyEventArgs e)
+        void OnNameTextBoxKeyUp(object sender, KeyEventArgs e)
         {
             if (e.Key == Keys.Enter) OnOkClicked(sender, e);
             if (e.Key == Keys.Escape) OnCancelClicked(sender, e);
