@@ -27,12 +27,7 @@ namespace Zensavo
             var message =
                 $"You have {geometryType} in some of your Zensavo layers.\nCurrently Zensavo has no support for {geometryType} and cannot sync. \nWhat would you like to do?";
             var selectLabel = $"Select {geometryType}";
-            var showContinue = false;
-            var width = 400;
-            var height = 185;
-            var dialog = new SelectGeometryDialog(message, selectLabel: selectLabel, showContinue: showContinue, width: width, height: height);
-
-            return dialog;
+            return new SelectGeometryDialog(message, selectLabel: selectLabel, showContinue: false, width: 400, height: 185);
         }
 
         public SelectGeometryDialog(string message,
