@@ -2,13 +2,13 @@ namespace Zensavo
 {
     /// <summary>
     /// Status
-    ///  values correspond to EvnoLio's prcssingStatus
+    ///  values correspond to EvnoLio's processing status
     /// </summary>
     public enum ProcessingStatus
     {
       Unknown = 0,  //Client side assigned status - no interactions with server occurred
       /// <summary>
-      /// Numeric values must stay matched to the server's prcssingStatus codes.
+      /// Numeric values must stay matched to the server's processing status codes.
       /// </summary>
       Processing = 1,
       Processed = 2,
