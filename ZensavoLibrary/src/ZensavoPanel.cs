@@ -1095,7 +1095,7 @@ namespace Zensavo
         protected void OnSigninSsoButton()
         {
             AnalyticsHelper.Track("sso_signin");
-            var initiateLogin = AuthHelper.InitiateSSOLogin(RhinoHelper.PluginConfig);
+            var loginUrl = AuthHelper.InitiateSSOLogin(RhinoHelper.PluginConfig);
             // Start polling
             _pollTimer.Stop();
             _timeoutTimer.Stop();
@@ -1108,11 +1108,11 @@ namespace Zensavo
             signin_button.Enabled = false;
             try
             {
-                System.Diagnostics.Process.Start(new ProcessStartInfo(initiateLogin) { UseShellExecute = true });
+                System.Diagnostics.Process.Start(new ProcessStartInfo(loginUrl) { UseShellExecute = true });
             }
             catch (System.Exception)
             {
-                var dialog = new OpenUrlFailureDialog(initiateLogin);
+                var dialog = new OpenUrlFailureDialog(loginUrl);
                 dialog.ShowModal(Application.Instance.MainForm);
             }
         }
