@@ -421,8 +421,7 @@ namespace Zensavo
             if (projectComboBox.SelectedValue != null && variantComboBox.SelectedValue != null)
                 syncButton.Enabled = !IsSyncStatusActive();
 
-            var selectedVariantTag = (variantComboBox.SelectedValue as ListItem)?.Tag;
-            var selectedVariant = selectedVariantTag as Variant;
+            var selectedVariant = (variantComboBox.SelectedValue as ListItem)?.Tag as Variant;
             _projectService.HandleVariantChange(selectedVariant);
             SyncButtonText();
         }
@@ -1293,10 +1292,9 @@ namespace Zensavo
             // Without a loaded, named variant there is nothing to sync to, so No is returned and
             // local changes are kept.
             if (_state.Variant == null || _state.Variant.Name == null) return DialogResult.No;
-            var dialogResult = UIThreadHelper.ShowDialog(this, "Sync changes to " + _state.Variant.Name + "?", "Sync Changes",
+            return UIThreadHelper.ShowDialog(this, "Sync changes to " + _state.Variant.Name + "?", "Sync Changes",
                 MessageBoxButtons.YesNoCancel,
                         MessageBoxType.Question, MessageBoxDefaultButton.Yes);
-            return dialogResult;
         }
         private bool CheckDocumentValidUnits()
         {
@@ -1747,8 +1745,7 @@ namespace Zensavo
             Application.Instance.Invoke(() =>
             {
                 SetProcessingStatus(ProcessingStatus.Failed);
-                var full = message + "\r\n" + messageLog;
-                EvnoLio.Logging.CaptureError(full);
+                EvnoLio.Logging.CaptureError(message + "\r\n" + messageLog);
                 ShowError("Operation failed", message);
             });
         }
@@ -2568,10 +2565,9 @@ namespace Zensavo
         }
         private DialogResult AskIfObjectSync()
         {
-            var dialogResult = UIThreadHelper.ShowDialog(this, "Sync changes to " + currentPlanObject.Name + "?", "Sync Object",
+            return UIThreadHelper.ShowDialog(this, "Sync changes to " + currentPlanObject.Name + "?", "Sync Object",
                 MessageBoxButtons.YesNoCancel,
                         MessageBoxType.Question, MessageBoxDefaultButton.Yes);
-            return dialogResult;
         }
         /// <summary>
         /// The indented JSON payload is measured in UTF-8 bytes and checked against maxObjectSize
@@ -2662,8 +2658,7 @@ namespace Zensavo
             }
             else
             {
-                string currentKey = objectComboBox.SelectedKey;
-                await LoadPlanObject(currentKey);
+                await LoadPlanObject(objectComboBox.SelectedKey);
                 unloadObjectButton.Enabled = true;
             }
         }
