@@ -2,7 +2,6 @@ using Eto.Forms;
 using Eto.Drawing;
 using EvnoLio;
 using Rhino;
-using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.UI;
@@ -14,12 +13,9 @@ using System.Timers;
 using Timer = System.Timers.Timer;
 using EvnoLio.Geometry;
 using Newtonsoft.Json;
-using System.Collections.Concurrent;
 using System.Text;
 using System.Threading.Tasks;
-using Yak;
 using System.Runtime.InteropServices;
-using System.Threading;
 using Zensavo.Services;
 using Environment = System.Environment;
 
@@ -123,7 +119,7 @@ namespace Zensavo
                 // Centerline and grid line edits are also recorded under the custom geometry
                 // layer, so the upload includes the redirected data path as well as the sublayer's
                 // own path.
-                _state.DirtyLayers.Add("Zensavo::custom geometry");
+                _state.DirtyLayers.Add(LayerHelper.customGeometryFullPath);
             }
 
             // Track story wall changes
@@ -169,7 +165,7 @@ namespace Zensavo
                 // variant sync.
                 if (LayerHelper.IsFurnitureObjectLayer(layer))
                 {
-                    OnRhinoObjectObjectChange(sender, e);
+                    OnFurnitureObjectChanged(sender, e);
                     return;
                 }
                 if (_state.Project == null || _state.Variant == null) return;
@@ -240,7 +236,7 @@ namespace Zensavo
                     if (zensavoLayer == null) return;
                     // The unlocked "building interior block" layer is never marked dirty; once it
                     // is locked it is handled like any other layer.
-                    if (newLayer.IsLocked || newLayer.FullPath != "Zensavo::building interior block")
+                    if (newLayer.IsLocked || newLayer.FullPath != LayerHelper.interiorBlockFullPath)
                     {
                         // Deleted layers still pass even though they may no longer be children of
                         // the Zensavo root.
@@ -336,9 +332,9 @@ namespace Zensavo
                     processingStatusTimer.Elapsed += (source, e) =>
                     {
                         SetProcessingStatus(ProcessingStatus.Failed);
-                        var e2 = "Computing took too long.\n\nTry undoing your last changes. Try reducing geometry size.";
-                        EvnoLio.Logging.CaptureError("ProcessingCompleteTimeOut " + e2 + " variant " + _state.Variant?.Name + "," + _state.Variant?.Id + "");
-                        ShowError("Compute timeout", e2);
+                        var message = "Computing took too long.\n\nTry undoing your last changes. Try reducing geometry size.";
+                        EvnoLio.Logging.CaptureError("ProcessingCompleteTimeOut " + message + " variant " + _state.Variant?.Name + "," + _state.Variant?.Id + "");
+                        ShowError("Compute timeout", message);
                     };
                     // AutoReset is true, so the timeout error repeats every ten minutes until a
                     // status other than Processing stops the timer.
@@ -374,9 +370,9 @@ namespace Zensavo
         private void OnNoProcessStartSignalReceived(object sender, ElapsedEventArgs e)
         {
             SetProcessingStatus(ProcessingStatus.Failed);
-            var e2 = "Computing not started.\n\nNo process start event was received from the Zensavo backend, try syncing again or reload the variant";
-            EvnoLio.Logging.CaptureError("NoProcessStartSignalReceived " + e2 + " " + _state.Variant?.Name + "," + _state.Variant?.Id + "");
-            ShowError("Compute not started timeout", e2);
+            var message = "Computing not started.\n\nNo process start event was received from the Zensavo backend, try syncing again or reload the variant";
+            EvnoLio.Logging.CaptureError("NoProcessStartSignalReceived " + message + " " + _state.Variant?.Name + "," + _state.Variant?.Id + "");
+            ShowError("Compute not started timeout", message);
         }
         protected void OnSignupButtonClick()
         {
@@ -425,8 +421,7 @@ namespace Zensavo
             if (projectComboBox.SelectedValue != null && variantComboBox.SelectedValue != null)
                 syncButton.Enabled = !IsSyncStatusActive();
 
-            var selectedVariantTag = (variantComboBox.SelectedValue as ListItem)?.Tag;
-            var selectedVariant = selectedVariantTag as Variant;
+            var selectedVariant = (variantComboBox.SelectedValue as ListItem)?.Tag as Variant;
             _projectService.HandleVariantChange(selectedVariant);
             SyncButtonText();
         }
@@ -838,16 +833,16 @@ namespace Zensavo
                     if (_state.Project != null)
                     {
                         var projectVariants = _projectService.FetchVariantsForProject(_state.Project);
-                        var findVariant = projectVariants.Find(v => v.Id == linkedVariantId);
+                        var linkedVariant = projectVariants.Find(v => v.Id == linkedVariantId);
                         // The project list is filled before the project key is selected, because
                         // an item can only be selected once it is in the list.
                         UpdateProjectsComboBox(projects);
                         projectComboBox.SelectedKey = _state.Project.Id;
                         UpdateVariantsComboBox(projectVariants.OrderBy(v => v.Name).ToList());
-                        if (findVariant != null)
+                        if (linkedVariant != null)
                         {
-                            variantComboBox.SelectedKey = findVariant.Id;
-                            _state.Variant = findVariant;
+                            variantComboBox.SelectedKey = linkedVariant.Id;
+                            _state.Variant = linkedVariant;
                             // Restoring a linked variant marks every Zensavo layer dirty, so the
                             // next sync uploads the local drawing.
                             SetupOfflineSync();
@@ -1099,7 +1094,7 @@ namespace Zensavo
         protected void OnSigninSsoButton()
         {
             AnalyticsHelper.Track("sso_signin");
-            var initiateLogin = AuthHelper.InitiateSSOLogin(RhinoHelper.PluginConfig);
+            var loginUrl = AuthHelper.InitiateSSOLogin(RhinoHelper.PluginConfig);
             // Start polling
             _pollTimer.Stop();
             _timeoutTimer.Stop();
@@ -1112,11 +1107,11 @@ namespace Zensavo
             signin_button.Enabled = false;
             try
             {
-                System.Diagnostics.Process.Start(new ProcessStartInfo(initiateLogin) { UseShellExecute = true });
+                System.Diagnostics.Process.Start(new ProcessStartInfo(loginUrl) { UseShellExecute = true });
             }
             catch (System.Exception)
             {
-                var dialog = new OpenUrlFailureDialog(initiateLogin);
+                var dialog = new OpenUrlFailureDialog(loginUrl);
                 dialog.ShowModal(Application.Instance.MainForm);
             }
         }
@@ -1297,10 +1292,9 @@ namespace Zensavo
             // Without a loaded, named variant there is nothing to sync to, so No is returned and
             // local changes are kept.
             if (_state.Variant == null || _state.Variant.Name == null) return DialogResult.No;
-            var dialogResult = UIThreadHelper.ShowDialog(this, "Sync changes to " + _state.Variant.Name + "?", "Sync Changes",
+            return UIThreadHelper.ShowDialog(this, "Sync changes to " + _state.Variant.Name + "?", "Sync Changes",
                 MessageBoxButtons.YesNoCancel,
                         MessageBoxType.Question, MessageBoxDefaultButton.Yes);
-            return dialogResult;
         }
         private bool CheckDocumentValidUnits()
         {
@@ -1751,8 +1745,7 @@ namespace Zensavo
             Application.Instance.Invoke(() =>
             {
                 SetProcessingStatus(ProcessingStatus.Failed);
-                var full = message + "\r\n" + messageLog;
-                EvnoLio.Logging.CaptureError(full);
+                EvnoLio.Logging.CaptureError(message + "\r\n" + messageLog);
                 ShowError("Operation failed", message);
             });
         }
@@ -1902,7 +1895,6 @@ namespace Zensavo
             }
             aboutPage.Visible = true;
             tabControl.SelectedPage = aboutPage;
-            var content = aboutPage.Content as DynamicLayout;
             aboutPage.Text = "Zensavo plugin is outdated, please Update";
             // Marked initialised so handlers work, though the other tabs stay hidden.
             _isUIInitialized = true;
@@ -2161,13 +2153,13 @@ namespace Zensavo
             var unlinkButton = new ZensavoEtoButton { Text = "Unlink file but keep data", Width = 100, ToolTip = "Unlink Zensavo project from your Rhino file" };
             unlinkButton.Click += (sender, e) => OnUnlinkFileClick();
             layout.AddRow(unlinkButton);
-            var revertButton2 = new ZensavoEtoButton { Text = "Unlink file and remove Data", Width = 100, ToolTip = "Unlink Zensavo project from your Rhino file and remove Zensavo layers and blocks" };
-            revertButton2.Click += UnlinkAndRemoveData_Click;
-            layout.AddRow(revertButton2);
+            var unlinkAndRemoveDataButton = new ZensavoEtoButton { Text = "Unlink file and remove Data", Width = 100, ToolTip = "Unlink Zensavo project from your Rhino file and remove Zensavo layers and blocks" };
+            unlinkAndRemoveDataButton.Click += UnlinkAndRemoveData_Click;
+            layout.AddRow(unlinkAndRemoveDataButton);
             layout.AddRow(new Label { Style = zensavoLabel, Text = "Reload" });
-            var resetButton = new ZensavoEtoButton { Text = "Force Reload", Width = 100, ToolTip = "Reload all Zensavo data (projects, variants, and objects)" };
-            resetButton.Click += (sender, e) => OnReloadZensavoButtonClick();
-            layout.AddRow(resetButton);
+            var forceReloadButton = new ZensavoEtoButton { Text = "Force Reload", Width = 100, ToolTip = "Reload all Zensavo data (projects, variants, and objects)" };
+            forceReloadButton.Click += (sender, e) => OnReloadZensavoButtonClick();
+            layout.AddRow(forceReloadButton);
             reloadObjects = new ZensavoEtoButton { Text = "Reset Objects", Width = 100, ToolTip = "Resets and reloads the objects", Visible = false };
             reloadObjects.Click += OnReloadObjectsClick;
             layout.AddRow(reloadObjects);
@@ -2351,8 +2343,8 @@ namespace Zensavo
         {
             // The whole object layer tree is deleted and the object state reset, so leftover
             // geometry is not shown as another object.
-            var _objectLayer = LayerHelper.FindLayerByFullPath(activeRhinoDoc, "Zensavo_object");
-            LayerHelper.DeleteLayer(activeRhinoDoc, _objectLayer);
+            var objectLayer = LayerHelper.FindLayerByFullPath(activeRhinoDoc, LayerHelper.zensavoObjectsLayer);
+            LayerHelper.DeleteLayer(activeRhinoDoc, objectLayer);
             objectDirtyLayers.Clear();
             objectSyncStatus = SyncStatus.Synced;
             currentPlanObject = null;
@@ -2518,7 +2510,7 @@ namespace Zensavo
             Layer currentLayer = activeRhinoDoc.Layers.CurrentLayer;
             // Unless the user is already on an object layer, the 2D layer becomes current so new
             // geometry lands there.
-            if (!currentLayer.FullPath.StartsWith("Zensavo_object"))
+            if (!currentLayer.FullPath.StartsWith(LayerHelper.zensavoObjectsLayer))
             {
                 var object2dLayer = activeRhinoDoc.Layers.FindByFullPath("Zensavo_object::object_2d", RhinoMath.UnsetIntIndex);
                 if (object2dLayer > RhinoMath.UnsetIntIndex)
@@ -2573,10 +2565,9 @@ namespace Zensavo
         }
         private DialogResult AskIfObjectSync()
         {
-            var dialogResult = UIThreadHelper.ShowDialog(this, "Sync changes to " + currentPlanObject.Name + "?", "Sync Object",
+            return UIThreadHelper.ShowDialog(this, "Sync changes to " + currentPlanObject.Name + "?", "Sync Object",
                 MessageBoxButtons.YesNoCancel,
                         MessageBoxType.Question, MessageBoxDefaultButton.Yes);
-            return dialogResult;
         }
         /// <summary>
         /// The indented JSON payload is measured in UTF-8 bytes and checked against maxObjectSize
@@ -2667,8 +2658,7 @@ namespace Zensavo
             }
             else
             {
-                string currentKey = objectComboBox.SelectedKey;
-                await LoadPlanObject(currentKey);
+                await LoadPlanObject(objectComboBox.SelectedKey);
                 unloadObjectButton.Enabled = true;
             }
         }
@@ -2753,7 +2743,7 @@ namespace Zensavo
                 _state.IsWritingToRhino = false;
             }
         }
-        private void EnableObjecteSyncbutton(bool enable)
+        private void EnableObjectSyncButton(bool enable)
         {
             objectSyncButton.Enabled = enable;
         }
@@ -2763,10 +2753,10 @@ namespace Zensavo
             if (objectComboBox.SelectedValue == null ||
                objectComboBox.SelectedValue == currentPlanObject)
                 return;
-            EnableObjecteSyncbutton(true);
+            EnableObjectSyncButton(true);
             UpdateObjectStatusControl();
         }
-        private void OnRhinoObjectObjectChange(object v, RhinoObjectEventArgs e)
+        private void OnFurnitureObjectChanged(object sender, RhinoObjectEventArgs e)
         {
             // Called when rhino objects change     
             Layer layer = activeRhinoDoc.Layers.FindIndex(e.TheObject.Attributes.LayerIndex);
@@ -2860,7 +2850,7 @@ namespace Zensavo
             currentPlanObject = null;
             // The object layers are removed by name before refetching, so the object reset starts
             // clean.
-            LayerHelper.DeleteLayer(activeRhinoDoc, activeRhinoDoc.Layers.FindName("Zensavo_object"));
+            LayerHelper.DeleteLayer(activeRhinoDoc, activeRhinoDoc.Layers.FindName(LayerHelper.zensavoObjectsLayer));
             activeRhinoDoc.Views.Redraw();
             await taskQueue.Enqueue(async () =>
             {

@@ -298,7 +298,7 @@ namespace Zensavo.Services
                     layerName = buildingMap[buildingIdFromStoryId] + "-" + story.Id.Split('-')[1];
                 }
 
-                var storyLayer = LayerHelper.FindOrCreateSubLayer(_rhinoDoc, _state.LayerSettings,
+                LayerHelper.FindOrCreateSubLayer(_rhinoDoc, _state.LayerSettings,
                 storyWallsUploadLayer, layerName, false);
             }
 
@@ -322,22 +322,18 @@ namespace Zensavo.Services
         public static int FindOrCreateGroupInstanceDefinition(RhinoDoc rhinoDoc, int layerIndex, 
             Dictionary<string, VariantData> outputVariantData, Point3d centerPoint, InputGroup inputGroup, Project project)
         {
-            var idt = rhinoDoc.InstanceDefinitions;
-
             // This lookup formats the InputGroup object itself, while the block is created under
             // inputGroup.Id. The two names only match if the group's string form is its id.
-            var foundGroupMassModelInstanceDefinition = idt.Find($"{BuildingPositionBlockName}{inputGroup}");
+            var foundGroupMassModelInstanceDefinition = rhinoDoc.InstanceDefinitions.Find($"{BuildingPositionBlockName}{inputGroup}");
 
             if (foundGroupMassModelInstanceDefinition != null)
             {
                 rhinoDoc.InstanceDefinitions.Delete(foundGroupMassModelInstanceDefinition.Index, true, true);
             }
 
-            int idInstanceDefinition = CreateGroupInstanceDefinition(rhinoDoc, layerIndex, 
+            return CreateGroupInstanceDefinition(rhinoDoc, layerIndex, 
                 ZensavoPanelState.Current?.OutputVariantData, centerPoint, inputGroup,
                 ZensavoPanelState.Current?.Project);
-
-            return idInstanceDefinition;
         }
 
         /// <summary>
@@ -353,8 +349,7 @@ namespace Zensavo.Services
             {
                 var buildingData = outputVariantData["outputs/buildings"];
                 var unitData = outputVariantData["outputs/units"];
-                var variantStatsKey = "outputs/variant_stats";
-                var variantStats = outputVariantData[variantStatsKey]?.Value as VariantStats;
+                var variantStats = outputVariantData["outputs/variant_stats"]?.Value as VariantStats;
                 var stories = (outputVariantData["outputs/stories"].Value) as List<Story>;
                 var storyHeightMap = stories.ToDictionary(s => s.Id, s => s.Height);
 
@@ -520,7 +515,7 @@ namespace Zensavo.Services
 
                 var attributes = new List<ObjectAttributes>();
 
-                var programsLayer = LayerHelper.FindLayerByFullPath(rhinoDoc, LayerHelper.zensavoLayerName + "::building interior block::programs");
+                var programsLayer = LayerHelper.FindLayerByFullPath(rhinoDoc, LayerHelper.programsFullPath);
                 ZensavoPanelState.Current?.LayerSettings.AddInUse(programsLayer.FullPath);
 
                 for (int i = 0; i < countGeometriesSoFar; i++)
@@ -571,7 +566,7 @@ namespace Zensavo.Services
                 }
 
                 var structureLayer = LayerHelper.FindLayerByFullPath(rhinoDoc,
-                    LayerHelper.zensavoLayerName + "::building interior block::structure");
+                    LayerHelper.structureFullPath);
 
                 for (int i = 0; i < storyWallGeometries.Count; i++)
                 {
@@ -621,8 +616,8 @@ namespace Zensavo.Services
                 }
 
                 // window geometries
-                var wallGeometries = new List<GeometryBase>();
-                var wallLayerNames = new List<string>();
+                var windowGeometries = new List<GeometryBase>();
+                var windowLayerNames = new List<string>();
 
                 if (outputVariantData.TryGetValue("outputs/window_instances", out var variantData)
                     && variantData?.Value is List<Window> windows)
@@ -639,8 +634,8 @@ namespace Zensavo.Services
                         var listOfGeometries = WindowHelper.GetWindow3DGeometry(window);
                         foreach (var windowGeometry in listOfGeometries) 
                         { 
-                            wallGeometries.Add(windowGeometry);
-                            wallLayerNames.Add(storyLayerName);
+                            windowGeometries.Add(windowGeometry);
+                            windowLayerNames.Add(storyLayerName);
                         }
                     }
                 }
@@ -656,16 +651,15 @@ namespace Zensavo.Services
                         LayerHelper.FindLayerByFullPath(rhinoDoc, LayerHelper.interiorBlockFullPath),
                         LayerHelper.windowsDisplayLayerName, false);
                 }
-                var windowsLayer = windowsDisplayLayer;
                 var storyWindowLayers = new Dictionary<string, Layer>();
-                for (int i = 0; i < wallGeometries.Count; i++)
+                for (int i = 0; i < windowGeometries.Count; i++)
                 {
                     // Each story window layer is resolved once and cached, so repeated story names
                     // reuse the same layer.
-                    if (!storyWindowLayers.TryGetValue(wallLayerNames[i], out var storyLayer))
+                    if (!storyWindowLayers.TryGetValue(windowLayerNames[i], out var storyLayer))
                     {
-                        storyLayer = FindOrCreateBuildingSubLayer(rhinoDoc, windowsLayer, wallLayerNames[i], buildingName, buildingId, true);
-                        storyWindowLayers[wallLayerNames[i]] = storyLayer;
+                        storyLayer = FindOrCreateBuildingSubLayer(rhinoDoc, windowsDisplayLayer, windowLayerNames[i], buildingName, buildingId, true);
+                        storyWindowLayers[windowLayerNames[i]] = storyLayer;
                         ZensavoPanelState.Current?.LayerSettings.AddInUse(storyLayer.FullPath);
                     }
                     attributes.Add(new ObjectAttributes()
@@ -720,13 +714,12 @@ namespace Zensavo.Services
                             LayerHelper.FindLayerByFullPath(rhinoDoc, LayerHelper.interiorBlockFullPath),
                             LayerHelper.balconiesDisplayLayerName, false);
                     }
-                    var balconiesLayer = balconiesDisplayLayer;
                     var storyBalconyLayers = new Dictionary<string, Layer>();
                     for (int i = 0; i < balconyGeometries.Count; i++)
                     {
                         if (!storyBalconyLayers.TryGetValue(balconyLayerNames[i], out var storyLayer))
                         {
-                            storyLayer = FindOrCreateBuildingSubLayer(rhinoDoc, balconiesLayer,
+                            storyLayer = FindOrCreateBuildingSubLayer(rhinoDoc, balconiesDisplayLayer,
                                 balconyLayerNames[i], buildingName, buildingId, true);
                             storyBalconyLayers[balconyLayerNames[i]] = storyLayer;
                             ZensavoPanelState.Current?.LayerSettings.AddInUse(storyLayer.FullPath);
@@ -747,7 +740,7 @@ namespace Zensavo.Services
                 combinedGeometryOnZensavoLayer.AddRange(storyWallGeometries); // building
                 combinedGeometryOnZensavoLayer.AddRange(unitWallGeometries);  // building
                 combinedGeometryOnZensavoLayer.AddRange(slabGeometries);      // building
-                combinedGeometryOnZensavoLayer.AddRange(wallGeometries);      // windows
+                combinedGeometryOnZensavoLayer.AddRange(windowGeometries);    // windows
                 combinedGeometryOnZensavoLayer.AddRange(balconyGeometries);   // balconies
 
                 return rhinoDoc.InstanceDefinitions.Add(BuildingPositionBlockName + inputGroup.Id,
@@ -768,7 +761,6 @@ namespace Zensavo.Services
         private static int CreateFallBackSphere(RhinoDoc rhinoDoc, int layerIndex, Point3d centerPoint,
                                                 InputGroup inputGroup, double heightAboveBuilding)
         {
-            int idInstanceDefinition;
             Sphere sphere = new Sphere(centerPoint, UnitHelper.GetMmValueInRhinoUnits(1500));
             var sphereBrep = Brep.CreateFromSphere(sphere);
 
@@ -790,10 +782,8 @@ namespace Zensavo.Services
                 attributes.Add(new ObjectAttributes() { LayerIndex = layerIndex });
             }
 
-            idInstanceDefinition = rhinoDoc.InstanceDefinitions.Add(BuildingPositionBlockName + inputGroup.Id,
+            return rhinoDoc.InstanceDefinitions.Add(BuildingPositionBlockName + inputGroup.Id,
                 "", centerPoint, groupGeometries, attributes);
-
-            return idInstanceDefinition;
         }
 
         /// <summary>
