@@ -67,7 +67,7 @@ namespace Zensavo
         public LineSegment Segment { get; set; }
 
         [Newtonsoft.Json.JsonProperty("adjacency")]
-        public AdjacencyType Adjacenecy { get; set; }
+        public AdjacencyType Adjacency { get; set; }
 
         public AdjacencySegment()
         {
