@@ -217,13 +217,13 @@ namespace EvnoLio
         {
             try
             {
-                // Step 1: Serialize the plan template to JSON
+                // Serialize the plan template to JSON
                 string planTemplateJson = JsonConvert.SerializeObject(planTemplate, Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
-                // Step 2: Get the user authentication
+                // Get the user authentication
                 var user = await EvnoLio.AuthHelper.GetAuthenticatedUserAsync(plugin);
 
-                // step 3: Create a request message to send our HTTP-POST to the user's plan templates end point
+                // Create a request message to send our HTTP-POST to the user's plan templates end point
                 var requestMessage = HttpRequestHelper.CreateRequestMessageWebSocket(HttpMethod.Post, "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/users/" + user.Id + "/plan_templates", user.AccessToken, plugin);
 
 
@@ -231,7 +231,7 @@ namespace EvnoLio
                 requestMessage.Content = new StringContent(planTemplateJson, Encoding.UTF8, "application/json");
                 var response = await httpClient.SendAsync(requestMessage);
 
-                // step 4: Did that work? No then throw exception with the response content
+                // Did that work? No then throw exception with the response content
                 if (!HttpRequestHelper.IsSuccessStatusCode(response))
                 {
                     string content = await response.Content.ReadAsStringAsync();
@@ -241,7 +241,7 @@ namespace EvnoLio
                     throw new Exception(content);
                 }
 
-                // step 5: Get the Action Id for our upload and return it
+                // Get the Action Id for our upload and return it
                 var actionId = HttpRequestHelper.GetActionId(response);
 
                 plugin.Debug("Finished uploading data for PlanTemplate " + planTemplate?.Name);
