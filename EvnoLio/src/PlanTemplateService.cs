@@ -63,7 +63,7 @@ namespace EvnoLio
             var planTemplateList = new List<PlanTemplateId>();
             try
             {
-                var user = await EvnoLio.AuthHelper.GetAuthenticatedUserAsync(plugin);
+                var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
 
                 // generate tags parameter, which we got passed as list
                 string tags = "";
@@ -119,7 +119,7 @@ namespace EvnoLio
             try
             {
 
-                var user = await EvnoLio.AuthHelper.GetAuthenticatedUserAsync(plugin);
+                var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
 
                 url = "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/plan_templates/" + planTemplateId;
                 if (user != null)
@@ -170,7 +170,7 @@ namespace EvnoLio
                 // Drop down to prevent encoding issues
                 string planTemplateJson = JsonConvert.SerializeObject(planTemplate, Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
-                var user = await EvnoLio.AuthHelper.GetAuthenticatedUserAsync(plugin);
+                var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
 
                 var requestMessage = HttpRequestHelper.CreateRequestMessageWebSocket(HttpMethod.Post, "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/orgs/" + organizationId + "/plan_templates", user.AccessToken, plugin);
                                 
@@ -183,7 +183,6 @@ namespace EvnoLio
                 {
                     string content = await response.Content.ReadAsStringAsync();
 
-                    String errorMsg = String.Format("Failed uploading PlanTemplate {0} {1}, {2}", planTemplate?.Name, response.StatusCode, content);
                     throw new Exception(content);
                 }
 
@@ -221,7 +220,7 @@ namespace EvnoLio
                 string planTemplateJson = JsonConvert.SerializeObject(planTemplate, Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
                 // Get the user authentication
-                var user = await EvnoLio.AuthHelper.GetAuthenticatedUserAsync(plugin);
+                var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
 
                 // Create a request message to send our HTTP-POST to the user's plan templates end point
                 var requestMessage = HttpRequestHelper.CreateRequestMessageWebSocket(HttpMethod.Post, "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/users/" + user.Id + "/plan_templates", user.AccessToken, plugin);
@@ -236,7 +235,6 @@ namespace EvnoLio
                 {
                     string content = await response.Content.ReadAsStringAsync();
 
-                    String errorMsg = String.Format("Failed uploading PlanTemplate {0} {1}, {2}", planTemplate?.Name, response.StatusCode, content);
                     // The exception message carries the raw response body to the catch below.
                     throw new Exception(content);
                 }
@@ -272,7 +270,7 @@ namespace EvnoLio
         {
             // The anonymous payload serializes with a planTemplates property holding the full
             // list, so every template passed in is sent in one action.
-            ZensavoAction a = new ZensavoAction()
+            ZensavoAction action = new ZensavoAction()
             {
                 Type = "updatePlanTemplates",
                 Payload = new
@@ -283,7 +281,7 @@ namespace EvnoLio
 
             // The action is submitted against the variant, and the returned id is what callers
             // collect.
-            return await actionService.UploadAction(variantId, a, plugin);
+            return await actionService.UploadAction(variantId, action, plugin);
         }
 
         /// <summary>
