@@ -14,7 +14,7 @@ namespace EvnoLio
         [JsonProperty("image")]
         public string Image { get; set; }
         [JsonProperty("mask_image")]
-        public string Mask_Image { get; set; }
+        public string MaskImage { get; set; }
         [JsonProperty("num_inference_steps")]
         public int NumInferenceSteps { get; set; }
         [JsonProperty("guidance_scale")]

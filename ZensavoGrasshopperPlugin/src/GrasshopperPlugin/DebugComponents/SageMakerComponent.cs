@@ -108,7 +108,7 @@ namespace GrasshopperPlugin.DebugComponents
                         // at least as many items as there are prompts; a shorter list throws and
                         // the catch below reports it.
                         sageMaker.Image = images[i];
-                        sageMaker.Mask_Image = maskImages[i];
+                        sageMaker.MaskImage = maskImages[i];
                         sageMaker.NumInferenceSteps = inferenceSteps[i];
                         sageMaker.GuidanceScale = guidanceScales[i];
                         sageMaker.NumResultsPerPrompt = resultsPerPrompt[i];
