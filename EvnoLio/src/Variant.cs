@@ -147,7 +147,7 @@ namespace EvnoLio
 		public double Height { get; set; }
 
 		[JsonProperty("outerWallsPolygon")]
-		public GeometryBase OuterwallsPolygon { get; set; }
+		public GeometryBase OuterWallsPolygon { get; set; }
 
 		[JsonProperty("planTemplateId")]
 		public string PlanTemplateId { get; set; }

@@ -920,7 +920,7 @@ namespace Zensavo
             // Outer walls are measured too, so the shared box also covers each story's outline.
             foreach (var story in storyList)
             {
-                var obj = RhinoHelper.ConvertZensavoGeometryToRhinoGeometry(story.OuterwallsPolygon, false);
+                var obj = RhinoHelper.ConvertZensavoGeometryToRhinoGeometry(story.OuterWallsPolygon, false);
                     
                 if (!(obj is List<object> duplicates))
                     continue;
