@@ -60,7 +60,7 @@ namespace EvnoLio
             HttpRequestMessage r = CreateRequestMessage(method, url, userAccessToken, plugin);
             // Tags the request with this process's instance id so its own change notices can be
             // told apart.
-            r.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper._clientInstanceId);
+            r.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper.ClientInstanceId);
             return r;
         }
 
@@ -109,12 +109,12 @@ namespace EvnoLio
         public static async Task<string> GetActionUrl(User user, string variantId, IPluginConfiguration plugin, HttpClient httpClient)
         {
             string url = $"https://{plugin.GetSetting("ApiBaseUrl")}/v1/variants/{variantId}" +
-                $"/action_upload_url?clientInstanceId={WebSocketHelper._clientInstanceId}";
+                $"/action_upload_url?clientInstanceId={WebSocketHelper.ClientInstanceId}";
 
 
             HttpRequestMessage requestMessage = CreateRequestMessage(Get, url, user.AccessToken, plugin);
 
-            requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper._clientInstanceId);
+            requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper.ClientInstanceId);
 
             HttpResponseMessage response = await httpClient.SendAsync(requestMessage);
 

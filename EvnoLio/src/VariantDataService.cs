@@ -251,7 +251,7 @@ namespace EvnoLio
              
                 // The client instance id travels with the request, presumably so this client can
                 // recognise its own changes arriving back over the socket.
-                requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper._clientInstanceId);
+                requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper.ClientInstanceId);
 
                 requestMessage.Content = new StringContent(
                     variantDataJson, Encoding.UTF8, "application/json");
@@ -395,7 +395,7 @@ namespace EvnoLio
 
                 var requestMessage = HttpRequestHelper.CreateRequestMessage(HttpMethod.Put, actionUrl, user.AccessToken, plugin);
 
-                requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper._clientInstanceId);
+                requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper.ClientInstanceId);
                 requestMessage.Content = new StringContent(
                     variantDataJson, Encoding.UTF8, "application/json");
 

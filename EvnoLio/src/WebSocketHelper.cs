@@ -31,7 +31,7 @@ namespace EvnoLio
         /// <summary>
         /// Fixed per process, so every request and notice from this run shares one id.
         /// </summary>
-        public readonly static string _clientInstanceId = Guid.NewGuid().ToString();
+        public readonly static string ClientInstanceId = Guid.NewGuid().ToString();
         static IPluginConfiguration plugin;
         /// <summary>
         /// Counted in characters after UTF-8 decoding, not bytes.
@@ -166,7 +166,7 @@ namespace EvnoLio
                             // Processing notices from this same instance are skipped, since this
                             // client started the action.
                             if (message.eventType == "variantActionProcessingSucceeded" &&
-                                message.clientInstanceId != _clientInstanceId)
+                                message.clientInstanceId != ClientInstanceId)
                             {
                                 _onVariantProcessedCallback(message.variantId, false);
                             }
