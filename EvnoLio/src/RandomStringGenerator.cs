@@ -20,12 +20,12 @@ namespace EvnoLio
             StringBuilder result = new StringBuilder(length);
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
             {
-                byte[] uint32Buffer = new byte[length];
-                rng.GetBytes(uint32Buffer);
+                byte[] randomBytes = new byte[length];
+                rng.GetBytes(randomBytes);
 
                 for (int i = 0; i < length; i++)
                 {
-                    result.Append(Chars[uint32Buffer[i] % Chars.Length]);
+                    result.Append(Chars[randomBytes[i] % Chars.Length]);
                 }
             }
 
