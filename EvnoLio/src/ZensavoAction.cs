@@ -28,9 +28,9 @@ namespace EvnoLio
                 throw new Exception("No Payload mapped to dataPath " + dataPath);
 
             Type = Pipeline.DATA_PATH_TO_ACTION_MAPPING[dataPath];
-            Dictionary<string, object> ob = new Dictionary<string, object>();
-            ob.Add(Pipeline.DATA_PATH_TO_PAYLOAD[dataPath], variantData.Value);
-            Payload = ob;
+            Dictionary<string, object> payload = new Dictionary<string, object>();
+            payload.Add(Pipeline.DATA_PATH_TO_PAYLOAD[dataPath], variantData.Value);
+            Payload = payload;
         }
     }
 }
