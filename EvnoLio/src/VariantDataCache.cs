@@ -26,9 +26,8 @@ namespace EvnoLio
         {
             // Remove cached entries whose URL starts with the same path (the part before "?")
             // before adding the new one.
-            var stringArray = url.Split('?');
-            var urlPart = stringArray[0];
-            var parameters = stringArray.Length > 1 ? stringArray[1] : null;
+            var urlParts = url.Split('?');
+            var urlPart = urlParts[0];
 
             // The match is a raw string prefix, not a path-segment match. "…/a" also removes
             // "…/ab?x".
