@@ -3,12 +3,10 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.Eventing.Reader;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
-using static System.Net.Mime.MediaTypeNames;
 using System.Web;
 using System.Linq;
 
@@ -253,10 +251,10 @@ namespace EvnoLio
                 if (user != null)
                 {
                     string url = "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/projects/" + projectId + "/plan_object_templates";
-                    var pagenatedFetcher = new PaginatedJsonFetcher(httpClient, url);
+                    var paginatedFetcher = new PaginatedJsonFetcher(httpClient, url);
                     // Pages are fetched 25 at a time and joined into one list; with no
                     // authenticated user the empty list from above is returned.
-                    planObjects = await pagenatedFetcher.FetchAllJsonAsync<FurnitureObject>(user.AccessToken, plugin, 25);
+                    planObjects = await paginatedFetcher.FetchAllJsonAsync<FurnitureObject>(user.AccessToken, plugin, 25);
                 }
             }
             catch (Exception e)
@@ -305,8 +303,7 @@ namespace EvnoLio
                     throw new ApplicationException("Error uploading PlanObject " + httpResponse.StatusCode);
                 }
 
-                var actionid = HttpRequestHelper.GetActionId(httpResponse);
-                return actionid;
+                return HttpRequestHelper.GetActionId(httpResponse);
             }
 
             catch (ApplicationException e)
