@@ -463,17 +463,17 @@ namespace EvnoLio
 				var rightExcept = rightObject.Except(leftObject).ToArray();
 				return rightExcept.Length == 0 && leftExcept.Length == 0;
 			}
-			else if (Value == null && ((VariantData)obj).Value == null)
+			else if (Value == null && left.Value == null)
 			{
 				return true;
 			}
-			else if ((Value != null && ((VariantData)obj).Value == null) || (Value == null && ((VariantData)obj).Value != null))
+			else if ((Value != null && left.Value == null) || (Value == null && left.Value != null))
 			{
 				return false;
 			}
 			// Scalars fall back to the Value's own Equals, so boxed numbers of different types,
 			// such as 1 as long and 1.0 as double, are not equal.
-			return ((VariantData)obj).Value.Equals(Value);
+			return left.Value.Equals(Value);
 		}
 
 		/// <summary>
