@@ -54,12 +54,12 @@ namespace EvnoLio
     }
     
     /// <summary>
-    /// Retries 5xx responses and socket or IO transport errors, up to MaxRetries attempts in total,
+    /// Retries 5xx responses and socket or IO transport errors, up to MaxAttempts attempts in total,
     /// with a linear backoff.
     /// </summary>
     public class RetryHandler : DelegatingHandler
     {
-        private const int MaxRetries = 3;
+        private const int MaxAttempts = 3;
         public RetryHandler(HttpMessageHandler innerHandler) : base(innerHandler) { }
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -69,7 +69,7 @@ namespace EvnoLio
             int requestTried = 0;
             var startTime = DateTime.UtcNow;
 
-            while (requestTried < MaxRetries)
+            while (requestTried < MaxAttempts)
             {
                 try
                 {
@@ -108,7 +108,7 @@ namespace EvnoLio
                     clonedRequest.Dispose();
 
                     // Only retry non-200 retryable responses 3 times to avoid exponential growth
-                    if (requestTried < MaxRetries - 1)
+                    if (requestTried < MaxAttempts - 1)
                     {
                         // Discard the failed response before retrying so its headers/body
                         // can be disposed and we don't build up headers from N failed attempts.
@@ -124,10 +124,10 @@ namespace EvnoLio
                 {
                     // Retry on transport errors
                     lastException = ex;
-                    var warningMsg = $"Transport error on attempt {requestTried + 1}/{MaxRetries} for {request.RequestUri.AbsolutePath}: {ex.Message}";
+                    var warningMsg = $"Transport error on attempt {requestTried + 1}/{MaxAttempts} for {request.RequestUri.AbsolutePath}: {ex.Message}";
                     Logging.CaptureWarning(warningMsg);
                     
-                    if (requestTried < MaxRetries - 1)
+                    if (requestTried < MaxAttempts - 1)
                     {
                         await Task.Delay(TimeSpan.FromMilliseconds(100 * (requestTried + 1)), cancellationToken);
                     }
