@@ -20,7 +20,7 @@ namespace EvnoLio
             var values = new Dictionary<string, double[]>();
             string currentKey = "";
             List<double> currentArray = null;
-            int state = 0;
+            int valueIndex = 0;
             do
             {
                 reader.Read();
@@ -31,7 +31,7 @@ namespace EvnoLio
                     if (currentArray != null)
                     {
                         values.Add(currentKey, currentArray.ToArray());
-                        state = 0;
+                        valueIndex = 0;
                     }
                     currentKey = reader.Value.ToString();
                     currentArray = new List<double>();
@@ -39,15 +39,15 @@ namespace EvnoLio
                 else if (reader.TokenType == JsonToken.EndObject) continue;
                 else
                 {
-                    // Array start and end tokens have null values and are skipped, so state counts
+                    // Array start and end tokens have null values and are skipped, so valueIndex counts
                     // numbers only.
                     if (reader.Value != null)
                     {
-                        if (state == 3 || state == 7 || state == 11) // units 
+                        if (valueIndex == 3 || valueIndex == 7 || valueIndex == 11) // units 
                             currentArray.Add(Convert.ToDouble(reader.Value) * unitModifier);
                         else
                             currentArray.Add(Convert.ToDouble(reader.Value));
-                        state += 1;
+                        valueIndex += 1;
                     }
 
                 }
