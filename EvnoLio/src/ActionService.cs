@@ -21,12 +21,12 @@ namespace EvnoLio
             string actionId = null;
             try
             {
-                var variantDataJson = JsonConvert.SerializeObject(action, Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
+                var actionJson = JsonConvert.SerializeObject(action, Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
                 User user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
                 string actionUrl = await HttpRequestHelper.GetActionUrl(user,  variantId, plugin, httpClient);
 
                 var requestMessage = HttpRequestHelper.CreateRequestMessageWebSocket(HttpMethod.Put, actionUrl, user.AccessToken, plugin);
-                requestMessage.Content = new StringContent(variantDataJson, System.Text.Encoding.UTF8, "application/json");
+                requestMessage.Content = new StringContent(actionJson, System.Text.Encoding.UTF8, "application/json");
                 HttpResponseMessage response = await httpClient.SendAsync(requestMessage);
                 plugin.Debug("Finished " + action.Type);
                 // A non-success status is logged, but GetActionId is still called on that

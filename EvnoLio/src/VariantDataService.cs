@@ -240,7 +240,7 @@ namespace EvnoLio
                     throw new Exception($"No action type found for data path {dataPath}");
                 }
 
-                var variantDataJson = Newtonsoft.Json.JsonConvert.SerializeObject(
+                var actionJson = Newtonsoft.Json.JsonConvert.SerializeObject(
                     action, Newtonsoft.Json.Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
                 var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
@@ -254,7 +254,7 @@ namespace EvnoLio
                 requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper.ClientInstanceId);
 
                 requestMessage.Content = new StringContent(
-                    variantDataJson, Encoding.UTF8, "application/json");
+                    actionJson, Encoding.UTF8, "application/json");
 
                 var response = await this.httpClient.SendAsync(requestMessage);
 
@@ -288,7 +288,7 @@ namespace EvnoLio
             {
                 ZensavoAction zensavoAction = new ZensavoAction() { Type = "updateStoryHeight", Payload = storyHeight };
 
-                var variantDataJson = Newtonsoft.Json.JsonConvert.SerializeObject(
+                var actionJson = Newtonsoft.Json.JsonConvert.SerializeObject(
                     zensavoAction, Newtonsoft.Json.Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
                 var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
@@ -298,7 +298,7 @@ namespace EvnoLio
                 var requestMessage = HttpRequestHelper.CreateRequestMessageWebSocket(HttpMethod.Put, actionUrl, user.AccessToken, plugin);
 
                 requestMessage.Content = new StringContent(
-                    variantDataJson, Encoding.UTF8, "application/json");
+                    actionJson, Encoding.UTF8, "application/json");
 
                 var response = await this.httpClient.SendAsync(requestMessage);
 
@@ -386,7 +386,7 @@ namespace EvnoLio
             {
                 ZensavoAction zensavoAction = new ZensavoAction() { Type = "updateBuildingName", Payload = buildingName };
 
-                var variantDataJson = Newtonsoft.Json.JsonConvert.SerializeObject(
+                var actionJson = Newtonsoft.Json.JsonConvert.SerializeObject(
                     zensavoAction, Newtonsoft.Json.Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
                 var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
@@ -397,7 +397,7 @@ namespace EvnoLio
 
                 requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper.ClientInstanceId);
                 requestMessage.Content = new StringContent(
-                    variantDataJson, Encoding.UTF8, "application/json");
+                    actionJson, Encoding.UTF8, "application/json");
 
                 var response = await this.httpClient.SendAsync(requestMessage);
 

@@ -100,7 +100,7 @@ namespace EvnoLio
             {
                 ZensavoAction zensavoAction = new ZensavoAction() { Type = "addStoryWalls", Payload = wallGuideSegments };
 
-                var variantDataJson = Newtonsoft.Json.JsonConvert.SerializeObject(
+                var actionJson = Newtonsoft.Json.JsonConvert.SerializeObject(
                     zensavoAction, Newtonsoft.Json.Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
                 var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
@@ -110,7 +110,7 @@ namespace EvnoLio
                 var requestMessage = HttpRequestHelper.CreateRequestMessageWebSocket(HttpMethod.Put, actionUrl, user.AccessToken, plugin);
 
                 requestMessage.Content = new StringContent(
-                    variantDataJson, Encoding.UTF8, "application/json");
+                    actionJson, Encoding.UTF8, "application/json");
 
                 var response = await this.httpClient.SendAsync(requestMessage);
 
