@@ -38,7 +38,7 @@ namespace EvnoLio
             Variant variant,
             List<VariantDataInfo> variantDataInfos, IPluginConfiguration plugin)
         {
-            ConcurrentDictionary<string, WallDefaultWidth> remoteVariantData = new ConcurrentDictionary<string, WallDefaultWidth>();
+            ConcurrentDictionary<string, WallDefaultWidth> remoteWallDefaultWidths = new ConcurrentDictionary<string, WallDefaultWidth>();
 
             if (variantDataInfos == null)
                 variantDataInfos = await SyncHelper.FetchManifestData(variant.Id, plugin);
@@ -51,11 +51,11 @@ namespace EvnoLio
             await Task.WhenAll(inputVariantDataInfos.Select(
                 async variantDataInfo =>
                 {
-                    WallDefaultWidth variantData = await this.FetchWallDefaultWidthFromUrl(variantDataInfo.Url, plugin);
-                    remoteVariantData[variantDataInfo.Path] = variantData;
+                    WallDefaultWidth wallDefaultWidth = await this.FetchWallDefaultWidthFromUrl(variantDataInfo.Url, plugin);
+                    remoteWallDefaultWidths[variantDataInfo.Path] = wallDefaultWidth;
                 }));
 
-            return new Dictionary<string, WallDefaultWidth>(remoteVariantData);
+            return new Dictionary<string, WallDefaultWidth>(remoteWallDefaultWidths);
         }
 
         public async Task<WallDefaultWidth> FetchWallDefaultWidthFromUrl(
