@@ -43,25 +43,25 @@ namespace EvnoLio
                 else url += superUserQuestionMark;
             }
 
-            HttpRequestMessage r = new HttpRequestMessage(method, url);
+            HttpRequestMessage request = new HttpRequestMessage(method, url);
             // Other validated hosts, such as upload URLs, never receive the bearer token.
             if (userAccessToken != null && isOwnApiHost)
-                r.Headers.Add("Authorization", "Bearer " + userAccessToken);
+                request.Headers.Add("Authorization", "Bearer " + userAccessToken);
             
             ProductInfoHeaderValue header = new ProductInfoHeaderValue(plugin.UserAgentName(), plugin.UserAgentVersion() );
-            r.Headers.UserAgent.Add(header);
-            r.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip"));
+            request.Headers.UserAgent.Add(header);
+            request.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip"));
 
-            return r;
+            return request;
         }
 
         public static HttpRequestMessage CreateRequestMessageWebSocket(HttpMethod method, string url, string userAccessToken, IPluginConfiguration plugin)
         {
-            HttpRequestMessage r = CreateRequestMessage(method, url, userAccessToken, plugin);
+            HttpRequestMessage request = CreateRequestMessage(method, url, userAccessToken, plugin);
             // Tags the request with this process's instance id so its own change notices can be
             // told apart.
-            r.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper.ClientInstanceId);
-            return r;
+            request.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper.ClientInstanceId);
+            return request;
         }
 
         public static bool IsSuccessStatusCode(HttpResponseMessage response)
