@@ -106,10 +106,10 @@ namespace EvnoLio
             List<Organization> organizations = await GetOrganizations(plugin);
             // Matching ignores case via ToLower and returns the first match when names repeat. A
             // null organizationName, or an organization with a null Name, throws.
-            Organization findOrganization = organizations.Find(o => o.Name.ToLower() == organizationName.ToLower());
-            if (findOrganization != null)
+            Organization organization = organizations.Find(o => o.Name.ToLower() == organizationName.ToLower());
+            if (organization != null)
             {
-                return findOrganization.Id;
+                return organization.Id;
             }
 
             // An unknown name throws instead of returning null, so callers never receive an empty
