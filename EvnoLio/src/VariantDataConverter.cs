@@ -51,95 +51,78 @@ namespace EvnoLio
             }
             else if (objectType == typeof(object) && (_valueType == "polyline" || _valueType == "polygon" || _valueType == "site_boundary"))
             {
-                var geometryBase = serializer.Deserialize<GeometryBase>(reader);
-                return geometryBase;
+                return serializer.Deserialize<GeometryBase>(reader);
 
             }
             else if (objectType == typeof(object) && (_valueType == "array<mesh>" || _valueType == "array<polyline>" || _valueType == "array<point>" || _valueType == "array<brep>" || _valueType == "array<geometry>"))
             {
-                var geometryBaseList = serializer.Deserialize<List<GeometryBase>>(reader);
-                return geometryBaseList;
+                return serializer.Deserialize<List<GeometryBase>>(reader);
 
             }
             else if (objectType == typeof(object) && (_valueType == "array<array<mesh>>" || _valueType == "array<array<polyline>>"))
             {
-                var geometryBaseList = serializer.Deserialize<List<List<GeometryBase>>>(reader);
-                return geometryBaseList;
+                return serializer.Deserialize<List<List<GeometryBase>>>(reader);
 
             }
             else if (objectType == typeof(object) && _valueType == "array<input_group>")
             {
-                var inputGroup = serializer.Deserialize<List<InputGroup>>(reader);
-                return inputGroup;
+                return serializer.Deserialize<List<InputGroup>>(reader);
 
             }
             else if (objectType == typeof(object) && _valueType == "context")
             {
-                var geometryGroup = serializer.Deserialize<GeometryGroup>(reader);
-                return geometryGroup;
+                return serializer.Deserialize<GeometryGroup>(reader);
             }
             else if (objectType == typeof(object) && _valueType == "array<space>")
             {
-                var spaces = serializer.Deserialize<List<Space>>(reader);
-                return spaces;
+                return serializer.Deserialize<List<Space>>(reader);
             }
             else if (objectType == typeof(object) && _valueType == "array<wall_segment>")
             {
-                var wallSegments = serializer.Deserialize<List<WallSegment>>(reader);
-                return wallSegments;
+                return serializer.Deserialize<List<WallSegment>>(reader);
             }
             else if (objectType == typeof(object) && _valueType == "array<divider>")
             {
-                var dividers = serializer.Deserialize<List<Divider>>(reader);
-                return dividers;
+                return serializer.Deserialize<List<Divider>>(reader);
 
             }
             else if (objectType == typeof(object) && _valueType == "resource_graph")
             {
-                var resourceGraph = serializer.Deserialize<ResourceGraph>(reader);
-                return resourceGraph;
+                return serializer.Deserialize<ResourceGraph>(reader);
 
             }
             else if (objectType == typeof(object) && _valueType == "array<transition>")
             {
-                var transitions = serializer.Deserialize<List<Transition>>(reader);
-                return transitions;
+                return serializer.Deserialize<List<Transition>>(reader);
 
             }
             else if (objectType == typeof(object) && _valueType == "array<window>")
             {
-                var windows = serializer.Deserialize<List<Window>>(reader);
-                return windows;
+                return serializer.Deserialize<List<Window>>(reader);
             }
             else if (objectType == typeof(object) && _valueType == "array<balcony>")
             {
-                var balconies = serializer.Deserialize<List<Balcony>>(reader);
-                return balconies;
+                return serializer.Deserialize<List<Balcony>>(reader);
             }
             else if (objectType == typeof(object) && _valueType == "array<plan_object_instance>")
             {
-                var planObjectInstance = serializer.Deserialize<List<PlanObjectInstance>>(reader);
-                return planObjectInstance;
+                return serializer.Deserialize<List<PlanObjectInstance>>(reader);
             }
             else if (objectType == typeof(object) && _valueType == "variant_stats")
             {
-                var variantStats = serializer.Deserialize<VariantStats>(reader);
-                return variantStats;
+                return serializer.Deserialize<VariantStats>(reader);
             }
             else if (objectType == typeof(object) && _valueType == "plan_template")
             {
-                var planTemplate = serializer.Deserialize<PlanTemplate>(reader);
-                return planTemplate;
+                return serializer.Deserialize<PlanTemplate>(reader);
             }
             else if (objectType == typeof(object) && _valueType == "array<plan_template>")
             {
-                var planTemplates = serializer.Deserialize<List<PlanTemplate>>(reader);
-                return planTemplates;
+                return serializer.Deserialize<List<PlanTemplate>>(reader);
             }
             else if (objectType == typeof(object) && _valueType == "array<story_container>")
             {
-                var storyCollection = serializer.Deserialize<StoryContainers>(reader);
-                return storyCollection;
+                return serializer.Deserialize<StoryContainers>(reader);
             }
             else
             {
