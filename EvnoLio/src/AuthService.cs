@@ -136,8 +136,7 @@ namespace EvnoLio
                 throw new System.ApplicationException("Error getting user info " + response.StatusCode);
             }
 
-            var userInfo = JsonConvert.DeserializeObject<Oauth2UserInfo>(responseBody);
-            return userInfo;
+            return JsonConvert.DeserializeObject<Oauth2UserInfo>(responseBody);
         }
     }
 }

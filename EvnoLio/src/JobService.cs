@@ -53,9 +53,7 @@ namespace EvnoLio
                 }
 
                 var responseBody = await response.Content.ReadAsStringAsync();
-                var job = JsonConvert.DeserializeObject<GeneratePlanJob>(responseBody);
-
-                return job;
+                return JsonConvert.DeserializeObject<GeneratePlanJob>(responseBody);
             }
             catch (System.Exception e)
             {
@@ -124,9 +122,7 @@ namespace EvnoLio
                 var responseBody = await response.Content.ReadAsStringAsync();
                 // A response body of JSON null deserializes to null, so it is turned into an empty
                 // list. The geometry converter is needed for the result geometry fields.
-                var results = JsonConvert.DeserializeObject<List<GeneratePlanResult>>(responseBody, new Newtonsoft.Json.JsonConverter[] { new GeometryBaseConverter() }) ?? new List<GeneratePlanResult>();
-
-                return results;
+                return JsonConvert.DeserializeObject<List<GeneratePlanResult>>(responseBody, new JsonConverter[] { new GeometryBaseConverter() }) ?? new List<GeneratePlanResult>();
             }
             catch (System.OperationCanceledException)
             {
@@ -221,7 +217,7 @@ namespace EvnoLio
                 HttpRequestHelper.EnsureSuccessStatusCode(response);
 
                 var responseBody = await response.Content.ReadAsStringAsync();
-                return JsonConvert.DeserializeObject<GeneratePlanResult>(responseBody, new Newtonsoft.Json.JsonConverter[] { new GeometryBaseConverter() });
+                return JsonConvert.DeserializeObject<GeneratePlanResult>(responseBody, new JsonConverter[] { new GeometryBaseConverter() });
             }
             catch (System.OperationCanceledException)
             {

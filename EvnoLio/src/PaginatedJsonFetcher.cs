@@ -65,9 +65,7 @@ namespace EvnoLio
                 response.EnsureSuccessStatusCode();
 
                 string json = await response.Content.ReadAsStringAsync();
-                List<T> data = JsonConvert.DeserializeObject<List<T>>(json, new GeometryBaseConverter());
-
-                return data;
+                return JsonConvert.DeserializeObject<List<T>>(json, new GeometryBaseConverter());
             }
             catch (Exception ex)
             {

@@ -145,8 +145,7 @@ namespace EvnoLio
 
                     HttpRequestHelper.EnsureSuccessStatusCode(response);
                     var responseBody = await response.Content.ReadAsStringAsync();
-                    var project = JsonConvert.DeserializeObject<Project>(responseBody);
-                    return project;                    
+                    return JsonConvert.DeserializeObject<Project>(responseBody);
                 }
 
             }
@@ -303,8 +302,7 @@ namespace EvnoLio
 
                     HttpRequestHelper.EnsureSuccessStatusCode(response);
                     var responseBody = await response.Content.ReadAsStringAsync();
-                    var variant = JsonConvert.DeserializeObject<Variant>(responseBody);
-                    return variant;                    
+                    return JsonConvert.DeserializeObject<Variant>(responseBody);
                 }
             }
             catch (Exception e)

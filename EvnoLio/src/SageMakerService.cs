@@ -41,8 +41,7 @@ namespace EvnoLio
                 throw new Exception(content);
             }
 
-            var response = JsonConvert.DeserializeObject<SageMakerResponse>(content);
-            return response;
+            return JsonConvert.DeserializeObject<SageMakerResponse>(content);
         }
     }
 }

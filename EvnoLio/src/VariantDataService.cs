@@ -211,8 +211,7 @@ namespace EvnoLio
                                 "Sending geometry");
             }
 
-            var _actionIds = actionIds.Where((id) => id != null).ToList();
-            return _actionIds;
+            return actionIds.Where((id) => id != null).ToList();
         }
 
         /// <summary>
@@ -363,16 +362,13 @@ namespace EvnoLio
         {
             var zensavoAction = new ZensavoAction() { Type = "setSpaceType", Payload = spaceTypePayload };
 
-            var actionId = await this.actionService.UploadAction(variantId, zensavoAction, plugin);
-
-            return actionId;
+            return await this.actionService.UploadAction(variantId, zensavoAction, plugin);
         }
 
         public async Task<string> RemoveStoryPlans(string variantId, RemoveStoryPlansPayload removeStoryPlans, IPluginConfiguration plugin)
         {
             var zensavoAction = new ZensavoAction() { Type = "removeStoryPlans", Payload = removeStoryPlans };
-            var actionId = await this.actionService.UploadAction(variantId, zensavoAction, plugin);
-            return actionId;
+            return await this.actionService.UploadAction(variantId, zensavoAction, plugin);
         }
 
         /// <summary>
