@@ -30,7 +30,7 @@ namespace EvnoLio
         /// Creates a template under an organisation. Any failure is logged and reported as a null
         /// result, never thrown.
         /// </summary>
-        public async Task<FurnitureObject> CreateFurnitureObject(string organisationid, string name, IPluginConfiguration plugin)
+        public async Task<FurnitureObject> CreateFurnitureObject(string organizationId, string name, IPluginConfiguration plugin)
         {
             var sw = Stopwatch.StartNew();
 
@@ -40,7 +40,7 @@ namespace EvnoLio
 
                 string bodyJson = JsonConvert.SerializeObject(new FurnitureObject(name), formatting: Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
-                var requestMessage = HttpRequestHelper.CreateRequestMessage(HttpMethod.Post, "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/orgs/" + organisationid + "/plan_object_templates", user.AccessToken, plugin);
+                var requestMessage = HttpRequestHelper.CreateRequestMessage(HttpMethod.Post, "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/orgs/" + organizationId + "/plan_object_templates", user.AccessToken, plugin);
 
                 requestMessage.Content = new StringContent(bodyJson, Encoding.UTF8, "application/json");
                 var response = await httpClient.SendAsync(requestMessage);

@@ -33,9 +33,9 @@ namespace EvnoLio
         /// This overload takes an organisation id first. The two-argument overload further down
         /// takes only a name and goes to a different service method.
         /// </summary>
-        public static async Task<FurnitureObject> CreateFurnitureObject(string organisationid, string name, IPluginConfiguration plugin)
+        public static async Task<FurnitureObject> CreateFurnitureObject(string organizationId, string name, IPluginConfiguration plugin)
         {
-            return await furnitureService.CreateFurnitureObject(organisationid, name, plugin);
+            return await furnitureService.CreateFurnitureObject(organizationId, name, plugin);
         }
         public static async Task<bool> CheckPluginVersion(IPluginConfiguration plugin)
         {
