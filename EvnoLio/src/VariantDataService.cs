@@ -131,7 +131,7 @@ namespace EvnoLio
         public async Task<string> UploadBuildingMassAndGroup(
                     string variantId, Dictionary<string, VariantData> variantDatas, IPluginConfiguration plugin)
         {
-            string actionid = null;
+            string actionId = null;
             var dpGroup = "inputs/groups";
             var dpBuildingMass = "inputs/building_mass";
             if (variantDatas.ContainsKey(dpGroup) && variantDatas.ContainsKey(dpBuildingMass))
@@ -141,16 +141,16 @@ namespace EvnoLio
                         { "groups", variantDatas[dpGroup].Value },
                         { "buildingMass", variantDatas[dpBuildingMass].Value },
                     };
-                var gabmAction = new ZensavoAction()
+                var groupsAndBuildingMassAction = new ZensavoAction()
                 {
                     Payload = payload,
                     Type = "updateBuildingMassAndGroups"
                 };
                 // The groups path is passed only for logging and the error message; the prebuilt
                 // action decides what is sent.
-                actionid = await UploadVariantData(variantId, dpGroup, variantDatas[dpGroup], plugin, gabmAction);
+                actionId = await UploadVariantData(variantId, dpGroup, variantDatas[dpGroup], plugin, groupsAndBuildingMassAction);
             }
-            return actionid;
+            return actionId;
         }
 
         /// <summary>
@@ -176,12 +176,12 @@ namespace EvnoLio
                         { "groups", variantDataToUpload[dpGroup].Value },
                         { "buildingMass", variantDataToUpload[dpBuildingMass].Value },
                     };
-                var gabmAction = new ZensavoAction()
+                var groupsAndBuildingMassAction = new ZensavoAction()
                 {
                     Payload = payload,
                     Type = "updateBuildingMassAndGroups"
                 };
-                actionIds.Add(await UploadVariantData(variantId, dpGroup, variantDatas[dpGroup], plugin, gabmAction));
+                actionIds.Add(await UploadVariantData(variantId, dpGroup, variantDatas[dpGroup], plugin, groupsAndBuildingMassAction));
 
                 // Prevents the loop below from uploading groups and building mass a second time as
                 // separate actions.
