@@ -169,12 +169,10 @@ namespace EvnoLio.Geometry
         {
             if (!(obj is Mesh)) return false;
             Point3fEqualityComparer comparer = new Point3fEqualityComparer();
-            var vertices = this.vertices;
             var otherVertices = ((Mesh)obj).vertices;
             double[][] exceptList1 = vertices.Except(otherVertices, comparer).ToArray();
             double[][] exceptList2 = otherVertices.Except(vertices, comparer).ToArray();
-            bool verticesEqual = exceptList2.Length == 0 && exceptList1.Length == 0;
-            return verticesEqual;
+            return exceptList2.Length == 0 && exceptList1.Length == 0;
         }
 
         /// <summary>
