@@ -48,15 +48,15 @@ namespace EvnoLio
                 var responseBody = await response.Content.ReadAsStringAsync();
 
                 // If the responsebody starts with a [ it is an array. If it does then pick the first one
-                FurnitureObject po;
+                FurnitureObject furnitureObject;
                 // A response that is a JSON array is read as a list and only its first element is
                 // kept; an empty array throws here and the method returns null.
                 if (!responseBody.StartsWith("["))
-                    po = JsonConvert.DeserializeObject<FurnitureObject>(responseBody);
+                    furnitureObject = JsonConvert.DeserializeObject<FurnitureObject>(responseBody);
                 else
-                    po = JsonConvert.DeserializeObject<List<FurnitureObject>>(responseBody)[0];
+                    furnitureObject = JsonConvert.DeserializeObject<List<FurnitureObject>>(responseBody)[0];
 
-                return po;
+                return furnitureObject;
             }
             catch (Exception e)
             {
@@ -95,15 +95,15 @@ namespace EvnoLio
                 var responseBody = await response.Content.ReadAsStringAsync();
 
                 // If the responsebody starts with a [ it is an array. If it does then pick the first one
-                FurnitureObject po;
+                FurnitureObject furnitureObject;
                 // A response that is a JSON array is read as a list and only its first element is
                 // kept; an empty array throws here and the method returns null.
                 if (!responseBody.StartsWith("["))
-                    po = JsonConvert.DeserializeObject<FurnitureObject>(responseBody);
+                    furnitureObject = JsonConvert.DeserializeObject<FurnitureObject>(responseBody);
                 else
-                    po = JsonConvert.DeserializeObject<List<FurnitureObject>>(responseBody)[0];
+                    furnitureObject = JsonConvert.DeserializeObject<List<FurnitureObject>>(responseBody)[0];
 
-                return po;
+                return furnitureObject;
             }
             catch (Exception e)
             {
