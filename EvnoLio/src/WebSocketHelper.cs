@@ -97,7 +97,7 @@ namespace EvnoLio
 
                 // Not awaited: listening runs in the background until the socket leaves the Open
                 // state.
-                var t = Task.Run(() => ListenWebSocket());
+                _ = Task.Run(() => ListenWebSocket());
             }
         }
 
