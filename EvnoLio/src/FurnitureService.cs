@@ -3,12 +3,10 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.Eventing.Reader;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
-using static System.Net.Mime.MediaTypeNames;
 using System.Web;
 using System.Linq;
 
@@ -32,7 +30,7 @@ namespace EvnoLio
         /// Creates a template under an organisation. Any failure is logged and reported as a null
         /// result, never thrown.
         /// </summary>
-        public async Task<FurnitureObject> CreateFurnitureObject(string organisationid, string name, IPluginConfiguration plugin)
+        public async Task<FurnitureObject> CreateFurnitureObject(string organizationId, string name, IPluginConfiguration plugin)
         {
             var sw = Stopwatch.StartNew();
 
@@ -42,7 +40,7 @@ namespace EvnoLio
 
                 string bodyJson = JsonConvert.SerializeObject(new FurnitureObject(name), formatting: Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
-                var requestMessage = HttpRequestHelper.CreateRequestMessage(HttpMethod.Post, "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/orgs/" + organisationid + "/plan_object_templates", user.AccessToken, plugin);
+                var requestMessage = HttpRequestHelper.CreateRequestMessage(HttpMethod.Post, "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/orgs/" + organizationId + "/plan_object_templates", user.AccessToken, plugin);
 
                 requestMessage.Content = new StringContent(bodyJson, Encoding.UTF8, "application/json");
                 var response = await httpClient.SendAsync(requestMessage);
@@ -50,15 +48,15 @@ namespace EvnoLio
                 var responseBody = await response.Content.ReadAsStringAsync();
 
                 // If the responsebody starts with a [ it is an array. If it does then pick the first one
-                FurnitureObject po;
+                FurnitureObject furnitureObject;
                 // A response that is a JSON array is read as a list and only its first element is
                 // kept; an empty array throws here and the method returns null.
                 if (!responseBody.StartsWith("["))
-                    po = JsonConvert.DeserializeObject<FurnitureObject>(responseBody);
+                    furnitureObject = JsonConvert.DeserializeObject<FurnitureObject>(responseBody);
                 else
-                    po = JsonConvert.DeserializeObject<List<FurnitureObject>>(responseBody)[0];
+                    furnitureObject = JsonConvert.DeserializeObject<List<FurnitureObject>>(responseBody)[0];
 
-                return po;
+                return furnitureObject;
             }
             catch (Exception e)
             {
@@ -97,15 +95,15 @@ namespace EvnoLio
                 var responseBody = await response.Content.ReadAsStringAsync();
 
                 // If the responsebody starts with a [ it is an array. If it does then pick the first one
-                FurnitureObject po;
+                FurnitureObject furnitureObject;
                 // A response that is a JSON array is read as a list and only its first element is
                 // kept; an empty array throws here and the method returns null.
                 if (!responseBody.StartsWith("["))
-                    po = JsonConvert.DeserializeObject<FurnitureObject>(responseBody);
+                    furnitureObject = JsonConvert.DeserializeObject<FurnitureObject>(responseBody);
                 else
-                    po = JsonConvert.DeserializeObject<List<FurnitureObject>>(responseBody)[0];
+                    furnitureObject = JsonConvert.DeserializeObject<List<FurnitureObject>>(responseBody)[0];
 
-                return po;
+                return furnitureObject;
             }
             catch (Exception e)
             {
@@ -253,10 +251,10 @@ namespace EvnoLio
                 if (user != null)
                 {
                     string url = "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/projects/" + projectId + "/plan_object_templates";
-                    var pagenatedFetcher = new PaginatedJsonFetcher(httpClient, url);
+                    var paginatedFetcher = new PaginatedJsonFetcher(httpClient, url);
                     // Pages are fetched 25 at a time and joined into one list; with no
                     // authenticated user the empty list from above is returned.
-                    planObjects = await pagenatedFetcher.FetchAllJsonAsync<FurnitureObject>(user.AccessToken, plugin, 25);
+                    planObjects = await paginatedFetcher.FetchAllJsonAsync<FurnitureObject>(user.AccessToken, plugin, 25);
                 }
             }
             catch (Exception e)
@@ -305,8 +303,7 @@ namespace EvnoLio
                     throw new ApplicationException("Error uploading PlanObject " + httpResponse.StatusCode);
                 }
 
-                var actionid = HttpRequestHelper.GetActionId(httpResponse);
-                return actionid;
+                return HttpRequestHelper.GetActionId(httpResponse);
             }
 
             catch (ApplicationException e)

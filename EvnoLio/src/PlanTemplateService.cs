@@ -63,7 +63,7 @@ namespace EvnoLio
             var planTemplateList = new List<PlanTemplateId>();
             try
             {
-                var user = await EvnoLio.AuthHelper.GetAuthenticatedUserAsync(plugin);
+                var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
 
                 // generate tags parameter, which we got passed as list
                 string tags = "";
@@ -119,7 +119,7 @@ namespace EvnoLio
             try
             {
 
-                var user = await EvnoLio.AuthHelper.GetAuthenticatedUserAsync(plugin);
+                var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
 
                 url = "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/plan_templates/" + planTemplateId;
                 if (user != null)
@@ -170,7 +170,7 @@ namespace EvnoLio
                 // Drop down to prevent encoding issues
                 string planTemplateJson = JsonConvert.SerializeObject(planTemplate, Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
-                var user = await EvnoLio.AuthHelper.GetAuthenticatedUserAsync(plugin);
+                var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
 
                 var requestMessage = HttpRequestHelper.CreateRequestMessageWebSocket(HttpMethod.Post, "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/orgs/" + organizationId + "/plan_templates", user.AccessToken, plugin);
                                 
@@ -183,7 +183,6 @@ namespace EvnoLio
                 {
                     string content = await response.Content.ReadAsStringAsync();
 
-                    String errorMsg = String.Format("Failed uploading PlanTemplate {0} {1}, {2}", planTemplate?.Name, response.StatusCode, content);
                     throw new Exception(content);
                 }
 
@@ -217,13 +216,13 @@ namespace EvnoLio
         {
             try
             {
-                // Step 1: Serialize the plan template to JSON
+                // Serialize the plan template to JSON
                 string planTemplateJson = JsonConvert.SerializeObject(planTemplate, Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
-                // Step 2: Get the user authentication
-                var user = await EvnoLio.AuthHelper.GetAuthenticatedUserAsync(plugin);
+                // Get the user authentication
+                var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
 
-                // step 3: Create a request message to send our HTTP-POST to the user's plan templates end point
+                // Create a request message to send our HTTP-POST to the user's plan templates end point
                 var requestMessage = HttpRequestHelper.CreateRequestMessageWebSocket(HttpMethod.Post, "https://" + plugin.GetSetting("ApiBaseUrl") + "/v1/users/" + user.Id + "/plan_templates", user.AccessToken, plugin);
 
 
@@ -231,17 +230,16 @@ namespace EvnoLio
                 requestMessage.Content = new StringContent(planTemplateJson, Encoding.UTF8, "application/json");
                 var response = await httpClient.SendAsync(requestMessage);
 
-                // step 4: Did that work? No then throw exception with the response content
+                // Did that work? No then throw exception with the response content
                 if (!HttpRequestHelper.IsSuccessStatusCode(response))
                 {
                     string content = await response.Content.ReadAsStringAsync();
 
-                    String errorMsg = String.Format("Failed uploading PlanTemplate {0} {1}, {2}", planTemplate?.Name, response.StatusCode, content);
                     // The exception message carries the raw response body to the catch below.
                     throw new Exception(content);
                 }
 
-                // step 5: Get the Action Id for our upload and return it
+                // Get the Action Id for our upload and return it
                 var actionId = HttpRequestHelper.GetActionId(response);
 
                 plugin.Debug("Finished uploading data for PlanTemplate " + planTemplate?.Name);
@@ -272,7 +270,7 @@ namespace EvnoLio
         {
             // The anonymous payload serializes with a planTemplates property holding the full
             // list, so every template passed in is sent in one action.
-            ZensavoAction a = new ZensavoAction()
+            ZensavoAction action = new ZensavoAction()
             {
                 Type = "updatePlanTemplates",
                 Payload = new
@@ -283,7 +281,7 @@ namespace EvnoLio
 
             // The action is submitted against the variant, and the returned id is what callers
             // collect.
-            return await actionService.UploadAction(variantId, a, plugin);
+            return await actionService.UploadAction(variantId, action, plugin);
         }
 
         /// <summary>

@@ -131,7 +131,7 @@ namespace EvnoLio
         public async Task<string> UploadBuildingMassAndGroup(
                     string variantId, Dictionary<string, VariantData> variantDatas, IPluginConfiguration plugin)
         {
-            string actionid = null;
+            string actionId = null;
             var dpGroup = "inputs/groups";
             var dpBuildingMass = "inputs/building_mass";
             if (variantDatas.ContainsKey(dpGroup) && variantDatas.ContainsKey(dpBuildingMass))
@@ -141,16 +141,16 @@ namespace EvnoLio
                         { "groups", variantDatas[dpGroup].Value },
                         { "buildingMass", variantDatas[dpBuildingMass].Value },
                     };
-                var gabmAction = new ZensavoAction()
+                var groupsAndBuildingMassAction = new ZensavoAction()
                 {
                     Payload = payload,
                     Type = "updateBuildingMassAndGroups"
                 };
                 // The groups path is passed only for logging and the error message; the prebuilt
                 // action decides what is sent.
-                actionid = await UploadVariantData(variantId, dpGroup, variantDatas[dpGroup], plugin, gabmAction);
+                actionId = await UploadVariantData(variantId, dpGroup, variantDatas[dpGroup], plugin, groupsAndBuildingMassAction);
             }
-            return actionid;
+            return actionId;
         }
 
         /// <summary>
@@ -176,12 +176,12 @@ namespace EvnoLio
                         { "groups", variantDataToUpload[dpGroup].Value },
                         { "buildingMass", variantDataToUpload[dpBuildingMass].Value },
                     };
-                var gabmAction = new ZensavoAction()
+                var groupsAndBuildingMassAction = new ZensavoAction()
                 {
                     Payload = payload,
                     Type = "updateBuildingMassAndGroups"
                 };
-                actionIds.Add(await UploadVariantData(variantId, dpGroup, variantDatas[dpGroup], plugin, gabmAction));
+                actionIds.Add(await UploadVariantData(variantId, dpGroup, variantDatas[dpGroup], plugin, groupsAndBuildingMassAction));
 
                 // Prevents the loop below from uploading groups and building mass a second time as
                 // separate actions.
@@ -211,8 +211,7 @@ namespace EvnoLio
                                 "Sending geometry");
             }
 
-            var _actionIds = actionIds.Where((id) => id != null).ToList();
-            return _actionIds;
+            return actionIds.Where((id) => id != null).ToList();
         }
 
         /// <summary>
@@ -240,7 +239,7 @@ namespace EvnoLio
                     throw new Exception($"No action type found for data path {dataPath}");
                 }
 
-                var variantDataJson = Newtonsoft.Json.JsonConvert.SerializeObject(
+                var actionJson = Newtonsoft.Json.JsonConvert.SerializeObject(
                     action, Newtonsoft.Json.Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
                 var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
@@ -251,10 +250,10 @@ namespace EvnoLio
              
                 // The client instance id travels with the request, presumably so this client can
                 // recognise its own changes arriving back over the socket.
-                requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper._clientInstanceId);
+                requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper.ClientInstanceId);
 
                 requestMessage.Content = new StringContent(
-                    variantDataJson, Encoding.UTF8, "application/json");
+                    actionJson, Encoding.UTF8, "application/json");
 
                 var response = await this.httpClient.SendAsync(requestMessage);
 
@@ -288,7 +287,7 @@ namespace EvnoLio
             {
                 ZensavoAction zensavoAction = new ZensavoAction() { Type = "updateStoryHeight", Payload = storyHeight };
 
-                var variantDataJson = Newtonsoft.Json.JsonConvert.SerializeObject(
+                var actionJson = Newtonsoft.Json.JsonConvert.SerializeObject(
                     zensavoAction, Newtonsoft.Json.Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
                 var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
@@ -298,7 +297,7 @@ namespace EvnoLio
                 var requestMessage = HttpRequestHelper.CreateRequestMessageWebSocket(HttpMethod.Put, actionUrl, user.AccessToken, plugin);
 
                 requestMessage.Content = new StringContent(
-                    variantDataJson, Encoding.UTF8, "application/json");
+                    actionJson, Encoding.UTF8, "application/json");
 
                 var response = await this.httpClient.SendAsync(requestMessage);
 
@@ -363,16 +362,13 @@ namespace EvnoLio
         {
             var zensavoAction = new ZensavoAction() { Type = "setSpaceType", Payload = spaceTypePayload };
 
-            var actionId = await this.actionService.UploadAction(variantId, zensavoAction, plugin);
-
-            return actionId;
+            return await this.actionService.UploadAction(variantId, zensavoAction, plugin);
         }
 
         public async Task<string> RemoveStoryPlans(string variantId, RemoveStoryPlansPayload removeStoryPlans, IPluginConfiguration plugin)
         {
             var zensavoAction = new ZensavoAction() { Type = "removeStoryPlans", Payload = removeStoryPlans };
-            var actionId = await this.actionService.UploadAction(variantId, zensavoAction, plugin);
-            return actionId;
+            return await this.actionService.UploadAction(variantId, zensavoAction, plugin);
         }
 
         /// <summary>
@@ -386,7 +382,7 @@ namespace EvnoLio
             {
                 ZensavoAction zensavoAction = new ZensavoAction() { Type = "updateBuildingName", Payload = buildingName };
 
-                var variantDataJson = Newtonsoft.Json.JsonConvert.SerializeObject(
+                var actionJson = Newtonsoft.Json.JsonConvert.SerializeObject(
                     zensavoAction, Newtonsoft.Json.Formatting.Indented, HttpRequestHelper.IgnoreNullSettings);
 
                 var user = await AuthHelper.GetAuthenticatedUserAsync(plugin);
@@ -395,9 +391,9 @@ namespace EvnoLio
 
                 var requestMessage = HttpRequestHelper.CreateRequestMessage(HttpMethod.Put, actionUrl, user.AccessToken, plugin);
 
-                requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper._clientInstanceId);
+                requestMessage.Headers.Add("x-amz-meta-client-instance-id", WebSocketHelper.ClientInstanceId);
                 requestMessage.Content = new StringContent(
-                    variantDataJson, Encoding.UTF8, "application/json");
+                    actionJson, Encoding.UTF8, "application/json");
 
                 var response = await this.httpClient.SendAsync(requestMessage);
 
